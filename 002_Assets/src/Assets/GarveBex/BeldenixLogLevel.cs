@@ -1,0 +1,10 @@
+namespace GarveBex
+{
+    public enum BeldenixLogLevel
+    {
+        None,
+        Error,
+        Warning,
+        Debug,
+    }
+}

@@ -1,0 +1,7 @@
+namespace GarveBex.Bind
+{
+    public static class BeldenixNative
+    {
+        public const string DllName = "beldenix.dll";
+    }
+}

@@ -1,0 +1,6 @@
+public enum AdSpaceMediaType
+{
+    None,
+    Image,
+    Video,
+}

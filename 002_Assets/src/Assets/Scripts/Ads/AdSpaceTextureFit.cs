@@ -1,0 +1,6 @@
+public enum AdSpaceTextureFit
+{
+    Stretch,
+    CropToFill,
+    Manual,
+}

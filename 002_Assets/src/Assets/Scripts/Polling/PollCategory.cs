@@ -1,0 +1,9 @@
+namespace Eltedor.Polling
+{
+    public enum PollCategory
+    {
+        Community,
+        Events,
+        Research,
+    }
+}

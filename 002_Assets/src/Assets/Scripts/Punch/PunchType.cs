@@ -1,0 +1,13 @@
+public enum PunchType
+{
+    Jab,
+    Cross,
+    LeadHook,
+    RearHook,
+    LeadUppercut,
+    RearUppercut,
+    LeadBody,
+    RearBody,
+    SlipIn,
+    SlipBack,
+}

@@ -1,0 +1,6 @@
+public enum StoreTab
+{
+    Apparel,
+    Boxers,
+    Nfts,
+}

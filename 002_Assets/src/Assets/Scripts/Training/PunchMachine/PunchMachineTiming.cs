@@ -1,0 +1,9 @@
+namespace Eltedor.Training.PunchMachine
+{
+    public enum PunchMachineTiming
+    {
+        Poor,
+        Good,
+        Perfect,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Eltedor.UI
+{
+    public enum SettingsTab
+    {
+        Video,
+        Audio,
+        Controls,
+        Gameplay,
+        Accessibility,
+        Account,
+    }
+}

@@ -1,0 +1,311 @@
+namespace GarveBex.Support
+{
+    class UnityVideoBridge
+    {
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        delegate void VideoCreateHandler(
+        int id,
+        int width,
+        int height,
+        int textureId,
+        System.IntPtr url,
+        int loop,
+        int mode,
+        System.IntPtr stateCallback,
+        System.IntPtr sizeCallback,
+        System.IntPtr messageCallback,
+        System.IntPtr errorCallback
+        );
+        [AOT.MonoPInvokeCallback(typeof(VideoCreateHandler))]
+        public static void HandleCreateVideo(
+        int id,
+        int width,
+        int height,
+        int textureId,
+        System.IntPtr url,
+        int loop,
+        int mode,
+        System.IntPtr stateCallback,
+        System.IntPtr sizeCallback,
+        System.IntPtr messageCallback,
+        System.IntPtr errorCallback
+        ) {
+            var videoId = id;
+            var videoWidth = width;
+            var videoHeight = height;
+            var videoTextureId = textureId;
+            var videoUrl = GarveBex.Bind.NativeBindingHelpers._57fdf9f_909(url);
+            var videoLoop = loop;
+            var videoMode = mode;
+            var stateCallbackPointer = stateCallback;
+            var sizeCallbackPointer = sizeCallback;
+            var messageCallbackPointer = messageCallback;
+            var errorCallbackPointer = errorCallback;
+            
+            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => CreateVideo(
+                videoId,
+                videoWidth,
+                videoHeight,
+                videoTextureId,
+                videoUrl,
+                videoLoop,
+                videoMode,
+                stateCallbackPointer,
+                sizeCallbackPointer,
+                messageCallbackPointer,
+                errorCallbackPointer
+                ));
+                return;
+            }
+            
+            CreateVideo(
+            videoId,
+            videoWidth,
+            videoHeight,
+            videoTextureId,
+            videoUrl,
+            videoLoop,
+            videoMode,
+            stateCallbackPointer,
+            sizeCallbackPointer,
+            messageCallbackPointer,
+            errorCallbackPointer
+            );
+        }
+        private static void CreateVideo(
+        int id,
+        int width,
+        int height,
+        int textureId,
+        string url,
+        int loop,
+        int mode,
+        System.IntPtr stateCallback,
+        System.IntPtr sizeCallback,
+        System.IntPtr messageCallback,
+        System.IntPtr errorCallback
+        ) {
+            var videoId = id;
+            var videoWidth = width;
+            var videoHeight = height;
+            var videoTextureId = textureId;
+            var videoUrl = url;
+            var videoLoop = loop != 0;
+            var videoMode = mode;
+            var stateHandle = new GarveBex.Bind.NativeHandle(stateCallback);
+            var onState = new System.Action<bool, bool, double, double>((bool isPlaying, bool isBuffering, double position, double duration) => {
+                var playingValue = isPlaying ? 1: 0;
+                var bufferingValue = isBuffering ? 1: 0;
+                var positionValue = position;
+                var durationValue = duration;
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid(stateHandle._57fdf9f_2633, playingValue, bufferingValue, positionValue, durationValue));
+            }
+            );
+            var sizeHandle = new GarveBex.Bind.NativeHandle(sizeCallback);
+            var onSize = new System.Action<int, int, bool>((int sizeWidth, int sizeHeight, bool flag) => {
+                var widthValue = sizeWidth;
+                var heightValue = sizeHeight;
+                var flagValue = flag ? 1: 0;
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle._57fdf9f_2633, widthValue, heightValue, flagValue));
+            }
+            );
+            var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
+            var onMessage = new System.Action<string>((string message) => {
+                var messagePointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(message, true);
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringVoid(messageHandle._57fdf9f_2633, messagePointer));
+            }
+            );
+            var errorHandle = new GarveBex.Bind.NativeHandle(errorCallback);
+            var onError = new System.Action<string, int>((string error, int code) => {
+                var codeValue = code;
+                var errorPointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(error, true);
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid(errorHandle._57fdf9f_2633, errorPointer, codeValue));
+            }
+            );
+            VideoBridge.StartVideo(videoId, videoWidth, videoHeight, videoTextureId, videoUrl, videoLoop, videoMode, onState, onSize, onMessage, onError);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        delegate void VideoReleaseHandler(
+        int id
+        );
+        [AOT.MonoPInvokeCallback(typeof(VideoReleaseHandler))]
+        public static void HandleReleaseVideo(
+        int id
+        ) {
+            var videoId = id;
+            
+            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => ReleaseVideo(
+                videoId
+                ));
+                return;
+            }
+            
+            ReleaseVideo(
+            videoId
+            );
+        }
+        private static void ReleaseVideo(
+        int id
+        ) {
+            var videoId = id;
+            VideoBridge.PlayVideo(videoId);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        delegate void VideoStartHandler(
+        int id
+        );
+        [AOT.MonoPInvokeCallback(typeof(VideoStartHandler))]
+        public static void HandleStartVideo(
+        int id
+        ) {
+            var videoId = id;
+            
+            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => StartVideo(
+                videoId
+                ));
+                return;
+            }
+            
+            StartVideo(
+            videoId
+            );
+        }
+        private static void StartVideo(
+        int id
+        ) {
+            var videoId = id;
+            VideoBridge.PauseVideo(videoId);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        delegate void VideoSetVolumeHandler(
+        int id,
+        double volume,
+        double duration
+        );
+        [AOT.MonoPInvokeCallback(typeof(VideoSetVolumeHandler))]
+        public static void HandleSetVideoVolume(
+        int id,
+        double volume,
+        double duration
+        ) {
+            var videoId = id;
+            var volumeValue = volume;
+            var durationValue = duration;
+            
+            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => SetVideoVolume(
+                videoId,
+                volumeValue,
+                durationValue
+                ));
+                return;
+            }
+            
+            SetVideoVolume(
+            videoId,
+            volumeValue,
+            durationValue
+            );
+        }
+        private static void SetVideoVolume(
+        int id,
+        double volume,
+        double duration
+        ) {
+            var videoId = id;
+            var volumeValue = volume;
+            var durationValue = duration;
+            VideoBridge.SetVideoVolume(videoId, volumeValue, durationValue);
+        }
+
+        [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        delegate void VideoErrorHandler(
+        int id,
+        System.IntPtr completionCallback
+        );
+        [AOT.MonoPInvokeCallback(typeof(VideoErrorHandler))]
+        public static void HandleSetVideoErrorCallback(
+        int id,
+        System.IntPtr completionCallback
+        ) {
+            var videoId = id;
+            var completionPointer = completionCallback;
+            
+            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => SetVideoErrorCallback(
+                videoId,
+                completionPointer
+                ));
+                return;
+            }
+            
+            SetVideoErrorCallback(
+            videoId,
+            completionPointer
+            );
+        }
+        private static void SetVideoErrorCallback(
+        int id,
+        System.IntPtr completionCallback
+        ) {
+            var videoId = id;
+            var completionHandle = new GarveBex.Bind.NativeHandle(completionCallback);
+            var onComplete = new System.Action<bool, string>((bool success, string error) => {
+                var successValue = success ? 1: 0;
+                var errorPointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(error, true);
+                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolStringVoid(completionHandle._57fdf9f_2633, successValue, errorPointer));
+            }
+            );
+            VideoBridge.ReleaseVideo(videoId, onComplete);
+        }
+
+        [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_CallN_StringVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void CS_GarveBex_Support_UnityVideo_CallN_StringVoid(System.IntPtr callback, System.IntPtr first);
+        
+        [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid(System.IntPtr callback, System.IntPtr first, int second);
+        
+        [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid(System.IntPtr callback, int first, int second, double third, double fourth);
+        
+        [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_CallN_BoolStringVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void CS_GarveBex_Support_UnityVideo_CallN_BoolStringVoid(System.IntPtr callback, int first, System.IntPtr second);
+        
+        [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(System.IntPtr callback, int first, int second, int third);
+        
+        [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_RegisterMethod", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void CS_GarveBex_Support_UnityVideo_RegisterMethod(int index, System.IntPtr method);
+        
+        static readonly System.Collections.Generic.List<System.Delegate> registeredDelegates = new System.Collections.Generic.List<System.Delegate>();
+        
+        public static void RegisterVideoCallbacks() {
+            var createHandler = new VideoCreateHandler(HandleCreateVideo);
+            registeredDelegates.Add(createHandler);
+            var createPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(createHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(0, createPointer);
+            var releaseHandler = new VideoReleaseHandler(HandleReleaseVideo);
+            registeredDelegates.Add(releaseHandler);
+            var releasePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(releaseHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(1, releasePointer);
+            var startHandler = new VideoStartHandler(HandleStartVideo);
+            registeredDelegates.Add(startHandler);
+            var startPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(startHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(2, startPointer);
+            var volumeHandler = new VideoSetVolumeHandler(HandleSetVideoVolume);
+            registeredDelegates.Add(volumeHandler);
+            var volumePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(volumeHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(3, volumePointer);
+            var errorHandler = new VideoErrorHandler(HandleSetVideoErrorCallback);
+            registeredDelegates.Add(errorHandler);
+            var errorPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(errorHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(4, errorPointer);
+        }
+    }
+}

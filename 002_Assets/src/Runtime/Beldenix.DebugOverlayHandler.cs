@@ -1,0 +1,24 @@
+using GarveBex.Support;
+
+namespace GarveBex
+{
+  internal class DebugOverlayHandler
+  {
+    public static void HandleDebugOverlayState(
+      Beldenix.Events.DebugOverlayStateArgs args
+    )
+    {
+      var res = MediaResource.Instances.GetResource(
+        args.ResourceId
+      );
+
+      if (res != null)
+      {
+        res.SetState(
+          args.Tier,
+          args.FailFlags
+        );
+      }
+    }
+  }
+}
