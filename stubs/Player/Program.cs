@@ -1,0 +1,100 @@
+// Stand-in for the Unity player: runs the game's [RuntimeInitializeOnLoadMethod]s, loads the first
+// scene from the scene table (Scenes.cs), runs the frame loop at 60 frames a second of real time, and
+// turns commands read from standard input (or --script FILE), one a line, into what a player gives Unity.
+//
+//   dotnet run --project stubs/Player [--scene NAME] [--script FILE] [--data DIR]
+//
+// Commands: wait SECONDS | quit
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using UnityEngine.StandIn;
+
+namespace Eltedor.Player
+{
+    public static class Program
+    {
+        const double FrameSeconds = 1.0 / 60.0;
+
+        public static int Main(string[] args)
+        {
+            string scene = null, script = null, data = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--scene": scene = value; i++; break;
+                    case "--script": script = value; i++; break;
+                    case "--data": data = value; i++; break;
+                    default:
+                        Console.Error.WriteLine("usage: Player [--scene NAME] [--script FILE] [--data DIR]");
+                        return 2;
+                }
+            }
+
+            Engine.Configure(persistentDataPath: data != null ? Path.GetFullPath(data) : null);
+            Scenes.Register();
+
+            var commands = new BlockingCollection<string>();
+            var reader = new Thread(() => Read(script != null ? new StreamReader(script) : Console.In, commands)) { IsBackground = true };
+            reader.Start();
+
+            Engine.Boot(Assembly.Load("Eltedor"), scene);
+            return Run(commands);
+        }
+
+        static void Read(TextReader input, BlockingCollection<string> commands)
+        {
+            string line;
+            while ((line = input.ReadLine()) != null) commands.Add(line);
+        }
+
+        static int Run(BlockingCollection<string> commands)
+        {
+            var clock = Stopwatch.StartNew();
+            double last = 0, waitUntil = 0;
+            var input = new Commands();
+            while (!Engine.QuitRequested)
+            {
+                double now = clock.Elapsed.TotalSeconds;
+                Engine.Step((float)(now - last));
+                last = now;
+
+                while (!Engine.QuitRequested && now >= waitUntil && commands.TryTake(out string line))
+                    waitUntil = now + input.Execute(line);
+
+                double next = last + FrameSeconds - clock.Elapsed.TotalSeconds;
+                if (next > 0) Thread.Sleep(TimeSpan.FromSeconds(next));
+            }
+            return Engine.ExitCode;
+        }
+    }
+
+    /// <summary>The Player's input commands, each turned into what a player gives Unity.</summary>
+    public sealed class Commands
+    {
+        /// <summary>Runs one command line; returns the seconds to wait before the next one.</summary>
+        public double Execute(string line)
+        {
+            string[] parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0 || parts[0].StartsWith("#")) return 0;
+            string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "wait":
+                    return double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double s) ? s : 0;
+                case "quit":
+                    UnityEngine.Application.Quit(0);
+                    return 0;
+                default:
+                    Console.Out.WriteLine("unknown command: " + line);
+                    return 0;
+            }
+        }
+    }
+}

@@ -1,0 +1,205 @@
+// Stand-in for UnityEngine.Rect, UnityEngine.Bounds and UnityEngine.Random (backed by System.Random).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Rect : IEquatable<Rect>
+    {
+        public float x;
+        public float y;
+        public float width;
+        public float height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
+        }
+
+        public Rect(Vector2 position, Vector2 size)
+        {
+            x = position.x;
+            y = position.y;
+            width = size.x;
+            height = size.y;
+        }
+
+        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+
+        public Vector2 position
+        {
+            get => new Vector2(x, y);
+            set
+            {
+                x = value.x;
+                y = value.y;
+            }
+        }
+
+        public Vector2 size
+        {
+            get => new Vector2(width, height);
+            set
+            {
+                width = value.x;
+                height = value.y;
+            }
+        }
+
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
+
+        public float xMin => Math.Min(x, x + width);
+
+        public float xMax => Math.Max(x, x + width);
+
+        public float yMin => Math.Min(y, y + height);
+
+        public float yMax => Math.Max(y, y + height);
+
+        public Vector2 min => new Vector2(xMin, yMin);
+
+        public Vector2 max => new Vector2(xMax, yMax);
+
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+
+        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
+
+        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+
+        public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
+
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+
+        public bool Equals(Rect other) => this == other;
+
+        public override bool Equals(object other) => other is Rect r && Equals(r);
+
+        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
+
+        public override string ToString()
+        {
+            IFormatProvider f = CultureInfo.InvariantCulture.NumberFormat;
+            return "(x:" + x.ToString("F2", f) + ", y:" + y.ToString("F2", f) + ", width:" + width.ToString("F2", f)
+                + ", height:" + height.ToString("F2", f) + ")";
+        }
+    }
+
+    [Serializable]
+    public struct Bounds : IEquatable<Bounds>
+    {
+        public Vector3 center;
+        public Vector3 extents;
+
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            this.center = center;
+            extents = size * 0.5f;
+        }
+
+        public Vector3 size
+        {
+            get => extents * 2f;
+            set => extents = value * 0.5f;
+        }
+
+        public Vector3 min
+        {
+            get => center - extents;
+            set => SetMinMax(value, max);
+        }
+
+        public Vector3 max
+        {
+            get => center + extents;
+            set => SetMinMax(min, value);
+        }
+
+        public void SetMinMax(Vector3 min, Vector3 max)
+        {
+            extents = (max - min) * 0.5f;
+            center = min + extents;
+        }
+
+        public void Expand(float amount)
+        {
+            amount *= 0.5f;
+            extents += new Vector3(amount, amount, amount);
+        }
+
+        public void Expand(Vector3 amount) => extents += amount * 0.5f;
+
+        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.center - bounds.extents);
+            Encapsulate(bounds.center + bounds.extents);
+        }
+
+        public bool Contains(Vector3 point)
+        {
+            Vector3 lo = min;
+            Vector3 hi = max;
+            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
+        }
+
+        public bool Intersects(Bounds other)
+        {
+            Vector3 lo = min;
+            Vector3 hi = max;
+            Vector3 olo = other.min;
+            Vector3 ohi = other.max;
+            return lo.x <= ohi.x && hi.x >= olo.x && lo.y <= ohi.y && hi.y >= olo.y && lo.z <= ohi.z && hi.z >= olo.z;
+        }
+
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+
+        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+
+        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
+
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+
+        public bool Equals(Bounds other) => center.Equals(other.center) && extents.Equals(other.extents);
+
+        public override bool Equals(object other) => other is Bounds b && Equals(b);
+
+        public override int GetHashCode() => HashCode.Combine(center, extents);
+
+        public override string ToString() => "Center: " + center + ", Extents: " + extents;
+    }
+
+    // UnityEngine.Random: one shared generator for the main thread.
+    public static class Random
+    {
+        static readonly System.Random generator = new System.Random();
+        static readonly object gate = new object();
+
+        // Uniform in [0, 1], both ends included.
+        public static float value
+        {
+            get
+            {
+                lock (gate) return generator.Next(0x1000001) / (float)0x1000000;
+            }
+        }
+
+        // min inclusive, max exclusive; min when they are equal; (max, min] when max < min.
+        public static int Range(int minInclusive, int maxExclusive)
+        {
+            if (minInclusive == maxExclusive) return minInclusive;
+            lock (gate)
+            {
+                if (minInclusive < maxExclusive) return (int)(minInclusive + (long)(generator.NextDouble() * ((long)maxExclusive - minInclusive)));
+                return (int)(minInclusive - (long)(generator.NextDouble() * ((long)minInclusive - maxExclusive)));
+            }
+        }
+
+        // Both ends included.
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
+    }
+}

@@ -1,0 +1,137 @@
+// Stand-in for UnityEngine.SceneManagement: scenes come from the Player's scene table (Engine.AddScene).
+// LoadScene takes effect at the start of the next frame, as in Unity: the old scene's objects are
+// destroyed (but those marked DontDestroyOnLoad), the new scene's root objects are built and woken, then
+// sceneLoaded is raised.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.StandIn;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        internal const int DontDestroyOnLoadScene = 1;
+        readonly int handleValue;
+
+        internal Scene(int handle) { handleValue = handle; }
+
+        public int handle => handleValue;
+        public string name => SceneManager.NameOf(handleValue);
+        public string path => name == null ? null : "Assets/Scenes/" + name + ".unity";
+        public int buildIndex => handleValue == DontDestroyOnLoadScene ? -1 : Engine.SceneIndex(name);
+        public bool isLoaded => SceneManager.IsLoaded(handleValue);
+        public bool IsValid() => handleValue != 0;
+        public GameObject[] GetRootGameObjects() => Engine.Roots(handleValue).ToArray();
+
+        public bool Equals(Scene other) => handleValue == other.handleValue;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => handleValue;
+        public static bool operator ==(Scene a, Scene b) => a.handleValue == b.handleValue;
+        public static bool operator !=(Scene a, Scene b) => a.handleValue != b.handleValue;
+    }
+
+    public static class SceneManager
+    {
+        static readonly Dictionary<int, string> loaded = new Dictionary<int, string>();
+        static readonly List<(string name, LoadSceneMode mode, AsyncOperation op)> pending = new List<(string, LoadSceneMode, AsyncOperation)>();
+        static int nextHandle = 2;
+        static int activeHandle;
+        static int loadingHandle;
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+
+        public static int sceneCount => loaded.Count;
+
+        /// <summary>The scene new objects go into: the one being built, else the active one.</summary>
+        internal static int CurrentHandle => loadingHandle != 0 ? loadingHandle : activeHandle;
+
+        internal static string NameOf(int handle)
+            => handle == Scene.DontDestroyOnLoadScene ? "DontDestroyOnLoad" : loaded.TryGetValue(handle, out var n) ? n : null;
+
+        internal static bool IsLoaded(int handle) => handle == Scene.DontDestroyOnLoadScene || loaded.ContainsKey(handle);
+
+        internal static void ResetState()
+        {
+            loaded.Clear();
+            pending.Clear();
+            activeHandle = loadingHandle = 0;
+        }
+
+        public static Scene GetActiveScene() => new Scene(activeHandle);
+
+        public static Scene GetSceneByName(string name)
+        {
+            foreach (var pair in loaded) if (pair.Value == name) return new Scene(pair.Key);
+            return default;
+        }
+
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+            => pending.Add((sceneName, mode, null));
+
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
+            => LoadScene(Engine.SceneNameAt(sceneBuildIndex), mode);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            if (Engine.SceneIndex(sceneName) < 0)
+            {
+                Debug.LogError($"Scene '{sceneName}' couldn't be loaded because it has not been added to the build settings.");
+                return null;
+            }
+            var op = new AsyncOperation();
+            pending.Add((sceneName, mode, op));
+            return op;
+        }
+
+        internal static void ProcessPending()
+        {
+            while (pending.Count > 0)
+            {
+                var (name, mode, op) = pending[0];
+                if (op != null && !op.allowSceneActivation) { op.progress = 0.9f; return; }
+                pending.RemoveAt(0);
+                LoadNow(name, mode);
+                op?.Complete();
+            }
+        }
+
+        internal static void LoadNow(string name, LoadSceneMode mode)
+        {
+            int index = Engine.SceneIndex(name);
+            if (index < 0)
+            {
+                Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings.");
+                return;
+            }
+            Scene previous = GetActiveScene();
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (var handle in loaded.Keys.ToArray())
+                {
+                    foreach (var root in Engine.Roots(handle)) Engine.DestroyNow(root);
+                    string oldName = loaded[handle];
+                    loaded.Remove(handle);
+                    sceneUnloaded?.Invoke(new Scene(handle));
+                }
+            }
+            int h = nextHandle++;
+            loaded[h] = name;
+            if (mode == LoadSceneMode.Single || activeHandle == 0) activeHandle = h;
+            loadingHandle = h;
+            Engine.BeginDefer();
+            try { Engine.BuildScene(index); }
+            finally
+            {
+                loadingHandle = 0;
+                Engine.EndDefer();
+            }
+            sceneLoaded?.Invoke(new Scene(h), mode);
+            if (GetActiveScene() != previous) activeSceneChanged?.Invoke(previous, GetActiveScene());
+        }
+    }
+}
