@@ -5,7 +5,6 @@
 // field that refers to another asset holds that asset's Resources path.
 using System;
 using System.Collections;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -77,17 +76,11 @@ namespace UnityEngine
             if (type == typeof(string)) { w.WriteStringValue((string)value ?? ""); return; }
             if (type == typeof(bool)) { w.WriteBooleanValue((bool)value); return; }
             if (type.IsEnum) { w.WriteNumberValue(Convert.ToInt64(value)); return; }
-            if (type == typeof(float) || type == typeof(double))
-            {
-                double d = Convert.ToDouble(value);
-                string s = type == typeof(float) ? ((float)value).ToString("R", CultureInfo.InvariantCulture) : d.ToString("R", CultureInfo.InvariantCulture);
-                if (double.IsNaN(d) || double.IsInfinity(d)) { w.WriteRawValue(d.ToString(CultureInfo.InvariantCulture).Replace("∞", "Infinity")); return; }
-                if (!s.Contains('.') && !s.Contains('E')) s += ".0";
-                w.WriteRawValue(s, true);
-                return;
-            }
+            if (type == typeof(float)) { w.WriteNumberValue((float)value); return; }
+            if (type == typeof(double)) { w.WriteNumberValue((double)value); return; }
             if (type == typeof(char)) { w.WriteNumberValue((char)value); return; }
-            if (type.IsPrimitive) { w.WriteRawValue(Convert.ToString(value, CultureInfo.InvariantCulture)); return; }
+            if (type == typeof(ulong)) { w.WriteNumberValue((ulong)value); return; }
+            if (type.IsPrimitive) { w.WriteNumberValue(Convert.ToInt64(value)); return; }
             if (typeof(Object).IsAssignableFrom(type))
             {
                 w.WriteStartObject();

@@ -42,7 +42,7 @@ namespace UnityEngine.StandIn
             if (allowCollection && t.IsArray && t.GetArrayRank() == 1) return IsSerializableType(t.GetElementType(), false);
             if (allowCollection && IsList(t)) return IsSerializableType(t.GetGenericArguments()[0], false);
             if (t.IsAbstract || t.IsInterface || t.IsPointer || t == typeof(decimal) || t == typeof(DateTime)) return false;
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Nullable<>)) return false;
+            if (t.Assembly == typeof(object).Assembly) return false;
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
             return t.IsSerializable || t.GetCustomAttribute<SerializableAttribute>() != null;
         }
@@ -73,12 +73,12 @@ namespace UnityEngine.StandIn
                 go.components.Add(copy);
                 map[c] = copy;
             }
+            foreach (var c in go.components) if (!(c is Transform)) Engine.ComponentAdded(c);
             foreach (Transform child in source.transform)
             {
                 var childCopy = CopyTree(child.gameObject, map);
                 childCopy.transform.SetParent(go.transform, false);
             }
-            foreach (var c in go.components) if (!(c is Transform)) Engine.ComponentAdded(c);
             return go;
         }
 
