@@ -4,21 +4,23 @@
 //
 //   dotnet run --project stubs/Player [--scene NAME] [--script FILE] [--data DIR]
 //
-// Commands: wait SECONDS | quit
+// Commands: key K | hold K SECONDS | mouse DX DY | wait SECONDS | quit
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 
 namespace Eltedor.Player
 {
     public static class Program
     {
-        const double FrameSeconds = 1.0 / 60.0;
+        internal const double FrameSeconds = 1.0 / 60.0;
 
         public static int Main(string[] args)
         {
@@ -64,9 +66,10 @@ namespace Eltedor.Player
                 double now = clock.Elapsed.TotalSeconds;
                 Engine.Step((float)(now - last));
                 last = now;
+                input.Tick(now);
 
                 while (!Engine.QuitRequested && now >= waitUntil && commands.TryTake(out string line))
-                    waitUntil = now + input.Execute(line);
+                    waitUntil = now + input.Execute(line, now);
 
                 double next = last + FrameSeconds - clock.Elapsed.TotalSeconds;
                 if (next > 0) Thread.Sleep(TimeSpan.FromSeconds(next));
@@ -78,16 +81,40 @@ namespace Eltedor.Player
     /// <summary>The Player's input commands, each turned into what a player gives Unity.</summary>
     public sealed class Commands
     {
+        readonly List<(double at, Action action)> timers = new List<(double, Action)>();
+
+        /// <summary>Runs what a held command does when its time is up.</summary>
+        public void Tick(double now)
+        {
+            foreach (var timer in timers.ToArray())
+                if (now >= timer.at)
+                {
+                    timers.Remove(timer);
+                    timer.action();
+                }
+        }
+
         /// <summary>Runs one command line; returns the seconds to wait before the next one.</summary>
-        public double Execute(string line)
+        public double Execute(string line, double now)
         {
             string[] parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0 || parts[0].StartsWith("#")) return 0;
             string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            string[] args = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             switch (parts[0])
             {
+                case "key" when InputFeed.TryParseKey(arg, out Key key):
+                    InputFeed.Tap(key);
+                    return 2 * Program.FrameSeconds;
+                case "hold" when args.Length == 2 && InputFeed.TryParseKey(args[0], out Key held) && TryNumber(args[1], out double seconds):
+                    InputFeed.Press(held);
+                    timers.Add((now + seconds, () => InputFeed.Release(held)));
+                    return seconds + 2 * Program.FrameSeconds;
+                case "mouse" when args.Length == 2 && TryNumber(args[0], out double dx) && TryNumber(args[1], out double dy):
+                    InputFeed.MoveMouse((float)dx, (float)dy);
+                    return 2 * Program.FrameSeconds;
                 case "wait":
-                    return double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double s) ? s : 0;
+                    return TryNumber(arg, out double s) ? s : 0;
                 case "quit":
                     UnityEngine.Application.Quit(0);
                     return 0;
@@ -96,5 +123,7 @@ namespace Eltedor.Player
                     return 0;
             }
         }
+
+        static bool TryNumber(string text, out double value) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
     }
 }

@@ -88,6 +88,8 @@ namespace UnityEngine.StandIn
             Time.ResetState();
             PlayerPrefs.Reload();
             Resources.ClearCache();
+            InputSystem.InputSystem.Reset();
+            InputSystem.Devices.Reset();
             QuitRequested = false;
             ExitCode = 0;
             LastOpenedUrl = null;
@@ -132,6 +134,7 @@ namespace UnityEngine.StandIn
             Context.MainThread = Thread.CurrentThread;
             SceneManager.ProcessPending();
             Time.BeginFrame(deltaTime);
+            InputSystem.Devices.Update();
             FrameStarting?.Invoke();
             RunStarts();
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Resources: loads the game's data from the Resources folder copied beside the
-// build (002_Assets/src/Assets/Resources): a ScriptableObject from <path>.json, a TextAsset from any text
-// file, a prefab from the Player's table. Each asset is loaded once and the same object is returned.
+// build (002_Assets/src/Assets/Resources): a ScriptableObject from <path>.json, an InputActionAsset from
+// <path>.inputactions, a TextAsset from any text file, a prefab from the Player's table. Each asset is
+// loaded once and the same object is returned.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,6 +56,11 @@ namespace UnityEngine
         static Object LoadUncached(string path, Type type)
         {
             if (type == typeof(GameObject)) return Engine.Prefab(path);
+            if (type == typeof(InputSystem.InputActionAsset))
+            {
+                string file = FileFor(path, ".inputactions");
+                return file == null ? null : InputSystem.InputActionAsset.FromJson(File.ReadAllText(file));
+            }
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
                 string file = FileFor(path, ".json");

@@ -136,7 +136,7 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
 
             return new TrainingHudSnapshot(
                 trainingActive, StationLabel, StationCode, StationId,
-                drill != null ? drill.Mode : DrillMode.Bag,
+                drill != null ? drill.Mode : DrillMode.Freestyle,
                 drill != null ? drill.Round.Phase : RoundPhase.Work,
                 drill != null ? drill.Round.RoundIndex : 0,
                 drill != null ? drill.Round.Settings.rounds : 0,

@@ -131,7 +131,7 @@ public static class TrainingInput
                 return lead ? PunchType.LeadUppercut : PunchType.RearUppercut;
             if (IsHeld(modHook))
                 return lead ? PunchType.LeadHook : PunchType.RearHook;
-            return lead ? PunchType.LeadJab : PunchType.RearCross;
+            return lead ? PunchType.Jab : PunchType.Cross;
         }
 
         var slipIn = Resolve("SlipIn");

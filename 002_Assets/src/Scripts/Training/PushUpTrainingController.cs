@@ -96,7 +96,7 @@ public sealed class PushUpTrainingController : TrainingStation
         float power = Mathf.Lerp(0.35f, 1f, Drill.Stamina.Current01);
         if (plyo) power *= 1.35f;
 
-        BeatResult r = Drill.Submit(v.Get(plyo ? 1 : 0), TrainingClock.Now, power);
+        BeatJudgement r = Drill.Submit(v.Get(plyo ? 1 : 0), TrainingClock.Now, power);
 
         // A stray does not count as a rep.
         if (r.Grade == BeatGrade.Stray) return;

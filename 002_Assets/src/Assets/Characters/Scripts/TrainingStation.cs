@@ -37,7 +37,7 @@ public abstract class TrainingStation : MonoBehaviour, IUiClaimant, ITrainingSta
     [Header("Drill")]
     [SerializeField] private ComboLibrary      comboLibrary;
     [SerializeField] private DrillConfig       drillConfig        = DrillConfig.Default;
-    [SerializeField] private DrillDifficulty   defaultDifficulty  = DrillDifficulty.Hard;
+    [SerializeField] private DrillDifficulty   defaultDifficulty  = DrillDifficulty.Pro;
 
     /// <summary>Save-safe id; bests are recorded under it.</summary>
     public abstract string StationId { get; }
@@ -160,7 +160,7 @@ public abstract class TrainingStation : MonoBehaviour, IUiClaimant, ITrainingSta
 
         if (Drill != null)
         {
-            float now = TrainingClock.Now;
+            double now = TrainingClock.Now;
             Drill.Tick(now, TrainingClock.Delta);
 
             if (UsesDrillControls && TrainingInput.DrillTogglePressed())

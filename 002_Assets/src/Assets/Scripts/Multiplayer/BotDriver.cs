@@ -266,7 +266,7 @@ namespace Eltedor.Multiplayer
             if (beatsDue.Count > 0 && TrainingClock.Now >= beatsDue.Peek().TargetTime - TapEarliness)
             {
                 var beat = beatsDue.Dequeue();
-                TrainingInput.PressScripted(beat.Call.Code <= 0 ? PunchType.LeftHook : PunchType.RightHook);
+                TrainingInput.PressScripted(beat.Call.Code <= 0 ? PunchType.LeadHook : PunchType.RearHook);
                 taps++;
             }
         }
@@ -370,7 +370,7 @@ namespace Eltedor.Multiplayer
 
             if (now >= nextPunch)
             {
-                player.QueueScriptedPunch(rng.NextDouble() < 0.5 ? PunchType.LeftHook : PunchType.RightHook);
+                player.QueueScriptedPunch(rng.NextDouble() < 0.5 ? PunchType.LeadHook : PunchType.RearHook);
                 nextPunch = now + 3f + (float)rng.NextDouble() * 4f;
             }
         }

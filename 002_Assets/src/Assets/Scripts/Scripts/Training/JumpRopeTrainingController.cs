@@ -87,7 +87,7 @@ public sealed class JumpRopeTrainingController : MonoBehaviour, IUiClaimant, ITr
                 best = record.bestScore;
             return new TrainingHudSnapshot(
                 trainingActive, StationLabel, StationCode, StationId,
-                drill != null ? drill.Mode : DrillMode.Off,
+                drill != null ? drill.Mode : DrillMode.Freestyle,
                 drill != null ? drill.Round.Phase : RoundPhase.Idle,
                 drill != null ? drill.Round.RoundIndex : 0,
                 drill != null ? drill.Round.Settings.rounds : 0,
