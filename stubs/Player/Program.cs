@@ -4,7 +4,7 @@
 //
 //   dotnet run --project stubs/Player [--scene NAME] [--script FILE] [--data DIR]
 //
-// Commands: key K | hold K SECONDS | mouse DX DY | wait SECONDS | quit
+// Commands: key K | hold K SECONDS | mouse DX DY | click NAME | type NAME TEXT | wait SECONDS | ui | quit
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -113,6 +113,16 @@ namespace Eltedor.Player
                 case "mouse" when args.Length == 2 && TryNumber(args[0], out double dx) && TryNumber(args[1], out double dy):
                     InputFeed.MoveMouse((float)dx, (float)dy);
                     return 2 * Program.FrameSeconds;
+                case "click" when args.Length >= 1:
+                    if (!Panels.Click(arg)) Console.Out.WriteLine("no visible element " + arg);
+                    return 2 * Program.FrameSeconds;
+                case "type" when args.Length >= 1:
+                    string[] field = arg.Split(' ', 2);
+                    if (!Panels.Type(field[0], field.Length > 1 ? field[1] : "")) Console.Out.WriteLine("no visible text field " + field[0]);
+                    return 2 * Program.FrameSeconds;
+                case "ui":
+                    Console.Out.Write(Panels.Describe());
+                    return 0;
                 case "wait":
                     return TryNumber(arg, out double s) ? s : 0;
                 case "quit":

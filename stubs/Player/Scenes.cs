@@ -1,7 +1,14 @@
 // The Player's scene table: what each scene file of the game would hold (its root objects, their
 // components and serialized settings), built in code since the scene files are engine assets that are not
-// in the repository. The first scene is the one the player starts in.
+// in the repository. The first scene is the one the player starts in. Prefabs that the game loads from
+// Resources (character models) are here too.
+using System.Reflection;
+using Eltedor.Characters;
+using Eltedor.Multiplayer;
+using Eltedor.UI;
+using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 
 namespace Eltedor.Player
 {
@@ -9,14 +16,48 @@ namespace Eltedor.Player
     {
         public const string First = "Boot";
 
+        static readonly string[] Boxers = { "Adam", "Rosa", "Kofi", "Mei", "Syra" };
+
         public static void Register()
         {
             Engine.AddScene(First, Boot);
+            Engine.AddScene("MainMenuScene", MainMenu);
+            foreach (var level in new[] { "LobbyScene", "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
+                Engine.AddScene(level, () => { });
+            foreach (var boxer in Boxers)
+                Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
         }
 
-        /// <summary>The boot scene: empty until the persistent services come in.</summary>
+        /// <summary>The boot scene: the services that live for the whole session.</summary>
         static void Boot()
         {
+            var services = new GameObject("Boot");
+            services.AddComponent<UIStateService>();
+            services.AddComponent<PlayerCharacterService>();
+            services.AddComponent<SyraNoAccount>();
+            services.AddComponent<BoxerOwnership>();
         }
+
+        static void MainMenu()
+        {
+            var menu = new GameObject("MainMenu");
+            var document = menu.AddComponent<UIDocument>();
+            document.panelSettings = Resources.Load<PanelSettings>("UI/ScreenPanel");
+            document.visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/MainMenu");
+            document.sortingOrder = -10;
+            Set(menu.AddComponent<MainMenuController>(), "seasonPromo", Resources.Load<SeasonPromo>("UI/SeasonPromo"));
+        }
+
+        /// <summary>A boxer's model: a rig root with its Animator.</summary>
+        static GameObject Model(string name)
+        {
+            var model = new GameObject(name);
+            model.AddComponent<Animator>();
+            return model;
+        }
+
+        /// <summary>Sets a serialized field, as the scene file would.</summary>
+        static void Set(Object component, string field, object value)
+            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(component, value);
     }
 }

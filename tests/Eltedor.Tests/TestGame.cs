@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using Eltedor.Player;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -9,15 +12,18 @@ using Xunit;
 namespace Eltedor.Tests
 {
     /// <summary>Starts the game as the Player does, in a fresh data folder: the engine reset, the Player's
-    /// scene table registered, the game booted into <paramref name="scene"/>.</summary>
+    /// scene table registered, the game booted into <paramref name="scene"/>. <paramref name="beforeBoot"/>
+    /// runs before the game starts, for what the player's machine provides (the servers' addresses).</summary>
     public sealed class TestGame : IDisposable
     {
         public readonly string DataPath = Path.Combine(Path.GetTempPath(), "eltedor-tests", Guid.NewGuid().ToString("N"));
         readonly string scene;
+        readonly Action beforeBoot;
 
-        public TestGame(string scene = Scenes.First)
+        public TestGame(string scene = Scenes.First, Action beforeBoot = null)
         {
             this.scene = scene;
+            this.beforeBoot = beforeBoot;
             Start();
         }
 
@@ -26,6 +32,7 @@ namespace Eltedor.Tests
             Engine.Reset();
             Engine.Configure(persistentDataPath: DataPath);
             Scenes.Register();
+            beforeBoot?.Invoke();
             Engine.Boot(typeof(Training.TrainingStamina).Assembly, scene);
         }
 
@@ -40,6 +47,39 @@ namespace Eltedor.Tests
         {
             for (int i = 0; i < count; i++) Engine.Step(1f / 60f);
         }
+
+        public void Seconds(float seconds) => Frames(Math.Max(1, (int)Math.Ceiling(seconds * 60f)));
+
+        /// <summary>Runs frames until <paramref name="done"/>, failing after <paramref name="seconds"/> of game time.</summary>
+        public void Until(Func<bool> done, float seconds = 10f, string what = "the condition")
+            => Assert.True(Engine.RunUntil(done, (int)(seconds * 60)), "timed out waiting for " + what);
+
+        /// <summary>Boot, then the main menu.</summary>
+        public void ToMainMenu() => InScene("MainMenuScene");
+
+        public void InScene(string name) => Until(() => SceneManager.GetActiveScene().name == name && !Eltedor.UI.TransitionController.IsBusy, 10f, name);
+
+        public void Click(string name)
+        {
+            Assert.True(Panels.Click(name), "no visible element " + name);
+            Frames(2);
+        }
+
+        public void Type(string name, string text)
+        {
+            Assert.True(Panels.Type(name, text), "no visible field " + name);
+            Frames(2);
+        }
+
+        public void Tap(Key key)
+        {
+            InputFeed.Tap(key);
+            Frames(2);
+        }
+
+        public static T Visible<T>(string name) where T : VisualElement => Panels.FindVisible<T>(name);
+
+        public static string Text(string name) => Visible<TextElement>(name)?.text;
 
         public void Dispose()
         {

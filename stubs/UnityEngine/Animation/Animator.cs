@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Animator: parameter and state names hashed as Unity does (a stable hash of
-// the name).
+// Stand-in for UnityEngine.Animator and RuntimeAnimatorController: parameter and state names hashed as
+// Unity does (a stable hash of the name).
 namespace UnityEngine
 {
     public class Animator : Behaviour
@@ -14,5 +14,9 @@ namespace UnityEngine
                 return (int)h;
             }
         }
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
     }
 }

@@ -88,6 +88,7 @@ namespace UnityEngine.StandIn
             Time.ResetState();
             PlayerPrefs.Reload();
             Resources.ClearCache();
+            Panels.Reset();
             InputSystem.InputSystem.Reset();
             InputSystem.Devices.Reset();
             QuitRequested = false;
@@ -152,6 +153,7 @@ namespace UnityEngine.StandIn
             Coroutines.Resume(Coroutines.Phase.Update);
             Send("LateUpdate", true);
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
+            Panels.Update();
             FrameEnded?.Invoke();
             ProcessDestroys();
         }

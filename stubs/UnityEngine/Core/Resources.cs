@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.Resources: loads the game's data from the Resources folder copied beside the
 // build (002_Assets/src/Assets/Resources): a ScriptableObject from <path>.json, an InputActionAsset from
-// <path>.inputactions, a TextAsset from any text file, a prefab from the Player's table. Each asset is
-// loaded once and the same object is returned.
+// <path>.inputactions, a texture from .png (missing art: a blank placeholder), an AudioClip from .wav, a
+// VisualTreeAsset from .uxml, a StyleSheet from .uss, a TextAsset from any text file, a prefab from the
+// Player's table. Each asset is loaded once and the same object is returned.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,6 +62,11 @@ namespace UnityEngine
                 string file = FileFor(path, ".inputactions");
                 return file == null ? null : InputSystem.InputActionAsset.FromJson(File.ReadAllText(file));
             }
+            if (type == typeof(Texture2D) || type == typeof(Texture)) return Texture2D.LoadFromFile(FileFor(path, ".png"), path);
+            if (type == typeof(AudioClip)) return AudioClip.LoadFromFile(FileFor(path, ".wav"));
+            if (type == typeof(UIElements.VisualTreeAsset)) return UIElements.VisualTreeAsset.LoadFromFile(FileFor(path, ".uxml"));
+            if (type == typeof(UIElements.ThemeStyleSheet)) return UIElements.ThemeStyleSheet.LoadFromFile(FileFor(path, ".tss"));
+            if (type == typeof(UIElements.StyleSheet)) return UIElements.StyleSheet.LoadFromFile(FileFor(path, ".uss"));
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
                 string file = FileFor(path, ".json");

@@ -203,6 +203,74 @@ namespace UnityEngine.InputSystem
 
     public static class InputActionRebindingExtensions
     {
+        /// <summary>Listens for the next control pressed and binds it to the binding at <paramref name="bindingIndex"/>.</summary>
+        public sealed class RebindingOperation : IDisposable
+        {
+            readonly InputAction action;
+            readonly int bindingIndex;
+            readonly List<string> excluded = new List<string>();
+            readonly List<string> matching = new List<string>();
+            string cancelPath;
+            Action<RebindingOperation> onComplete, onCancel;
+
+            internal RebindingOperation(InputAction action, int bindingIndex)
+            {
+                this.action = action;
+                this.bindingIndex = bindingIndex;
+            }
+
+            public bool started { get; private set; }
+            public bool completed { get; private set; }
+            public bool canceled { get; private set; }
+
+            public RebindingOperation WithControlsExcluding(string path) { excluded.Add(path); return this; }
+            public RebindingOperation WithControlsHavingToMatchPath(string path) { matching.Add(path); return this; }
+            public RebindingOperation WithCancelingThrough(string path) { cancelPath = path; return this; }
+            public RebindingOperation OnComplete(Action<RebindingOperation> callback) { onComplete = callback; return this; }
+            public RebindingOperation OnCancel(Action<RebindingOperation> callback) { onCancel = callback; return this; }
+
+            public RebindingOperation Start()
+            {
+                started = true;
+                Devices.Listen(this);
+                return this;
+            }
+
+            public void Cancel()
+            {
+                if (!started || completed || canceled) return;
+                canceled = true;
+                Devices.StopListening(this);
+                onCancel?.Invoke(this);
+            }
+
+            public void Dispose() => Devices.StopListening(this);
+
+            static bool Matches(string path, string pattern)
+                => path.StartsWith(pattern, StringComparison.OrdinalIgnoreCase)
+                   && (path.Length == pattern.Length || path[pattern.Length] == '/');
+
+            /// <summary>Offered each control pressed this frame, in device order; true when it took one.</summary>
+            internal bool Offer(string path)
+            {
+                if (cancelPath != null && string.Equals(path, cancelPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    Cancel();
+                    return true;
+                }
+                if (excluded.Any(e => Matches(path, e))) return false;
+                if (matching.Count > 0 && !matching.Any(m => Matches(path, m))) return false;
+                completed = true;
+                Devices.StopListening(this);
+                action.ApplyBindingOverride(bindingIndex, path);
+                onComplete?.Invoke(this);
+                return true;
+            }
+        }
+
+        public static RebindingOperation PerformInteractiveRebinding(this InputAction action, int bindingIndex = -1)
+            => new RebindingOperation(action, bindingIndex);
+
         public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path)
         {
             var b = action.bindingList[bindingIndex];
@@ -230,7 +298,8 @@ namespace UnityEngine.InputSystem
                             ["action"] = a.actionMap.name + "/" + a.name, ["id"] = b.id, ["path"] = b.overridePath,
                             ["interactions"] = "", ["processors"] = "",
                         });
-            return JsonSerializer.Serialize(new Dictionary<string, object> { ["bindings"] = list });
+            return JsonSerializer.Serialize(new Dictionary<string, object> { ["bindings"] = list },
+                new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
 
         public static void LoadBindingOverridesFromJson(this InputActionAsset asset, string json, bool removeExisting = true)

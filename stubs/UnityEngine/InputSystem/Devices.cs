@@ -138,11 +138,13 @@ namespace UnityEngine.InputSystem
         internal static Keyboard Keyboard = new Keyboard();
         internal static Mouse Mouse = new Mouse();
         static readonly List<Action> queued = new List<Action>();
+        static readonly List<InputActionRebindingExtensions.RebindingOperation> listeners = new List<InputActionRebindingExtensions.RebindingOperation>();
         static readonly object gate = new object();
 
         internal static void Reset()
         {
             lock (gate) queued.Clear();
+            listeners.Clear();
             Keyboard = new Keyboard();
             Mouse = new Mouse();
         }
@@ -164,6 +166,23 @@ namespace UnityEngine.InputSystem
                 queued.Clear();
             }
             foreach (var change in batch) change();
+            if (listeners.Count > 0) OfferPresses();
+        }
+
+        internal static void Listen(InputActionRebindingExtensions.RebindingOperation op) { if (!listeners.Contains(op)) listeners.Add(op); }
+
+        internal static void StopListening(InputActionRebindingExtensions.RebindingOperation op) => listeners.Remove(op);
+
+        // A control pressed this frame goes to the rebinds listening for one.
+        static void OfferPresses()
+        {
+            var pressed = new List<string>();
+            foreach (var k in Keyboard.All) if (k.wasPressedThisFrame) pressed.Add("<Keyboard>/" + k.name);
+            foreach (var b in new[] { Mouse.leftButton, Mouse.rightButton, Mouse.middleButton })
+                if (b.wasPressedThisFrame) pressed.Add("<Mouse>/" + b.name);
+            foreach (var op in listeners.ToArray())
+                foreach (var path in pressed)
+                    if (op.Offer(path)) break;
         }
 
         internal static InputControl Resolve(string path)

@@ -173,7 +173,7 @@ namespace Eltedor.UI
                 ownershipSource.OwnershipChanged += OnOwnershipChanged;
             }
             
-            BoxerOwnership.Instance?.RefreshAsync();
+            BoxerOwnership.Instance?.RefreshAsync(false);
 
             root.RemoveFromClassList("cb-hidden");
             UIStateService.Instance?.PushClaim(this);

@@ -1,0 +1,228 @@
+// Stand-in for the SyraNo game API (the game's SyraNoApiClient talks to it): device pairing
+// (/api/game/device/start, /api/game/device/poll, and the /pair page a person confirms in a browser), the
+// profile (/api/game/me), handles (/api/game/handle/available, /api/game/handle), sign-out
+// (/api/game/revoke) and owned boxers (/api/game/boxers/owned). Reply field names are the client's DTO
+// fields. Ownership and bans are never set over HTTP: only a test's own call (GrantBoxer, SetBanned) sets
+// them, so by default nobody owns anything.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+
+namespace Eltedor.Server.SyraNo
+{
+    public sealed class SyraNoApi : IEndpointGroup
+    {
+        readonly SyraNoAccounts accounts;
+
+        internal SyraNoApi(ServerClock clock) { accounts = new SyraNoAccounts(clock); }
+
+        // ---- what only tests call ----
+
+        /// <summary>Makes the player (by any access token issued to them, or by handle) own a boxer.</summary>
+        public void GrantBoxer(string accessTokenOrHandle, string boxerId)
+        {
+            var player = Player(accessTokenOrHandle);
+            lock (accounts.Gate) if (!player.Boxers.Contains(boxerId)) player.Boxers.Add(boxerId);
+        }
+
+        /// <summary>Takes a boxer away from the player again.</summary>
+        public void RemoveBoxer(string accessTokenOrHandle, string boxerId)
+        {
+            var player = Player(accessTokenOrHandle);
+            lock (accounts.Gate) player.Boxers.Remove(boxerId);
+        }
+
+        /// <summary>Bans or unbans the player.</summary>
+        public void SetBanned(string accessTokenOrHandle, bool banned)
+        {
+            var player = Player(accessTokenOrHandle);
+            lock (accounts.Gate) player.Banned = banned;
+        }
+
+        /// <summary>What a person confirming the code in the browser does (POST /pair): a new player account and
+        /// a fresh access token, which the next poll hands to the game. Returns that token.</summary>
+        public string ApproveDevice(string userCode)
+        {
+            var outcome = accounts.Approve(userCode, out var device);
+            if (outcome != SyraNoAccounts.Approval.Approved) throw new InvalidOperationException($"pairing code {userCode}: {outcome}");
+            return device.Token.Value;
+        }
+
+        /// <summary>A player account signed in already, without pairing (for a test that starts with a saved
+        /// sign-in): returns its access token. The handle, if given, is the player's first pick.</summary>
+        public string CreatePlayer(string handle = null)
+        {
+            var player = accounts.NewPlayer();
+            if (handle != null)
+            {
+                string problem = accounts.HandleProblem(player, handle);
+                if (problem != null) throw new ArgumentException($"handle {handle}: {problem}", nameof(handle));
+                lock (accounts.Gate) { player.Handle = handle; player.HandleChangedAt = accounts.Now; }
+            }
+            return accounts.Issue(player).Value;
+        }
+
+        /// <summary>The player (by any token issued to them, or by handle), or null.</summary>
+        public SyraNoPlayer FindPlayer(string accessTokenOrHandle)
+        {
+            var player = accounts.Resolve(accessTokenOrHandle);
+            return player == null ? null : accounts.Snapshot(player);
+        }
+
+        public IReadOnlyList<SyraNoPlayer> Players => accounts.Snapshot();
+
+        /// <summary>True while the token would be accepted (issued, not revoked, not expired).</summary>
+        public bool IsTokenActive(string accessToken) => accounts.Active(accessToken) != null;
+
+        SyraNoAccounts.Player Player(string accessTokenOrHandle) =>
+            accounts.Resolve(accessTokenOrHandle) ?? throw new ArgumentException("no SyraNo player with that token or handle: " + accessTokenOrHandle);
+
+        // ---- HTTP ----
+
+        public void Map(IEndpointRouteBuilder routes)
+        {
+            routes.MapPost("/api/game/device/start", DeviceStart);
+            routes.MapPost("/api/game/device/poll", DevicePoll);
+            routes.MapGet("/api/game/me", Me);
+            routes.MapGet("/api/game/handle/available", HandleAvailable);
+            routes.MapPost("/api/game/handle", SetHandle);
+            routes.MapPost("/api/game/revoke", Revoke);
+            routes.MapGet("/api/game/boxers/owned", OwnedBoxers);
+            routes.MapGet("/pair", ctx => PairPage.Show(ctx, accounts));
+            routes.MapPost("/pair", ctx => PairPage.Confirm(ctx, accounts));
+        }
+
+        Task DeviceStart(HttpContext ctx)
+        {
+            var device = accounts.StartDevice();
+            string pair = Http.Origin(ctx) + "/pair";
+            return Http.Json(ctx, new
+            {
+                deviceCode = device.DeviceCode,
+                userCode = device.UserCode,
+                verificationUri = pair,
+                verificationUriComplete = pair + "?code=" + Uri.EscapeDataString(device.UserCode),
+                expiresIn = (int)SyraNoAccounts.DeviceLifetime.TotalSeconds,
+                interval = SyraNoAccounts.PollInterval,
+            });
+        }
+
+        async Task DevicePoll(HttpContext ctx)
+        {
+            var body = await Http.ReadObject(ctx);
+            string deviceCode = Http.String(body, "deviceCode");
+            if (string.IsNullOrEmpty(deviceCode)) { await Http.Error(ctx, 400, "invalid_request", "deviceCode is required"); return; }
+            var device = accounts.FindDevice(deviceCode);
+            // an unknown code is one this server no longer has (it restarted): the game starts over, as on expiry
+            if (device == null || accounts.Now >= device.ExpiresAt)
+            {
+                await Http.Json(ctx, new { status = "expired", accessToken = "", expiresIn = 0 });
+                return;
+            }
+            if (device.State == SyraNoAccounts.DeviceState.Pending)
+            {
+                await Http.Json(ctx, new { status = "pending", accessToken = "", expiresIn = 0 });
+                return;
+            }
+            var token = device.Token;
+            int left = (int)Math.Max(0, (token.ExpiresAt - accounts.Now).TotalSeconds);
+            await Http.Json(ctx, new { status = "approved", accessToken = token.Value, expiresIn = left });
+        }
+
+        /// <summary>The live token of an authenticated call; answers 401 and returns null without one.</summary>
+        async Task<SyraNoAccounts.Token> Authorize(HttpContext ctx)
+        {
+            string value = Http.Bearer(ctx);
+            var token = accounts.Active(value);
+            if (token != null) return token;
+            await Http.Error(ctx, 401, "unauthorized", value == null ? "missing_token" : "invalid_token");
+            return null;
+        }
+
+        async Task Me(HttpContext ctx)
+        {
+            var token = await Authorize(ctx);
+            if (token == null) return;
+            var p = token.Player;
+            DateTimeOffset? changeAt = accounts.HandleChangeAvailableAt(p);
+            object reply;
+            lock (accounts.Gate)
+            {
+                reply = new
+                {
+                    user = new { name = p.Name, email = p.Email },
+                    player = new
+                    {
+                        handle = p.Handle ?? "",
+                        handleChangeAvailableAt = changeAt.HasValue ? ServerClock.Iso(changeAt.Value) : "",
+                        banned = p.Banned,
+                    },
+                    expiresAt = ServerClock.Iso(token.ExpiresAt),
+                };
+            }
+            await Http.Json(ctx, reply);
+        }
+
+        async Task HandleAvailable(HttpContext ctx)
+        {
+            var token = await Authorize(ctx);
+            if (token == null) return;
+            string handle = ctx.Request.Query["handle"].ToString();
+            string problem = accounts.HandleProblem(token.Player, handle);
+            await Http.Json(ctx, new { available = problem == null, reason = problem ?? "" });
+        }
+
+        async Task SetHandle(HttpContext ctx)
+        {
+            var token = await Authorize(ctx);
+            if (token == null) return;
+            var p = token.Player;
+            var body = await Http.ReadObject(ctx);
+            string handle = Http.String(body, "handle");
+            int status = 200;
+            string code = null, reason = null;
+            lock (accounts.Gate)
+            {
+                string problem = accounts.HandleProblem(p, handle);
+                DateTimeOffset? wait = accounts.HandleChangeAvailableAt(p);
+                if (p.Banned) (status, code, reason) = (403, "banned", "this account can't change its handle");
+                else if (string.Equals(p.Handle, handle, StringComparison.Ordinal)) { /* unchanged */ }
+                else if (problem != null && problem != "taken") (status, code, reason) = (400, "invalid_handle", problem);
+                else if (wait.HasValue)
+                {
+                    (status, code, reason) = (429, "handle_cooldown", ServerClock.Iso(wait.Value));
+                    ctx.Response.Headers.RetryAfter = ((int)Math.Ceiling((wait.Value - accounts.Now).TotalSeconds)).ToString();
+                }
+                else if (problem == "taken") (status, code, reason) = (409, "handle_taken", "taken");
+                else
+                {
+                    p.Handle = handle;
+                    p.HandleChangedAt = accounts.Now;
+                }
+            }
+            if (code != null) await Http.Error(ctx, status, code, reason);
+            else await Http.Json(ctx, new { handle });
+        }
+
+        async Task Revoke(HttpContext ctx)
+        {
+            var token = await Authorize(ctx);
+            if (token == null) return;
+            accounts.Revoke(token);
+            await Http.Json(ctx, new { });
+        }
+
+        async Task OwnedBoxers(HttpContext ctx)
+        {
+            var token = await Authorize(ctx);
+            if (token == null) return;
+            string[] ids;
+            lock (accounts.Gate) ids = token.Player.Boxers.ToArray();
+            await Http.Json(ctx, new { boxerIds = ids });
+        }
+    }
+}
