@@ -25,7 +25,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Eltedor.Server
 {
-    public sealed class StandInServer : IAsyncDisposable
+    public sealed class StandInServer : IAsyncDisposable, IDisposable
     {
         public const int DefaultPort = 5443;
         const int KeptRequests = 2000;
@@ -82,9 +82,13 @@ namespace Eltedor.Server
 
         /// <summary>Starts the server on localhost. Port 0 picks a free port. Runs on the thread pool, so it may
         /// be awaited or blocked on from any thread, the game's main thread included.</summary>
-        public static Task<StandInServer> StartAsync(int port = 0, TextWriter log = null) => Task.Run(() => Start(port, log));
+        public static Task<StandInServer> StartAsync(int port = 0, TextWriter log = null) => Task.Run(() => StartOnPool(port, log));
 
-        static async Task<StandInServer> Start(int port, TextWriter log)
+        /// <summary>StartAsync, waited for: for tests that drive the frame loop on their own thread (whose
+        /// SynchronizationContext becomes the engine's, which only frames pump, so an `await` there would stall).</summary>
+        public static StandInServer Start(int port = 0, TextWriter log = null) => StartAsync(port, log).GetAwaiter().GetResult();
+
+        static async Task<StandInServer> StartOnPool(int port, TextWriter log)
         {
             log ??= Console.Out;
             var certificate = MakeCertificate();
@@ -175,6 +179,9 @@ namespace Eltedor.Server
                 catch (ObjectDisposedException) { }
             }
         }
+
+        /// <summary>DisposeAsync, waited for.</summary>
+        public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
 
         /// <summary>Stops the server. Runs on the thread pool, so a caller that blocks on it from the game's main
         /// thread (whose context only the frame loop pumps) does not wait for itself.</summary>

@@ -54,6 +54,20 @@ namespace Eltedor.Tests
         public void Until(Func<bool> done, float seconds = 10f, string what = "the condition")
             => Assert.True(Engine.RunUntil(done, (int)(seconds * 60)), "timed out waiting for " + what);
 
+        /// <summary>Runs frames no faster than real time, waiting for the servers' answers as a player's frames
+        /// would, until <paramref name="done"/>; fails after <paramref name="seconds"/>.</summary>
+        public void Online(Func<bool> done, float seconds = 15f, string what = "the condition")
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out waiting for " + what);
+                if (WebRequests.Pending > 0) WebRequests.WaitForResponses(TimeSpan.FromSeconds(5));
+                else System.Threading.Thread.Sleep(16);
+                Engine.Step(1f / 60f);
+            }
+        }
+
         /// <summary>Boot, then the main menu.</summary>
         public void ToMainMenu() => InScene("MainMenuScene");
 

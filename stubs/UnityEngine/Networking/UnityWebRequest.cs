@@ -131,7 +131,12 @@ namespace UnityEngine.Networking
             cancel = new CancellationTokenSource();
             var ct = cancel.Token;
             int seconds = timeout;
-            Task.Run(() => RunAsync(seconds, ct));
+            WebRequests.Sent();
+            Task.Run(async () =>
+            {
+                try { await RunAsync(seconds, ct).ConfigureAwait(false); }
+                finally { WebRequests.HandedOver(); }
+            });
             return operation;
         }
 
