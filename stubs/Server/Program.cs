@@ -31,7 +31,7 @@ namespace Eltedor.Server
             var stop = new TaskCompletionSource();
             using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stop.TrySetResult(); });
             using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
-            Console.WriteLine($"Stand-in server listening on {server.BaseUrl} (SyraNo game API). Ctrl+C stops it.");
+            Console.WriteLine($"Stand-in server listening on {server.BaseUrl} (SyraNo game API, NorbeRia store, BelvoZo listings). Ctrl+C stops it.");
             await stop.Task;
             await server.DisposeAsync();
             Console.WriteLine("Stand-in server stopped.");

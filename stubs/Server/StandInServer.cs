@@ -1,5 +1,6 @@
 // Stand-in for the servers the game calls, as one HTTPS server on localhost (127.0.0.1 and ::1) with a
-// self-signed certificate made at start. Each outside service is an endpoint group (SyraNo/ is the game API);
+// self-signed certificate made at start. Each outside service is an endpoint group (SyraNo/ is the game API,
+// NorbeRia/ the apparel store under /norberia, BelvoZo/ the marketplace under /belvozo);
 // state is kept in memory. One log line per request goes to the log (standard output by default). Tests start
 // it in-process on a free port and set what only a test may set (ownership, bans) through the groups' plain C#
 // methods, which no HTTP request reaches.
@@ -34,13 +35,15 @@ namespace Eltedor.Server
         readonly TextWriter log;
         readonly List<RecordedRequest> requests = new List<RecordedRequest>();
 
-        StandInServer(WebApplication app, X509Certificate2 certificate, int port, ServerClock clock, SyraNo.SyraNoApi syraNo, TextWriter log)
+        StandInServer(WebApplication app, X509Certificate2 certificate, int port, ServerClock clock, List<IEndpointGroup> groups, TextWriter log)
         {
             this.app = app;
             Certificate = certificate;
             Port = port;
             Clock = clock;
-            SyraNo = syraNo;
+            SyraNo = groups.OfType<SyraNo.SyraNoApi>().Single();
+            NorbeRia = groups.OfType<NorbeRia.NorbeRiaApi>().Single();
+            BelvoZo = groups.OfType<BelvoZo.BelvoZoApi>().Single();
             this.log = log;
         }
 
@@ -57,6 +60,12 @@ namespace Eltedor.Server
 
         /// <summary>The SyraNo game API: sign-in by device pairing, handles, owned boxers.</summary>
         public SyraNo.SyraNoApi SyraNo { get; }
+
+        /// <summary>The NorbeRia apparel store's commerce API (under /norberia): pairing, checkout attempts, the locker.</summary>
+        public NorbeRia.NorbeRiaApi NorbeRia { get; }
+
+        /// <summary>The BelvoZo marketplace (under /belvozo): listings, their media and pages.</summary>
+        public BelvoZo.BelvoZoApi BelvoZo { get; }
 
         /// <summary>Every request answered so far, oldest first (the last 2000).</summary>
         public IReadOnlyList<RecordedRequest> Requests
@@ -96,11 +105,15 @@ namespace Eltedor.Server
             for (int attempt = 0; ; attempt++)
             {
                 int chosen = port != 0 ? port : FreePort();
-                var syraNo = new SyraNo.SyraNoApi(clock);
-                var groups = new List<IEndpointGroup> { syraNo };
+                var groups = new List<IEndpointGroup>
+                {
+                    new SyraNo.SyraNoApi(clock),
+                    new NorbeRia.NorbeRiaApi(clock),
+                    new BelvoZo.BelvoZoApi(),
+                };
                 StandInServer server = null;
                 var app = Build(chosen, certificate, groups, () => server);
-                server = new StandInServer(app, certificate, chosen, clock, syraNo, log);
+                server = new StandInServer(app, certificate, chosen, clock, groups, log);
                 try
                 {
                     await app.StartAsync().ConfigureAwait(false);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Eltedor.Storefront;
+using Eltedor.Storefront.Unity.MonoBehaviours;
 using Eltedor.UI;
 using UnityEngine;
 using UnityEngine.UIElements;

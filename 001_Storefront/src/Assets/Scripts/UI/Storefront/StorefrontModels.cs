@@ -20,6 +20,16 @@ namespace Eltedor.Storefront
         Cancelled,
         Expired,
         UnavailableVariant,
-        NetworkRetry
+        NetworkRetry,
+
+        // The names the shop controller uses for the same states.
+        SignedOut = Disconnected,
+        ReadyForCheckout = SignedIn,
+        Preparing = CreatingCheckout,
+        CheckoutOpened = CheckoutOpen,
+        Confirming = AwaitingConfirmation,
+        CheckoutCancelled = Cancelled,
+        CheckoutExpired = Expired,
+        VariantUnavailable = UnavailableVariant
     }
 }

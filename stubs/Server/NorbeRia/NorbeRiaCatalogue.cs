@@ -1,0 +1,100 @@
+// Stand-in for the NorbeRia store's product catalogue and stock: the game's own apparel catalogue
+// (Resources/Storefront/Catalog.json, copied beside the server as Catalog.json), read at start, with each
+// variant's price and stock. Stock is kept in memory: confirmed orders take from it, tests set it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace Eltedor.Server.NorbeRia
+{
+    /// <summary>A catalogue variant as tests see it: a snapshot, not live.</summary>
+    public sealed record NorbeRiaVariant(string Id, string ProductId, string ProductName, string Size, string Colour, int PriceCents, int Stock);
+
+    internal sealed class NorbeRiaCatalogue
+    {
+        public const string FileName = "Catalog.json";
+
+        internal sealed class Variant
+        {
+            public string Id, ProductId, ProductName, Size, Colour;
+            public int PriceCents, Stock;
+        }
+
+        readonly object gate = new object();
+        readonly List<Variant> variants = new List<Variant>();
+        readonly Dictionary<string, Variant> byId = new Dictionary<string, Variant>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Where the catalogue was read from, or null when there was none.</summary>
+        public string Source { get; }
+
+        public object Gate => gate;
+
+        /// <summary>The catalogue beside the server (AppContext.BaseDirectory/Catalog.json); empty when it is missing.</summary>
+        public static NorbeRiaCatalogue Load() => Load(Path.Combine(AppContext.BaseDirectory, FileName));
+
+        public static NorbeRiaCatalogue Load(string path) =>
+            File.Exists(path) ? new NorbeRiaCatalogue(File.ReadAllText(path), path) : new NorbeRiaCatalogue(null, null);
+
+        NorbeRiaCatalogue(string json, string source)
+        {
+            Source = source;
+            if (json == null) return;
+            using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+            if (!doc.RootElement.TryGetProperty("products", out var products) || products.ValueKind != JsonValueKind.Array) return;
+            foreach (var product in products.EnumerateArray())
+            {
+                if (!product.TryGetProperty("variants", out var list) || list.ValueKind != JsonValueKind.Array) continue;
+                foreach (var v in list.EnumerateArray())
+                {
+                    var variant = new Variant
+                    {
+                        Id = Text(v, "id"),
+                        ProductId = Text(product, "id"),
+                        ProductName = Text(product, "name"),
+                        Size = Text(v, "size"),
+                        Colour = Text(v, "colour"),
+                        PriceCents = Number(v, "priceCents"),
+                        Stock = Math.Max(0, Number(v, "stock")),
+                    };
+                    if (variant.Id.Length == 0 || byId.ContainsKey(variant.Id)) continue;
+                    variants.Add(variant);
+                    byId[variant.Id] = variant;
+                }
+            }
+        }
+
+        /// <summary>The variant, or null when the catalogue has none by that id (any case).</summary>
+        public Variant Find(string variantId)
+        {
+            lock (gate) return variantId != null && byId.TryGetValue(variantId, out var v) ? v : null;
+        }
+
+        public void SetStock(string variantId, int stock)
+        {
+            if (stock < 0) throw new ArgumentOutOfRangeException(nameof(stock), "stock can't be negative");
+            lock (gate)
+            {
+                var variant = Find(variantId) ?? throw new ArgumentException("no catalogue variant " + variantId, nameof(variantId));
+                variant.Stock = stock;
+            }
+        }
+
+        public IReadOnlyList<NorbeRiaVariant> Snapshot()
+        {
+            lock (gate) return variants.Select(Snapshot).ToArray();
+        }
+
+        public NorbeRiaVariant Snapshot(Variant v)
+        {
+            lock (gate) return new NorbeRiaVariant(v.Id, v.ProductId, v.ProductName, v.Size, v.Colour, v.PriceCents, v.Stock);
+        }
+
+        static string Text(JsonElement e, string name) =>
+            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+
+        static int Number(JsonElement e, string name) =>
+            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : 0;
+    }
+}
