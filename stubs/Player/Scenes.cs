@@ -48,12 +48,28 @@ namespace Eltedor.Player
             Set(menu.AddComponent<MainMenuController>(), "seasonPromo", Resources.Load<SeasonPromo>("UI/SeasonPromo"));
         }
 
-        /// <summary>A boxer's model: a rig root with its Animator.</summary>
+        /// <summary>A boxer's model as its import makes it: a root with its Animator and humanoid avatar, a body,
+        /// and a Mixamo skeleton down to the hands.</summary>
         static GameObject Model(string name)
         {
             var model = new GameObject(name);
-            model.AddComponent<Animator>();
+            model.AddComponent<Animator>().avatar = AnimationAssets.CreateAvatar(name + "Avatar");
+            var body = new GameObject(name + "_Body");
+            body.transform.SetParent(model.transform, false);
+            body.AddComponent<SkinnedMeshRenderer>();
+            var hips = Bone("mixamorig:Hips", model.transform);
+            var spine = Bone("mixamorig:Spine", hips);
+            Bone("mixamorig:Head", spine);
+            Bone("mixamorig:LeftHand", spine);
+            Bone("mixamorig:RightHand", spine);
             return model;
+        }
+
+        static Transform Bone(string name, Transform parent)
+        {
+            var bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            return bone;
         }
 
         /// <summary>Sets a serialized field, as the scene file would.</summary>

@@ -1,7 +1,10 @@
 // Stand-in for the SyraNo game API (the game's SyraNoApiClient talks to it): device pairing
 // (/api/game/device/start, /api/game/device/poll, and the /pair page a person confirms in a browser), the
 // profile (/api/game/me), handles (/api/game/handle/available, /api/game/handle), sign-out
-// (/api/game/revoke) and owned boxers (/api/game/boxers/owned). Reply field names are the client's DTO
+// (/api/game/revoke), owned boxers (/api/game/boxers/owned), room joins (/api/game/join: a ticket the stand-in
+// room server in stubs/GameServer admits), and, in their own files, the survey
+// (SyraNoSurvey.cs), the suggestion box (SyraNoFeedback.cs), the admin announcements (SyraNoPa.cs) and the theater
+// channel with its films (SyraNoTheater.cs). Reply field names are the client's DTO
 // fields. Ownership and bans are never set over HTTP: only a test's own call (GrantBoxer, SetBanned) sets
 // them, so by default nobody owns anything.
 using System;
@@ -18,7 +21,29 @@ namespace Eltedor.Server.SyraNo
     {
         readonly SyraNoAccounts accounts;
 
-        internal SyraNoApi(ServerClock clock) { accounts = new SyraNoAccounts(clock); }
+        internal SyraNoApi(ServerClock clock)
+        {
+            accounts = new SyraNoAccounts(clock);
+            Survey = new SyraNoSurvey(clock);
+            Feedback = new SyraNoFeedback(clock);
+            Theater = new SyraNoTheater(clock);
+        }
+
+        /// <summary>The polling kiosks' survey (/api/game/survey, SyraNoSurvey.cs).</summary>
+        public SyraNoSurvey Survey { get; }
+
+        /// <summary>The suggestion box (/api/game/feedback, SyraNoFeedback.cs).</summary>
+        public SyraNoFeedback Feedback { get; }
+
+        /// <summary>The admin announcements (/api/game/pa, SyraNoPa.cs).</summary>
+        public SyraNoPa Pa { get; } = new SyraNoPa();
+
+        /// <summary>The theater channel's programme and watch reports, and the films it shows (SyraNoTheater.cs).</summary>
+        public SyraNoTheater Theater { get; }
+
+        /// <summary>Signs join tickets: the game's MultiplayerConfig devTicketSecret, which the stand-in room
+        /// server (stubs/GameServer) checks them with.</summary>
+        public string TicketSecret { get; set; } = "eltedor-dev-shared-secret";
 
         // ---- what only tests call ----
 
@@ -92,9 +117,42 @@ namespace Eltedor.Server.SyraNo
             routes.MapPost("/api/game/handle", SetHandle);
             routes.MapPost("/api/game/revoke", Revoke);
             routes.MapGet("/api/game/boxers/owned", OwnedBoxers);
+            routes.MapPost("/api/game/join", Join);
+            Survey.Map(routes);
+            Feedback.Map(routes);
+            Pa.Map(routes);
+            Theater.Map(routes);
             routes.MapGet("/pair", ctx => PairPage.Show(ctx, accounts));
             routes.MapPost("/pair", ctx => PairPage.Confirm(ctx, accounts));
         }
+
+        /// <summary>Where to play a scene: the room beside this API, and a ticket for it (the claims as base64url
+        /// JSON, a dot, their HMAC-SHA256 under TicketSecret) good for a minute.</summary>
+        async Task Join(HttpContext ctx)
+        {
+            var token = await Authorize(ctx);
+            if (token == null) return;
+            var body = await Http.ReadObject(ctx);
+            string scene = Http.String(body, "scene") ?? "";
+            var p = token.Player;
+            string handle;
+            bool banned;
+            lock (accounts.Gate) { handle = p.Handle; banned = p.Banned; }
+            if (banned) { await Http.Error(ctx, 403, "banned"); return; }
+            if (string.IsNullOrEmpty(handle)) { await Http.Error(ctx, 409, "handle_required"); return; }
+            long now = accounts.Now.ToUnixTimeSeconds();
+            string claims = System.Text.Json.JsonSerializer.Serialize(new
+            {
+                sub = "player-" + p.Id, aud = "room-" + scene, jti = Guid.NewGuid().ToString(), handle, pid = p.Id.ToString(),
+                scene, build = Http.String(body, "build") ?? "", iat = now, exp = now + 60,
+            });
+            string payload = Base64Url(System.Text.Encoding.UTF8.GetBytes(claims));
+            using var hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(TicketSecret));
+            string ticket = payload + "." + Base64Url(hmac.ComputeHash(System.Text.Encoding.ASCII.GetBytes(payload)));
+            await Http.Json(ctx, new { serverId = "room-" + scene, url = Http.Origin(ctx) + "/rooms/" + scene, ticket, expiresIn = 60 });
+        }
+
+        static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
         Task DeviceStart(HttpContext ctx)
         {

@@ -35,6 +35,9 @@ namespace UnityEngine.StandIn
         /// <summary>Raised once per fixed step, after FixedUpdate (physics steps here).</summary>
         public static event Action FixedStepped;
 
+        /// <summary>Raised each frame after Update and its coroutines, before LateUpdate (animators update here).</summary>
+        public static event Action AnimatorsUpdating;
+
         /// <summary>Raised at the end of each frame, after LateUpdate.</summary>
         public static event Action FrameEnded;
 
@@ -80,6 +83,7 @@ namespace UnityEngine.StandIn
         public static void Reset()
         {
             foreach (var go in objects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
+            LoopbackServer.ResetState();
             objects.Clear(); behaviours.Clear(); enabledState.Clear(); started.Clear(); pendingStart.Clear();
             pendingDestroy.Clear(); deferred.Clear(); prefabs.Clear(); deferDepth = 0;
             Coroutines.Clear();
@@ -89,6 +93,8 @@ namespace UnityEngine.StandIn
             PlayerPrefs.Reload();
             Resources.ClearCache();
             Panels.Reset();
+            Physics.ResetState();
+            RenderLoop.Reset();
             InputSystem.InputSystem.Reset();
             InputSystem.Devices.Reset();
             QuitRequested = false;
@@ -151,6 +157,7 @@ namespace UnityEngine.StandIn
             Send("Update", true);
             Context.Pump();
             Coroutines.Resume(Coroutines.Phase.Update);
+            AnimatorsUpdating?.Invoke();
             Send("LateUpdate", true);
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             Panels.Update();

@@ -148,6 +148,8 @@ namespace UnityEngine
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
+
         public static GameObject Find(string name)
         {
             foreach (var go in Engine.LiveObjects())

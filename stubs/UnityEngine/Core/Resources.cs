@@ -63,10 +63,14 @@ namespace UnityEngine
                 return file == null ? null : InputSystem.InputActionAsset.FromJson(File.ReadAllText(file));
             }
             if (type == typeof(Texture2D) || type == typeof(Texture)) return Texture2D.LoadFromFile(FileFor(path, ".png"), path);
+            if (type == typeof(Material)) return Material.Placeholder(Path.GetFileName(path));
+            if (type == typeof(Shader)) return Shader.LoadFromFile(FileFor(path, ".shader"), path);
+            if (type == typeof(ComputeShader)) return ComputeShader.LoadFromFile(FileFor(path, ".compute"), path);
             if (type == typeof(AudioClip)) return AudioClip.LoadFromFile(FileFor(path, ".wav"));
             if (type == typeof(UIElements.VisualTreeAsset)) return UIElements.VisualTreeAsset.LoadFromFile(FileFor(path, ".uxml"));
             if (type == typeof(UIElements.ThemeStyleSheet)) return UIElements.ThemeStyleSheet.LoadFromFile(FileFor(path, ".tss"));
             if (type == typeof(UIElements.StyleSheet)) return UIElements.StyleSheet.LoadFromFile(FileFor(path, ".uss"));
+            if (AnimationAssets.Handles(type)) return AnimationAssets.Load(path, type);
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
                 string file = FileFor(path, ".json");

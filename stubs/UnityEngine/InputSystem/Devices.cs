@@ -13,7 +13,7 @@ namespace UnityEngine.InputSystem
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
         LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl,
-        LeftArrow, RightArrow, UpArrow, DownArrow,
+        LeftArrow, RightArrow, UpArrow, DownArrow, Comma, Period,
     }
 
     public abstract class InputControl
@@ -85,6 +85,16 @@ namespace UnityEngine.InputSystem
         public KeyControl spaceKey => keys[Key.Space];
         public KeyControl leftShiftKey => keys[Key.LeftShift];
         public KeyControl rightShiftKey => keys[Key.RightShift];
+        public KeyControl escapeKey => keys[Key.Escape];
+        public KeyControl commaKey => keys[Key.Comma];
+        public KeyControl periodKey => keys[Key.Period];
+        public KeyControl upArrowKey => keys[Key.UpArrow];
+        public KeyControl downArrowKey => keys[Key.DownArrow];
+        public KeyControl bKey => keys[Key.B];
+        public KeyControl fKey => keys[Key.F];
+        public KeyControl gKey => keys[Key.G];
+        public KeyControl mKey => keys[Key.M];
+        public KeyControl rKey => keys[Key.R];
 
         internal IEnumerable<KeyControl> All => keys.Values;
 

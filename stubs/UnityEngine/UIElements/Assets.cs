@@ -1,9 +1,10 @@
 // Stand-in for UI Toolkit's assets: a VisualTreeAsset read from Unity's UXML (elements VisualElement, Label,
-// Button, TextField, DropdownField, ScrollView, Image, TemplateContainer, Template/Instance, their common
-// attributes, an inline style's display/visibility/opacity, and <Style src> sheets), cloned by CloneTree
-// and Instantiate; a StyleSheet (and a panel's ThemeStyleSheet) read from USS: rules with type, class and
-// name selectors, compound and descendant/child selectors and comma lists, relative @import; only display,
-// visibility and opacity are read. Selectors with pseudo-classes (:hover, :focus ...) never match.
+// Button, TextField, DropdownField, Slider, Toggle, ListView, ScrollView, Image, TemplateContainer,
+// Template/Instance, their common and own attributes, an inline style's display/visibility/opacity, and
+// <Style src> sheets), cloned by CloneTree and Instantiate; a StyleSheet (and a panel's ThemeStyleSheet) read
+// from USS: rules with type, class and name selectors, compound and descendant/child selectors and comma
+// lists, relative @import; only display, visibility and opacity are read. Selectors with pseudo-classes
+// (:hover, :focus ...) never match.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -122,6 +123,9 @@ namespace UnityEngine.UIElements
                 case "Button": e = new Button(); break;
                 case "TextField": e = new TextField(); break;
                 case "DropdownField": e = new DropdownField(); break;
+                case "Slider": e = new Slider(); break;
+                case "Toggle": e = new Toggle(); break;
+                case "ListView": e = new ListView(); break;
                 case "ScrollView": e = new ScrollView(); break;
                 case "Image": e = new Image(); break;
                 default:
@@ -129,7 +133,8 @@ namespace UnityEngine.UIElements
                     e = new VisualElement();
                     break;
             }
-            foreach (var pair in node.attributes.OrderBy(a => a.Key == "index")) Apply(e, pair.Key, pair.Value);
+            // A value goes in after the range or choices it is checked against, a drop-down's index last.
+            foreach (var pair in node.attributes.OrderBy(a => a.Key == "value" ? 1 : a.Key == "index" ? 2 : 0)) Apply(e, pair.Key, pair.Value);
             foreach (var sheet in node.sheets) e.styleSheets.Add(sheet);
             foreach (var child in node.children) e.Add(Create(child));
             return e;
@@ -154,6 +159,12 @@ namespace UnityEngine.UIElements
                 case "max-length" when e is TextField tf: tf.maxLength = Int(value, -1); break;
                 case "multiline" when e is TextField tf: tf.multiline = Bool(value); break;
                 case "choices" when e is DropdownField d: d.choices = value.Split(',').Select(s => s.Trim()).ToList(); break;
+                case "low-value" when e is Slider s: s.lowValue = Float(value, 0f); break;
+                case "high-value" when e is Slider s: s.highValue = Float(value, 10f); break;
+                case "value" when e is Slider s: s.SetValueWithoutNotify(Float(value, 0f)); break;
+                case "value" when e is Toggle g: g.SetValueWithoutNotify(Bool(value)); break;
+                case "fixed-item-height" when e is ListView l: l.fixedItemHeight = Float(value, l.fixedItemHeight); break;
+                case "selection-type" when e is ListView l && Enum.TryParse(value, true, out SelectionType type): l.selectionType = type; break;
                 case "index" when e is DropdownField d:
                     int i = Int(value, -1);
                     d.SetValueWithoutNotify(i >= 0 && i < d.choices.Count ? d.choices[i] : null);
@@ -162,6 +173,8 @@ namespace UnityEngine.UIElements
         }
 
         static int Int(string value, int otherwise) => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : otherwise;
+
+        static float Float(string value, float otherwise) => float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : otherwise;
 
         static bool Bool(string value) => value.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
 

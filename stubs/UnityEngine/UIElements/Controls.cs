@@ -1,7 +1,9 @@
 // Stand-in for UI Toolkit's controls: TextElement and Label (text), Button (clicked, raised by the Player's
 // click), the value fields (BaseField<T> raising ChangeEvent<T> when the value changes; TextField,
-// DropdownField), ScrollView (children go to its content container), Image and TemplateContainer. Text
-// editing, popups and scrolling are not simulated: the Player's type command sets a TextField's value.
+// DropdownField, Slider clamping to its range, Toggle flipped by a click), ScrollView (children go to its
+// content container), Image and TemplateContainer (ListView is in ListView.cs). Text editing, popups,
+// dragging and scrolling are not simulated: the Player's type command sets the value of a TextField, a
+// Slider or a DropdownField (see UnityEngine.StandIn.Panels.Type).
 using System;
 using System.Collections.Generic;
 
@@ -72,13 +74,57 @@ namespace UnityEngine.UIElements
             get => current;
             set
             {
-                if (EqualityComparer<TValueType>.Default.Equals(current, value)) return;
+                var previous = current;
                 SetValueWithoutNotify(value);
-                SendEvent(new ChangeEvent<TValueType> { newValue = current });
+                if (!EqualityComparer<TValueType>.Default.Equals(previous, current))
+                    SendEvent(new ChangeEvent<TValueType> { newValue = current });
             }
         }
 
+        /// <summary>Sets the value (as the control keeps it: a slider clamps it) without raising ChangeEvent.</summary>
         public virtual void SetValueWithoutNotify(TValueType newValue) => current = newValue;
+    }
+
+    /// <summary>A float between lowValue and highValue (0 and 10 unless the UXML says otherwise): every value
+    /// set is clamped into that range, whichever of the two is larger.</summary>
+    public class Slider : BaseField<float>
+    {
+        float low, high = 10f;
+
+        public Slider() : base(0f) { }
+
+        /// <summary>The range ends, set from UXML (low-value, high-value); the value is clamped anew.</summary>
+        internal float lowValue
+        {
+            get => low;
+            set
+            {
+                low = value;
+                SetValueWithoutNotify(this.value);
+            }
+        }
+
+        internal float highValue
+        {
+            get => high;
+            set
+            {
+                high = value;
+                SetValueWithoutNotify(this.value);
+            }
+        }
+
+        public override void SetValueWithoutNotify(float newValue)
+            => base.SetValueWithoutNotify(Mathf.Clamp(newValue, Mathf.Min(low, high), Mathf.Max(low, high)));
+    }
+
+    /// <summary>A check box: a click on it (or on one of its parts) flips the value, raising ChangeEvent.</summary>
+    public class Toggle : BaseField<bool>
+    {
+        public Toggle() : base(false)
+        {
+            RegisterCallback<ClickEvent>(_ => value = !value);
+        }
     }
 
     public interface ITextEdition

@@ -18,6 +18,9 @@ namespace UnityEngine.UIElements
         internal readonly bool bubbles;
         internal bool propagationStopped;
 
+        /// <summary>The element the event was sent to (before it bubbled up).</summary>
+        internal CallbackEventHandler target;
+
         public void StopPropagation() => propagationStopped = true;
     }
 

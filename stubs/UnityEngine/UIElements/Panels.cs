@@ -1,9 +1,12 @@
 // Stand-in for UI Toolkit's runtime panels: PanelSettings (an asset; one panel per PanelSettings, ordered
 // by its sortingOrder), the panel (its root, focus controller and scheduler, updated once a frame after
-// LateUpdate on real time), and UIDocument (OnEnable builds its root from visualTreeAsset and puts it on its
-// PanelSettings' panel, in the documents' sortingOrder; OnDisable takes it off and drops it). No drawing:
-// targetTexture, clearColor, scaleMode and the text settings are kept as set.
+// LateUpdate on real time, then repainted: generateVisualContent of the elements marked dirty; Pick),
+// RuntimePanelUtils (screen and world points to panel points), and UIDocument (OnEnable builds its root from
+// visualTreeAsset and puts it on its PanelSettings' panel, in the documents' sortingOrder; OnDisable takes it
+// off and drops it). No drawing: targetTexture, clearColor, scaleMode and the text settings are kept as set.
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine.StandIn;
 
@@ -28,7 +31,15 @@ namespace UnityEngine.UIElements
 
         Panel runtimePanel;
 
+        /// <summary>Screen point to panel point; null for the default (the panel covers the screen).</summary>
+        internal Func<Vector2, Vector2> screenToPanelSpace;
+
         internal Panel panel => runtimePanel ??= new Panel(this);
+
+        /// <summary>How screen points map onto the panel (for the pointer and RuntimePanelUtils.ScreenToPanel).
+        /// A panel drawn into a texture uses it to say where the screen's points land on it, or NaN for nowhere.</summary>
+        public void SetScreenToPanelSpaceFunction(Func<Vector2, Vector2> screentoPanelSpaceFunction)
+            => screenToPanelSpace = screentoPanelSpaceFunction;
 
         internal void DropPanel() => runtimePanel = null;
     }
@@ -36,6 +47,21 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         FocusController focusController { get; }
+
+        VisualElement Pick(Vector2 point);
+    }
+
+    /// <summary>Points on the screen (origin top-left, as UI Toolkit counts) or in the world, as panel points.</summary>
+    public static class RuntimePanelUtils
+    {
+        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition) => ((Panel)panel).ScreenToPanel(screenPosition);
+
+        /// <summary>Where the camera shows the world point, as a panel point.</summary>
+        public static Vector2 CameraTransformWorldToPanel(IPanel panel, Vector3 worldPosition, Camera camera)
+        {
+            Vector3 screen = camera.WorldToScreenPoint(worldPosition);
+            return ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y));
+        }
     }
 
     /// <summary>A runtime panel: the documents of one PanelSettings under one root.</summary>
@@ -47,6 +73,7 @@ namespace UnityEngine.UIElements
         readonly List<UIDocument> documents = new List<UIDocument>();
         readonly List<ScheduledItem> items = new List<ScheduledItem>();
         readonly Dictionary<VisualElement, Rect> sentGeometry = new Dictionary<VisualElement, Rect>();
+        readonly List<VisualElement> dirty = new List<VisualElement>();
 
         internal Panel(PanelSettings settings)
         {
@@ -93,6 +120,7 @@ namespace UnityEngine.UIElements
         {
             foreach (var item in element.waitingItems) Schedule(item);
             element.waitingItems.Clear();
+            MarkDirtyRepaint(element);
         }
 
         internal void Detached(VisualElement element)
@@ -103,7 +131,13 @@ namespace UnityEngine.UIElements
                 element.waitingItems.Add(item);
             }
             sentGeometry.Remove(element);
+            dirty.Remove(element);
             focusController.Detached(element);
+        }
+
+        internal void MarkDirtyRepaint(VisualElement element)
+        {
+            if (element.generateVisualContent != null && !dirty.Contains(element)) dirty.Add(element);
         }
 
         internal void Schedule(ScheduledItem item)
@@ -114,7 +148,7 @@ namespace UnityEngine.UIElements
 
         internal void Unschedule(ScheduledItem item) => items.Remove(item);
 
-        /// <summary>The panel's update: geometry of the roots that fill it, then the scheduled items.</summary>
+        /// <summary>The panel's update: geometry of the roots that fill it, the scheduled items, then the repaint.</summary>
         internal void Update(long nowMs)
         {
             foreach (var root in visualTree.HierarchyChildren.Where(e => e.fillsPanel).ToList())
@@ -130,6 +164,55 @@ namespace UnityEngine.UIElements
                 items.Remove(item);
                 item.Run();
             }
+            Repaint();
+        }
+
+        /// <summary>Runs generateVisualContent of each dirty element that is displayed, recording its painter's
+        /// commands on it; an element under display:none stays dirty until shown.</summary>
+        void Repaint()
+        {
+            foreach (var element in dirty.ToList())
+            {
+                bool displayed = true;
+                for (var e = element; e != null && displayed; e = e.parent) displayed = e.resolvedStyle.display != DisplayStyle.None;
+                if (!displayed || !dirty.Remove(element) || element.generateVisualContent == null) continue;
+                var context = new MeshGenerationContext(element);
+                try { element.generateVisualContent(context); }
+                catch (Exception x) { Debug.LogException(x); }
+                element.drawing = context.painter2D.commands;
+            }
+        }
+
+        /// <summary>Screen point (origin top-left) to panel point: the PanelSettings' function when set, then, on a
+        /// panel without a target texture, the screen scaled onto the panel's size.</summary>
+        internal Vector2 ScreenToPanel(Vector2 screen)
+        {
+            Vector2 p = settings.screenToPanelSpace != null ? settings.screenToPanelSpace(screen) : screen;
+            if (settings.targetTexture != null) return p;
+            return new Vector2(p.x * size.x / Screen.width, p.y * size.y / Screen.height);
+        }
+
+        /// <summary>The top-most element at the panel point: later children before earlier ones, children before
+        /// their parent; elements under display:none are skipped, hidden ones and those with PickingMode.Ignore
+        /// are not picked themselves. An element is hit inside its layout rect, placed by its ancestors' layouts.
+        /// With no layout pass only the roots that fill the panel have an area, and they ignore picking: Pick
+        /// answers null (the point is over no element) unless the game makes such a root pickable, and always
+        /// null for a NaN point.</summary>
+        public VisualElement Pick(Vector2 point) => Pick(visualTree, Vector2.zero, point);
+
+        static VisualElement Pick(VisualElement e, Vector2 origin, Vector2 point)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None) return null;
+            Rect r = e.layout;
+            var at = new Vector2(origin.x + r.x, origin.y + r.y);
+            var children = e.HierarchyChildren;
+            for (int i = children.Count - 1; i >= 0; i--)
+            {
+                var hit = Pick(children[i], at, point);
+                if (hit != null) return hit;
+            }
+            bool inside = point.x >= at.x && point.x < at.x + r.width && point.y >= at.y && point.y < at.y + r.height;
+            return inside && e.pickingMode == PickingMode.Position && e.resolvedStyle.visibility != Visibility.Hidden ? e : null;
         }
 
         internal void Clear()
@@ -137,6 +220,7 @@ namespace UnityEngine.UIElements
             foreach (var d in documents.ToList()) RemoveDocument(d);
             items.Clear();
             sentGeometry.Clear();
+            dirty.Clear();
         }
     }
 
@@ -282,11 +366,12 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>A click on the element: it takes the focus if it can, a Button raises clicked, then the
-        /// element gets a ClickEvent (bubbling up). An unnamed button is found by its text. False when no visible
+        /// element gets a ClickEvent (bubbling up; a Toggle flips, a ListView selects the clicked row). An unnamed
+        /// button is found by its text, and a list row by the text of one of its labels. False when no visible
         /// element has that name.</summary>
         public static bool Click(string name)
         {
-            var element = FindVisible<VisualElement>(name) ?? FindVisibleButtonByText(name);
+            var element = FindVisible<VisualElement>(name) ?? FindVisibleButtonByText(name) ?? FindVisibleListRowByText(name);
             if (element == null) return false;
             if (element.focusable) element.Focus();
             if (element is Button button) button.RaiseClicked();
@@ -306,23 +391,54 @@ namespace UnityEngine.StandIn
             return null;
         }
 
-        /// <summary>Typing into the text field: it takes the focus and its value becomes the text (cut at
-        /// maxLength), raising ChangeEvent. False when no visible field has that name.</summary>
+        static VisualElement FindVisibleListRowByText(string text)
+        {
+            foreach (var panel in Enumerable.Reverse(All))
+            {
+                var found = panel.visualTree.Query<VisualElement>(null, ListView.ItemClass).ToList()
+                    .Where(row => IsVisible(row) && row.Query<TextElement>().ToList().Any(t => string.Equals(t.text, text, StringComparison.OrdinalIgnoreCase)))
+                    .LastOrDefault();
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        /// <summary>Typing into a control, which takes the focus: a text field's value becomes the text (cut at
+        /// maxLength); a slider's becomes the number, as dragging its thumb there (clamped to its range; text that
+        /// is not a number leaves it); a drop-down's becomes the choice of that text, as picking it from the list
+        /// (text that is no choice leaves it). A changed value raises ChangeEvent. False when no visible text
+        /// field, slider or drop-down has that name.</summary>
         public static bool Type(string name, string text)
         {
-            var field = FindVisible<TextField>(name);
-            if (field == null) return false;
-            field.Focus();
             text ??= "";
-            if (!field.multiline) text = text.Replace("\n", "");
-            if (field.maxLength >= 0 && text.Length > field.maxLength) text = text.Substring(0, field.maxLength);
-            field.value = text;
+            var field = FindVisible<TextField>(name);
+            if (field != null)
+            {
+                field.Focus();
+                if (!field.multiline) text = text.Replace("\n", "");
+                if (field.maxLength >= 0 && text.Length > field.maxLength) text = text.Substring(0, field.maxLength);
+                field.value = text;
+                return true;
+            }
+            var slider = FindVisible<Slider>(name);
+            if (slider != null)
+            {
+                slider.Focus();
+                if (float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float number) && float.IsFinite(number))
+                    slider.value = number;
+                return true;
+            }
+            var dropdown = FindVisible<DropdownField>(name);
+            if (dropdown == null) return false;
+            dropdown.Focus();
+            if (dropdown.choices != null && dropdown.choices.Contains(text)) dropdown.value = text;
             return true;
         }
 
         /// <summary>Each live panel by its PanelSettings' name, then its shown elements one a line, indented by
-        /// depth: Type#name "text" (the text of labels and buttons, the value of fields), "(disabled)" after a
-        /// disabled one. Unnamed elements without text, and the controls' own parts, are left out.</summary>
+        /// depth: Type#name "text" (the text of labels and buttons, the value of fields: a slider's number, a
+        /// toggle's on or off), "(disabled)" after a disabled one. Unnamed elements without text, and the controls'
+        /// own parts, are left out.</summary>
         public static string Describe()
         {
             var text = new System.Text.StringBuilder();
@@ -337,7 +453,8 @@ namespace UnityEngine.StandIn
         static void Describe(VisualElement e, int depth, System.Text.StringBuilder text)
         {
             if (e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.visibility == Visibility.Hidden) return;
-            string shown = e is TextElement t ? t.text : e is BaseField<string> f ? f.value : null;
+            string shown = e is TextElement t ? t.text : e is BaseField<string> f ? f.value
+                : e is Slider s ? s.value.ToString("0.###", CultureInfo.InvariantCulture) : e is Toggle g ? (g.value ? "on" : "off") : null;
             bool part = e.name != null && e.name.StartsWith("unity-");
             if (!part && (!string.IsNullOrEmpty(e.name) || !string.IsNullOrEmpty(shown)))
             {

@@ -292,6 +292,7 @@ namespace UnityEngine.UIElements
     /// <summary>The inline style: what code sets on an element. Unset properties read StyleKeyword.Null.</summary>
     public interface IStyle
     {
+        StyleFontDefinition unityFontDefinition { get; set; }
         StyleEnum<DisplayStyle> display { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
         StyleFloat opacity { get; set; }
@@ -357,6 +358,7 @@ namespace UnityEngine.UIElements
 
     sealed class InlineStyle : IStyle
     {
+        public StyleFontDefinition unityFontDefinition { get; set; } = StyleKeyword.Null;
         public StyleEnum<DisplayStyle> display { get; set; } = StyleKeyword.Null;
         public StyleEnum<Visibility> visibility { get; set; } = StyleKeyword.Null;
         public StyleFloat opacity { get; set; } = StyleKeyword.Null;

@@ -1,8 +1,9 @@
 // Stand-in for UI Toolkit's element tree (UnityEngine.UIElements): VisualElement with its name, class list,
 // children (added to its contentContainer), inline and resolved style, enabled state, focus (Focusable and
-// the panel's FocusController), the panel it is in, its style sheets, and schedule (items run by the panel
-// on real time while the element is in it); the Q/Query look-ups. There is no layout pass: a panel's root
-// and the documents' roots fill the panel, other elements have an empty layout.
+// the panel's FocusController), the panel it is in, its style sheets, schedule (items run by the panel
+// on real time while the element is in it) and generateVisualContent (run at the panel's repaint, its
+// painter commands recorded); the Q/Query look-ups. There is no layout pass: a panel's root and the
+// documents' roots fill the panel, other elements have an empty layout.
 using System;
 using System.Collections.Generic;
 
@@ -182,9 +183,26 @@ namespace UnityEngine.UIElements
             foreach (var child in children) child.SetPanel(next);
         }
 
-        // ---- drawing: there is none ----
+        // ---- drawing: recorded, not drawn ----
 
-        public void MarkDirtyRepaint() { }
+        Action<MeshGenerationContext> generate;
+
+        /// <summary>The element's own drawing, called at its panel's repaint when the element is new to the panel
+        /// or marked dirty; what it asks of the painter is recorded (see Painter2D), nothing is drawn.</summary>
+        public Action<MeshGenerationContext> generateVisualContent
+        {
+            get => generate;
+            set
+            {
+                generate = value;
+                MarkDirtyRepaint();
+            }
+        }
+
+        /// <summary>The painter commands of the last repaint.</summary>
+        internal IReadOnlyList<string> drawing = Array.Empty<string>();
+
+        public void MarkDirtyRepaint() => elementPanel?.MarkDirtyRepaint(this);
 
         // ---- events ----
 
@@ -193,6 +211,7 @@ namespace UnityEngine.UIElements
         internal override void SendEvent(EventBase e)
         {
             if (elementPanel == null) return;
+            e.target ??= this;
             for (var current = this; current != null && !e.propagationStopped; current = e.bubbles ? current.parent : null)
                 current.Invoke(e);
         }

@@ -56,12 +56,15 @@ namespace UnityEngine.Video
 
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
+        public bool canSetTime => isPrepared;
         public double time { get; set; }
         public double length => source == VideoSource.VideoClip && clip != null ? clip.length : 0d;
         public uint width => !isPrepared ? 0u : source == VideoSource.VideoClip && clip != null ? clip.width : 1280u;
         public uint height => !isPrepared ? 0u : source == VideoSource.VideoClip && clip != null ? clip.height : 720u;
 
         public void SetTargetAudioSource(ushort trackIndex, AudioSource audioSource) { }
+
+        public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
 
         public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
 

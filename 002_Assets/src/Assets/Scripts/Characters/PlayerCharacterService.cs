@@ -4,6 +4,7 @@ using System.IO;
 using Eltedor.UI;
 using Eltedor.UI.Core;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Eltedor.Characters
 {
@@ -67,11 +68,29 @@ namespace Eltedor.Characters
             }
             Instance = this;
             LoadProfile();
+            SceneManager.sceneLoaded += OnSceneLoaded;
         }
 
         void OnDestroy()
         {
-            if (Instance == this) Instance = null;
+            if (Instance != this) return;
+            Instance = null;
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+        }
+
+        void OnSceneLoaded(Scene scene, LoadSceneMode mode) => ApplyToScene();
+
+        /// <summary>Dresses the player character of the loaded scene as the chosen boxer, unless it already is.</summary>
+        public void ApplyToScene()
+        {
+            var player = FindAnyObjectByType<BoxerMovement>();
+            var entry = Roster != null ? Roster.Find(SelectedId) : null;
+            if (player == null || entry == null) return;
+            var installed = player.GetComponent<InstalledBoxer>();
+            if (installed != null && installed.boxerId == entry.id) return;
+            var model = Resources.Load<GameObject>(entry.resourcePath);
+            if (model == null) Debug.LogWarning($"[Characters] No model at Resources/{entry.resourcePath} for {entry.id}.");
+            else BoxerRigTransplant.Install(player.gameObject, model, entry.id);
         }
 
         /// <summary>Free boxers are always unlocked; a paid one once the player owns it.</summary>

@@ -256,7 +256,7 @@ namespace Eltedor.Multiplayer
             if (speedBag == null || !speedBag.TrainingActive) { beatsDue.Clear(); return; }
             // A drill that has stopped while the bag is still held gets its rounds restarted; the
             // beats queued before belong to the old rounds.
-            if (speedBag.Drill.Mode == SpeedBagDrill.DrillMode.Idle)
+            if (speedBag.Drill.Mode == DrillMode.Freestyle)
             {
                 beatsDue.Clear();
                 speedBag.Drill.StartRounds(TrainingClock.Now);

@@ -1,0 +1,134 @@
+// Stand-in for the SyraNo game API's public address, the admin announcements the game polls for:
+// GET /api/game/pa?scene=KEY answers {items: [{id, text, audience}], cancelled: [id...], pollSeconds} - the live
+// announcements for everyone ("all") and for that scene (only those for "all" without a scene), and every id
+// withdrawn - with an ETag over that reply; a request whose If-None-Match carries it gets 304 and no body.
+// GET /api/game/pa/{id}/audio answers a live announcement's voice: a 16 kHz mono 16-bit PCM WAV made here, a
+// soft tone as long as the line takes to read; 404 for an unknown or withdrawn one. Both are unauthenticated.
+// Announcements are posted and withdrawn only by a test's own call (Post, Cancel); kept in memory.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+
+namespace Eltedor.Server.SyraNo
+{
+    public sealed class SyraNoPa : IEndpointGroup
+    {
+        const int PollSeconds = 5;
+        const int SampleRate = 16000;
+
+        sealed class Announcement
+        {
+            public int Id;
+            public string Text, Audience;
+            public bool Withdrawn;
+        }
+
+        readonly List<Announcement> announcements = new List<Announcement>();
+
+        // ---- what only tests call ----
+
+        /// <summary>Puts an announcement on the air for everyone ("all") or for one scene key ("gym"); returns its id.</summary>
+        public int Post(string text, string audience = "all")
+        {
+            lock (announcements)
+            {
+                var a = new Announcement { Id = announcements.Count + 1, Text = text ?? "", Audience = audience ?? "all" };
+                announcements.Add(a);
+                return a.Id;
+            }
+        }
+
+        /// <summary>Withdraws an announcement; false if there is no such live one.</summary>
+        public bool Cancel(int id)
+        {
+            lock (announcements)
+            {
+                var a = announcements.Find(x => x.Id == id && !x.Withdrawn);
+                if (a == null) return false;
+                a.Withdrawn = true;
+                return true;
+            }
+        }
+
+        // ---- HTTP ----
+
+        public void Map(IEndpointRouteBuilder routes)
+        {
+            routes.MapGet("/api/game/pa", Feed);
+            routes.MapGet("/api/game/pa/{id:int}/audio", Audio);
+        }
+
+        Task Feed(HttpContext ctx)
+        {
+            string scene = ctx.Request.Query["scene"].ToString();
+            object reply;
+            lock (announcements)
+                reply = new
+                {
+                    items = announcements
+                        .Where(a => !a.Withdrawn && (a.Audience == "all" || (scene.Length > 0 && a.Audience == scene)))
+                        .Select(a => new { id = a.Id, text = a.Text, audience = a.Audience })
+                        .ToArray(),
+                    cancelled = announcements.Where(a => a.Withdrawn).Select(a => a.Id).ToArray(),
+                    pollSeconds = PollSeconds,
+                };
+            byte[] body = JsonSerializer.SerializeToUtf8Bytes(reply);
+            string tag = "\"" + Convert.ToHexString(SHA256.HashData(body), 0, 8).ToLowerInvariant() + "\"";
+            ctx.Response.Headers.ETag = tag;
+            if (Matches(ctx.Request.Headers.IfNoneMatch.ToString(), tag))
+            {
+                ctx.Response.StatusCode = 304;
+                return Task.CompletedTask;
+            }
+            ctx.Response.StatusCode = 200;
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            return ctx.Response.Body.WriteAsync(body, 0, body.Length);
+        }
+
+        /// <summary>If-None-Match: a list of tags (weak or strong), or "*".</summary>
+        static bool Matches(string ifNoneMatch, string tag) =>
+            ifNoneMatch.Split(',').Select(t => t.Trim()).Any(t => t == "*" || (t.StartsWith("W/") ? t.Substring(2) : t) == tag);
+
+        Task Audio(HttpContext ctx, int id)
+        {
+            string text;
+            lock (announcements) text = announcements.Find(a => a.Id == id && !a.Withdrawn)?.Text;
+            if (text == null) return Http.Error(ctx, 404, "not_found", "no live announcement " + id);
+            byte[] wav = Voice(text);
+            ctx.Response.StatusCode = 200;
+            ctx.Response.ContentType = "audio/wav";
+            return ctx.Response.Body.WriteAsync(wav, 0, wav.Length);
+        }
+
+        /// <summary>A 220 Hz tone, faded in and out, lasting the line's reading time (150 words a minute, at least a
+        /// second, at most twenty).</summary>
+        static byte[] Voice(string text)
+        {
+            int words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
+            double seconds = Math.Clamp(words / 2.5, 1.0, 20.0);
+            int frames = (int)(seconds * SampleRate);
+            using var stream = new MemoryStream();
+            using (var w = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+                w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
+                w.Write(SampleRate); w.Write(SampleRate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 2);
+                for (int i = 0; i < frames; i++)
+                {
+                    double fade = Math.Min(1.0, Math.Min(i, frames - i) / (0.05 * SampleRate));
+                    w.Write((short)(Math.Sin(2 * Math.PI * 220 * i / SampleRate) * fade * 6000));
+                }
+            }
+            return stream.ToArray();
+        }
+    }
+}

@@ -1,0 +1,77 @@
+// Stand-in for UnityEngine.RuntimeAnimatorController and AnimatorOverrideController. A controller is data:
+// parameters, layers of states (each playing one clip) and the transitions between them, read from
+// Resources/<path>.json (format in AnimationAssets.cs). An override controller plays its base controller
+// with some clips replaced, by the name of the clip they replace.
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public class RuntimeAnimatorController : Object
+    {
+        readonly ControllerDef definition;
+
+        /// <summary>An empty controller: no parameters, no layers.</summary>
+        protected RuntimeAnimatorController() : this(ControllerDef.Build(new AnimatorControllerData(), "")) { }
+
+        internal RuntimeAnimatorController(ControllerDef definition) { this.definition = definition; }
+
+        internal virtual ControllerDef Definition => definition;
+
+        /// <summary>The clip a state plays with this controller.</summary>
+        internal virtual AnimationClip ClipFor(StateDef state) => state.clip;
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        RuntimeAnimatorController baseController;
+        Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
+
+        public AnimatorOverrideController() { }
+
+        public AnimatorOverrideController(RuntimeAnimatorController controller) { baseController = controller; }
+
+        /// <summary>The controller whose clips this one overrides.</summary>
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get => baseController;
+            set => baseController = value;
+        }
+
+        /// <summary>The clip that plays in place of the base controller's clip of that name (the original when
+        /// none is set). Setting null removes the override.</summary>
+        public AnimationClip this[string name]
+        {
+            get
+            {
+                if (name != null && overrides.TryGetValue(name, out var clip) && clip != null) return clip;
+                return Original(name);
+            }
+            set
+            {
+                if (name == null) return;
+                if (value == null) overrides.Remove(name);
+                else overrides[name] = value;
+            }
+        }
+
+        AnimationClip Original(string name)
+        {
+            var def = Definition;
+            foreach (var layer in def.layers)
+                foreach (var state in layer.states)
+                    if (state.clip != null && state.clip.name == name) return baseController != null ? baseController.ClipFor(state) : state.clip;
+            return null;
+        }
+
+        internal override ControllerDef Definition => baseController != null ? baseController.Definition : base.Definition;
+
+        internal override AnimationClip ClipFor(StateDef state)
+        {
+            if (state.clip != null && overrides.TryGetValue(state.clip.name, out var clip) && clip != null) return clip;
+            return baseController != null ? baseController.ClipFor(state) : state.clip;
+        }
+
+        internal override void AfterClone() => overrides = new Dictionary<string, AnimationClip>(overrides);
+    }
+}

@@ -1,0 +1,91 @@
+// Stand-in for Netcode's NetworkVariable<T>, its base, read/write permissions and the
+// INetworkSerializeByMemcpy marker. A variable keeps its value and raises OnValueChanged(previous, next) when
+// a write changes it ("changed" is decided by T's Equals: IEquatable<T>.Equals where T has it, so a type's
+// tolerant equality counts). Once its NetworkBehaviour is spawned, a write is refused, with an error in the
+// log, unless the writer may: Server-written variables from server code (an [Rpc(SendTo.Server)] body, the
+// spawn, LoopbackServer.RunAsServer), Owner-written ones from the owning side. Before spawn any write goes,
+// as an initial value. With one process there is no remote copy to send to.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    /// <summary>Marks an unmanaged struct that is sent as its raw bytes.</summary>
+    public interface INetworkSerializeByMemcpy { }
+
+    public enum NetworkVariableReadPermission { Everyone, Owner }
+
+    public enum NetworkVariableWritePermission { Server, Owner }
+
+    public abstract class NetworkVariableBase
+    {
+        public const NetworkVariableReadPermission DefaultReadPerm = NetworkVariableReadPermission.Everyone;
+        public const NetworkVariableWritePermission DefaultWritePerm = NetworkVariableWritePermission.Server;
+
+        internal NetworkBehaviour Behaviour { get; private set; }
+
+        /// <summary>The field's name on its NetworkBehaviour (set at spawn).</summary>
+        public string Name { get; private set; }
+
+        public NetworkVariableReadPermission ReadPerm { get; }
+
+        public NetworkVariableWritePermission WritePerm { get; }
+
+        protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
+        {
+            ReadPerm = readPerm;
+            WritePerm = writePerm;
+        }
+
+        internal void Initialize(NetworkBehaviour behaviour, string name)
+        {
+            Behaviour = behaviour;
+            Name = name;
+        }
+
+        /// <summary>Whether the code running now may write this variable; logs the refusal if not.</summary>
+        protected bool CheckWrite()
+        {
+            var b = Behaviour;
+            if (ReferenceEquals(b, null) || !b.IsSpawned) return true;
+            var manager = b.NetworkManager;
+            if (manager == null || !manager.IsListening) return true;
+            bool allowed = WritePerm == NetworkVariableWritePermission.Server ? manager.IsServer : b.IsOwner;
+            if (allowed) return true;
+            Debug.LogError($"[Netcode] Client-{manager.LocalClientId} may not write {b.GetType().Name}.{Name}: " +
+                           $"its write permission is {WritePerm}.");
+            return false;
+        }
+    }
+
+    public class NetworkVariable<T> : NetworkVariableBase
+    {
+        public delegate void OnValueChangedDelegate(T previousValue, T newValue);
+
+        /// <summary>Raised after a write that changed the value.</summary>
+        public OnValueChangedDelegate OnValueChanged;
+
+        T internalValue;
+
+        public NetworkVariable(T value = default,
+            NetworkVariableReadPermission readPerm = DefaultReadPerm,
+            NetworkVariableWritePermission writePerm = DefaultWritePerm)
+            : base(readPerm, writePerm)
+        {
+            internalValue = value;
+        }
+
+        public virtual T Value
+        {
+            get => internalValue;
+            set
+            {
+                if (!CheckWrite()) return;
+                if (EqualityComparer<T>.Default.Equals(internalValue, value)) return;
+                T previous = internalValue;
+                internalValue = value;
+                OnValueChanged?.Invoke(previous, internalValue);
+            }
+        }
+    }
+}

@@ -1,0 +1,89 @@
+// Stand-in for Netcode's transport layer: Unity.Netcode.NetworkTransport (the base a NetworkManager talks
+// through) and Unity Transport's UnityTransport (Unity.Netcode.Transports.UTP) with the settings the game
+// makes. No socket is opened: the loopback server lives in this process (LoopbackServer.cs), so a client
+// "connects" to whatever address it was given. The settings are kept as set; the connect timeout and
+// attempt count decide how long a connect to an unreachable loopback server takes to fail.
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public abstract class NetworkTransport : MonoBehaviour
+    {
+        /// <summary>Round-trip time to <paramref name="clientId"/> in milliseconds.</summary>
+        public abstract ulong GetCurrentRtt(ulong clientId);
+
+        /// <summary>Checks the settings before a client starts; false fails StartClient.</summary>
+        internal virtual bool CanStartClient(out string problem)
+        {
+            problem = null;
+            return true;
+        }
+
+        /// <summary>Seconds before a connect to an unreachable server gives up.</summary>
+        internal virtual float ConnectGiveUpSeconds => 1f;
+    }
+}
+
+namespace Unity.Netcode.Transports.UTP
+{
+    public class UnityTransport : NetworkTransport
+    {
+        /// <summary>Where the client connects (and, for a server, where it listens).</summary>
+        public struct ConnectionAddressData
+        {
+            public string Address;
+            public ushort Port;
+            public string ServerListenAddress;
+        }
+
+        public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777 };
+
+        public bool UseWebSockets { get; set; }
+
+        public bool UseEncryption { get; set; }
+
+        public int ConnectTimeoutMS { get; set; } = 1000;
+
+        public int MaxConnectAttempts { get; set; } = 60;
+
+        public int DisconnectTimeoutMS { get; set; } = 30000;
+
+        public int MaxPacketQueueSize { get; set; } = 128;
+
+        string serverCommonName;
+
+        /// <summary>TLS settings for a client (used with UseEncryption): the name the server's certificate must
+        /// carry and, optionally, the CA certificate to trust.</summary>
+        public void SetClientSecrets(string serverCommonName, string caCertificate = null)
+        {
+            this.serverCommonName = serverCommonName;
+        }
+
+        public void SetConnectionData(string ipv4Address, ushort port, string listenAddress = null)
+        {
+            ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port, ServerListenAddress = listenAddress };
+        }
+
+        /// <summary>Loopback: the server is in this process, so there is no round trip to speak of.</summary>
+        public override ulong GetCurrentRtt(ulong clientId) => 0;
+
+        internal override bool CanStartClient(out string problem)
+        {
+            problem = null;
+            if (string.IsNullOrEmpty(ConnectionData.Address)) problem = "Invalid network endpoint: no address set.";
+            else if (ConnectionData.Port == 0) problem = $"Invalid network endpoint: {ConnectionData.Address}:0.";
+            else if (UseEncryption && string.IsNullOrEmpty(serverCommonName))
+                problem = "Client secrets are required for encryption (SetClientSecrets) but none were set.";
+            return problem == null;
+        }
+
+        internal override float ConnectGiveUpSeconds => Mathf.Max(0, ConnectTimeoutMS) * Mathf.Max(1, MaxConnectAttempts) / 1000f;
+    }
+}
+
+namespace Unity.Networking.Transport
+{
+    /// <summary>The address family of an endpoint. Here so that `using Unity.Networking.Transport;` resolves;
+    /// the game uses nothing else from this namespace.</summary>
+    public enum NetworkFamily { Invalid = 0, Ipv4 = 2, Ipv6 = 23 }
+}

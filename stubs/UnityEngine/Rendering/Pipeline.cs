@@ -1,0 +1,187 @@
+// Stand-in for the render pipeline's scripting hooks: GraphicsSettings (the project's pipeline is URP, so
+// currentRenderPipeline is a UniversalRenderPipelineAsset), RenderPipelineManager's per-frame callbacks
+// (raised by the render loop, RenderLoop.cs), ScriptableRenderContext, CommandBuffer (commands kept, not
+// run), and Graphics (Blit, ExecuteCommandBuffer, RenderMeshInstanced with its RenderParams), which draw nothing.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.StandIn;
+
+namespace UnityEngine.Rendering
+{
+    public abstract class RenderPipelineAsset : ScriptableObject
+    {
+    }
+
+    public static class GraphicsSettings
+    {
+        static RenderPipelineAsset defaultPipeline;
+
+        /// <summary>The project's pipeline: a URP asset.</summary>
+        public static RenderPipelineAsset defaultRenderPipeline
+        {
+            get
+            {
+                if (defaultPipeline == null)
+                {
+                    defaultPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+                    defaultPipeline.name = "URP Asset";
+                }
+                return defaultPipeline;
+            }
+            set => defaultPipeline = value;
+        }
+
+        /// <summary>The quality level's pipeline if it sets one, else the default.</summary>
+        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
+    }
+
+    /// <summary>What a pipeline renders through; here a token handed to the callbacks.</summary>
+    public struct ScriptableRenderContext
+    {
+    }
+
+    public static class RenderPipelineManager
+    {
+        static Action<ScriptableRenderContext, List<Camera>> beginContext, endContext;
+        static Action<ScriptableRenderContext, Camera> beginCamera, endCamera;
+
+        /// <summary>Once a frame, before any camera renders, with the cameras about to render.</summary>
+        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering
+        {
+            add { RenderLoop.Hook(); beginContext += value; }
+            remove => beginContext -= value;
+        }
+
+        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering
+        {
+            add { RenderLoop.Hook(); endContext += value; }
+            remove => endContext -= value;
+        }
+
+        /// <summary>Before each camera renders.</summary>
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering
+        {
+            add { RenderLoop.Hook(); beginCamera += value; }
+            remove => beginCamera -= value;
+        }
+
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering
+        {
+            add { RenderLoop.Hook(); endCamera += value; }
+            remove => endCamera -= value;
+        }
+
+        internal static void BeginContext(List<Camera> cameras) => RenderLoop.Raise(beginContext, h => h(default, cameras));
+        internal static void EndContext(List<Camera> cameras) => RenderLoop.Raise(endContext, h => h(default, cameras));
+        internal static void BeginCamera(Camera camera) => RenderLoop.Raise(beginCamera, h => h(default, camera));
+        internal static void EndCamera(Camera camera) => RenderLoop.Raise(endCamera, h => h(default, camera));
+    }
+
+    public enum BuiltinRenderTextureType { CameraTarget = 2, CurrentActive = 1 }
+
+    /// <summary>Names a render target for a command: a built-in one or a texture.</summary>
+    public struct RenderTargetIdentifier
+    {
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { builtin = type; texture = null; }
+
+        public RenderTargetIdentifier(Texture tex) { builtin = null; texture = tex; }
+
+        internal BuiltinRenderTextureType? builtin;
+        internal Texture texture;
+
+        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
+
+        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
+
+        public override string ToString() => texture != null ? texture.name : builtin?.ToString() ?? "None";
+    }
+
+    /// <summary>A list of rendering commands: kept in order as recorded; executing one draws nothing.</summary>
+    public class CommandBuffer : IDisposable
+    {
+        internal readonly List<string> commands = new List<string>();
+
+        public void Clear() => commands.Clear();
+
+        public void Release() => commands.Clear();
+
+        public void Dispose() => Release();
+
+        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, RenderTargetIdentifier rt)
+            => commands.Add($"SetComputeTextureParam {computeShader?.name} {kernelIndex} {name} {rt}");
+
+        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
+            => commands.Add($"DispatchCompute {computeShader?.name} {kernelIndex} {threadGroupsX} {threadGroupsY} {threadGroupsZ}");
+
+        /// <summary>Asks a native plugin to update a texture when the buffer runs (it is never run here).</summary>
+        public void IssuePluginCustomTextureUpdateV2(IntPtr callback, Texture targetTexture, uint userData)
+            => commands.Add($"IssuePluginCustomTextureUpdateV2 {callback} {targetTexture?.name} {userData}");
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    /// <summary>The Universal Render Pipeline's settings asset: the project's pipeline.</summary>
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+    }
+}
+
+namespace UnityEngine
+{
+    using UnityEngine.Rendering;
+
+    /// <summary>How Graphics.RenderMesh* draws: kept as given.</summary>
+    public struct RenderParams
+    {
+        public RenderParams(Material mat) : this()
+        {
+            material = mat;
+            layer = 0;
+            renderingLayerMask = 1;
+            shadowCastingMode = ShadowCastingMode.On;
+            receiveShadows = true;
+            lightProbeUsage = LightProbeUsage.BlendProbes;
+            reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+        }
+
+        public Material material { get; set; }
+        public Camera camera { get; set; }
+        public int layer { get; set; }
+        public uint renderingLayerMask { get; set; }
+        public Bounds worldBounds { get; set; }
+        public ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
+        public LightProbeUsage lightProbeUsage { get; set; }
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
+        public MaterialPropertyBlock matProps { get; set; }
+    }
+
+    /// <summary>Stand-in for UnityEngine.Graphics: the drawing calls, which draw nothing here.</summary>
+    public static class Graphics
+    {
+        /// <summary>Copies a texture into a render texture: render-texture contents are not kept, so nothing to do.</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+        }
+
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Blit(source, dest);
+
+        /// <summary>Runs a command buffer now: its commands draw nothing.</summary>
+        public static void ExecuteCommandBuffer(CommandBuffer buffer)
+        {
+            if (buffer == null) throw new ArgumentNullException(nameof(buffer));
+        }
+
+        public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, List<T> instanceData, int instanceCount = -1, int startInstance = 0)
+            where T : unmanaged
+        {
+            if (rparams.material == null) throw new ArgumentNullException("rparams.material");
+            if (mesh == null) throw new ArgumentNullException(nameof(mesh));
+            if (submeshIndex < 0 || submeshIndex >= mesh.subMeshCount) throw new ArgumentOutOfRangeException(nameof(submeshIndex));
+            if (instanceData == null) throw new ArgumentNullException(nameof(instanceData));
+        }
+    }
+}

@@ -1,0 +1,99 @@
+// The stand-in engine's render step (not a Unity API): at the end of each frame, after LateUpdate, it does
+// what the player's rendering does that scripts can see, and draws nothing. It completes GPU readbacks
+// asked for in earlier frames, runs work deferred to the end of the frame, and renders every enabled camera
+// in depth order: under URP (the project's pipeline) by raising RenderPipelineManager's context and camera
+// callbacks; under the built-in pipeline by raising Camera.onPreRender/onPostRender.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.StandIn
+{
+    internal static class RenderLoop
+    {
+        static bool hooked;
+        static readonly List<Action> atFrameEnd = new List<Action>();
+
+        /// <summary>Starts rendering with the frame loop; called by whatever needs the render step.</summary>
+        internal static void Hook()
+        {
+            if (hooked) return;
+            hooked = true;
+            Engine.FrameEnded += Frame;
+        }
+
+        internal static void AtFrameEnd(Action action)
+        {
+            Hook();
+            atFrameEnd.Add(action);
+        }
+
+        static void Frame()
+        {
+            AsyncGPUReadback.CompleteDue();
+            var due = atFrameEnd.ToArray();
+            atFrameEnd.Clear();
+            foreach (var action in due) Run(action);
+
+            var cameras = Camera.Enabled();
+            cameras.Sort((a, b) => a.depth.CompareTo(b.depth));
+            if (GraphicsSettings.currentRenderPipeline != null)
+            {
+                RenderPipelineManager.BeginContext(cameras);
+                foreach (var cam in cameras) if (cam) RenderUrp(cam);
+                RenderPipelineManager.EndContext(cameras);
+            }
+            else
+            {
+                foreach (var cam in cameras) if (cam) RenderBuiltIn(cam);
+            }
+        }
+
+        /// <summary>Camera.Render: one camera, now.</summary>
+        internal static void RenderCamera(Camera cam)
+        {
+            if (GraphicsSettings.currentRenderPipeline != null)
+            {
+                var single = new List<Camera> { cam };
+                RenderPipelineManager.BeginContext(single);
+                RenderUrp(cam);
+                RenderPipelineManager.EndContext(single);
+            }
+            else RenderBuiltIn(cam);
+        }
+
+        static void RenderUrp(Camera cam)
+        {
+            RenderPipelineManager.BeginCamera(cam);
+            RenderPipelineManager.EndCamera(cam);
+        }
+
+        static void RenderBuiltIn(Camera cam)
+        {
+            Raise(Camera.onPreRender, h => h(cam));
+            Raise(Camera.onPostRender, h => h(cam));
+        }
+
+        /// <summary>Calls each handler of <paramref name="handlers"/>; one that throws is logged and the rest still run.</summary>
+        internal static void Raise<T>(T handlers, Action<T> call) where T : Delegate
+        {
+            if (handlers == null) return;
+            foreach (var d in handlers.GetInvocationList()) Run(() => call((T)d));
+        }
+
+        static void Run(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        /// <summary>A fresh process's state, for Engine.Reset: no readbacks in flight, no deferred work, the cursor free.</summary>
+        internal static void Reset()
+        {
+            atFrameEnd.Clear();
+            AsyncGPUReadback.Reset();
+            Cursor.Reset();
+            RenderTexture.active = null;
+        }
+    }
+}

@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Eltedor.Multiplayer;
+using Eltedor.Multiplayer.Core;
+using Eltedor.Player;
+using Eltedor.Tour;
+using Eltedor.UI.Core;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Eltedor.Tests
+{
+    public class PaFeedTests
+    {
+        [Fact]
+        public void TheFeedHandsOutEachAnnouncementOnceForItsSceneAndEachWithdrawalOnce()
+        {
+            using var online = new OnlineGame();
+            var server = online.Server.SyraNo.Pa;
+            int all = server.Post("The gym closes in ten minutes.");
+            int gym = server.Post("Sparring starts in the ring.", "gym");
+            int lobby = server.Post("Welcome to the lobby.", "lobby");
+            var api = new SyraNoApiClient(online.Server.BaseUrl);
+            var feed = new PaFeed();
+            (PaFeedResponse reply, string tag) Poll(string scene) =>
+                online.Wait(api.GetPaAsync(feed.Query(scene), feed.ETag, CancellationToken.None));
+
+            var (reply, tag) = Poll("lobby");
+            feed.ETag = tag;
+            Assert.Equal(new[] { all, lobby }, feed.Accept(reply, "lobby").Select(i => i.id));
+            Assert.Null(Poll("lobby").reply);   // 304 for the same tag
+            Assert.Empty(feed.Accept(reply, "lobby"));
+
+            server.Cancel(all);
+            (reply, tag) = Poll("gym");
+            Assert.NotNull(reply);
+            Assert.Equal(new[] { gym }, feed.Accept(reply, "gym").Select(i => i.id));
+            Assert.Equal(new[] { all }, feed.NewCancellations(reply));
+            Assert.Empty(feed.NewCancellations(reply));
+
+            Assert.True(online.Wait(api.GetPaAudioAsync(gym, CancellationToken.None)).length > 0f);
+            var withdrawn = Assert.Throws<SyraNoApiException>(() => online.Wait(api.GetPaAudioAsync(all, CancellationToken.None)));
+            Assert.Equal(404, withdrawn.Status);
+        }
+
+        [Fact]
+        public void PollingKeepsTheServersPaceAndBacksOffAfterFailuresUpToAMinute()
+        {
+            var feed = new PaFeed();
+            feed.Accept(new PaFeedResponse { pollSeconds = 5 }, "lobby");
+            Assert.Equal(5f, feed.NextDelay);
+            feed.Failed();
+            Assert.Equal(10f, feed.NextDelay);
+            feed.Failed();
+            Assert.Equal(20f, feed.NextDelay);
+            for (int i = 0; i < 5; i++) feed.Failed();
+            Assert.Equal(60f, feed.NextDelay);
+            feed.NotModified();
+            Assert.Equal(5f, feed.NextDelay);
+        }
+    }
+
+    public class TourTests
+    {
+        [Fact]
+        public void TheTourRunsItsScriptedStepsInOrderEachCompletingOnlyWhileCurrent()
+        {
+            var script = Resources.Load<TourScript>(TourScript.ResourcePath);
+            var state = new TutorialState();
+            Assert.True(TourProgress.ShouldAutoStart(state));
+            TourProgress.Start(state);
+            Assert.False(TourProgress.ShouldAutoStart(state));
+            Assert.False(TourProgress.Complete(state, "punch"));
+
+            foreach (string control in TourProgress.Controls)
+            {
+                Assert.False(TourProgress.AllControlsTicked(state));
+                Assert.True(TourProgress.TickControl(state, control));
+            }
+            Assert.False(TourProgress.TickControl(state, "move"));
+            Assert.True(TourProgress.AllControlsTicked(state));
+
+            var steps = new List<string>();
+            while (TourProgress.IsActive(state))
+            {
+                string step = TourProgress.CurrentStepId(state);
+                steps.Add(step);
+                Assert.Equal(steps.Count, TourProgress.TaskNumber(state));
+                Assert.NotNull(SceneRouteGraph.NextScene("LobbyScene", script.Find(step).sceneName));
+                Assert.True(TourProgress.Complete(state, step));
+            }
+            Assert.Equal(new[] { "controls", "punch", "store", "vote", "seat" }, steps);
+            Assert.Equal("done", TourProgress.CurrentStepId(state));
+            Assert.NotNull(script.Find("done"));
+            Assert.True(script.chime.length > 0f);
+            Assert.False(TourProgress.TickControl(state, "look"));
+        }
+
+        [Fact]
+        public void SkippingEndsTheTourForGoodUntilItIsStartedAgainFromTheTop()
+        {
+            var state = new TutorialState();
+            TourProgress.Start(state);
+            TourProgress.TickControl(state, "move");
+            TourProgress.Skip(state);
+            Assert.False(TourProgress.IsActive(state));
+            Assert.False(TourProgress.ShouldAutoStart(state));
+            Assert.False(TourProgress.Complete(state, "controls"));
+
+            TourProgress.Start(state);
+            Assert.True(TourProgress.IsActive(state));
+            Assert.Equal("controls", TourProgress.CurrentStepId(state));
+            Assert.False(TourProgress.IsTicked(state, "move"));
+        }
+
+        [Fact]
+        public void RoutesBetweenLocationsGoThroughTheLobby()
+        {
+            Assert.Equal("LobbyScene", SceneRouteGraph.NextScene("SampleScene", "TheaterScene"));
+            Assert.Equal("TheaterScene", SceneRouteGraph.NextScene("LobbyScene", "TheaterScene"));
+            Assert.Equal("LobbyScene", SceneRouteGraph.NextScene("PollingScene", "LobbyScene"));
+            Assert.Equal("StorefrontScene", SceneRouteGraph.NextScene("StorefrontScene", "StorefrontScene"));
+            Assert.Null(SceneRouteGraph.NextScene("MainMenuScene", "PollingScene"));
+            Assert.Null(SceneRouteGraph.NextScene("LobbyScene", ""));
+        }
+
+        [Fact]
+        public void TheMapPutsThePlansCornersOnTheImagesCornersNorthUp()
+        {
+            var map = new MapProjection(new Vector2(-20f, -10f), new Vector2(20f, 30f));
+            Assert.Equal(new Vector2(0f, 0f), map.ToUv(new Vector2(-20f, -10f)));
+            Assert.Equal(new Vector2(1f, 1f), map.ToUv(new Vector2(20f, 30f)));
+            Assert.Equal(new Vector2(0.75f, 0.25f), map.ToUv(new Vector2(10f, 0f)));
+        }
+    }
+
+    public class LegacyDataMigrationTests
+    {
+        static readonly IntPtr CurrentUser = new IntPtr(unchecked((int)0x80000001));
+
+        [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+        [DllImport("libc")] static extern int unsetenv(string name);
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern int RegCreateKeyEx(IntPtr key, string subKey, int reserved, string cls, int options, int access,
+            IntPtr security, out IntPtr result, out int disposition);
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern int RegOpenKeyEx(IntPtr key, string subKey, int options, int access, out IntPtr result);
+        [DllImport("advapi32.dll")] static extern int RegCloseKey(IntPtr key);
+
+        static void Launch(string dataPath)
+        {
+            Engine.Reset();
+            Engine.Configure(persistentDataPath: dataPath);
+            Scenes.Register();
+            Engine.Boot(typeof(TourProgress).Assembly, Scenes.First);
+        }
+
+        [Fact]
+        public void TheFirstLaunchCarriesTheOldFolderAndPrefsKeyOverOnceNeverOverwriting()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "eltedor-tests", Guid.NewGuid().ToString("N"));
+            string oldDir = Path.Combine(root, "ElteDor", "Eltedor");
+            string newDir = Path.Combine(root, Application.companyName, Application.productName);
+            string oldKey = Path.Combine(root, "registry-standin", "HKEY_CURRENT_USER", "Software", "ElteDor", "Eltedor");
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            setenv("XDG_CONFIG_HOME", root, 1);   // the per-user registry stand-in keeps its keys under here
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(oldDir, "replays"));
+                Directory.CreateDirectory(newDir);
+                File.WriteAllText(Path.Combine(oldDir, "records.json"), "old records");
+                File.WriteAllText(Path.Combine(oldDir, "replays", "r1.bin"), "replay");
+                File.WriteAllText(Path.Combine(oldDir, "Player.log"), "locked log");
+                File.WriteAllText(Path.Combine(oldDir, "settings.json"), "old settings");
+                File.WriteAllText(Path.Combine(newDir, "settings.json"), "new settings");
+                Assert.Equal(0, RegCreateKeyEx(CurrentUser, @"Software\ElteDor\Eltedor\Boxer", 0, null, 0, 0xF003F, IntPtr.Zero, out IntPtr key, out _));
+                RegCloseKey(key);
+                byte[] volume = { 4, 0, 0, 0, 7, 0, 0, 0 };   // REG_DWORD 7
+                File.WriteAllBytes(Path.Combine(oldKey, "=volume_h3165455238"), volume);
+
+                Launch(newDir);
+                Assert.Equal("old records", File.ReadAllText(Path.Combine(newDir, "records.json")));
+                Assert.False(File.Exists(Path.Combine(oldDir, "records.json")));
+                Assert.True(File.Exists(Path.Combine(newDir, "replays", "r1.bin")));
+                Assert.False(File.Exists(Path.Combine(newDir, "Player.log")));
+                Assert.Equal("new settings", File.ReadAllText(Path.Combine(newDir, "settings.json")));
+                string newPrefs = @"Software\" + Application.companyName + @"\" + Application.productName;
+                Assert.Equal(0, RegOpenKeyEx(CurrentUser, newPrefs + @"\Boxer", 0, 0x20019, out key));
+                RegCloseKey(key);
+                string newKey = Path.Combine(root, "registry-standin", "HKEY_CURRENT_USER", "Software", Application.companyName, Application.productName);
+                Assert.Equal(volume, File.ReadAllBytes(Path.Combine(newKey, "=volume_h3165455238")));
+
+                File.WriteAllText(Path.Combine(oldDir, "late.json"), "after the move");
+                Launch(newDir);
+                Assert.False(File.Exists(Path.Combine(newDir, "late.json")));
+            }
+            finally
+            {
+                Engine.Reset();
+                if (config == null) unsetenv("XDG_CONFIG_HOME");
+                else setenv("XDG_CONFIG_HOME", config, 1);
+                try { Directory.Delete(root, true); } catch (IOException) { }
+            }
+        }
+    }
+}
