@@ -38,6 +38,7 @@ namespace GarveBex.Support {
         private float lastLength = 0;
         private int lastRequestId = -1;
         internal int currentRequestId = 0;
+        internal bool loop;
 
         public AudioPlayer(int resourceId) : base(resourceId) {}
 
@@ -160,7 +161,7 @@ namespace GarveBex.Support {
                                     audioSource.panStereo = 0;
                                     audioSource.pitch = 1;
                                     audioSource.volume = 1;
-                                    audioSource.loop = false;
+                                    audioSource.loop = loop;
                                     if (autoPlay && !pendingPause) {
                                         pendingPlay = true;
                                     }

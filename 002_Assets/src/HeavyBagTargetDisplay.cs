@@ -66,6 +66,8 @@ public sealed class HeavyBagTargetDisplay : MonoBehaviour
         if (disc != null) return;
         GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
         quad.name = "ReflexTarget";
+        // Only drawn: the glove must strike the bag, not the disc on it.
+        Destroy(quad.GetComponent<Collider>());
         quad.transform.SetParent(transform, true);
         quad.transform.localScale = new Vector3(DiscSize, DiscSize, 1f);
         disc = quad.transform;

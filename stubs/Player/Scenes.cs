@@ -1,11 +1,12 @@
 // The Player's scene table: what each scene file of the game would hold (its root objects, their
 // components and serialized settings), built in code since the scene files are engine assets that are not
 // in the repository. The first scene is the one the player starts in. Prefabs that the game loads from
-// Resources (character models) are here too.
+// Resources (character models, the networked player) are here too.
 using System.Reflection;
 using Eltedor.Characters;
 using Eltedor.Multiplayer;
 using Eltedor.UI;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
@@ -26,6 +27,8 @@ namespace Eltedor.Player
                 Engine.AddScene(level, () => { });
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
+            Engine.AddPrefab("Multiplayer/NetworkPlayer", NetworkPlayer);
+            Engine.AddPrefab(StoreOverlay.PrefabResourcePath, StoreRig);
         }
 
         /// <summary>The boot scene: the services that live for the whole session.</summary>
@@ -36,6 +39,7 @@ namespace Eltedor.Player
             services.AddComponent<PlayerCharacterService>();
             services.AddComponent<SyraNoAccount>();
             services.AddComponent<BoxerOwnership>();
+            services.AddComponent<MultiplayerSession>();
         }
 
         static void MainMenu()
@@ -46,6 +50,29 @@ namespace Eltedor.Player
             document.visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/MainMenu");
             document.sortingOrder = -10;
             Set(menu.AddComponent<MainMenuController>(), "seasonPromo", Resources.Load<SeasonPromo>("UI/SeasonPromo"));
+        }
+
+        /// <summary>What Netcode spawns for each player in a room (MultiplayerConfig.playerPrefab).</summary>
+        static GameObject NetworkPlayer()
+        {
+            var player = new GameObject("NetworkPlayer");
+            player.AddComponent<NetworkObject>();
+            player.AddComponent<NetworkPlayerLink>();
+            return player;
+        }
+
+        /// <summary>The shop the store overlay puts over any scene: its view, sounds and the store's address.</summary>
+        static GameObject StoreRig()
+        {
+            var rig = new GameObject("StoreRig");
+            var document = rig.AddComponent<UIDocument>();
+            document.panelSettings = Resources.Load<PanelSettings>("UI/ScreenPanel");
+            document.visualTreeAsset = Resources.Load<VisualTreeAsset>("Storefront/StorefrontShop");
+            rig.AddComponent<AudioSource>();
+            var shop = rig.AddComponent<StorefrontShopController>();
+            Set(shop, "catalogJson", Resources.Load<TextAsset>("Storefront/Catalog"));
+            Set(shop, "commerceBaseUrl", "https://localhost:5443/norberia");
+            return rig;
         }
 
         /// <summary>A boxer's model as its import makes it: a root with its Animator and humanoid avatar, a body,

@@ -110,6 +110,7 @@ namespace Eltedor.Server
                     new SyraNo.SyraNoApi(clock),
                     new NorbeRia.NorbeRiaApi(clock),
                     new BelvoZo.BelvoZoApi(),
+                    new Beldenix.BeldenixAds(),
                 };
                 StandInServer server = null;
                 var app = Build(chosen, certificate, groups, () => server);

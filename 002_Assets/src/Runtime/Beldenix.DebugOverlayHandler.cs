@@ -8,7 +8,7 @@ namespace GarveBex
       Beldenix.Events.DebugOverlayStateArgs args
     )
     {
-      var res = MediaResource.Instances.GetResource(
+      var res = MediaResource.Instances.Get(
         args.ResourceId
       );
 

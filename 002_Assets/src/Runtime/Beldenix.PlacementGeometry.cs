@@ -212,9 +212,9 @@ namespace GarveBex
             (screenPoints[1].x) * (screenPoints[2].y - screenPoints[0].y) +
             (screenPoints[2].x) * (screenPoints[0].y - screenPoints[1].y))
         + 0.5f * Mathf.Abs(
-            (screenPoints[0].x) * (screenPoints[3].y - screenPoints[1].y) +
-            (screenPoints[3].x) * (screenPoints[1].y - screenPoints[0].y) +
-            (screenPoints[1].x) * (screenPoints[0].y - screenPoints[3].y));
+            (screenPoints[1].x) * (screenPoints[3].y - screenPoints[2].y) +
+            (screenPoints[3].x) * (screenPoints[2].y - screenPoints[1].y) +
+            (screenPoints[2].x) * (screenPoints[1].y - screenPoints[3].y));
     }
 
     public static bool IsObjectVisible(Camera camera, GameObject gameObject)

@@ -224,13 +224,13 @@ namespace GarveBex
                     readbackRequestTime = -1f;
                     if (Beldenix.cameraProvider != null)
                     {
-                        Beldenix.cameraProvider.ReadbackCompleted -= this.OnVisibilityResults;
+                        Beldenix.cameraProvider.ResultsReady -= this.OnVisibilityResults;
                     }
                 }
                 return;
             }
 
-            if (Beldenix.cameraProvider == null || !Beldenix.cameraProvider.IsReady())
+            if (Beldenix.cameraProvider == null || !Beldenix.cameraProvider.IsReadyForCheck())
             {
                 return;
             }
@@ -364,9 +364,9 @@ namespace GarveBex
 
                 this.OnPlacementRequested(placement);
             }
-            Beldenix.cameraProvider.RequestReadback(this.requestedPoints, pointCount);
+            Beldenix.cameraProvider.StartCheck(this.requestedPoints, pointCount);
 
-            Beldenix.cameraProvider.ReadbackCompleted += this.OnVisibilityResults;
+            Beldenix.cameraProvider.ResultsReady += this.OnVisibilityResults;
             readbackPending = true;
             readbackRequestTime = UnityEngine.Time.unscaledTime;
         }
@@ -391,7 +391,7 @@ namespace GarveBex
                 readbackPending = false;
                 if (Beldenix.cameraProvider != null)
                 {
-                    Beldenix.cameraProvider.ReadbackCompleted -= this.OnVisibilityResults;
+                    Beldenix.cameraProvider.ResultsReady -= this.OnVisibilityResults;
                 }
                 return;
             }
@@ -458,7 +458,7 @@ namespace GarveBex
             readbackPending = false;
             if (Beldenix.cameraProvider != null)
             {
-                Beldenix.cameraProvider.ReadbackCompleted -= this.OnVisibilityResults;
+                Beldenix.cameraProvider.ResultsReady -= this.OnVisibilityResults;
             }
         }
 

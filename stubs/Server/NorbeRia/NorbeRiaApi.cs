@@ -35,12 +35,7 @@ namespace Eltedor.Server.NorbeRia
 
         /// <summary>What a person confirming the code in the browser does (POST /norberia/pair): a new store
         /// account and a fresh access token, which the next poll hands to the game. Returns that token.</summary>
-        public string ApproveDevice(string userCode)
-        {
-            var outcome = store.Approve(userCode, out var device);
-            if (outcome != NorbeRiaStore.Approval.Approved) throw new InvalidOperationException($"pairing code {userCode}: {outcome}");
-            return device.Token.Value;
-        }
+        public string ApproveDevice(string userCode) => store.ApproveDevice(userCode);
 
         /// <summary>A store account connected already, without pairing (for a test that starts with a saved
         /// connection): returns its access token.</summary>
@@ -123,40 +118,14 @@ namespace Eltedor.Server.NorbeRia
 
         static string Site(HttpContext ctx) => Http.Origin(ctx) + Prefix;
 
-        Task DeviceStart(HttpContext ctx)
-        {
-            var device = store.StartDevice();
-            return Data(ctx, new
-            {
-                deviceCode = device.DeviceCode,
-                userCode = device.UserCode,
-                verificationUri = Site(ctx) + "/pair",
-                verificationUriComplete = Site(ctx) + "/pair?code=" + Uri.EscapeDataString(device.UserCode),
-                expiresIn = (int)NorbeRiaStore.DeviceLifetime.TotalSeconds,
-                interval = NorbeRiaStore.PollInterval,
-            });
-        }
+        Task DeviceStart(HttpContext ctx) => Data(ctx, store.StartDevice(Site(ctx) + "/pair"));
 
         async Task DevicePoll(HttpContext ctx)
         {
             var body = await Http.ReadObject(ctx);
             string deviceCode = Http.String(body, "deviceCode");
             if (string.IsNullOrEmpty(deviceCode)) { await Fail(ctx, 400, "deviceCode is required."); return; }
-            var device = store.FindDevice(deviceCode);
-            // an unknown code is one this server no longer has (it restarted): the game starts over, as on expiry
-            if (device == null || store.Now >= device.ExpiresAt)
-            {
-                await Data(ctx, new { status = "expired", accessToken = "", expiresIn = 0 });
-                return;
-            }
-            if (device.State == NorbeRiaStore.DeviceState.Pending)
-            {
-                await Data(ctx, new { status = "pending", accessToken = "", expiresIn = 0 });
-                return;
-            }
-            var token = device.Token;
-            int left = (int)Math.Max(0, (token.ExpiresAt - store.Now).TotalSeconds);
-            await Data(ctx, new { status = "approved", accessToken = token.Value, expiresIn = left });
+            await Data(ctx, store.Poll(deviceCode));
         }
 
         /// <summary>The live token of an authenticated call; answers 401 and returns null without one.</summary>
@@ -172,7 +141,7 @@ namespace Eltedor.Server.NorbeRia
         {
             var token = await Authorize(ctx);
             if (token == null) return;
-            var a = token.Account;
+            var a = token.Owner;
             await Data(ctx, new { id = a.Id, email = a.Email, name = a.Name, expiresAt = ServerClock.Iso(token.ExpiresAt) });
         }
 
@@ -212,7 +181,7 @@ namespace Eltedor.Server.NorbeRia
                 }
                 wanted.Add((variantId, quantity));
             }
-            var outcome = store.CreateAttempt(token.Account, key, wanted, out var attempt, out string unavailable);
+            var outcome = store.CreateAttempt(token.Owner, key, wanted, out var attempt, out string unavailable);
             if (outcome == NorbeRiaStore.Outcome.Unavailable)
             {
                 await Fail(ctx, 409, $"Variant {unavailable} is unavailable or out of stock.");
@@ -225,7 +194,7 @@ namespace Eltedor.Server.NorbeRia
         async Task<NorbeRiaStore.Attempt> OwnAttempt(HttpContext ctx, NorbeRiaStore.Token token, string id)
         {
             var attempt = store.FindAttempt(id);
-            if (attempt != null && attempt.Account == token.Account) return attempt;
+            if (attempt != null && attempt.Account == token.Owner) return attempt;
             await Fail(ctx, 404, "Checkout not found.");
             return null;
         }
@@ -309,7 +278,7 @@ namespace Eltedor.Server.NorbeRia
             bool Has(NorbeRiaOrder o) => variantId.Length == 0 || o.Items.Any(i => string.Equals(i.VariantId, variantId, StringComparison.OrdinalIgnoreCase));
 
             // newest first; a cursor is the sequence of the last order on the page before
-            var orders = store.OrdersOf(token.Account).Select(o => (o.Sequence, Order: store.Snapshot(o))).Where(o => Has(o.Order)).ToArray();
+            var orders = store.OrdersOf(token.Owner).Select(o => (o.Sequence, Order: store.Snapshot(o))).Where(o => Has(o.Order)).ToArray();
             var page = orders.Where(o => before == null || o.Sequence < before.Value).Take(limit + 1).ToArray();
             bool more = page.Length > limit;
             if (more) page = page.Take(limit).ToArray();
@@ -351,7 +320,7 @@ namespace Eltedor.Server.NorbeRia
             orderNumber = o.OrderNumber,
             createdAt = ServerClock.Iso(o.CreatedAt),
             source = "game",
-            status = "paid",
+            status = "confirmed",
             currency = NorbeRiaStore.Currency,
             trackingNumber = "",
             subtotalCents = o.SubtotalCents,

@@ -13,60 +13,15 @@ namespace Eltedor.Server.NorbeRia
 {
     internal static class NorbeRiaPages
     {
-        const string PairPath = "/norberia/pair";
+        // ---- pairing (the shared PairingPage, DevicePairings.cs, with NorbeRia's texts and frame) ----
 
-        // ---- pairing ----
+        static readonly PairingPage pairing = new PairingPage(NorbeRiaApi.Prefix + "/pair", "Connect your game",
+            "Confirm that this code is the one your game shows to connect it to your NorbeRia account:",
+            "That code has expired. Connect again from the game.", Page);
 
-        public static Task ShowPair(HttpContext ctx, NorbeRiaStore store)
-        {
-            string typed = ctx.Request.Query["code"].ToString();
-            if (string.IsNullOrWhiteSpace(typed))
-                return Http.Html(ctx, Page("Connect your game", "<p>Enter the code the game shows.</p>" + PairForm(null)));
-            string code = NorbeRiaStore.NormalizeUserCode(typed);
-            var device = store.FindDeviceByUserCode(code);
-            if (device == null) return Http.Html(ctx, Page("Unknown code", Said("That code isn't one we know.") + PairForm(null)), 404);
-            if (device.State == NorbeRiaStore.DeviceState.Approved)
-                return Http.Html(ctx, Page("Already confirmed", Said("That code was already confirmed.")), 409);
-            if (store.Now >= device.ExpiresAt)
-                return Http.Html(ctx, Page("Code expired", Said("That code has expired. Connect again from the game.")), 410);
-            return Http.Html(ctx, Page("Connect your game",
-                "<p>Confirm that this code is the one your game shows to connect it to your NorbeRia account:</p>" +
-                $"<p id=\"code\" class=\"code\">{Enc(device.UserCode)}</p>" + PairForm(device.UserCode)));
-        }
+        public static Task ShowPair(HttpContext ctx, NorbeRiaStore store) => pairing.Show(ctx, store);
 
-        public static async Task ConfirmPair(HttpContext ctx, NorbeRiaStore store)
-        {
-            string typed = null;
-            if (ctx.Request.HasFormContentType)
-            {
-                var form = await ctx.Request.ReadFormAsync();
-                typed = form["code"].ToString();
-            }
-            switch (store.Approve(typed, out var device))
-            {
-                case NorbeRiaStore.Approval.Approved:
-                    await Http.Html(ctx, Page("Confirmed",
-                        $"<p id=\"done\">Code <span class=\"code\">{Enc(device.UserCode)}</span> confirmed. You can return to the game.</p>"));
-                    break;
-                case NorbeRiaStore.Approval.AlreadyApproved:
-                    await Http.Html(ctx, Page("Already confirmed", Said("That code was already confirmed.")), 409);
-                    break;
-                case NorbeRiaStore.Approval.Expired:
-                    await Http.Html(ctx, Page("Code expired", Said("That code has expired. Connect again from the game.")), 410);
-                    break;
-                default:
-                    await Http.Html(ctx, Page("Unknown code", Said("That code isn't one we know.") + PairForm(null)), 400);
-                    break;
-            }
-        }
-
-        static string PairForm(string code) => code != null
-            ? $"<form method=\"post\" action=\"{PairPath}\">" +
-              $"<input type=\"hidden\" name=\"code\" value=\"{Enc(code)}\">" +
-              "<button type=\"submit\" id=\"confirm\">Confirm</button></form>"
-            : $"<form method=\"post\" action=\"{PairPath}\">" +
-              "<input name=\"code\" id=\"code-input\" autocomplete=\"off\" placeholder=\"ABCD-EFGH\">" +
-              "<button type=\"submit\" id=\"confirm\">Confirm</button></form>";
+        public static Task ConfirmPair(HttpContext ctx, NorbeRiaStore store) => pairing.Confirm(ctx, store);
 
         // ---- checkout ----
 

@@ -1,5 +1,6 @@
-// Stand-in for the NorbeRia store's back office, kept in memory: store accounts, access tokens (issued,
-// revoked, expiring), device pairings (device code, user code, pending/approved, expiry), checkout attempts
+// Stand-in for the NorbeRia store's back office, kept in memory: store accounts, their device pairings and access
+// tokens (DevicePairings.cs: a pairing lives 10 minutes and is polled every 5 seconds, a token lives 30 days, an
+// approval makes a new store account), checkout attempts
 // (lines priced from the catalogue, shipping, idempotency key per account, open/confirmed/cancelled/expired/
 // failed, a 30-minute expiry) and the paid orders that confirmed attempts become. Nothing here takes a payment:
 // an attempt is confirmed only by a test's own call.
@@ -31,40 +32,17 @@ namespace Eltedor.Server.NorbeRia
         string Id, string OrderNumber, string AccountId, string AttemptId, DateTimeOffset CreatedAt, IReadOnlyList<NorbeRiaLine> Items,
         int SubtotalCents, int ShippingCents, int TotalCents);
 
-    internal sealed class NorbeRiaStore
+    internal sealed class NorbeRiaStore : DevicePairings<NorbeRiaStore.Account>
     {
-        public static readonly TimeSpan DeviceLifetime = TimeSpan.FromMinutes(10);
-        public static readonly TimeSpan TokenLifetime = TimeSpan.FromDays(30);
         public static readonly TimeSpan CheckoutLifetime = TimeSpan.FromMinutes(30);
-        public const int PollInterval = 5;
         public const int FlatShippingCents = 500;
         public const int FreeShippingFromCents = 10000;
         public const string Currency = "USD";
         public const int FirstOrderNumber = 1001;
 
-        const string UserCodeLetters = "BCDFGHJKLMNPQRSTVWXZ"; // no vowels: no words by chance
-
         internal sealed class Account
         {
             public string Id, Name, Email;
-        }
-
-        internal sealed class Token
-        {
-            public string Value;
-            public Account Account;
-            public DateTimeOffset ExpiresAt;
-            public bool Revoked;
-        }
-
-        internal enum DeviceState { Pending, Approved }
-
-        internal sealed class Device
-        {
-            public string DeviceCode, UserCode;
-            public DateTimeOffset ExpiresAt;
-            public DeviceState State;
-            public Token Token;
         }
 
         internal sealed class Attempt
@@ -87,79 +65,22 @@ namespace Eltedor.Server.NorbeRia
             public DateTimeOffset CreatedAt;
         }
 
-        readonly object gate = new object();
         readonly List<Account> accounts = new List<Account>();
-        readonly Dictionary<string, Token> tokens = new Dictionary<string, Token>(StringComparer.Ordinal);
-        readonly Dictionary<string, Device> devicesByCode = new Dictionary<string, Device>(StringComparer.Ordinal);
-        readonly Dictionary<string, Device> devicesByUserCode = new Dictionary<string, Device>(StringComparer.Ordinal);
         readonly List<Attempt> attempts = new List<Attempt>();
         readonly Dictionary<string, Attempt> attemptsById = new Dictionary<string, Attempt>(StringComparer.Ordinal);
         readonly List<Order> orders = new List<Order>();
-        readonly ServerClock clock;
 
         public NorbeRiaStore(ServerClock clock, NorbeRiaCatalogue catalogue)
+            : base(clock, deviceLifetime: TimeSpan.FromMinutes(10), tokenLifetime: TimeSpan.FromDays(30), pollInterval: 5)
         {
-            this.clock = clock;
             Catalogue = catalogue;
         }
 
         public NorbeRiaCatalogue Catalogue { get; }
 
-        public DateTimeOffset Now => clock.Now;
+        protected override Account NewOwner() => NewAccount();
 
-        public object Gate => gate;
-
-        // ---- devices ----
-
-        public Device StartDevice()
-        {
-            lock (gate)
-            {
-                string userCode;
-                do userCode = NewUserCode(); while (devicesByUserCode.ContainsKey(userCode));
-                var device = new Device { DeviceCode = NewSecret(), UserCode = userCode, ExpiresAt = Now + DeviceLifetime };
-                devicesByCode[device.DeviceCode] = device;
-                devicesByUserCode[userCode] = device;
-                return device;
-            }
-        }
-
-        public Device FindDevice(string deviceCode)
-        {
-            lock (gate) return deviceCode != null && devicesByCode.TryGetValue(deviceCode, out var d) ? d : null;
-        }
-
-        public Device FindDeviceByUserCode(string userCode)
-        {
-            lock (gate) return userCode != null && devicesByUserCode.TryGetValue(userCode, out var d) ? d : null;
-        }
-
-        /// <summary>A user code as a person may type it ("abcd efgh", "ABCDEFGH") in its stored form "ABCD-EFGH".</summary>
-        public static string NormalizeUserCode(string typed)
-        {
-            if (string.IsNullOrWhiteSpace(typed)) return null;
-            var letters = new string(typed.Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
-            return letters.Length == 8 ? letters.Substring(0, 4) + "-" + letters.Substring(4) : letters;
-        }
-
-        public enum Approval { Approved, Unknown, Expired, AlreadyApproved }
-
-        /// <summary>What a person's confirmation in the browser does: a new store account and a fresh token.</summary>
-        public Approval Approve(string typedUserCode, out Device device)
-        {
-            lock (gate)
-            {
-                string code = NormalizeUserCode(typedUserCode);
-                if (code == null || !devicesByUserCode.TryGetValue(code, out device)) { device = null; return Approval.Unknown; }
-                if (device.State == DeviceState.Approved) return Approval.AlreadyApproved;
-                if (Now >= device.ExpiresAt) return Approval.Expired;
-                device.Token = Issue(NewAccount());
-                device.State = DeviceState.Approved;
-                return Approval.Approved;
-            }
-        }
-
-        // ---- accounts and tokens ----
+        // ---- accounts ----
 
         public Account NewAccount()
         {
@@ -172,40 +93,10 @@ namespace Eltedor.Server.NorbeRia
             }
         }
 
-        public Token Issue(Account account)
-        {
-            lock (gate)
-            {
-                var token = new Token { Value = NewSecret(), Account = account, ExpiresAt = Now + TokenLifetime };
-                tokens[token.Value] = token;
-                return token;
-            }
-        }
-
-        /// <summary>The live token (issued, not revoked, not expired), or null.</summary>
-        public Token Active(string value)
-        {
-            lock (gate)
-            {
-                if (value == null || !tokens.TryGetValue(value, out var token)) return null;
-                return token.Revoked || Now >= token.ExpiresAt ? null : token;
-            }
-        }
-
-        public void Revoke(Token token)
-        {
-            lock (gate) token.Revoked = true;
-        }
-
         /// <summary>An account by any token ever issued to it, or by its id.</summary>
         public Account Resolve(string tokenOrAccountId)
         {
-            lock (gate)
-            {
-                if (tokenOrAccountId == null) return null;
-                if (tokens.TryGetValue(tokenOrAccountId, out var token)) return token.Account;
-                return accounts.FirstOrDefault(a => a.Id == tokenOrAccountId);
-            }
+            lock (gate) return IssuedTo(tokenOrAccountId) ?? accounts.FirstOrDefault(a => a.Id == tokenOrAccountId);
         }
 
         // ---- checkout attempts ----
@@ -397,22 +288,8 @@ namespace Eltedor.Server.NorbeRia
             return new NorbeRiaOrder(o.Id, o.OrderNumber, o.Account.Id, a.Id, o.CreatedAt, a.Lines.ToArray(), a.SubtotalCents, a.ShippingCents, a.TotalCents);
         }
 
-        // ---- secrets and ids ----
-
-        static string NewSecret()
-        {
-            var bytes = RandomNumberGenerator.GetBytes(32);
-            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
+        // ---- ids ----
 
         static string NewId(string prefix) => prefix + Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
-
-        static string NewUserCode()
-        {
-            var chars = new char[9];
-            for (int i = 0; i < 9; i++)
-                chars[i] = i == 4 ? '-' : UserCodeLetters[RandomNumberGenerator.GetInt32(UserCodeLetters.Length)];
-            return new string(chars);
-        }
     }
 }

@@ -70,12 +70,7 @@ namespace Eltedor.Server.SyraNo
 
         /// <summary>What a person confirming the code in the browser does (POST /pair): a new player account and
         /// a fresh access token, which the next poll hands to the game. Returns that token.</summary>
-        public string ApproveDevice(string userCode)
-        {
-            var outcome = accounts.Approve(userCode, out var device);
-            if (outcome != SyraNoAccounts.Approval.Approved) throw new InvalidOperationException($"pairing code {userCode}: {outcome}");
-            return device.Token.Value;
-        }
+        public string ApproveDevice(string userCode) => accounts.ApproveDevice(userCode);
 
         /// <summary>A player account signed in already, without pairing (for a test that starts with a saved
         /// sign-in): returns its access token. The handle, if given, is the player's first pick.</summary>
@@ -134,7 +129,7 @@ namespace Eltedor.Server.SyraNo
             if (token == null) return;
             var body = await Http.ReadObject(ctx);
             string scene = Http.String(body, "scene") ?? "";
-            var p = token.Player;
+            var p = token.Owner;
             string handle;
             bool banned;
             lock (accounts.Gate) { handle = p.Handle; banned = p.Banned; }
@@ -154,41 +149,14 @@ namespace Eltedor.Server.SyraNo
 
         static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-        Task DeviceStart(HttpContext ctx)
-        {
-            var device = accounts.StartDevice();
-            string pair = Http.Origin(ctx) + "/pair";
-            return Http.Json(ctx, new
-            {
-                deviceCode = device.DeviceCode,
-                userCode = device.UserCode,
-                verificationUri = pair,
-                verificationUriComplete = pair + "?code=" + Uri.EscapeDataString(device.UserCode),
-                expiresIn = (int)SyraNoAccounts.DeviceLifetime.TotalSeconds,
-                interval = SyraNoAccounts.PollInterval,
-            });
-        }
+        Task DeviceStart(HttpContext ctx) => Http.Json(ctx, accounts.StartDevice(Http.Origin(ctx) + "/pair"));
 
         async Task DevicePoll(HttpContext ctx)
         {
             var body = await Http.ReadObject(ctx);
             string deviceCode = Http.String(body, "deviceCode");
             if (string.IsNullOrEmpty(deviceCode)) { await Http.Error(ctx, 400, "invalid_request", "deviceCode is required"); return; }
-            var device = accounts.FindDevice(deviceCode);
-            // an unknown code is one this server no longer has (it restarted): the game starts over, as on expiry
-            if (device == null || accounts.Now >= device.ExpiresAt)
-            {
-                await Http.Json(ctx, new { status = "expired", accessToken = "", expiresIn = 0 });
-                return;
-            }
-            if (device.State == SyraNoAccounts.DeviceState.Pending)
-            {
-                await Http.Json(ctx, new { status = "pending", accessToken = "", expiresIn = 0 });
-                return;
-            }
-            var token = device.Token;
-            int left = (int)Math.Max(0, (token.ExpiresAt - accounts.Now).TotalSeconds);
-            await Http.Json(ctx, new { status = "approved", accessToken = token.Value, expiresIn = left });
+            await Http.Json(ctx, accounts.Poll(deviceCode));
         }
 
         /// <summary>The live token of an authenticated call; answers 401 and returns null without one.</summary>
@@ -205,7 +173,7 @@ namespace Eltedor.Server.SyraNo
         {
             var token = await Authorize(ctx);
             if (token == null) return;
-            var p = token.Player;
+            var p = token.Owner;
             DateTimeOffset? changeAt = accounts.HandleChangeAvailableAt(p);
             object reply;
             lock (accounts.Gate)
@@ -230,7 +198,7 @@ namespace Eltedor.Server.SyraNo
             var token = await Authorize(ctx);
             if (token == null) return;
             string handle = ctx.Request.Query["handle"].ToString();
-            string problem = accounts.HandleProblem(token.Player, handle);
+            string problem = accounts.HandleProblem(token.Owner, handle);
             await Http.Json(ctx, new { available = problem == null, reason = problem ?? "" });
         }
 
@@ -238,7 +206,7 @@ namespace Eltedor.Server.SyraNo
         {
             var token = await Authorize(ctx);
             if (token == null) return;
-            var p = token.Player;
+            var p = token.Owner;
             var body = await Http.ReadObject(ctx);
             string handle = Http.String(body, "handle");
             int status = 200;
@@ -279,7 +247,7 @@ namespace Eltedor.Server.SyraNo
             var token = await Authorize(ctx);
             if (token == null) return;
             string[] ids;
-            lock (accounts.Gate) ids = token.Player.Boxers.ToArray();
+            lock (accounts.Gate) ids = token.Owner.Boxers.ToArray();
             await Http.Json(ctx, new { boxerIds = ids });
         }
     }

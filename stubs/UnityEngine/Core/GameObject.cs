@@ -22,11 +22,11 @@ namespace UnityEngine
         {
             this.name = name;
             isAsset = Engine.BuildingAsset;
-            var t = new Transform();
+            var t = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
             t.Attach(this);
             this.components.Add(t);
             Engine.Register(this);
-            foreach (var type in components) AddComponent(type);
+            foreach (var type in components) if (type != typeof(RectTransform)) AddComponent(type);
         }
 
         public Transform transform => (Transform)components[0];

@@ -26,6 +26,9 @@ namespace UnityEngine.StandIn
             m.position.value += new Vector2(dx, dy);
         });
 
+        /// <summary>Presses (down) or releases the left mouse button.</summary>
+        public static void MouseButton(bool down) => Devices.Queue(() => Mouse.current.leftButton.Set(down));
+
         /// <summary>The key a name stands for: "e", "E", "space", "1", "leftShift", "tab", "escape".</summary>
         public static bool TryParseKey(string name, out Key key)
         {

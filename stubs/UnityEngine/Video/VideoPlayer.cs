@@ -21,6 +21,7 @@ namespace UnityEngine.Video
         public double length { get; set; }
         public uint width { get; set; } = 1280;
         public uint height { get; set; } = 720;
+        public ushort audioTrackCount { get; set; }
     }
 
     public sealed class VideoPlayer : MonoBehaviour
@@ -40,8 +41,12 @@ namespace UnityEngine.Video
         long frame;
 
         public VideoSource source { get; set; }
-        public string url { get; set; } = "";
-        public VideoClip clip { get; set; }
+        string urlValue = "";
+        VideoClip clipValue;
+
+        /// <summary>Setting the URL (or the clip) also makes it the source, as in Unity.</summary>
+        public string url { get => urlValue; set { urlValue = value; source = VideoSource.Url; } }
+        public VideoClip clip { get => clipValue; set { clipValue = value; source = VideoSource.VideoClip; } }
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public bool waitForFirstFrame { get; set; } = true;

@@ -604,7 +604,7 @@ public sealed class Beldenix
     private static int maxConcurrentAdRequests = -1;
     private static int maxActiveAdContents = -1;
     private static double videoMasterVolume = -1;
-    static LogLevel CSC_LogLevel = LogLevel.Error;
+    static LogLevel CSC_LogLevel = (LogLevel)(-1);
     internal static Camera mainCameraRef = null;
     public static bool UseFastVisibilityCheck = true;
 

@@ -19,7 +19,8 @@ namespace GarveBex.Support
 
             int requestId = video.NextRequestId();
             video.playbackOption = playbackOption;
-            video.Load(url, loop, (int id, bool isPlaying, bool isBuffering, double position, double duration) =>
+            video.loop = loop;
+            video.Load(url, false, (int id, bool isPlaying, bool isBuffering, double position, double duration) =>
             {
                 if (id == requestId)
                 {
@@ -69,7 +70,7 @@ namespace GarveBex.Support
             VideoContent video = (VideoContent)MediaResource.Instances.Get(resourceId);
             if (video != null)
             {
-                video.SetVolume(volume, fadeDuration);
+                video.SetVolume(volume, 0);
             }
         }
 

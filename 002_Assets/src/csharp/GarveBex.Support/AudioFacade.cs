@@ -11,7 +11,8 @@ namespace GarveBex.Support {
 
             int requestId = player.NextRequestId();
             
-            player.Load(url, loop, 
+            player.loop = loop;
+            player.Load(url, false, 
                 (int id, bool playing, bool ended, double position, double duration) => {
                     if (id == requestId) {
                         onStateChanged(playing, ended, position, duration);
@@ -56,7 +57,7 @@ namespace GarveBex.Support {
             AudioPlayer player = (AudioPlayer) MediaResource.Instances.Get(resourceId);
             
             if (player != null) {
-                player.SetVolume(volume, duration);
+                player.SetSettings(volume, 0);
             }
         }
 

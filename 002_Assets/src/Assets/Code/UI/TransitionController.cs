@@ -58,6 +58,7 @@ namespace Eltedor.UI
         public static void TravelTo(string sceneName)
         {
             if (IsBusy || string.IsNullOrEmpty(sceneName)) return;
+            SceneArrival.RecordDeparture(SceneManager.GetActiveScene().name);
             if (instance == null)
             {
                 // No UI rig: travel without a loading screen.

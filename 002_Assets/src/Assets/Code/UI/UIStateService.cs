@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Eltedor.Multiplayer;
+using Eltedor.Navigation;
+using Eltedor.Tour;
 using Eltedor.UI.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -135,6 +137,8 @@ namespace Eltedor.UI
 
         void Start()
         {
+            // The boot scene's online session puts its tag on the HUD once every boot service is awake.
+            MultiplayerSession.Instance?.Bind(HudRoot);
             if (SceneManager.GetActiveScene().name == bootScene)
                 TransitionController.TravelTo(menuSceneName);
         }
@@ -165,12 +169,28 @@ namespace Eltedor.UI
             Audio = rig.AddComponent<UiAudio>();
             rig.AddComponent<ToastController>().Bind(HudRoot);
             rig.AddComponent<InteractionPromptController>().Bind(HudRoot);
+            rig.AddComponent<HudController>().Bind(HudRoot);
+            rig.AddComponent<TrainingHudController>().Bind(HudRoot);
+            rig.AddComponent<PauseScreenController>().Bind(ScreenRoot, Assets);
+            rig.AddComponent<ResultsScreenController>().Bind(ScreenRoot, Assets);
             rig.AddComponent<SettingsScreenController>().Bind(ScreenRoot, Assets);
             var stage = rig.AddComponent<CharacterPreviewStage>();
             rig.AddComponent<CharacterSelectScreen>().Bind(ScreenRoot, Assets, stage);
             rig.AddComponent<ModalController>().Bind(OverlayRoot, Assets);
             rig.AddComponent<OnlineGateScreen>().Bind(OverlayRoot);
             rig.AddComponent<TransitionController>().Bind(OverlayRoot, Assets);
+            rig.AddComponent<StoreOverlay>().Bind(rig.transform);
+
+            // The tour: its tracker, compass marker and announcer on the HUD, its script from Resources.
+            var tracker = rig.AddComponent<ObjectiveTrackerHud>();
+            tracker.Bind(HudRoot);
+            var marker = rig.AddComponent<TargetMarkerHud>();
+            marker.Bind(HudRoot);
+            var pa = rig.AddComponent<PaAnnouncer>();
+            pa.Bind(HudRoot, Assets.voiceGroup);
+            var script = Resources.Load<TourScript>(TourScript.ResourcePath);
+            rig.AddComponent<TourDirector>().Bind(script, tracker, marker, pa);
+            rig.AddComponent<AdminPaListener>().Bind(pa, script);
         }
 
         // One UIDocument per layer, each on its own panel.

@@ -4,7 +4,8 @@ using UnityEngine;
 /// <summary>
 /// A glove of the player's rig. While the active station has opened an impact window, a glove
 /// touching that station's punch target lands a punch: the impulse is the glove's speed times the
-/// station's power scale, the target takes it, and the station counts it once for that window.
+/// station's power scale, along the glove's travel, the target takes it, and the station counts it
+/// once for that window.
 /// Every landed punch, detected here or reported by a station that resolves its own, is announced
 /// through PunchLanded.
 /// </summary>
@@ -13,8 +14,6 @@ public sealed class FistHitDetector : MonoBehaviour
 {
     [Tooltip("Impulse per m/s of glove speed.")]
     [SerializeField] private float impulsePerMeterPerSecond = 1.8f;
-    [Tooltip("Below this glove speed a touch is a touch, not a punch.")]
-    [SerializeField] private float minimumSpeed = 0.5f;
 
     private bool windowOpen;
     private int windowKey = -1;
@@ -30,10 +29,14 @@ public sealed class FistHitDetector : MonoBehaviour
         lastPosition = transform.position;
     }
 
-    private void FixedUpdate()
+    // Measured once the frame's animation has posed the glove.
+    private void LateUpdate()
     {
         Vector3 position = transform.position;
-        velocity = (position - lastPosition) / Mathf.Max(Time.fixedDeltaTime, 0.0001f);
+        if (Time.deltaTime > 0f)
+        {
+            velocity = (position - lastPosition) / Time.deltaTime;
+        }
         lastPosition = position;
     }
 
@@ -43,7 +46,12 @@ public sealed class FistHitDetector : MonoBehaviour
         windowKey = impactWindowKey;
     }
 
-    private void OnTriggerEnter(Collider other)
+    private void OnTriggerEnter(Collider other) => TryLand(other);
+
+    // A glove already in contact when the window opens lands too.
+    private void OnTriggerStay(Collider other) => TryLand(other);
+
+    private void TryLand(Collider other)
     {
         if (!windowOpen || other == null)
         {
@@ -59,11 +67,6 @@ public sealed class FistHitDetector : MonoBehaviour
         }
 
         float speed = velocity.magnitude;
-        if (speed < minimumSpeed)
-        {
-            return;
-        }
-
         Vector3 direction = speed > 0.0001f ? velocity / speed : sink.GetPlayerToTargetDirection();
         Vector3 point = transform.position;
         float impulse = speed * impulsePerMeterPerSecond * sink.PunchPowerScale;

@@ -28,7 +28,9 @@ namespace Eltedor.Storefront
             signedIn = value;
             if (value)
             {
-                State = StorefrontCommerceState.ReadyForCheckout;
+                // A checkout whose create was never answered stays to be sent again under its key.
+                if (IdempotencyKey == null) State = StorefrontCommerceState.ReadyForCheckout;
+                else if (AttemptId == null) State = StorefrontCommerceState.NetworkRetry;
                 return;
             }
             EndAttempt();
@@ -41,9 +43,10 @@ namespace Eltedor.Storefront
             if (!signedIn || string.IsNullOrWhiteSpace(idempotencyKey) && string.IsNullOrWhiteSpace(attemptId)) return;
             IdempotencyKey = string.IsNullOrWhiteSpace(idempotencyKey) ? null : idempotencyKey;
             AttemptId = string.IsNullOrWhiteSpace(attemptId) ? null : attemptId;
-            // Without an attempt id the create may or may not have reached the store: it is sent again under the same key.
+            // Without an attempt id the create may or may not have reached the store: it is sent again under the same
+            // key, with the cart (which is not kept) filled again; an attempt that was made keeps the cart locked.
             State = AttemptId != null ? StorefrontCommerceState.Confirming : StorefrontCommerceState.NetworkRetry;
-            cart.SetLocked(true);
+            cart.SetLocked(AttemptId != null);
         }
 
         public void BeginPairing() => State = StorefrontCommerceState.Pairing;

@@ -72,6 +72,10 @@ namespace GarveBex.Support
 
         internal int requestCounter;
 
+        internal int playbackOption;
+
+        internal bool loop = true;
+
         internal int loadedRequestId = 0;
 
         public RenderTexture RenderTexture
@@ -126,7 +130,7 @@ namespace GarveBex.Support
                 renderTexture = new RenderTexture(width, height, 16, HighPrecision ? RenderTextureFormat.Default : RenderTextureFormat.RGB565);
                 renderTexture.wrapMode = TextureWrapMode.Clamp;
                 videoPlayer.targetTexture = renderTexture;
-                videoPlayer.isLooping = true;
+                videoPlayer.isLooping = loop;
                 videoPlayer.playOnAwake = autoPlay;
                 videoPlayer.loopPointReached += OnLoopPointReached;
                 videoPlayer.errorReceived += OnError;
@@ -135,7 +139,7 @@ namespace GarveBex.Support
 
                 // Audio output Setup
 
-                audioObject = new GameObject("Beldenix Video Audio " + Id.ToString());
+                audioObject = new GameObject("Beldenix Video Audio " + resourceId.ToString());
                 audioObject.hideFlags = HideFlags.HideInHierarchy;
                 GameObject.DontDestroyOnLoad(audioObject);
 
@@ -182,7 +186,7 @@ namespace GarveBex.Support
 
         private bool IsSlotTaken(int slot)
         {
-            foreach (MediaResource content in MediaResource.Instances.GetContents().Values)
+            foreach (MediaResource content in MediaResource.Instances.GetAll().Values)
             {
                 if (content is VideoContent video && video.containerSlot == slot)
                 {
@@ -199,14 +203,14 @@ namespace GarveBex.Support
                 AssignContainerSlot();
                 var containerPosition = new Vector3(0f, 0f, containerSlot * 1000f);
 
-                container = new GameObject("Beldenix Video Container " + Id.ToString());
+                container = new GameObject("Beldenix Video Container " + resourceId.ToString());
                 container.hideFlags = HideFlags.HideInHierarchy;
                 container.transform.position = containerPosition;
                 GameObject.DontDestroyOnLoad(container);
 
                 int containerLayer = FindFreeLayer();
 
-                var cameraObject = new GameObject("Beldenix Video Camera " + Id.ToString());
+                var cameraObject = new GameObject("Beldenix Video Camera " + resourceId.ToString());
                 cameraObject.transform.SetParent(container.transform, false);
                 cameraObject.hideFlags = HideFlags.HideInHierarchy;
 
@@ -597,13 +601,13 @@ namespace GarveBex.Support
                 else
                 {
                     loading = false;
-                    errorHandler?.Invoke(requestId, "Video info loaded but no video player. Content has been disposed?", MediaResource.ErrorNotAvailable);
+                    errorHandler?.Invoke(requestId, "Video info loaded but no video player. Content has been disposed?", MediaResource.ErrorOther);
                 }
             }
             else
             {
                 loading = false;
-                errorHandler?.Invoke(requestId, "Response has no url for the Video Player", MediaResource.ErrorInvalidUrl);
+                errorHandler?.Invoke(requestId, "Response has no url for the Video Player", MediaResource.ErrorLoadFailed);
             }
         }
 
@@ -632,7 +636,7 @@ namespace GarveBex.Support
             {
                 return;
             }
-            errorHandler?.Invoke(requestCounter, message, MediaResource.ErrorPlayback);
+            errorHandler?.Invoke(requestCounter, message, MediaResource.ErrorOther);
         }
 
         public void Destroy()

@@ -1,0 +1,228 @@
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace GarveBex
+{
+    /// <summary>
+    /// An ad placement: a quad in the scene (or a RawImage on a screen canvas) that the SDK fills with ads.
+    /// While enabled it is registered with the SDK (started first when needed) and keeps it told where the
+    /// placement is and how large; it takes the visibility scores of the SDK's checker and hands taps on it,
+    /// and its mute, to the SDK.
+    /// </summary>
+    public class BeldenixPlacement : MonoBehaviour
+    {
+        [DllImport("beldenix.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void CS_GarveBex_SetPlacementVisibility(int placementIndex, double area, double facing, double occlusion);
+
+        [DllImport("beldenix.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void CS_GarveBex_PlacementInteract(int placementIndex, double u, double v);
+
+        /// <summary>The enabled placements by placement id.</summary>
+        internal static readonly Dictionary<int, BeldenixPlacement> _57fdf9f_264 = new Dictionary<int, BeldenixPlacement>();
+
+        internal static Dictionary<int, BeldenixPlacement> AllPlacements => _57fdf9f_264;
+
+        private static int nextPlacementId;
+
+        public Beldenix.AdFormat adFormat = Beldenix.AdFormat.Video16x9;
+        public int channelNumber;
+        public bool clickInteraction = true;
+        public Beldenix.PlacementLoadingMode loadingMode = Beldenix.PlacementLoadingMode.Pool;
+        public string remoteId;
+        public Beldenix.FallbackTextureMode fallbackTextureMode = Beldenix.FallbackTextureMode.AfterNoAd;
+        public float nearDistance = 0.5f;
+        public float farDistance = 40f;
+        public float meshBendAmount;
+        public Beldenix.BendAxis meshBendAxis = Beldenix.BendAxis.Y;
+        public Beldenix.BendDirection meshBendDirection = Beldenix.BendDirection.Concave;
+        public Renderer meshRenderer;
+        public RawImage rawImage;
+
+        [System.NonSerialized]
+        public int placementId = -1;
+
+        // The last two GPU checks, one per paint colour: occlusion per sample ray.
+        internal float[][] occlusionHistory;
+        internal int occlusionHistoryIndex;
+        internal bool occlusionHistoryFull;
+
+        /// <summary>The last scores of the visibility checker: screen area, facing, occlusion (0 to 1 each).</summary>
+        public Vector3 Visibility { get; private set; }
+
+        public bool Muted { get; private set; }
+
+        private int resourceId = -1;
+        private Vector3[] samplePoints;
+        private Vector3 sentPosition;
+        private Vector3 sentScale;
+        private bool textureOverridden;
+        private Texture shownTexture;
+
+        private void Awake()
+        {
+            if (meshRenderer == null && rawImage == null)
+            {
+                meshRenderer = GetComponent<Renderer>();
+            }
+        }
+
+        private void OnEnable()
+        {
+            if (!Beldenix.IsInitialized())
+            {
+                Beldenix.Init();
+            }
+            if (placementId == -1)
+            {
+                placementId = nextPlacementId++;
+            }
+            _57fdf9f_264[placementId] = this;
+            Beldenix.Events.PlacementInteraction += OnPlacementInteraction;
+            Beldenix.SetPlacement2(placementId, adFormat, channelNumber, clickInteraction, loadingMode, remoteId, fallbackTextureMode);
+            Beldenix.SetPlacementDistances(placementId, nearDistance, farDistance);
+            SendTransform(true);
+        }
+
+        private void OnDisable()
+        {
+            Beldenix.Events.PlacementInteraction -= OnPlacementInteraction;
+            _57fdf9f_264.Remove(placementId);
+            Beldenix.RemovePlacement2(placementId);
+            resourceId = -1;
+        }
+
+        private void Update()
+        {
+            SendTransform(false);
+        }
+
+        private void SendTransform(bool always)
+        {
+            Vector3 position = transform.position;
+            Vector3 scale = transform.lossyScale;
+            if (!always && position == sentPosition && scale == sentScale)
+            {
+                return;
+            }
+            sentPosition = position;
+            sentScale = scale;
+            Beldenix.SetPlacementPosition(placementId, position.x, position.y, position.z);
+            Beldenix.SetPlacementSize(placementId, Mathf.Max(scale.x, scale.y), scale.x, scale.y);
+        }
+
+        // The SDK names the resource a placement's interaction concerns: the one its mute applies to.
+        private void OnPlacementInteraction(Beldenix.Events.PlacementInteractionArgs args)
+        {
+            if (args.PlacementIndex2 == placementId)
+            {
+                resourceId = args.ResourceId2;
+                if (Muted)
+                {
+                    Beldenix.SetAudioMute(resourceId, true);
+                }
+            }
+        }
+
+        public bool IsUiPlacement() => rawImage != null;
+
+        /// <summary>A placement on a screen canvas: its sample points are screen pixels.</summary>
+        public bool IsOverlay() => IsUiPlacement();
+
+        /// <summary>No mesh of this placement is drawn (it shows on a canvas, or its renderer is off).</summary>
+        public bool IsRenderingBlocked() => meshRenderer == null || !meshRenderer.enabled;
+
+        /// <summary>Points spread over the placement, rows by columns: world points on its quad, screen pixels on a canvas.</summary>
+        public Vector3[] GetSamplePoints(Camera camera, int rows, int columns)
+        {
+            if (!IsUiPlacement())
+            {
+                samplePoints = PlacementGeometry.GetSamplePoints(camera, this, rows, columns, samplePoints);
+                return samplePoints;
+            }
+            if (samplePoints == null || samplePoints.Length != rows * columns)
+            {
+                samplePoints = new Vector3[rows * columns];
+            }
+            RectTransform rectTransform = rawImage.rectTransform;
+            Rect rect = rectTransform.rect;
+            for (int i = 0; i < rows; i++)
+            {
+                for (int j = 0; j < columns; j++)
+                {
+                    Vector3 local = new Vector3(rect.x + rect.width * (j + 0.5f) / columns, rect.y + rect.height * (i + 0.5f) / rows, 0f);
+                    samplePoints[i * columns + j] = rectTransform.TransformPoint(local);
+                }
+            }
+            return samplePoints;
+        }
+
+        /// <summary>How occluded a sample ray is: by the worse of the two paint colours' checks, since an
+        /// occluder of one paint colour reads clear in that colour's check.</summary>
+        public float GetOcclusion(int ray)
+        {
+            float occlusion = 0f;
+            foreach (float[] check in occlusionHistory)
+            {
+                occlusion = Mathf.Max(occlusion, check[ray]);
+            }
+            return occlusion;
+        }
+
+        public void SetVisibility(float area, float facing, float occlusion)
+        {
+            Visibility = new Vector3(area, facing, occlusion);
+            CS_GarveBex_SetPlacementVisibility(placementId, area, facing, occlusion);
+        }
+
+        /// <summary>A point on the placement's quad as texture coordinates (0,0 bottom left to 1,1 top right).</summary>
+        public Vector2 GetColliderHitPointToCoordinates(Vector3 worldPoint)
+        {
+            Vector3 local = transform.InverseTransformPoint(worldPoint);
+            return new Vector2(local.x + 0.5f, local.y + 0.5f);
+        }
+
+        public void Interact(Vector2 uv)
+        {
+            CS_GarveBex_PlacementInteract(placementId, uv.x, uv.y);
+        }
+
+        public void ToggleMute()
+        {
+            Muted = !Muted;
+            if (resourceId != -1)
+            {
+                Beldenix.SetAudioMute(resourceId, Muted);
+            }
+        }
+
+        /// <summary>Whether the placement keeps its own picture through the GPU check: one whose mesh is not drawn is not painted.</summary>
+        internal bool _57fdf9f_729() => IsRenderingBlocked();
+
+        /// <summary>Shows <paramref name="texture"/> instead of the placement's own; null shows its own again.</summary>
+        internal void _57fdf9f_749(Texture texture)
+        {
+            if (meshRenderer == null)
+            {
+                return;
+            }
+            Material material = meshRenderer.material;
+            if (texture != null)
+            {
+                if (!textureOverridden)
+                {
+                    shownTexture = material.mainTexture;
+                    textureOverridden = true;
+                }
+                material.mainTexture = texture;
+            }
+            else if (textureOverridden)
+            {
+                material.mainTexture = shownTexture;
+                textureOverridden = false;
+                shownTexture = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,309 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Eltedor.Server;
+using GarveBex;
+using GarveBex.Bind;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Eltedor.Tests
+{
+    /// <summary>The ad SDK in the game, its native library being the stand-in: what it reports comes through its
+    /// events (and its log lines through the game's log), kept here.</summary>
+    sealed class AdGame : IDisposable
+    {
+        public readonly TestGame Game;
+        public int Ready;
+        public readonly List<int> Shown = new List<int>();
+        public readonly List<Beldenix.Events.AdContentEventArgs> Events = new List<Beldenix.Events.AdContentEventArgs>();
+        public readonly List<Beldenix.AudioAdStatus> Audio = new List<Beldenix.AudioAdStatus>();
+        public readonly List<double> Progress = new List<double>();
+        public readonly List<(string, LogType)> Log = new List<(string, LogType)>();
+        readonly Action unsubscribe;
+
+        public AdGame(string gameId = null)
+        {
+            Game = new TestGame("SampleScene", () =>
+            {
+                if (gameId != null) BeldenixPreferences.Instance.gameId = gameId;
+            });
+            Action<Beldenix.Events.ReadyArgs> ready = a => Ready++;
+            Action<Beldenix.Events.AdContentPlacementsArgs> shown = a => Shown.AddRange(a.PlacementIndexes);
+            Action<Beldenix.Events.AdContentEventArgs> content = Events.Add;
+            Action<Beldenix.Events.AudioAdStatusArgs> audio = a => Audio.Add(a.Status);
+            Action<Beldenix.Events.AudioAdProgressArgs> progress = a => Progress.Add(a.Progress);
+            Application.LogCallback log = (text, trace, type) => Log.Add((text, type));
+            Beldenix.Events.Ready += ready;
+            Beldenix.Events.AdContentPlacements += shown;
+            Beldenix.Events.AdContentEvent += content;
+            Beldenix.Events.AudioAdStatus += audio;
+            Beldenix.Events.AudioAdProgress += progress;
+            Application.logMessageReceived += log;
+            unsubscribe = () =>
+            {
+                Beldenix.Events.Ready -= ready;
+                Beldenix.Events.AdContentPlacements -= shown;
+                Beldenix.Events.AdContentEvent -= content;
+                Beldenix.Events.AudioAdStatus -= audio;
+                Beldenix.Events.AudioAdProgress -= progress;
+                Application.logMessageReceived -= log;
+            };
+            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        }
+
+        /// <summary>A placement quad as a scene holds one: the quad, its collider and the placement's settings.</summary>
+        public static BeldenixPlacement Placement(Vector3 at, Beldenix.AdFormat format = Beldenix.AdFormat.Video16x9)
+        {
+            var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            quad.transform.position = at;
+            quad.AddComponent<BoxCollider>();
+            quad.SetActive(false);
+            var placement = quad.AddComponent<BeldenixPlacement>();
+            placement.adFormat = format;
+            quad.SetActive(true);
+            return placement;
+        }
+
+        public bool Saw(Beldenix.AdContentEventValue value) => Events.Exists(e => e.Event == value);
+
+        public void Tap(Vector2 at, float hold = 0.05f, Vector2 drag = default)
+        {
+            Vector2 from = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
+            InputFeed.MoveMouse(at.x - from.x, at.y - from.y);
+            InputFeed.MouseButton(true);
+            Game.Seconds(hold);
+            InputFeed.MoveMouse(drag.x, drag.y);
+            InputFeed.MouseButton(false);
+            Game.Frames(3);
+        }
+
+        public void Dispose()
+        {
+            unsubscribe();
+            Game.Dispose();
+        }
+    }
+
+    public class AdPlacementTests
+    {
+        static readonly Vector2 Centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
+
+        [Fact]
+        public void APlacementInViewGetsAnAdThatLoadsAndIsSeenAndATapOpensItsPage()
+        {
+            using var ads = new AdGame();
+            var placement = AdGame.Placement(new Vector3(0f, 0f, 5f));
+            ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Visible), 5f, "the ad seen");
+
+            Assert.Equal(1, ads.Ready);
+            Assert.Equal(new[] { placement.placementId }, ads.Shown.ToArray());
+            Assert.Equal(new[] { Beldenix.AdContentEventValue.Loaded, Beldenix.AdContentEventValue.Visible }, ads.Events.ConvertAll(e => e.Event).ToArray());
+            Assert.Equal(Beldenix.AdFormat.Video16x9, ads.Events[0].AdFormat);
+
+            ads.Tap(Centre);
+            ads.Game.Until(() => Engine.LastOpenedUrl != null, 2f, "the ad's page");
+            Assert.Equal("https://localhost:5443/beldenix/eltedor-gym/click/" + ads.Events[0].AdContentIndex, Engine.LastOpenedUrl);
+            Assert.Equal(Beldenix.AdContentEventValue.Clicked, ads.Events[ads.Events.Count - 1].Event);
+        }
+
+        [Fact]
+        public void OnlyAQuickShortTapOnThePlacementClicksIt()
+        {
+            using var ads = new AdGame();
+            AdGame.Placement(new Vector3(0f, 0f, 5f));
+            ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Loaded), 5f, "the ad");
+
+            ads.Tap(Centre, hold: 0.4f);
+            ads.Tap(Centre, drag: new Vector2(60f, 0f));
+            ads.Tap(new Vector2(50f, 50f));
+            ads.Game.Frames(5);
+            Assert.False(ads.Saw(Beldenix.AdContentEventValue.Clicked));
+
+            ads.Tap(Centre + new Vector2(40f, -40f), hold: 0.25f, drag: new Vector2(-45f, 45f));
+            ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Clicked), 1f, "the click");
+        }
+
+        [Fact]
+        public void WithoutAnAdServerAPlacementGetsNoAdAndTheNativeLogSaysWhy()
+        {
+            using var ads = new AdGame("eltedor-gym");
+            var placement = AdGame.Placement(new Vector3(0f, 0f, 5f));
+            ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.NoAd), 2f, "no ad");
+            Assert.DoesNotContain(ads.Events, e => e.Event == Beldenix.AdContentEventValue.Loaded);
+            Assert.Contains(("<color=yellow>Beldenix: no ad for placement " + placement.placementId + " (no ad server: the game id is not an https address)</color>", LogType.Warning), ads.Log);
+        }
+
+        [Fact]
+        public void AnAudioAdIsFetchedPlayedToItsEndAndReportedAndAMissingFileIsANetworkError()
+        {
+            using var server = StandInServer.Start(0, System.IO.TextWriter.Null);
+            using var ads = new AdGame(server.BaseUrl + "/beldenix/eltedor-gym");
+            AdGame.Placement(new Vector3(0f, 0f, 5f), Beldenix.AdFormat.Audio300x250);
+            ads.Game.Frames(2);
+            Beldenix.RequestAudioAd(Beldenix.NextRequestId(), true, false, false);
+            ads.Game.Online(() => ads.Audio.Contains(Beldenix.AudioAdStatus.FinishedComplete), 10f, "the audio ad's end");
+            Assert.Equal(new[] { Beldenix.AudioAdStatus.Loading, Beldenix.AudioAdStatus.Playing, Beldenix.AudioAdStatus.FinishedComplete }, ads.Audio.ToArray());
+            Assert.True(ads.Progress.Count > 10);
+            Assert.Equal(ads.Progress, ads.Progress.FindAll(p => p >= 0 && p <= 1));
+            Assert.True(ads.Progress[ads.Progress.Count - 1] > 0.9);
+
+            ads.Audio.Clear();
+            Beldenix.SetGameId(server.BaseUrl + "/nowhere");
+            Beldenix.RequestAudioAd(Beldenix.NextRequestId(), true, false, false);
+            ads.Game.Online(() => ads.Audio.Count == 2, 10f, "the audio ad's failure");
+            Assert.Equal(new[] { Beldenix.AudioAdStatus.Loading, Beldenix.AudioAdStatus.NetworkError }, ads.Audio.ToArray());
+        }
+    }
+
+    public class AdVisibilityTests
+    {
+        /// <summary>The screen area of the quad's four corners, clamped to the screen, around its outline.</summary>
+        static float ProjectedArea(Camera eye, Transform quad)
+        {
+            var outline = new[] { new Vector3(0.5f, 0.5f), new Vector3(-0.5f, 0.5f), new Vector3(-0.5f, -0.5f), new Vector3(0.5f, -0.5f) };
+            var s = Array.ConvertAll(outline, c =>
+            {
+                Vector3 p = eye.WorldToScreenPoint(quad.TransformPoint(c));
+                return new Vector2(Mathf.Clamp(p.x, 0, eye.pixelWidth), Mathf.Clamp(p.y, 0, eye.pixelHeight));
+            });
+            float twice = 0f;
+            for (int i = 0; i < 4; i++) twice += s[i].x * s[(i + 1) % 4].y - s[(i + 1) % 4].x * s[i].y;
+            return Mathf.Abs(twice) / 2f;
+        }
+
+        [Fact]
+        public void ThePlacementIsScoredOnItsScreenAreaAndFacingAndOutOfViewOrTurnedAwayAsUnseen()
+        {
+            using var ads = new AdGame();
+            var eye = Camera.main;
+            var placement = AdGame.Placement(new Vector3(0f, 0f, 5f));
+            float screen = eye.pixelWidth * eye.pixelHeight * 0.15f;
+            ads.Game.Until(() => placement.Visibility.y > 0f, 1f, "a score");
+            Assert.Equal(ProjectedArea(eye, placement.transform) / screen, placement.Visibility.x, 4);
+            Assert.Equal(new Vector2(1f, 0f), new Vector2(placement.Visibility.y, placement.Visibility.z));
+
+            placement.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
+            ads.Game.Until(() => placement.Visibility.y < 0.5f, 1f, "the turned score");
+            Assert.Equal(ProjectedArea(eye, placement.transform) / screen, placement.Visibility.x, 4);
+            Assert.Equal(1f / 3f, placement.Visibility.y, 3);
+            Assert.Equal(0f, placement.Visibility.z);
+
+            placement.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            ads.Game.Until(() => placement.Visibility.y < 0f, 1f, "the turned-away score");
+            Assert.Equal(1f, placement.Visibility.z);
+
+            placement.transform.SetPositionAndRotation(new Vector3(0f, 0f, -5f), Quaternion.identity);
+            ads.Game.Until(() => placement.Visibility.x == 0f, 1f, "the out-of-view score");
+            Assert.Equal(1f, placement.Visibility.z);
+        }
+
+        [Fact]
+        public void SamplePointsSpreadOverTheQuadInTheWorldAndBendWithIt()
+        {
+            using var game = new TestGame("SampleScene");
+            var quad = new GameObject("Ad");
+            quad.SetActive(false);
+            var placement = quad.AddComponent<BeldenixPlacement>();
+            quad.transform.position = new Vector3(1f, 2f, 3f);
+            quad.transform.localScale = new Vector3(4f, 2f, 1f);
+
+            var points = PlacementGeometry.GetSamplePoints(null, placement, 4, 4);
+            Assert.Equal(16, points.Length);
+            Assert.Equal(new Vector3(1f + 1.5f, 2f + 0.75f, 3f), points[0]);
+            Assert.Equal(new Vector3(1f - 1.5f, 2f + 0.75f, 3f), points[3]);
+            Assert.Equal(new Vector3(1f - 0.5f, 2f - 0.75f, 3f), points[14]);
+
+            placement.meshBendAmount = 5f;
+            var bent = PlacementGeometry.GetSamplePoints(null, placement, 4, 4);
+            Assert.True(bent[0].z < 3f && bent[3].z < 3f && bent[1].z < 3f && bent[0].z < bent[1].z);
+            placement.meshBendDirection = Beldenix.BendDirection.Convex;
+            Assert.True(PlacementGeometry.GetSamplePoints(null, placement, 4, 4)[0].z > 3f);
+        }
+
+        [Fact]
+        public void TheCullerTurnsOffPlacementsWellOutOfViewAfterItsWarmUpAndAllBackOnWithoutACamera()
+        {
+            using var ads = new AdGame();
+            var inView = AdGame.Placement(new Vector3(0f, 0f, 5f));
+            var nearTheEdge = AdGame.Placement(new Vector3(7f, 0f, 5f));
+            var farOff = AdGame.Placement(new Vector3(30f, 0f, 5f));
+            new GameObject("Culler").AddComponent<BeldenixPlacementCuller>();
+
+            ads.Game.Seconds(5.5f);
+            Assert.True(farOff.enabled);
+            ads.Game.Seconds(1f);
+            Assert.False(farOff.enabled);
+            Assert.True(inView.enabled && nearTheEdge.enabled);
+            Assert.DoesNotContain(farOff.placementId, Beldenix.AllPlacements().Keys);
+
+            UnityEngine.Object.Destroy(Camera.main.gameObject);
+            ads.Game.Seconds(0.5f);
+            Assert.True(farOff.enabled);
+        }
+    }
+
+    public class AdSupportTests
+    {
+        [Fact]
+        public void StringsCrossAsUtf8AndWorkFromOtherThreadsWaitsForTheMainThreadsPump()
+        {
+            IntPtr text = NativeBindingHelpers.StringToPtr("Bøxing gym ✓", false);
+            Assert.Equal("Bøxing gym ✓", NativeBindingHelpers.PtrToString(text));
+            Marshal.FreeCoTaskMem(text);
+            Assert.Equal(IntPtr.Zero, NativeBindingHelpers.StringToPtr(null, true));
+            Assert.Null(NativeBindingHelpers.PtrToString(IntPtr.Zero));
+
+            NativeBindingHelpers.CaptureMainThread();
+            var ran = new List<string>();
+            bool onWorker = true;
+            var worker = new Thread(() =>
+            {
+                onWorker = NativeBindingHelpers.IsMainThread();
+                NativeBindingHelpers.RunOnMainThread(() => ran.Add("first " + NativeBindingHelpers.IsMainThread()));
+                NativeBindingHelpers.RunOnMainThread(() => throw new InvalidOperationException("a failing call"));
+                NativeBindingHelpers.RunOnMainThread(() => ran.Add("second " + NativeBindingHelpers.IsMainThread()));
+            });
+            worker.Start();
+            worker.Join();
+            Assert.False(onWorker);
+            Assert.Empty(ran);
+            NativeBindingHelpers.PumpMainThread();
+            Assert.Equal(new[] { "first True", "second True" }, ran.ToArray());
+        }
+
+        [Fact]
+        public void AnAdSpaceShowsItsImageOnItsOwnCopyOfTheDisplayMaterial()
+        {
+            using var game = new TestGame("SampleScene");
+            var screen = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var renderer = screen.GetComponent<MeshRenderer>();
+            var frame = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Material.001" };
+            var display = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Material.002" };
+            renderer.sharedMaterials = new[] { frame, display };
+            var image = new Texture2D(400, 300);
+            screen.SetActive(false);
+            var ad = screen.AddComponent<AdSpaceDisplay>();
+            Set(ad, "mediaType", AdSpaceMediaType.Image);
+            Set(ad, "imageTexture", image);
+            screen.SetActive(true);
+
+            var shown = renderer.sharedMaterials;
+            Assert.Same(frame, shown[0]);
+            Assert.NotSame(display, shown[1]);
+            Assert.Equal("Material.002 Instance", shown[1].name);
+            Assert.Same(image, shown[1].mainTexture);
+            Assert.Same(image, shown[1].GetTexture("_MainTex"));
+            Assert.Same(image, shown[1].GetTexture("_EmissionMap"));
+            Assert.Equal(Color.white, shown[1].GetColor("_EmissionColor"));
+            Assert.True(shown[1].IsKeywordEnabled("_EMISSION"));
+            Assert.Null(display.mainTexture);
+        }
+
+        static void Set(object component, string field, object value)
+            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
+    }
+}
