@@ -16,18 +16,23 @@ using static Eltedor.Tests.TestGame;
 
 namespace Eltedor.Tests
 {
-    /// <summary>The apparel shop as the storefront scene holds it (its view, the catalogue, the store's address
-    /// on a stand-in server of its own), opened as the counter opens it.</summary>
+    /// <summary>The game's shop (the store overlay's), its store's address on a stand-in server of its own,
+    /// opened in the storefront as the counter opens it.</summary>
     sealed class ShopGame : IDisposable
     {
         public readonly StandInServer Server = StandInServer.Start(0, TextWriter.Null);
-        public readonly TestGame Game = new TestGame();
-        StorefrontShopController shop;
+        public readonly TestGame Game;
 
         /// <summary><paramref name="connected"/>: the game was connected to a store account in an earlier session.</summary>
         public ShopGame(bool connected = false)
         {
-            if (connected) Saved.AccessToken = Store.CreateAccount();
+            Game = new TestGame(beforeBoot: () =>
+            {
+                var shop = Resources.Load<GameObject>(StoreOverlay.PrefabResourcePath).GetComponent<StorefrontShopController>();
+                typeof(StorefrontShopController).GetField("commerceBaseUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(shop, StoreUrl);
+                if (connected) Saved.AccessToken = Store.CreateAccount();
+                connected = false;
+            });
             Open();
         }
 
@@ -38,26 +43,15 @@ namespace Eltedor.Tests
 
         public NorbeRiaApi Store => Server.NorbeRia;
 
+        /// <summary>The player goes to the storefront and opens the store, as its counter does.</summary>
         void Open()
         {
             Game.ToMainMenu();
             SceneManager.LoadScene("StorefrontScene");
             Game.InScene("StorefrontScene");
-            var rig = new GameObject("StorefrontShop");
-            rig.SetActive(false);
-            var document = rig.AddComponent<UIDocument>();
-            document.panelSettings = Resources.Load<PanelSettings>("UI/ScreenPanel");
-            document.visualTreeAsset = Resources.Load<VisualTreeAsset>("Storefront/StorefrontShop");
-            shop = rig.AddComponent<StorefrontShopController>();
-            Set("catalogJson", Resources.Load<TextAsset>("Storefront/Catalog"));
-            Set("commerceBaseUrl", StoreUrl);
-            rig.SetActive(true);
-            shop.OpenShop();
+            Assert.True(StoreOverlay.Instance.Open());
             Game.Until(() => Visible<VisualElement>("product-grid") != null, 5f, "the catalogue");
         }
-
-        void Set(string field, object value)
-            => typeof(StorefrontShopController).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(shop, value);
 
         /// <summary>The player quits and starts the game again, and comes back to the shop.</summary>
         public void Restart()
