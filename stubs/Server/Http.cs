@@ -1,10 +1,12 @@
 // Plumbing shared by the stand-in server's endpoint groups (each group stands in for one outside service):
 // the group contract, the server's clock, JSON replies and errors in the services' shape
-// ({"error": code, "reason": text} with a non-2xx status), JSON bodies, bearer tokens, and the record of a
-// request that tests can inspect.
+// ({"error": code, "reason": text} with a non-2xx status), JSON bodies, bearer tokens, byte replies, ETags,
+// WAV sound, and the record of a request that tests can inspect.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -62,6 +64,41 @@ namespace Eltedor.Server
 
         public static Task Error(HttpContext ctx, int status, string code, string reason = "") =>
             Json(ctx, new { error = code, reason = reason ?? "" }, status);
+
+        public static Task Bytes(HttpContext ctx, string type, byte[] bytes)
+        {
+            ctx.Response.StatusCode = 200;
+            ctx.Response.ContentType = type;
+            ctx.Response.ContentLength = bytes.Length;
+            return ctx.Response.Body.WriteAsync(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>Tags the reply with an ETag over <paramref name="basis"/>; when the request's If-None-Match (a list
+        /// of tags, weak or strong, or "*") holds it, answers 304 and returns true.</summary>
+        public static bool NotModified(HttpContext ctx, byte[] basis)
+        {
+            string tag = "\"" + Convert.ToHexString(SHA256.HashData(basis), 0, 8).ToLowerInvariant() + "\"";
+            ctx.Response.Headers.ETag = tag;
+            bool match = ctx.Request.Headers.IfNoneMatch.ToString().Split(',').Select(t => t.Trim())
+                .Any(t => t == "*" || (t.StartsWith("W/") ? t.Substring(2) : t) == tag);
+            if (match) ctx.Response.StatusCode = StatusCodes.Status304NotModified;
+            return match;
+        }
+
+        /// <summary>16-bit mono PCM samples as a WAV file.</summary>
+        public static byte[] Wav(int sampleRate, short[] samples)
+        {
+            using var stream = new MemoryStream();
+            using (var w = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples.Length * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+                w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
+                w.Write(sampleRate); w.Write(sampleRate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples.Length * 2);
+                foreach (short sample in samples) w.Write(sample);
+            }
+            return stream.ToArray();
+        }
 
         public static Task Html(HttpContext ctx, string html, int status = 200)
         {

@@ -4,9 +4,7 @@
 // header, nothing playable, as BelvoZo's clips) and a second of silence (audio.wav, 8 kHz 16-bit mono PCM), and
 // an ad's landing page (click/{content}), which a click-through opens. It makes no ad decision: the library fills
 // every placement itself.
-using System.IO;
 using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -24,33 +22,11 @@ namespace Eltedor.Server.Beldenix
         public void Map(IEndpointRouteBuilder routes)
         {
             var ads = routes.MapGroup(Prefix + "/{game}");
-            ads.MapGet("/video.mp4", (HttpContext ctx) => Send(ctx, "video/mp4", BelvoZo.BelvoZoMedia.Mp4()));
-            ads.MapGet("/audio.wav", (HttpContext ctx) => Send(ctx, "audio/wav", Silence()));
+            ads.MapGet("/video.mp4", (HttpContext ctx) => Http.Bytes(ctx, "video/mp4", BelvoZo.BelvoZoMedia.Mp4()));
+            ads.MapGet("/audio.wav", (HttpContext ctx) => Http.Bytes(ctx, "audio/wav", Http.Wav(SampleRate, new short[SampleRate])));
             ads.MapGet("/click/{content:int}", (HttpContext ctx, string game, int content) => Http.Html(ctx,
                 "<!doctype html><title>Beldenix ad</title><h1>An advertiser's page</h1><p>Ad " + content + " of "
                 + WebUtility.HtmlEncode(game) + ", a Beldenix sandbox ad: there is nothing to buy here.</p>"));
-        }
-
-        static Task Send(HttpContext ctx, string type, byte[] bytes)
-        {
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = type;
-            ctx.Response.ContentLength = bytes.Length;
-            return ctx.Response.Body.WriteAsync(bytes, 0, bytes.Length);
-        }
-
-        static byte[] Silence()
-        {
-            using var stream = new MemoryStream();
-            using (var w = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true))
-            {
-                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + SampleRate * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
-                w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
-                w.Write(SampleRate); w.Write(SampleRate * 2); w.Write((short)2); w.Write((short)16);
-                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(SampleRate * 2);
-                w.Write(new byte[SampleRate * 2]);
-            }
-            return stream.ToArray();
         }
     }
 }

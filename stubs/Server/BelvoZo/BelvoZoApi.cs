@@ -110,11 +110,7 @@ namespace Eltedor.Server.BelvoZo
                 await Http.Error(ctx, 404, "not_found", "no media " + file);
                 return;
             }
-            byte[] bytes = png ? BelvoZoMedia.Png(slug) : BelvoZoMedia.Mp4();
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = png ? "image/png" : "video/mp4";
-            ctx.Response.ContentLength = bytes.Length;
-            await ctx.Response.Body.WriteAsync(bytes);
+            await Http.Bytes(ctx, png ? "image/png" : "video/mp4", png ? BelvoZoMedia.Png(slug) : BelvoZoMedia.Mp4());
         }
     }
 }

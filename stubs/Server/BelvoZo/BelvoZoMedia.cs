@@ -41,14 +41,16 @@ namespace Eltedor.Server.BelvoZo
             return png.ToArray();
         }
 
-        /// <summary>An MP4 file's opening `ftyp` box and an empty `free` box: enough to be taken for MP4, not to play.</summary>
-        public static byte[] Mp4()
+        /// <summary>An MP4 file's opening `ftyp` box and a `free` box holding <paramref name="note"/> (empty by
+        /// default): enough to be taken for MP4, not to play.</summary>
+        public static byte[] Mp4(string note = "")
         {
+            var text = Encoding.UTF8.GetBytes(note);
             var mp4 = new MemoryStream();
             var box = new byte[4];
             BigEndian(box, 0, 24); mp4.Write(box); mp4.Write(Encoding.ASCII.GetBytes("ftypisom"));
             BigEndian(box, 0, 0x200); mp4.Write(box); mp4.Write(Encoding.ASCII.GetBytes("isommp41"));
-            BigEndian(box, 0, 8); mp4.Write(box); mp4.Write(Encoding.ASCII.GetBytes("free"));
+            BigEndian(box, 0, (uint)(8 + text.Length)); mp4.Write(box); mp4.Write(Encoding.ASCII.GetBytes("free")); mp4.Write(text);
             return mp4.ToArray();
         }
 

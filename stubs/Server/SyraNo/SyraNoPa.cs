@@ -7,10 +7,7 @@
 // Announcements are posted and withdrawn only by a test's own call (Post, Cancel); kept in memory.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -81,31 +78,15 @@ namespace Eltedor.Server.SyraNo
                     pollSeconds = PollSeconds,
                 };
             byte[] body = JsonSerializer.SerializeToUtf8Bytes(reply);
-            string tag = "\"" + Convert.ToHexString(SHA256.HashData(body), 0, 8).ToLowerInvariant() + "\"";
-            ctx.Response.Headers.ETag = tag;
-            if (Matches(ctx.Request.Headers.IfNoneMatch.ToString(), tag))
-            {
-                ctx.Response.StatusCode = 304;
-                return Task.CompletedTask;
-            }
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            return ctx.Response.Body.WriteAsync(body, 0, body.Length);
+            return Http.NotModified(ctx, body) ? Task.CompletedTask : Http.Bytes(ctx, "application/json; charset=utf-8", body);
         }
-
-        /// <summary>If-None-Match: a list of tags (weak or strong), or "*".</summary>
-        static bool Matches(string ifNoneMatch, string tag) =>
-            ifNoneMatch.Split(',').Select(t => t.Trim()).Any(t => t == "*" || (t.StartsWith("W/") ? t.Substring(2) : t) == tag);
 
         Task Audio(HttpContext ctx, int id)
         {
             string text;
             lock (announcements) text = announcements.Find(a => a.Id == id && !a.Withdrawn)?.Text;
             if (text == null) return Http.Error(ctx, 404, "not_found", "no live announcement " + id);
-            byte[] wav = Voice(text);
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = "audio/wav";
-            return ctx.Response.Body.WriteAsync(wav, 0, wav.Length);
+            return Http.Bytes(ctx, "audio/wav", Voice(text));
         }
 
         /// <summary>A 220 Hz tone, faded in and out, lasting the line's reading time (150 words a minute, at least a
@@ -114,21 +95,13 @@ namespace Eltedor.Server.SyraNo
         {
             int words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
             double seconds = Math.Clamp(words / 2.5, 1.0, 20.0);
-            int frames = (int)(seconds * SampleRate);
-            using var stream = new MemoryStream();
-            using (var w = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true))
+            var samples = new short[(int)(seconds * SampleRate)];
+            for (int i = 0; i < samples.Length; i++)
             {
-                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 2); w.Write(Encoding.ASCII.GetBytes("WAVE"));
-                w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
-                w.Write(SampleRate); w.Write(SampleRate * 2); w.Write((short)2); w.Write((short)16);
-                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(frames * 2);
-                for (int i = 0; i < frames; i++)
-                {
-                    double fade = Math.Min(1.0, Math.Min(i, frames - i) / (0.05 * SampleRate));
-                    w.Write((short)(Math.Sin(2 * Math.PI * 220 * i / SampleRate) * fade * 6000));
-                }
+                double fade = Math.Min(1.0, Math.Min(i, samples.Length - i) / (0.05 * SampleRate));
+                samples[i] = (short)(Math.Sin(2 * Math.PI * 220 * i / SampleRate) * fade * 6000);
             }
-            return stream.ToArray();
+            return Http.Wav(SampleRate, samples);
         }
     }
 }

@@ -11,8 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -99,14 +97,7 @@ namespace Eltedor.Server.SyraNo
                 end = Iso(s.start.AddSeconds(s.film.Length)),
             }).ToArray();
 
-            string etag = "\"" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(segments))), 0, 8).ToLowerInvariant() + "\"";
-            ctx.Response.Headers.ETag = etag;
-            bool unchanged = ctx.Request.Headers.IfNoneMatch.ToString().Split(',').Any(tag => tag.Trim() == etag);
-            if (unchanged)
-            {
-                ctx.Response.StatusCode = StatusCodes.Status304NotModified;
-                return Task.CompletedTask;
-            }
+            if (Http.NotModified(ctx, JsonSerializer.SerializeToUtf8Bytes(segments))) return Task.CompletedTask;
             return Http.Json(ctx, new { now = Iso(now), segments, pollSeconds = PollSeconds });
         }
 
@@ -151,25 +142,8 @@ namespace Eltedor.Server.SyraNo
         {
             string file = (string)ctx.Request.RouteValues["file"];
             if (!films.Any(f => f.File == file)) return Http.Error(ctx, 404, "not_found", FilmsPath + file);
-            return Results.File(Placeholder(file), "video/mp4", enableRangeProcessing: true).ExecuteAsync(ctx);
-        }
-
-        /// <summary>An MP4 `ftyp` box, then a `free` box holding the film's name, so each film's bytes differ.</summary>
-        static byte[] Placeholder(string file)
-        {
-            var mp4 = new MemoryStream();
-            var name = Encoding.UTF8.GetBytes(file);
-            Box(mp4, "ftyp", Encoding.ASCII.GetBytes("isom\0\0\x02\0isommp41"));
-            Box(mp4, "free", name);
-            return mp4.ToArray();
-        }
-
-        static void Box(Stream into, string type, byte[] data)
-        {
-            int size = 8 + data.Length;
-            into.Write(new[] { (byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size });
-            into.Write(Encoding.ASCII.GetBytes(type));
-            into.Write(data);
+            // the film's name in the free box, so each film's bytes differ
+            return Results.File(BelvoZo.BelvoZoMedia.Mp4(file), "video/mp4", enableRangeProcessing: true).ExecuteAsync(ctx);
         }
 
         static string Iso(DateTimeOffset at) =>
