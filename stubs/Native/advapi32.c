@@ -219,11 +219,12 @@ static int is_key(const char *path)
     return stat(path, &st) == 0 && S_ISDIR(st.st_mode);
 }
 
-/* Walks sub (backslash-separated, empty parts skipped) below base into path, making each missing key; tells
-   whether the last one was new. */
-static LONG make_path(const char *base, const WCHAR *sub, char *path, size_t size, int *created)
+/* Walks sub (backslash-separated, empty parts skipped) below base into path. With created, makes each missing
+   key and tells whether the last one was new; without (NULL), makes nothing: ERROR_FILE_NOT_FOUND when a key
+   on the way is missing. */
+static LONG walk(const char *base, const WCHAR *sub, char *path, size_t size, int *created)
 {
-    *created = 0;
+    if (created) *created = 0;
     snprintf(path, size, "%s", base);
     size_t n = wide_length(sub);
     if (n > 0 && sub[0] == '\\') return ERROR_BAD_PATHNAME;
@@ -235,33 +236,16 @@ static LONG make_path(const char *base, const WCHAR *sub, char *path, size_t siz
         {
             LONG r = append_name(path, size, sub + start, end - start);
             if (r != ERROR_SUCCESS) return r;
-            if (mkdir(path, 0700) == 0) *created = 1;
-            else if (errno == EEXIST && is_key(path)) *created = 0;
-            else return errno == EEXIST ? ERROR_ACCESS_DENIED : from_errno(errno);
+            if (created)
+            {
+                if (mkdir(path, 0700) == 0) *created = 1;
+                else if (errno == EEXIST && is_key(path)) *created = 0;
+                else return errno == EEXIST ? ERROR_ACCESS_DENIED : from_errno(errno);
+            }
         }
         start = end + 1;
     }
-    return ERROR_SUCCESS;
-}
-
-/* The same walk, making nothing: ERROR_FILE_NOT_FOUND when a key on the way is missing. */
-static LONG find(const char *base, const WCHAR *sub, char *path, size_t size)
-{
-    snprintf(path, size, "%s", base);
-    size_t n = wide_length(sub);
-    if (n > 0 && sub[0] == '\\') return ERROR_BAD_PATHNAME;
-    for (size_t start = 0; start < n;)
-    {
-        size_t end = start;
-        while (end < n && sub[end] != '\\') end++;
-        if (end > start)
-        {
-            LONG r = append_name(path, size, sub + start, end - start);
-            if (r != ERROR_SUCCESS) return r;
-        }
-        start = end + 1;
-    }
-    return is_key(path) ? ERROR_SUCCESS : ERROR_FILE_NOT_FOUND;
+    return created || is_key(path) ? ERROR_SUCCESS : ERROR_FILE_NOT_FOUND;
 }
 
 /* ---- copying ---- */
@@ -341,7 +325,7 @@ LONG RegOpenKeyEx(HKEY hKey, const WCHAR *lpSubKey, DWORD ulOptions, DWORD samDe
     DWORD access;
     LONG r = resolve(hKey, base, sizeof base, &access);
     if (r != ERROR_SUCCESS) return r;
-    r = find(base, lpSubKey, path, sizeof path);
+    r = walk(base, lpSubKey, path, sizeof path, NULL);
     if (r != ERROR_SUCCESS) return r;
     return open_handle(path, samDesired, phkResult);
 }
@@ -358,7 +342,7 @@ LONG RegCreateKeyEx(HKEY hKey, const WCHAR *lpSubKey, DWORD Reserved, WCHAR *lpC
     if (r == ERROR_SUCCESS) r = resolve(hKey, base, sizeof base, &access);
     if (r != ERROR_SUCCESS) return r;
     if (!is_key(base)) return ERROR_KEY_DELETED;
-    if (find(base, lpSubKey, path, sizeof path) == ERROR_SUCCESS)
+    if (walk(base, lpSubKey, path, sizeof path, NULL) == ERROR_SUCCESS)
     {
         r = open_handle(path, samDesired, phkResult);
         if (r == ERROR_SUCCESS && lpdwDisposition) *lpdwDisposition = REG_OPENED_EXISTING_KEY;
@@ -366,7 +350,7 @@ LONG RegCreateKeyEx(HKEY hKey, const WCHAR *lpSubKey, DWORD Reserved, WCHAR *lpC
     }
     if (!(access & KEY_CREATE_SUB_KEY)) return ERROR_ACCESS_DENIED;
     int created;
-    r = make_path(base, lpSubKey, path, sizeof path, &created);
+    r = walk(base, lpSubKey, path, sizeof path, &created);
     if (r != ERROR_SUCCESS) return r;
     r = open_handle(path, samDesired, phkResult);
     if (r == ERROR_SUCCESS && lpdwDisposition) *lpdwDisposition = created ? REG_CREATED_NEW_KEY : REG_OPENED_EXISTING_KEY;
@@ -384,7 +368,7 @@ LONG RegCopyTree(HKEY hKeySrc, const WCHAR *lpSubKey, HKEY hKeyDest)
     if ((sourceAccess & (KEY_QUERY_VALUE | KEY_ENUMERATE_SUB_KEYS)) != (KEY_QUERY_VALUE | KEY_ENUMERATE_SUB_KEYS)
         || (targetAccess & (KEY_SET_VALUE | KEY_CREATE_SUB_KEY)) != (KEY_SET_VALUE | KEY_CREATE_SUB_KEY))
         return ERROR_ACCESS_DENIED;
-    r = find(base, lpSubKey, source, sizeof source);
+    r = walk(base, lpSubKey, source, sizeof source, NULL);
     if (r != ERROR_SUCCESS) return r;
     if (!is_key(target)) return ERROR_KEY_DELETED;
     size_t n = strlen(source);

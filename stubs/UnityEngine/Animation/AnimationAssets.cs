@@ -9,7 +9,7 @@
 //     "layers": [ { "name": "Base Layer", "defaultState": "Idle",
 //       "states": [ { "name": "Idle", "length": 2, "loop": true },
 //                   { "name": "Jab", "clip": "XBot_Jab", "length": 0.6, "speed": 1, "speedParameter": "",
-//                     "tag": "Punch", "events": [ { "time": 0.2, "functionName": "punch" } ],
+//                     "events": [ { "time": 0.2, "functionName": "punch" } ],
 //                     "behaviours": [ { "type": "PunchImpactWindowBehaviour", "data": { "impactStartNormalizedTime": 0.2 } } ] },
 //                   { "name": "Sit", "clipPath": "Animations/Sit" } ],
 //       "transitions": [ { "from": "Any State", "to": "Jab", "conditions": [ { "parameter": "Jab", "mode": "If" } ],
@@ -69,7 +69,6 @@ namespace UnityEngine.StandIn
         public bool loop;
         public float speed = 1f;
         public string speedParameter;
-        public string tag;
         public List<AnimationEventData> events = new List<AnimationEventData>();
         public List<StateBehaviourData> behaviours = new List<StateBehaviourData>();
     }
@@ -184,13 +183,13 @@ namespace UnityEngine.StandIn
             var map = new Dictionary<HumanBodyBones, string>();
             foreach (var b in data.bones ?? new List<HumanBoneData>())
                 if (b != null && Enum.TryParse(b.humanName, true, out HumanBodyBones bone) && !string.IsNullOrEmpty(b.boneName)) map[bone] = b.boneName;
-            return new Avatar(data.isHuman, true, map) { name = name ?? "" };
+            return CreateAvatar(name, data.isHuman, map);
         }
 
         /// <summary>An avatar as a model import makes it: humanoid or generic, optionally with an explicit
         /// human-bone-to-transform-name map (otherwise bones are found by name, see Animator.GetBoneTransform).</summary>
         public static Avatar CreateAvatar(string name, bool isHuman = true, IDictionary<HumanBodyBones, string> bones = null)
-            => new Avatar(isHuman, true, bones != null ? new Dictionary<HumanBodyBones, string>(bones) : new Dictionary<HumanBodyBones, string>()) { name = name ?? "" };
+            => new Avatar(isHuman, bones != null ? new Dictionary<HumanBodyBones, string>(bones) : new Dictionary<HumanBodyBones, string>()) { name = name ?? "" };
 
         internal static AnimationEvent[] Events(List<AnimationEventData> list)
             => (list ?? new List<AnimationEventData>()).Where(e => e != null && !string.IsNullOrEmpty(e.functionName)).Select(e => new AnimationEvent
@@ -239,7 +238,6 @@ namespace UnityEngine.StandIn
         internal string name;
         internal int shortNameHash;
         internal int fullPathHash;
-        internal int tagHash;
         internal AnimationClip clip;
         internal float speed;
         internal int speedParameter = -1;
@@ -302,7 +300,7 @@ namespace UnityEngine.StandIn
                     {
                         layer = layer, name = s.name, shortNameHash = Animator.StringToHash(s.name),
                         fullPathHash = Animator.StringToHash(layer.name + "." + s.name),
-                        tagHash = string.IsNullOrEmpty(s.tag) ? 0 : Animator.StringToHash(s.tag), speed = s.speed,
+                        speed = s.speed,
                     };
                     if (!string.IsNullOrEmpty(s.clipPath))
                     {

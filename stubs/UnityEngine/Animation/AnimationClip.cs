@@ -52,17 +52,7 @@ namespace UnityEngine
 
         public SendMessageOptions messageOptions { get; set; } = SendMessageOptions.RequireReceiver;
 
-        /// <summary>The state that fired it, when an Animator's controller did.</summary>
-        public AnimatorStateInfo animatorStateInfo { get; internal set; }
-
-        public bool isFiredByAnimator { get; internal set; }
-
-        internal AnimationEvent Fired(AnimatorStateInfo state, bool byAnimator)
-            => new AnimationEvent
-            {
-                time = time, functionName = functionName, stringParameter = stringParameter, floatParameter = floatParameter,
-                intParameter = intParameter, objectReferenceParameter = objectReferenceParameter, messageOptions = messageOptions,
-                animatorStateInfo = state, isFiredByAnimator = byAnimator,
-            };
+        /// <summary>The copy a receiver that takes an AnimationEvent gets.</summary>
+        internal AnimationEvent Copy() => (AnimationEvent)MemberwiseClone();
     }
 }

@@ -151,47 +151,28 @@ namespace UnityEngine
 
         // ---- parameters ----
 
-        float Get(int id, string name, ParameterKind kind) => Machine(true)?.Get(id, name, kind) ?? 0f;
+        float Get(int id, ParameterKind kind) => Machine(true)?.Get(id, kind) ?? 0f;
 
         void Set(int id, string name, ParameterKind kind, float value) => Machine(true)?.Set(id, name, kind, value);
 
-        public float GetFloat(string name) => Get(StringToHash(name), name, ParameterKind.Float);
-
-        public float GetFloat(int id) => Get(id, null, ParameterKind.Float);
+        public float GetFloat(int id) => Get(id, ParameterKind.Float);
 
         public void SetFloat(string name, float value) => Set(StringToHash(name), name, ParameterKind.Float, value);
 
         public void SetFloat(int id, float value) => Set(id, null, ParameterKind.Float, value);
 
         /// <summary>Moves the parameter toward <paramref name="value"/>, smoothed over <paramref name="dampTime"/> seconds.</summary>
-        public void SetFloat(string name, float value, float dampTime, float deltaTime)
-            => Machine(true)?.SetDamped(StringToHash(name), name, value, dampTime, deltaTime);
-
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
-            => Machine(true)?.SetDamped(id, null, value, dampTime, deltaTime);
+            => Machine(true)?.SetDamped(id, value, dampTime, deltaTime);
 
-        public bool GetBool(string name) => Get(StringToHash(name), name, ParameterKind.Bool) != 0f;
-
-        public bool GetBool(int id) => Get(id, null, ParameterKind.Bool) != 0f;
+        public bool GetBool(int id) => Get(id, ParameterKind.Bool) != 0f;
 
         public void SetBool(string name, bool value) => Set(StringToHash(name), name, ParameterKind.Bool, value ? 1f : 0f);
 
         public void SetBool(int id, bool value) => Set(id, null, ParameterKind.Bool, value ? 1f : 0f);
 
-        public int GetInteger(string name) => (int)Get(StringToHash(name), name, ParameterKind.Int);
-
-        public int GetInteger(int id) => (int)Get(id, null, ParameterKind.Int);
-
-        public void SetInteger(string name, int value) => Set(StringToHash(name), name, ParameterKind.Int, value);
-
-        public void SetInteger(int id, int value) => Set(id, null, ParameterKind.Int, value);
-
         /// <summary>Sets the trigger until a transition that uses it is taken (or ResetTrigger).</summary>
-        public void SetTrigger(string name) => Set(StringToHash(name), name, ParameterKind.Trigger, 1f);
-
         public void SetTrigger(int id) => Set(id, null, ParameterKind.Trigger, 1f);
-
-        public void ResetTrigger(string name) => Set(StringToHash(name), name, ParameterKind.Trigger, 0f);
 
         public void ResetTrigger(int id) => Set(id, null, ParameterKind.Trigger, 0f);
 
@@ -219,19 +200,6 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
             => Ask(stateNameHash, layer, new AnimatorStateMachine.Request { time = normalizedTime });
 
-        /// <summary>Cross-fades to the state at the next update, over a fraction of the current state's length,
-        /// starting it at a normalized time.</summary>
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1,
-                              float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset, normalizedTransitionTime);
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1,
-                              float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => Ask(stateHashName, layer, new AnimatorStateMachine.Request
-            {
-                crossFade = true, duration = normalizedTransitionDuration, time = normalizedTimeOffset, transitionTime = normalizedTransitionTime,
-            });
-
         /// <summary>Cross-fades to the state at the next update, over seconds, starting it that many seconds in.</summary>
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1,
                                          float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
@@ -241,7 +209,7 @@ namespace UnityEngine
                                          float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
             => Ask(stateHashName, layer, new AnimatorStateMachine.Request
             {
-                crossFade = true, fixedTime = true, duration = fixedTransitionDuration, time = fixedTimeOffset, transitionTime = normalizedTransitionTime,
+                crossFade = true, duration = fixedTransitionDuration, time = fixedTimeOffset, transitionTime = normalizedTransitionTime,
             });
 
         void Ask(int stateHash, int layer, AnimatorStateMachine.Request request)

@@ -27,41 +27,18 @@ namespace UnityEngine
         RuntimeAnimatorController baseController;
         Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
 
-        public AnimatorOverrideController() { }
-
         public AnimatorOverrideController(RuntimeAnimatorController controller) { baseController = controller; }
 
-        /// <summary>The controller whose clips this one overrides.</summary>
-        public RuntimeAnimatorController runtimeAnimatorController
-        {
-            get => baseController;
-            set => baseController = value;
-        }
-
-        /// <summary>The clip that plays in place of the base controller's clip of that name (the original when
-        /// none is set). Setting null removes the override.</summary>
+        /// <summary>Sets the clip that plays in place of the base controller's clip of that name; null removes
+        /// the override.</summary>
         public AnimationClip this[string name]
         {
-            get
-            {
-                if (name != null && overrides.TryGetValue(name, out var clip) && clip != null) return clip;
-                return Original(name);
-            }
             set
             {
                 if (name == null) return;
                 if (value == null) overrides.Remove(name);
                 else overrides[name] = value;
             }
-        }
-
-        AnimationClip Original(string name)
-        {
-            var def = Definition;
-            foreach (var layer in def.layers)
-                foreach (var state in layer.states)
-                    if (state.clip != null && state.clip.name == name) return baseController != null ? baseController.ClipFor(state) : state.clip;
-            return null;
         }
 
         internal override ControllerDef Definition => baseController != null ? baseController.Definition : base.Definition;

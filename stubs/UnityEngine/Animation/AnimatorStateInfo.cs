@@ -6,24 +6,17 @@ namespace UnityEngine
     {
         readonly int fullPath;
         readonly int shortName;
-        readonly int tag;
         readonly float normalized;
-        readonly float duration;
         readonly float stateSpeed;
         readonly float multiplier;
-        readonly bool looping;
 
-        internal AnimatorStateInfo(int fullPathHash, int shortNameHash, int tagHash, float normalizedTime, float length,
-                                   float speed, float speedMultiplier, bool loop)
+        internal AnimatorStateInfo(int fullPathHash, int shortNameHash, float normalizedTime, float speed, float speedMultiplier)
         {
             fullPath = fullPathHash;
             shortName = shortNameHash;
-            tag = tagHash;
             normalized = normalizedTime;
-            duration = length;
             stateSpeed = speed;
             multiplier = speedMultiplier;
-            looping = loop;
         }
 
         /// <summary>Animator.StringToHash("Layer Name.State Name").</summary>
@@ -32,14 +25,9 @@ namespace UnityEngine
         /// <summary>Animator.StringToHash("State Name").</summary>
         public int shortNameHash => shortName;
 
-        public int tagHash => tag;
-
         /// <summary>Time in the state in loops of its clip: the integer part counts the loops done (for a clip
         /// that does not loop too, which holds its last frame), the fraction is the progress in this one.</summary>
         public float normalizedTime => normalized;
-
-        /// <summary>Seconds one loop of the state takes: its clip's length over its speed.</summary>
-        public float length => duration;
 
         /// <summary>The state's speed.</summary>
         public float speed => stateSpeed;
@@ -47,15 +35,11 @@ namespace UnityEngine
         /// <summary>The value of the state's speed parameter (1 when it has none).</summary>
         public float speedMultiplier => multiplier;
 
-        public bool loop => looping;
-
         /// <summary>True for the state's name or its "Layer Name.State Name" path.</summary>
         public bool IsName(string name)
         {
             int hash = Animator.StringToHash(name);
             return (hash == fullPath || hash == shortName) && (fullPath != 0 || shortName != 0);
         }
-
-        public bool IsTag(string tag) => this.tag != 0 && Animator.StringToHash(tag) == this.tag;
     }
 }

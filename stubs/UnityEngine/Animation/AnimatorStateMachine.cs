@@ -34,9 +34,8 @@ namespace UnityEngine.StandIn
         {
             internal StateDef state;
             internal bool crossFade;
-            internal float time = float.NegativeInfinity;   // Play: normalized time; CrossFade: offset
-            internal bool fixedTime;                        // the offset and the duration are in seconds
-            internal float duration;
+            internal float time = float.NegativeInfinity;   // Play: normalized time; CrossFadeInFixedTime: offset in seconds
+            internal float duration;                        // CrossFadeInFixedTime: seconds
             internal float transitionTime;
         }
 
@@ -49,20 +48,6 @@ namespace UnityEngine.StandIn
             internal Request request;
         }
 
-        readonly struct FiredEvent
-        {
-            internal readonly AnimationClip clip;
-            internal readonly AnimationEvent evt;
-            internal readonly AnimatorStateInfo info;
-
-            internal FiredEvent(AnimationClip clip, AnimationEvent evt, AnimatorStateInfo info)
-            {
-                this.clip = clip;
-                this.evt = evt;
-                this.info = info;
-            }
-        }
-
         internal readonly Animator animator;
         internal readonly RuntimeAnimatorController controller;
         readonly ControllerDef def;
@@ -71,7 +56,7 @@ namespace UnityEngine.StandIn
         readonly Layer[] layers;
         readonly Dictionary<StateDef, StateMachineBehaviour[]> behaviours = new Dictionary<StateDef, StateMachineBehaviour[]>();
         readonly HashSet<string> warned = new HashSet<string>();
-        readonly List<FiredEvent> fired = new List<FiredEvent>();
+        readonly List<(AnimationClip clip, AnimationEvent evt)> fired = new List<(AnimationClip, AnimationEvent)>();
         int generation;
         bool updating;
 
@@ -133,9 +118,9 @@ namespace UnityEngine.StandIn
             return index;
         }
 
-        internal float Get(int hash, string name, ParameterKind kind)
+        internal float Get(int hash, ParameterKind kind)
         {
-            int i = Parameter(hash, name, kind);
+            int i = Parameter(hash, null, kind);
             return i < 0 ? 0f : values[i];
         }
 
@@ -144,12 +129,12 @@ namespace UnityEngine.StandIn
             int i = Parameter(hash, name, kind);
             if (i < 0) return;
             pristine = false;
-            values[i] = kind == ParameterKind.Int ? (float)Math.Round(value) : value;
+            values[i] = value;
         }
 
-        internal void SetDamped(int hash, string name, float value, float dampTime, float deltaTime)
+        internal void SetDamped(int hash, float value, float dampTime, float deltaTime)
         {
-            int i = Parameter(hash, name, ParameterKind.Float);
+            int i = Parameter(hash, null, ParameterKind.Float);
             if (i < 0) return;
             pristine = false;
             if (dampTime <= 0f) { values[i] = value; velocities[i] = 0f; return; }
@@ -195,11 +180,7 @@ namespace UnityEngine.StandIn
         }
 
         AnimatorStateInfo Info(Playback p)
-        {
-            var s = p.state;
-            var clip = controller.ClipFor(s);
-            return new AnimatorStateInfo(s.fullPathHash, s.shortNameHash, s.tagHash, p.time, Duration(s), s.speed, Multiplier(s), clip != null && clip.isLooping);
-        }
+            => new AnimatorStateInfo(p.state.fullPathHash, p.state.shortNameHash, p.time, p.state.speed, Multiplier(p.state));
 
         // ---- update ----
 
@@ -217,7 +198,7 @@ namespace UnityEngine.StandIn
                 foreach (var e in events)
                 {
                     if (animator.destroyed) break;
-                    SendEvent(animator, e.clip, e.evt, e.info, true);
+                    SendEvent(animator, e.clip, e.evt);
                 }
             }
             finally { updating = false; }
@@ -275,10 +256,9 @@ namespace UnityEngine.StandIn
             var clip = controller.ClipFor(p.state);
             p.previous = p.time;
             p.time += deltaTime * animator.speed * p.state.speed * Multiplier(p.state) / ClipLength(clip);
-            var info = Info(p);
-            foreach (var (_, evt) in Crossed(clip, p.previous, p.time, p.includeStart)) fired.Add(new FiredEvent(clip, evt, info));
+            foreach (var (_, evt) in Crossed(clip, p.previous, p.time, p.includeStart)) fired.Add((clip, evt));
             p.includeStart = false;
-            if (sendUpdate && !p.fresh) Call(index, p, info, 1);
+            if (sendUpdate && !p.fresh) Call(index, p, Info(p), 1);
         }
 
         void Evaluate(int index, Layer layer)
@@ -381,9 +361,8 @@ namespace UnityEngine.StandIn
             }
             if (layer.next != null && layer.next.state == target) return;
             float offset = float.IsNegativeInfinity(r.time) || float.IsNaN(r.time) ? 0f : r.time;
-            if (r.fixedTime) offset /= Duration(target);
-            float seconds = r.fixedTime ? r.duration : r.duration * Duration(layer.current.state);
-            Begin(index, layer, new Playback(target, offset) { includeStart = true, fresh = true }, Math.Max(0f, seconds), r.transitionTime);
+            offset /= Duration(target);
+            Begin(index, layer, new Playback(target, offset) { includeStart = true, fresh = true }, Math.Max(0f, r.duration), r.transitionTime);
         }
 
         static void Jump(Playback p, float time)
@@ -471,7 +450,7 @@ namespace UnityEngine.StandIn
 
         /// <summary>Calls the event's function on the scripts of the Animator's GameObject, as Unity does:
         /// with no argument, or the one its parameter asks for (float, int, string, object or the event).</summary>
-        internal static void SendEvent(Animator animator, AnimationClip clip, AnimationEvent evt, AnimatorStateInfo info, bool byAnimator)
+        internal static void SendEvent(Animator animator, AnimationClip clip, AnimationEvent evt)
         {
             var go = animator.gameObject;
             if (go == null) return;
@@ -487,7 +466,7 @@ namespace UnityEngine.StandIn
                     if (p == typeof(float)) arg = evt.floatParameter;
                     else if (p == typeof(int)) arg = evt.intParameter;
                     else if (p == typeof(string)) arg = evt.stringParameter ?? "";
-                    else if (p == typeof(AnimationEvent)) arg = evt.Fired(info, byAnimator);
+                    else if (p == typeof(AnimationEvent)) arg = evt.Copy();
                     else if (p.IsEnum) arg = Enum.ToObject(p, evt.intParameter);
                     else if (typeof(Object).IsAssignableFrom(p)) arg = evt.objectReferenceParameter;
                     else m = null;

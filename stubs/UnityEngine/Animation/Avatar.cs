@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Avatar and HumanBodyBones: an avatar says whether a rig is humanoid and valid,
-// and may name the transform of each human bone (Unity's HumanDescription); without that, Animator finds
+// Stand-in for UnityEngine.Avatar and HumanBodyBones: an avatar says whether a rig is humanoid and valid
+// (every avatar made here is), and may name the transform of each human bone (Unity's HumanDescription); without that, Animator finds
 // bones by name (see Animator.GetBoneTransform).
 using System.Collections.Generic;
 
@@ -8,19 +8,17 @@ namespace UnityEngine
     public class Avatar : Object
     {
         readonly bool human;
-        readonly bool valid;
         internal readonly Dictionary<HumanBodyBones, string> boneNames;
 
-        internal Avatar(bool isHuman, bool isValid, Dictionary<HumanBodyBones, string> bones)
+        internal Avatar(bool isHuman, Dictionary<HumanBodyBones, string> bones)
         {
             human = isHuman;
-            valid = isValid;
-            boneNames = bones ?? new Dictionary<HumanBodyBones, string>();
+            boneNames = bones;
         }
 
-        public bool isValid => valid;
+        public bool isValid => true;
 
-        public bool isHuman => human && valid;
+        public bool isHuman => human;
     }
 
     /// <summary>The human bones, with Unity's values.</summary>

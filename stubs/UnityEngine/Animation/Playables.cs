@@ -98,11 +98,10 @@ namespace UnityEngine.StandIn
                 bool first = !g.started;
                 g.started = true;
                 if (g.clip == null) continue;
-                var info = new AnimatorStateInfo(0, 0, 0, to, length, 1f, 1f, g.clip.isLooping);
                 foreach (var (_, evt) in AnimatorStateMachine.Crossed(g.clip, from, to, first))
                 {
                     if (!IsLive(g.id) || a == null) break;
-                    AnimatorStateMachine.SendEvent(a, g.clip, evt, info, false);
+                    AnimatorStateMachine.SendEvent(a, g.clip, evt);
                 }
             }
         }

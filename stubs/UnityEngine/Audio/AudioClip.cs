@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.AudioClip: a clip's samples (interleaved floats), channels and frequency, read from
-// a PCM WAV file (Resources' .wav, or a download) or made by AudioClip.Create/SetData; no sound is played.
+// Stand-in for UnityEngine.AudioClip: a clip's length (its sample frames at its frequency), read from the
+// header of a PCM WAV file (Resources' .wav, or a download) or given to AudioClip.Create. The samples (the
+// file's, or SetData's) are not kept: no sound is played and nothing reads them.
 using System;
 using System.IO;
 
@@ -7,19 +8,10 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        float[] data;
         int frames;
-        int channelCount;
         int rate;
 
         AudioClip() { }
-
-        /// <summary>Length in sample frames (samples per channel).</summary>
-        public int samples => frames;
-
-        public int channels => channelCount;
-
-        public int frequency => rate;
 
         /// <summary>Length in seconds.</summary>
         public float length => rate > 0 ? (float)frames / rate : 0f;
@@ -29,37 +21,14 @@ namespace UnityEngine
             if (channels <= 0) { Debug.LogError("Number of channels in created clip must be greater than 0"); return null; }
             if (lengthSamples <= 0) { Debug.LogError("Length of created clip must be larger than 0"); return null; }
             if (frequency <= 0) { Debug.LogError("Frequency in created clip must be greater than 0"); return null; }
-            return new AudioClip
-            {
-                name = name,
-                frames = lengthSamples,
-                channelCount = channels,
-                rate = frequency,
-                data = new float[(long)lengthSamples * channels],
-            };
+            return new AudioClip { name = name, frames = lengthSamples, rate = frequency };
         }
 
-        /// <summary>Writes interleaved samples from the frame <paramref name="offsetSamples"/> on, wrapping
-        /// round to the start when they run past the end.</summary>
+        /// <summary>Takes interleaved samples from the frame <paramref name="offsetSamples"/> on (checked, not kept).</summary>
         public bool SetData(float[] data, int offsetSamples)
         {
             if (data == null) throw new NullReferenceException("The data array is null");
             if (offsetSamples < 0 || offsetSamples >= frames) { Debug.LogError("AudioClip.SetData failed; invalid offsetSamples"); return false; }
-            if (this.data.Length == 0) return false;
-            int at = offsetSamples * channelCount;
-            for (int i = 0; i < data.Length; i++) this.data[(at + i) % this.data.Length] = data[i];
-            return true;
-        }
-
-        /// <summary>Reads interleaved samples from the frame <paramref name="offsetSamples"/> on, wrapping
-        /// round to the start when they run past the end.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new NullReferenceException("The data array is null");
-            if (offsetSamples < 0 || offsetSamples >= frames) { Debug.LogError("AudioClip.GetData failed; invalid offsetSamples"); return false; }
-            if (this.data.Length == 0) return false;
-            int at = offsetSamples * channelCount;
-            for (int i = 0; i < data.Length; i++) data[i] = this.data[(at + i) % this.data.Length];
             return true;
         }
 
@@ -73,7 +42,8 @@ namespace UnityEngine
         }
 
         /// <summary>A clip from the bytes of a RIFF/WAVE file: PCM 8, 16, 24 or 32 bit, or IEEE float 32 or 64 bit
-        /// (plain or WAVE_FORMAT_EXTENSIBLE). Null, with the reason, when the bytes are not such a file.</summary>
+        /// (plain or WAVE_FORMAT_EXTENSIBLE), as long as its whole sample frames. Null, with the reason, when the
+        /// bytes are not such a file.</summary>
         internal static AudioClip FromWav(byte[] bytes, out string failure)
         {
             failure = null;
@@ -108,11 +78,7 @@ namespace UnityEngine
                     long available = Math.Min(size, bytes.Length - body);
                     int frameCount = (int)(available / blockAlign);
                     if (frameCount <= 0) { failure = "no samples"; return null; }
-                    var samples = new float[(long)frameCount * channels];
-                    for (int f = 0; f < frameCount; f++)
-                        for (int c = 0; c < channels; c++)
-                            samples[f * channels + c] = Sample(bytes, body + f * blockAlign + c * width, width, format == 3);
-                    return new AudioClip { frames = frameCount, channelCount = channels, rate = rate, data = samples };
+                    return new AudioClip { frames = frameCount, rate = rate };
                 }
                 long next = body + size + (size & 1);
                 if (next > bytes.Length) break;
@@ -120,18 +86,6 @@ namespace UnityEngine
             }
             failure = haveFormat ? "no data chunk" : "no fmt chunk";
             return null;
-        }
-
-        static float Sample(byte[] b, int at, int width, bool ieee)
-        {
-            if (ieee) return width == 4 ? BitConverter.ToSingle(b, at) : (float)BitConverter.ToDouble(b, at);
-            switch (width)
-            {
-                case 1: return (b[at] - 128) / 128f;
-                case 2: return BitConverter.ToInt16(b, at) / 32768f;
-                case 3: return ((b[at] | b[at + 1] << 8 | (sbyte)b[at + 2] << 16)) / 8388608f;
-                default: return BitConverter.ToInt32(b, at) / 2147483648f;
-            }
         }
 
         static bool Tag(byte[] b, int at, string tag) =>

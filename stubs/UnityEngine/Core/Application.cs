@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.Application: the player's paths, version and names (set by the Player, as a
-// built player carries them), quitting and focus events, the log callback, and OpenURL (printed).
+// Stand-in for UnityEngine.Application: the player's names and version (those of the built Eltedor player),
+// its paths (persistentDataPath as Engine.Configure sets it), not batch mode (the Player shows the game),
+// quitting and focus events, the log callback, and OpenURL (printed, and kept as Engine.LastOpenedUrl).
 using System;
 using System.IO;
 using UnityEngine.StandIn;
@@ -18,16 +19,15 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Action<bool> focusChanged;
 
-        public static string companyName { get; internal set; } = "Eltedor";
-        public static string productName { get; internal set; } = "Eltedor";
-        public static string version { get; internal set; } = "1.0.0";
+        public static string companyName => "Eltedor";
+        public static string productName => "Eltedor";
+        public static string version => "1.0.0";
         public static string unityVersion => "6000.0.40f1";
-        public static bool isBatchMode { get; internal set; }
+        public static bool isBatchMode => false;
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
 
         public static string persistentDataPath
         {
@@ -56,8 +56,6 @@ namespace UnityEngine
 
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
 
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-
         public static void Quit() => Quit(0);
 
         public static void Quit(int exitCode) => Engine.RequestQuit(exitCode);
@@ -65,7 +63,7 @@ namespace UnityEngine
         public static void OpenURL(string url)
         {
             Console.Out.WriteLine("OpenURL: " + url);
-            Engine.RaiseUrlOpened(url);
+            Engine.LastOpenedUrl = url;
         }
 
         internal static void RaiseQuitting() => quitting?.Invoke();

@@ -1,6 +1,7 @@
-// Stand-in for the Unity attributes the game uses: serialization and inspector hints (kept for
-// reflection, no editor here), RequireComponent (honoured by AddComponent) and
-// RuntimeInitializeOnLoadMethod (run by the Player at start, in Unity's order of load types).
+// Stand-in for the Unity attributes the game uses: serialization and inspector hints (SerializeField is
+// honoured by JsonUtility and Instantiate; the inspector's are ignored, no editor here), RequireComponent
+// (honoured by AddComponent) and RuntimeInitializeOnLoadMethod (run by the Player at start, in Unity's
+// order of load types).
 using System;
 
 namespace UnityEngine
@@ -13,29 +14,25 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public sealed class HeaderAttribute : PropertyAttribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public sealed class TooltipAttribute : PropertyAttribute
     {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+        public TooltipAttribute(string tooltip) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RangeAttribute : PropertyAttribute
     {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class MinAttribute : PropertyAttribute
     {
-        public readonly float min;
-        public MinAttribute(float min) { this.min = min; }
+        public MinAttribute(float min) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

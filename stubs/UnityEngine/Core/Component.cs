@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
 
-        public string tag { get => owner.tag; set => owner.tag = value; }
-
         public bool CompareTag(string tag) => owner.CompareTag(tag);
 
         public T GetComponent<T>() => owner.GetComponent<T>();
@@ -37,9 +35,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName, SendMessageOptions options) => owner.SendMessage(methodName, options);
     }
 
     public class Behaviour : Component
@@ -75,13 +70,9 @@ namespace UnityEngine
             return Coroutines.Start(this, routine);
         }
 
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine);
+        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
 
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
-
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -96,8 +87,8 @@ namespace UnityEngine
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
             fill?.Invoke(so);
-            Engine.SendScriptableMessage(so, "Awake");
-            Engine.SendScriptableMessage(so, "OnEnable");
+            Engine.Invoke(so, "Awake");
+            Engine.Invoke(so, "OnEnable");
             return so;
         }
     }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's coroutines and yield instructions: null (next frame), WaitForSeconds (game time),
-// WaitForSecondsRealtime, WaitUntil, WaitWhile, WaitForFixedUpdate, WaitForEndOfFrame, a nested
-// IEnumerator or Coroutine, and AsyncOperation. A coroutine runs to its first yield when started and stops
-// with its behaviour's GameObject (deactivated or destroyed).
+// WaitForSecondsRealtime, WaitUntil, a nested IEnumerator or Coroutine, and AsyncOperation. A coroutine runs
+// to its first yield when started, resumes after Update, and stops with its behaviour's GameObject
+// (deactivated or destroyed).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,10 +16,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -53,22 +49,12 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         bool done;
         Action<AsyncOperation> completedHandlers;
 
         public bool isDone => done;
-        public float progress { get; internal set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         public event Action<AsyncOperation> completed
         {
@@ -80,7 +66,6 @@ namespace UnityEngine
         {
             if (done) return;
             done = true;
-            progress = 1f;
             completedHandlers?.Invoke(this);
         }
     }
@@ -91,7 +76,6 @@ namespace UnityEngine
         internal readonly IEnumerator routine;
         internal bool done;
         internal object waitingOn;
-        internal Coroutines.Phase phase;
         internal int readyFrame;
         internal float readyTime;
 
@@ -107,8 +91,6 @@ namespace UnityEngine.StandIn
 {
     internal static class Coroutines
     {
-        internal enum Phase { Update, Fixed, EndOfFrame }
-
         static readonly List<Coroutine> running = new List<Coroutine>();
 
         internal static void Clear() => running.Clear();
@@ -121,7 +103,7 @@ namespace UnityEngine.StandIn
             return co;
         }
 
-        internal static void Stop(MonoBehaviour owner, Coroutine co)
+        internal static void Stop(Coroutine co)
         {
             if (co == null) return;
             co.done = true;
@@ -131,13 +113,13 @@ namespace UnityEngine.StandIn
         internal static void Stop(MonoBehaviour owner, IEnumerator routine)
         {
             foreach (var co in running.ToArray())
-                if (co.owner == owner && co.routine == routine) Stop(owner, co);
+                if (co.owner == owner && co.routine == routine) Stop(co);
         }
 
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var co in running.ToArray())
-                if (ReferenceEquals(co.owner, owner)) Stop(owner, co);
+                if (ReferenceEquals(co.owner, owner)) Stop(co);
         }
 
         static void Advance(Coroutine co)
@@ -165,21 +147,12 @@ namespace UnityEngine.StandIn
         static bool Wait(Coroutine co, object current)
         {
             co.waitingOn = null;
-            co.phase = Phase.Update;
             co.readyFrame = Time.frameCount + 1;
             co.readyTime = float.NegativeInfinity;
             switch (current)
             {
                 case WaitForSeconds w:
                     co.readyTime = Time.time + w.seconds;
-                    return false;
-                case WaitForFixedUpdate _:
-                    co.phase = Phase.Fixed;
-                    co.readyFrame = 0;
-                    return false;
-                case WaitForEndOfFrame _:
-                    co.phase = Phase.EndOfFrame;
-                    co.readyFrame = 0;
                     return false;
                 case CustomYieldInstruction c:
                     if (!c.keepWaiting) return true;
@@ -206,13 +179,14 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void Resume(Phase phase)
+        /// <summary>After Update: each coroutine whose wait is over goes on to its next yield.</summary>
+        internal static void Resume()
         {
             if (running.Count == 0) return;
             foreach (var co in running.ToArray())
             {
-                if (co.done || co.phase != phase) continue;
-                if (co.owner == null || !co.owner.gameObject.activeInHierarchy) { Stop(co.owner, co); continue; }
+                if (co.done) continue;
+                if (co.owner == null || !co.owner.gameObject.activeInHierarchy) { Stop(co); continue; }
                 if (Time.frameCount < co.readyFrame || Time.time < co.readyTime) continue;
                 switch (co.waitingOn)
                 {

@@ -41,10 +41,8 @@ namespace UnityEngine.StandIn
         /// <summary>Raised at the end of each frame, after LateUpdate.</summary>
         public static event Action FrameEnded;
 
-        /// <summary>Raised when the game asks the system browser to open a URL (Application.OpenURL).</summary>
-        public static event Action<string> UrlOpened;
-
-        public static string LastOpenedUrl { get; private set; }
+        /// <summary>The last URL the game asked the system browser to open (Application.OpenURL).</summary>
+        public static string LastOpenedUrl { get; internal set; }
 
         public static bool QuitRequested { get; private set; }
 
@@ -129,8 +127,7 @@ namespace UnityEngine.StandIn
             {
                 var attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
                 if (attr == null || attr.loadType != when || m.ContainsGenericParameters) continue;
-                try { m.Invoke(null, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                Call(m, null, null);
             }
         }
 
@@ -150,16 +147,14 @@ namespace UnityEngine.StandIn
                 RunStarts();
                 Send("FixedUpdate", true);
                 FixedStepped?.Invoke();
-                Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.EndFixedStep();
             }
             RunStarts();
             Send("Update", true);
             Context.Pump();
-            Coroutines.Resume(Coroutines.Phase.Update);
+            Coroutines.Resume();
             AnimatorsUpdating?.Invoke();
             Send("LateUpdate", true);
-            Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             Panels.Update();
             FrameEnded?.Invoke();
             ProcessDestroys();
@@ -176,23 +171,11 @@ namespace UnityEngine.StandIn
             return done();
         }
 
-        public static void RunSeconds(float seconds, float deltaTime = 1f / 60f)
-        {
-            for (float t = 0f; t < seconds; t += deltaTime) Step(deltaTime);
-        }
-
-        /// <summary>Sets what the player is started with: the persistent data folder, batch mode.</summary>
-        public static void Configure(string persistentDataPath = null, bool? batchMode = null)
+        /// <summary>Sets what the player is started with: the persistent data folder.</summary>
+        public static void Configure(string persistentDataPath = null)
         {
             if (persistentDataPath != null) Application.persistentDataPath = persistentDataPath;
-            if (batchMode.HasValue) Application.isBatchMode = batchMode.Value;
             PlayerPrefs.Reload();
-        }
-
-        internal static void RaiseUrlOpened(string url)
-        {
-            LastOpenedUrl = url;
-            UrlOpened?.Invoke(url);
         }
 
         internal static void RequestQuit(int exitCode)
@@ -235,7 +218,7 @@ namespace UnityEngine.StandIn
             return list;
         }
 
-        internal static IEnumerable<GameObject> Roots(int sceneHandle)
+        internal static GameObject[] Roots(int sceneHandle)
             => objects.Where(o => !o.destroyed && o.sceneHandle == sceneHandle && o.transform.parent == null).ToArray();
 
         // ---- lifecycle ----
@@ -332,14 +315,7 @@ namespace UnityEngine.StandIn
                 if (!mb.isActiveAndEnabled) continue;
                 pendingStart.Remove(mb);
                 started.Add(mb);
-                var m = Messages.Find(mb.GetType(), "Start");
-                if (m == null) continue;
-                try
-                {
-                    object r = m.Invoke(mb, null);
-                    if (r is System.Collections.IEnumerator routine) mb.StartCoroutine(routine);
-                }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                if (Invoke(mb, "Start") is System.Collections.IEnumerator routine) mb.StartCoroutine(routine);
             }
         }
 
@@ -350,24 +326,28 @@ namespace UnityEngine.StandIn
                 if (!(b is MonoBehaviour mb) || mb.destroyed || (startedOnly && !started.Contains(mb)) || !enabledState.Contains(mb)) continue;
                 Invoke(mb, message, arg);
             }
-            if (behaviours.Count > 0 && behaviours.Exists(x => x.destroyed)) behaviours.RemoveAll(x => x.destroyed);
+            behaviours.RemoveAll(x => x.destroyed);
         }
 
-        /// <summary>Sends a message with one argument to one behaviour, as the physics and animation modules do.</summary>
-        internal static void Invoke(MonoBehaviour mb, string message, object arg = null)
+        /// <summary>Sends a message to one script (a behaviour, as the physics module does, or a ScriptableObject):
+        /// its method that takes the argument, else the one that takes none. Returns what the method returned.</summary>
+        internal static object Invoke(Object script, string message, object arg = null)
         {
-            var m = Messages.Find(mb.GetType(), message, arg == null ? 0 : 1) ?? (arg != null ? Messages.Find(mb.GetType(), message, 0) : null);
-            if (m == null) return;
-            try { m.Invoke(mb, m.GetParameters().Length == 0 ? null : new[] { arg }); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            Type type = script.GetType();
+            if (arg != null && Messages.Find(type, message, 1) is MethodInfo withArg) return Call(withArg, script, new[] { arg });
+            var m = Messages.Find(type, message);
+            return m == null ? null : Call(m, script, null);
         }
 
-        internal static void SendScriptableMessage(ScriptableObject so, string message)
+        /// <summary>Calls a script's method; an exception it throws is logged, as the engine does.</summary>
+        static object Call(MethodInfo m, object target, object[] args)
         {
-            var m = Messages.Find(so.GetType(), message);
-            if (m == null) return;
-            try { m.Invoke(so, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            try { return m.Invoke(target, args); }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException ?? e);
+                return null;
+            }
         }
 
         // ---- destruction ----
@@ -400,8 +380,8 @@ namespace UnityEngine.StandIn
                     c.gameObject.components.Remove(c);
                     break;
                 case ScriptableObject so:
-                    SendScriptableMessage(so, "OnDisable");
-                    SendScriptableMessage(so, "OnDestroy");
+                    Invoke(so, "OnDisable");
+                    Invoke(so, "OnDestroy");
                     so.destroyed = true;
                     break;
                 default:

@@ -30,15 +30,7 @@ namespace UnityEngine
 
         public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
-        public Vector2 size
-        {
-            get => new Vector2(width, height);
-            set
-            {
-                width = value.x;
-                height = value.y;
-            }
-        }
+        public Vector2 size => new Vector2(width, height);
 
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
 
@@ -70,23 +62,11 @@ namespace UnityEngine
             extents = size * 0.5f;
         }
 
-        public Vector3 size
-        {
-            get => extents * 2f;
-            set => extents = value * 0.5f;
-        }
+        public Vector3 size => extents * 2f;
 
-        public Vector3 min
-        {
-            get => center - extents;
-            set => SetMinMax(value, max);
-        }
+        public Vector3 min => center - extents;
 
-        public Vector3 max
-        {
-            get => center + extents;
-            set => SetMinMax(min, value);
-        }
+        public Vector3 max => center + extents;
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {

@@ -34,7 +34,7 @@ namespace UnityEngine
             if (typeof(Object).IsAssignableFrom(type))
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
             object target = Serialization.Create(type);
-            ReadObject(Parse(json), ref target, type);
+            ReadObject(Parse(json), target, type);
             return target;
         }
 
@@ -42,7 +42,7 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(json)) return;
             if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            ReadObject(Parse(json), ref objectToOverwrite, objectToOverwrite.GetType());
+            ReadObject(Parse(json), objectToOverwrite, objectToOverwrite.GetType());
         }
 
         static JsonElement Parse(string json)
@@ -101,7 +101,7 @@ namespace UnityEngine
 
         // ---- reading ----
 
-        static void ReadObject(JsonElement json, ref object target, Type type)
+        static void ReadObject(JsonElement json, object target, Type type)
         {
             foreach (var f in Serialization.Fields(type))
             {
@@ -143,7 +143,7 @@ namespace UnityEngine
                     return array;
                 }
                 object target = existing ?? Serialization.Create(type);
-                if (v.ValueKind == JsonValueKind.Object) ReadObject(v, ref target, type);
+                if (v.ValueKind == JsonValueKind.Object) ReadObject(v, target, type);
                 return target;
             }
             catch (Exception e) when (e is FormatException || e is InvalidOperationException || e is OverflowException || e is ArgumentException)

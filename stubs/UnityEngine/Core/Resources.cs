@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public string text => System.Text.Encoding.UTF8.GetString(data);
 
-        public byte[] bytes => data;
-
         public override string ToString() => text;
     }
 

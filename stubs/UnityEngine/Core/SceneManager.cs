@@ -18,13 +18,9 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(int handle) { handleValue = handle; }
 
-        public int handle => handleValue;
         public string name => SceneManager.NameOf(handleValue);
-        public string path => name == null ? null : "Assets/Scenes/" + name + ".unity";
-        public int buildIndex => handleValue == DontDestroyOnLoadScene ? -1 : Engine.SceneIndex(name);
         public bool isLoaded => SceneManager.IsLoaded(handleValue);
-        public bool IsValid() => handleValue != 0;
-        public GameObject[] GetRootGameObjects() => Engine.Roots(handleValue).ToArray();
+        public GameObject[] GetRootGameObjects() => Engine.Roots(handleValue);
 
         public bool Equals(Scene other) => handleValue == other.handleValue;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
@@ -42,10 +38,6 @@ namespace UnityEngine.SceneManagement
         static int loadingHandle;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static int sceneCount => loaded.Count;
 
         /// <summary>The scene new objects go into: the one being built, else the active one.</summary>
         internal static int CurrentHandle => loadingHandle != 0 ? loadingHandle : activeHandle;
@@ -63,12 +55,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene GetActiveScene() => new Scene(activeHandle);
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (var pair in loaded) if (pair.Value == name) return new Scene(pair.Key);
-            return default;
-        }
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
             => pending.Add((sceneName, mode, null));
@@ -93,7 +79,6 @@ namespace UnityEngine.SceneManagement
             while (pending.Count > 0)
             {
                 var (name, mode, op) = pending[0];
-                if (op != null && !op.allowSceneActivation) { op.progress = 0.9f; return; }
                 pending.RemoveAt(0);
                 LoadNow(name, mode);
                 op?.Complete();
@@ -108,15 +93,12 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings.");
                 return;
             }
-            Scene previous = GetActiveScene();
             if (mode == LoadSceneMode.Single)
             {
                 foreach (var handle in loaded.Keys.ToArray())
                 {
                     foreach (var root in Engine.Roots(handle)) Engine.DestroyNow(root);
-                    string oldName = loaded[handle];
                     loaded.Remove(handle);
-                    sceneUnloaded?.Invoke(new Scene(handle));
                 }
             }
             int h = nextHandle++;
@@ -131,7 +113,6 @@ namespace UnityEngine.SceneManagement
                 Engine.EndDefer();
             }
             sceneLoaded?.Invoke(new Scene(h), mode);
-            if (GetActiveScene() != previous) activeSceneChanged?.Invoke(previous, GetActiveScene());
         }
     }
 }

@@ -90,7 +90,7 @@ namespace UnityEngine.StandIn
                 var target = (Component)pair.Value;
                 if (source is Behaviour sb) ((Behaviour)target).SetEnabledSilently(sb.enabled);
                 if (source.GetType().Assembly == typeof(Object).Assembly) CopyEngineFields(source, target, map);
-                else foreach (var f in Serialization.Fields(source.GetType())) f.SetValue(target, Clone(f.GetValue(source), f.FieldType, map));
+                else foreach (var f in Serialization.Fields(source.GetType())) f.SetValue(target, Clone(f.GetValue(source), map));
             }
         }
 
@@ -105,7 +105,7 @@ namespace UnityEngine.StandIn
                 }
         }
 
-        internal static object Clone(object value, Type type, Dictionary<Object, Object> map)
+        internal static object Clone(object value, Dictionary<Object, Object> map)
         {
             switch (value)
             {
@@ -118,21 +118,20 @@ namespace UnityEngine.StandIn
                 case Array array:
                 {
                     var copy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
-                    for (int i = 0; i < array.Length; i++) copy.SetValue(Clone(array.GetValue(i), copy.GetType().GetElementType(), map), i);
+                    for (int i = 0; i < array.Length; i++) copy.SetValue(Clone(array.GetValue(i), map), i);
                     return copy;
                 }
                 case IList list when Serialization.IsList(value.GetType()):
                 {
                     var copy = (IList)Activator.CreateInstance(value.GetType());
-                    Type element = value.GetType().GetGenericArguments()[0];
-                    foreach (var item in list) copy.Add(Clone(item, element, map));
+                    foreach (var item in list) copy.Add(Clone(item, map));
                     return copy;
                 }
             }
             Type vt = value.GetType();
             if (vt.IsPrimitive || vt.IsEnum) return value;
             object clone = Activator.CreateInstance(vt, true);
-            foreach (var f in Serialization.Fields(vt)) f.SetValue(clone, Clone(f.GetValue(value), f.FieldType, map));
+            foreach (var f in Serialization.Fields(vt)) f.SetValue(clone, Clone(f.GetValue(value), map));
             return clone;
         }
 
@@ -143,7 +142,7 @@ namespace UnityEngine.StandIn
             if (original is ScriptableObject so)
             {
                 copy = (Object)Activator.CreateInstance(so.GetType(), true);
-                foreach (var f in Serialization.Fields(so.GetType())) f.SetValue(copy, Clone(f.GetValue(so), f.FieldType, null));
+                foreach (var f in Serialization.Fields(so.GetType())) f.SetValue(copy, Clone(f.GetValue(so), null));
             }
             else
             {

@@ -9,20 +9,17 @@ namespace UnityEngine
         static bool inFixed;
 
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        public static float fixedDeltaTime => 0.02f;
+        public static float maximumDeltaTime => 1f / 3f;
         public static int frameCount { get; private set; }
-        public static bool inFixedTimeStep => inFixed;
 
         public static float deltaTime => inFixed ? fixedDeltaTime : scaledDelta;
         public static float unscaledDeltaTime => unscaledDelta;
         public static float time => inFixed ? (float)fixedTimeValue : (float)timeValue;
-        public static double timeAsDouble => inFixed ? fixedTimeValue : timeValue;
         public static float unscaledTime => (float)unscaledTimeValue;
         public static double unscaledTimeAsDouble => unscaledTimeValue;
         public static float fixedTime => (float)fixedTimeValue;
         public static float realtimeSinceStartup => (float)unscaledTimeValue;
-        public static double realtimeSinceStartupAsDouble => unscaledTimeValue;
 
         internal static void BeginFrame(float realDelta)
         {

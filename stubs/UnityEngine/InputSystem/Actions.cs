@@ -48,13 +48,7 @@ namespace UnityEngine.InputSystem
     {
         readonly List<InputActionMap> maps = new List<InputActionMap>();
 
-        public IReadOnlyList<InputActionMap> actionMaps => maps;
-
-        public bool enabled => maps.Any(m => m.enabled);
-
         public void Enable() { foreach (var m in maps) m.Enable(); }
-
-        public void Disable() { foreach (var m in maps) m.Disable(); }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
@@ -74,8 +68,6 @@ namespace UnityEngine.InputSystem
             return found;
         }
 
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
-
         /// <summary>Reads Unity's .inputactions JSON.</summary>
         internal static InputActionAsset FromJson(string json)
         {
@@ -85,9 +77,9 @@ namespace UnityEngine.InputSystem
             asset.name = Str(root, "name");
             foreach (var m in root.GetProperty("maps").EnumerateArray())
             {
-                var map = new InputActionMap(Str(m, "name"), asset);
+                var map = new InputActionMap(Str(m, "name"));
                 foreach (var a in m.GetProperty("actions").EnumerateArray())
-                    map.actionList.Add(new InputAction(Str(a, "name"), Str(a, "type"), map));
+                    map.actionList.Add(new InputAction(Str(a, "name"), map));
                 foreach (var b in m.GetProperty("bindings").EnumerateArray())
                 {
                     var binding = new InputBinding
@@ -113,14 +105,9 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputAction> actionList = new List<InputAction>();
 
-        internal InputActionMap(string name, InputActionAsset asset)
-        {
-            this.name = name;
-            this.asset = asset;
-        }
+        internal InputActionMap(string name) { this.name = name; }
 
         public string name { get; }
-        public InputActionAsset asset { get; }
         public IReadOnlyList<InputAction> actions => actionList;
         public bool enabled => actionList.Any(a => a.enabled);
 
@@ -139,12 +126,10 @@ namespace UnityEngine.InputSystem
     public sealed class InputAction
     {
         internal readonly List<InputBinding> bindingList = new List<InputBinding>();
-        internal readonly string type;
 
-        internal InputAction(string name, string type, InputActionMap map)
+        internal InputAction(string name, InputActionMap map)
         {
             this.name = name;
-            this.type = type;
             actionMap = map;
         }
 
@@ -181,8 +166,6 @@ namespace UnityEngine.InputSystem
         public bool WasPressedThisFrame()
             => enabled && (Controls().OfType<ButtonControl>().Any(b => b.wasPressedThisFrame)
                            || bindingList.Any(b => b.isPartOfComposite && Devices.Resolve(b.effectivePath) is ButtonControl c && c.wasPressedThisFrame));
-
-        public bool WasReleasedThisFrame() => enabled && Controls().OfType<ButtonControl>().Any(b => b.wasReleasedThisFrame);
 
         public bool IsPressed() => enabled && (Controls().OfType<ButtonControl>().Any(b => b.isPressed) || CompositeValue().sqrMagnitude > 0.25f);
 
@@ -325,13 +308,23 @@ namespace UnityEngine.InputSystem
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)
         {
             if (string.IsNullOrEmpty(path)) return "";
-            int close = path.IndexOf('>');
-            if (path[0] != '<' || close < 0 || close + 2 > path.Length) return path;
-            string device = path.Substring(1, close - 1), control = Display(path.Substring(close + 2));
+            if (!TrySplit(path, out string device, out string control)) return path;
+            control = Display(control);
             return (options & HumanReadableStringOptions.OmitDevice) != 0 ? control : control + " [" + device + "]";
         }
 
-        internal static string Display(string controlName)
+        /// <summary>"&lt;Keyboard&gt;/leftShift" as its device ("Keyboard") and control ("leftShift").</summary>
+        internal static bool TrySplit(string path, out string device, out string control)
+        {
+            device = control = null;
+            int close = string.IsNullOrEmpty(path) || path[0] != '<' ? -1 : path.IndexOf('>');
+            if (close < 0 || close + 2 > path.Length) return false;
+            device = path.Substring(1, close - 1);
+            control = path.Substring(close + 2);
+            return true;
+        }
+
+        static string Display(string controlName)
         {
             var words = new List<string>();
             int start = 0;

@@ -18,16 +18,9 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl
     {
-        internal InputControl(string device, string name)
-        {
-            this.device = device;
-            this.name = name;
-        }
+        internal InputControl(string name) { this.name = name; }
 
-        internal readonly string device;
         public readonly string name;
-        public string path => "/" + device + "/" + name;
-        public string displayName => InputControlPath.Display(name);
     }
 
     public class ButtonControl : InputControl
@@ -35,12 +28,11 @@ namespace UnityEngine.InputSystem
         internal bool down;
         internal int pressedFrame = -1, releasedFrame = -1;
 
-        internal ButtonControl(string device, string name) : base(device, name) { }
+        internal ButtonControl(string name) : base(name) { }
 
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
         public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
-        public float ReadValue() => down ? 1f : 0f;
 
         internal void Set(bool value)
         {
@@ -53,14 +45,14 @@ namespace UnityEngine.InputSystem
 
     public sealed class KeyControl : ButtonControl
     {
-        internal KeyControl(Key key) : base("Keyboard", Keyboard.ControlName(key)) { keyCode = key; }
+        internal KeyControl(Key key) : base(Keyboard.ControlName(key)) { keyCode = key; }
         public Key keyCode { get; }
     }
 
     public sealed class Vector2Control : InputControl
     {
         internal Vector2 value;
-        internal Vector2Control(string device, string name) : base(device, name) { }
+        internal Vector2Control(string name) : base(name) { }
         public Vector2 ReadValue() => value;
     }
 
@@ -119,12 +111,12 @@ namespace UnityEngine.InputSystem
 
         public static Mouse current => Devices.Mouse;
 
-        public ButtonControl leftButton { get; } = new ButtonControl("Mouse", "leftButton");
-        public ButtonControl rightButton { get; } = new ButtonControl("Mouse", "rightButton");
-        public ButtonControl middleButton { get; } = new ButtonControl("Mouse", "middleButton");
-        public Vector2Control position { get; } = new Vector2Control("Mouse", "position");
-        public Vector2Control delta { get; } = new Vector2Control("Mouse", "delta");
-        public Vector2Control scroll { get; } = new Vector2Control("Mouse", "scroll");
+        public ButtonControl leftButton { get; } = new ButtonControl("leftButton");
+        public ButtonControl rightButton { get; } = new ButtonControl("rightButton");
+        public ButtonControl middleButton { get; } = new ButtonControl("middleButton");
+        public Vector2Control position { get; } = new Vector2Control("position");
+        public Vector2Control delta { get; } = new Vector2Control("delta");
+        public Vector2Control scroll { get; } = new Vector2Control("scroll");
 
         internal InputControl Control(string name)
         {
@@ -139,7 +131,7 @@ namespace UnityEngine.InputSystem
     {
         Gamepad() { }
         public static Gamepad current => null;
-        public Vector2Control rightStick { get; } = new Vector2Control("Gamepad", "rightStick");
+        public Vector2Control rightStick { get; } = new Vector2Control("rightStick");
     }
 
     /// <summary>The attached devices and the input the Player queued for the next frame.</summary>
@@ -197,10 +189,7 @@ namespace UnityEngine.InputSystem
 
         internal static InputControl Resolve(string path)
         {
-            if (string.IsNullOrEmpty(path) || path[0] != '<') return null;
-            int close = path.IndexOf('>');
-            if (close < 0 || close + 2 > path.Length) return null;
-            string device = path.Substring(1, close - 1), control = path.Substring(close + 2);
+            if (!InputControlPath.TrySplit(path, out string device, out string control)) return null;
             switch (device)
             {
                 case "Keyboard": return Keyboard.Control(control);

@@ -2,7 +2,7 @@
 // come from its NetworkObject (OnNetworkSpawn / OnNetworkDespawn); IsServer, IsClient, IsOwner and the rest
 // read the NetworkManager that spawned it. In this one-process stand-in the object's client copy and its
 // loopback server copy are the same object, so "server" is a role the code runs in: the spawn and despawn,
-// [Rpc(SendTo.Server)] bodies and LoopbackServer.RunAsServer run as the server (IsServer true), everything
+// [Rpc(SendTo.Server)] bodies and the connection approval run as the server (IsServer true), everything
 // else as the local client. Creating the first instance of a type routes its [Rpc] methods (Rpc.cs).
 using System;
 using System.Collections.Generic;
@@ -40,8 +40,6 @@ namespace Unity.Netcode
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
 
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
 
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
 

@@ -2,12 +2,12 @@
 // a frame later (as a real connect would take), to the loopback server that lives in this process
 // (LoopbackServer.cs): it asks that server's approval with NetworkConfig.ConnectionData; once approved the
 // client gets its id, NetworkConfig.PlayerPrefab is spawned for it (its OnNetworkSpawn sees IsClient and
-// IsOwner), IsConnectedClient turns true and OnClientConnectedCallback(LocalClientId) fires. A refusal, a kick
-// or a connect that gives up sets DisconnectReason (the server's reason, "" when none), fires
-// OnClientDisconnectCallback(LocalClientId) and shuts the client down. Shutdown is Netcode's: it takes effect
-// at the end of the frame (ShutdownInProgress until then), despawns what was spawned, fires
-// OnClientDisconnectCallback unless a disconnect was already reported, then IsListening and IsClient turn
-// false. ServerTime ticks at NetworkConfig.TickRate with the engine's unscaled time.
+// IsOwner), IsConnectedClient turns true and OnClientConnectedCallback(LocalClientId) fires. A refusal sets
+// DisconnectReason (the server's reason, "" when none), fires OnClientDisconnectCallback(LocalClientId) and
+// shuts the client down. Shutdown is Netcode's: it takes effect at the end of the frame (ShutdownInProgress
+// until then), despawns what was spawned, fires OnClientDisconnectCallback unless a disconnect was already
+// reported, then IsListening and IsClient turn false. ServerTime ticks at NetworkConfig.TickRate with the
+// engine's unscaled time.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -24,7 +24,8 @@ namespace Unity.Netcode
         public bool ConnectionApproval;
         public ushort ProtocolVersion;
         public uint TickRate = 50;
-        /// <summary>Seconds the server waits for a pending approval before dropping the client.</summary>
+        /// <summary>Seconds the server waits for a pending approval before dropping the client. Kept as set:
+        /// the loopback server answers at once.</summary>
         public int ClientConnectionBufferTimeout = 10;
         /// <summary>Sent with the connect request; the server's approval reads it as the request's Payload.</summary>
         public byte[] ConnectionData = new byte[0];
@@ -55,6 +56,7 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
+        /// <summary>Never raised here: the loopback transport does not fail.</summary>
         public event Action OnTransportFailure;
 
         /// <summary>What the server asks a connecting client, and answers (server-side approval).</summary>
@@ -68,10 +70,6 @@ namespace Unity.Netcode
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public Vector3? Position;
-            public Quaternion? Rotation;
-            /// <summary>True while the server has not decided; the client waits (up to ClientConnectionBufferTimeout).</summary>
-            public bool Pending;
             /// <summary>Given to a refused client as its DisconnectReason.</summary>
             public string Reason;
         }
@@ -79,22 +77,10 @@ namespace Unity.Netcode
         bool listening, client, connected, shuttingDown, disconnectReported;
         ulong localClientId;
         string disconnectReason = "";
-        Connect connect;
-        string kickReason;
-        bool transportFailed;
+        /// <summary>A connect in flight: the frame it reaches the server (0: none) and what it sends.</summary>
+        int connectDueFrame;
+        byte[] connectPayload;
         readonly List<NetworkObject> spawnedObjects = new List<NetworkObject>();
-
-        /// <summary>A connect in flight: sent on <see cref="dueFrame"/>, then waiting for the server's answer.</summary>
-        sealed class Connect
-        {
-            public int dueFrame;
-            public float startedAt;
-            public byte[] payload;
-            public ulong clientId;
-            public ConnectionApprovalRequest request;
-            public ConnectionApprovalResponse response;
-            public float askedAt;
-        }
 
         public bool IsListening => listening;
 
@@ -102,8 +88,6 @@ namespace Unity.Netcode
 
         /// <summary>True while code runs as the loopback server (see NetworkBehaviour.cs).</summary>
         public bool IsServer => listening && NetRole.IsServer;
-
-        public bool IsHost => IsServer && IsClient;
 
         public bool IsConnectedClient => connected;
 
@@ -140,15 +124,9 @@ namespace Unity.Netcode
             shuttingDown = false;
             disconnectReported = false;
             disconnectReason = "";
-            kickReason = null;
-            transportFailed = false;
             localClientId = 0;
-            connect = new Connect
-            {
-                dueFrame = Time.frameCount + 1,
-                startedAt = Time.unscaledTime,
-                payload = (byte[])(NetworkConfig.ConnectionData ?? new byte[0]).Clone(),
-            };
+            connectDueFrame = Time.frameCount + 1;
+            connectPayload = (byte[])(NetworkConfig.ConnectionData ?? new byte[0]).Clone();
             LoopbackServer.Add(this);
             return true;
         }
@@ -173,26 +151,7 @@ namespace Unity.Netcode
         internal void FrameStart()
         {
             if (!listening || shuttingDown) return;
-
-            if (transportFailed)
-            {
-                transportFailed = false;
-                Debug.LogError($"[Netcode] Shutting down due to network transport failure of {NetworkConfig.NetworkTransport?.GetType().Name}!");
-                disconnectReported = true;          // reported as the transport failure, not again as a disconnect
-                Raise(OnTransportFailure);
-                Shutdown();
-                return;
-            }
-
-            if (kickReason != null)
-            {
-                var reason = kickReason;
-                kickReason = null;
-                Drop(reason);
-                return;
-            }
-
-            if (connect != null) AdvanceConnect();
+            if (connectDueFrame != 0 && Time.frameCount >= connectDueFrame) Connect();
         }
 
         internal void FrameEnd()
@@ -200,47 +159,27 @@ namespace Unity.Netcode
             if (shuttingDown) StopNow();
         }
 
-        void AdvanceConnect()
+        /// <summary>The connect reaches the server: approved, the client gets its id and its player; refused, it is dropped.</summary>
+        void Connect()
         {
-            var c = connect;
-            if (Time.frameCount < c.dueFrame) return;
-
-            if (c.response == null)
+            ulong clientId = LoopbackServer.NextClientId();
+            var response = LoopbackServer.Approve(this, new ConnectionApprovalRequest { Payload = connectPayload, ClientNetworkId = clientId });
+            if (!response.Approved)
             {
-                if (!LoopbackServer.Reachable)
-                {
-                    float giveUp = NetworkConfig.NetworkTransport != null ? NetworkConfig.NetworkTransport.ConnectGiveUpSeconds : 1f;
-                    if (Time.unscaledTime - c.startedAt >= giveUp) Drop("");
-                    return;
-                }
-                c.clientId = LoopbackServer.NextClientId();
-                c.request = new ConnectionApprovalRequest { Payload = c.payload, ClientNetworkId = c.clientId };
-                c.askedAt = Time.unscaledTime;
-                c.response = LoopbackServer.Approve(this, c.request);
-            }
-
-            if (c.response.Pending)
-            {
-                if (Time.unscaledTime - c.askedAt >= Mathf.Max(0, NetworkConfig.ClientConnectionBufferTimeout)) Drop("");
+                Drop(response.Reason ?? "");
                 return;
             }
 
-            if (!c.response.Approved)
-            {
-                Drop(c.response.Reason ?? "");
-                return;
-            }
-
-            connect = null;
-            localClientId = c.clientId;
-            if (c.response.CreatePlayerObject) SpawnPlayer(c.response);
+            connectDueFrame = 0;
+            connectPayload = null;
+            localClientId = clientId;
+            if (response.CreatePlayerObject) SpawnPlayer();
             if (!listening || shuttingDown) return;
             connected = true;
-            LoopbackServer.RaiseClientConnected(localClientId);
             Raise(OnClientConnectedCallback, localClientId);
         }
 
-        void SpawnPlayer(ConnectionApprovalResponse response)
+        void SpawnPlayer()
         {
             var prefab = NetworkConfig.PlayerPrefab;
             if (prefab == null) return;
@@ -249,16 +188,14 @@ namespace Unity.Netcode
                 Debug.LogError($"[Netcode] The player prefab '{prefab.name}' has no NetworkObject; no player object was spawned.");
                 return;
             }
-            var go = Instantiate(prefab);
-            if (response.Position.HasValue) go.transform.position = response.Position.Value;
-            if (response.Rotation.HasValue) go.transform.rotation = response.Rotation.Value;
-            go.GetComponent<NetworkObject>().Spawn(this, localClientId, isPlayerObject: true);
+            Instantiate(prefab).GetComponent<NetworkObject>().Spawn(this, localClientId);
         }
 
         /// <summary>The server dropped or refused this client: report it, then shut down.</summary>
         void Drop(string reason)
         {
-            connect = null;
+            connectDueFrame = 0;
+            connectPayload = null;
             disconnectReason = reason ?? "";
             disconnectReported = true;
             Raise(OnClientDisconnectCallback, localClientId);
@@ -267,11 +204,11 @@ namespace Unity.Netcode
 
         void StopNow()
         {
-            connect = null;
+            connectDueFrame = 0;
+            connectPayload = null;
             foreach (var o in spawnedObjects.ToArray())
                 if (o != null) o.Despawn(destroy: true);
             spawnedObjects.Clear();
-            bool wasConnected = connected;
             if (!disconnectReported)
             {
                 disconnectReported = true;
@@ -282,30 +219,12 @@ namespace Unity.Netcode
             connected = false;
             shuttingDown = false;
             LoopbackServer.Remove(this);
-            if (wasConnected) LoopbackServer.RaiseClientDisconnected(localClientId, disconnectReason);
         }
-
-        /// <summary>The id the server knows this client by: assigned when the server is first asked.</summary>
-        internal ulong ServerSideId => connected ? localClientId : connect?.request != null ? connect.clientId : ulong.MaxValue;
-
-        internal void Kick(string reason) => kickReason = reason ?? "";
-
-        internal void FailTransport() => transportFailed = true;
 
         internal void Track(NetworkObject o, bool spawned)
         {
             if (spawned) { if (!spawnedObjects.Contains(o)) spawnedObjects.Add(o); }
             else spawnedObjects.Remove(o);
-        }
-
-        static void Raise(Action callback)
-        {
-            if (callback == null) return;
-            foreach (Action handler in callback.GetInvocationList())
-            {
-                try { handler(); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
         }
 
         static void Raise(Action<ulong> callback, ulong clientId)

@@ -11,22 +11,12 @@ namespace Unity.Netcode
     [DisallowMultipleComponent]
     public sealed class NetworkObject : MonoBehaviour
     {
-        static ulong nextObjectId;
-
         NetworkManager manager;
         bool spawned;
         ulong ownerClientId;
-        bool playerObject;
-        ulong objectId;
         List<NetworkBehaviour> spawnedBehaviours;
 
-        public bool IsSpawned => spawned;
-
-        public ulong NetworkObjectId => objectId;
-
         public ulong OwnerClientId => ownerClientId;
-
-        public bool IsPlayerObject => playerObject;
 
         /// <summary>The manager that spawned this object; null while it is not spawned.</summary>
         public NetworkManager NetworkManager => spawned ? manager : null;
@@ -51,8 +41,6 @@ namespace Unity.Netcode
             manager = null;
             spawned = false;
             ownerClientId = NetworkManager.ServerClientId;
-            playerObject = false;
-            objectId = 0;
             spawnedBehaviours = null;
         }
 
@@ -62,13 +50,11 @@ namespace Unity.Netcode
         }
 
         /// <summary>Spawns the object and its behaviours, as the server, owned by <paramref name="owner"/>.</summary>
-        internal void Spawn(NetworkManager by, ulong owner, bool isPlayerObject)
+        internal void Spawn(NetworkManager by, ulong owner)
         {
             if (spawned) return;
             manager = by;
             ownerClientId = owner;
-            playerObject = isPlayerObject;
-            objectId = ++nextObjectId;
             spawned = true;
             by.Track(this, true);
 

@@ -3,8 +3,8 @@
 // a write changes it ("changed" is decided by T's Equals: IEquatable<T>.Equals where T has it, so a type's
 // tolerant equality counts). Once its NetworkBehaviour is spawned, a write is refused, with an error in the
 // log, unless the writer may: Server-written variables from server code (an [Rpc(SendTo.Server)] body, the
-// spawn, LoopbackServer.RunAsServer), Owner-written ones from the owning side. Before spawn any write goes,
-// as an initial value. With one process there is no remote copy to send to.
+// spawn), Owner-written ones from the owning side. Before spawn any write goes, as an initial value. With one
+// process there is no remote copy to send to, so the read permission is taken and not kept.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -27,15 +27,9 @@ namespace Unity.Netcode
         /// <summary>The field's name on its NetworkBehaviour (set at spawn).</summary>
         public string Name { get; private set; }
 
-        public NetworkVariableReadPermission ReadPerm { get; }
-
         public NetworkVariableWritePermission WritePerm { get; }
 
-        protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
-        {
-            ReadPerm = readPerm;
-            WritePerm = writePerm;
-        }
+        protected NetworkVariableBase(NetworkVariableWritePermission writePerm) => WritePerm = writePerm;
 
         internal void Initialize(NetworkBehaviour behaviour, string name)
         {
@@ -70,7 +64,7 @@ namespace Unity.Netcode
         public NetworkVariable(T value = default,
             NetworkVariableReadPermission readPerm = DefaultReadPerm,
             NetworkVariableWritePermission writePerm = DefaultWritePerm)
-            : base(readPerm, writePerm)
+            : base(writePerm)
         {
             internalValue = value;
         }

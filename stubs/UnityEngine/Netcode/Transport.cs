@@ -1,8 +1,7 @@
 // Stand-in for Netcode's transport layer: Unity.Netcode.NetworkTransport (the base a NetworkManager talks
 // through) and Unity Transport's UnityTransport (Unity.Netcode.Transports.UTP) with the settings the game
 // makes. No socket is opened: the loopback server lives in this process (LoopbackServer.cs), so a client
-// "connects" to whatever address it was given. The settings are kept as set; the connect timeout and
-// attempt count decide how long a connect to an unreachable loopback server takes to fail.
+// "connects" to whatever address it was given. The settings are kept as set.
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -18,9 +17,6 @@ namespace Unity.Netcode
             problem = null;
             return true;
         }
-
-        /// <summary>Seconds before a connect to an unreachable server gives up.</summary>
-        internal virtual float ConnectGiveUpSeconds => 1f;
     }
 }
 
@@ -76,8 +72,6 @@ namespace Unity.Netcode.Transports.UTP
                 problem = "Client secrets are required for encryption (SetClientSecrets) but none were set.";
             return problem == null;
         }
-
-        internal override float ConnectGiveUpSeconds => Mathf.Max(0, ConnectTimeoutMS) * Mathf.Max(1, MaxConnectAttempts) / 1000f;
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Networking's download and upload handlers: DownloadHandler (data, text),
+// Stand-in for UnityEngine.Networking's download and upload handlers: DownloadHandler (text),
 // DownloadHandlerBuffer (keeps the body in memory), DownloadHandlerFile (writes the body to a file as it
 // arrives; removeFileOnAbort), UploadHandler and UploadHandlerRaw (a byte[] body).
 using System;
@@ -14,23 +14,17 @@ namespace UnityEngine.Networking
 
         internal DownloadHandler() { }
 
-        /// <summary>The downloaded bytes; empty before anything arrived.</summary>
-        public byte[] data => GetData();
-
         /// <summary>The downloaded bytes as text, in the response's charset (UTF-8 when it names none).</summary>
         public string text => GetText();
 
         public virtual void Dispose() { }
 
-        protected virtual byte[] GetData() => received ?? Array.Empty<byte>();
-
         protected virtual string GetText()
         {
-            var bytes = GetData();
-            if (bytes == null || bytes.Length == 0) return "";
+            if (received == null || received.Length == 0) return "";
             var encoding = charset ?? Encoding.UTF8;
-            int skip = encoding is UTF8Encoding && bytes.Length >= 3 && bytes[0] == 0xEF && bytes[1] == 0xBB && bytes[2] == 0xBF ? 3 : 0;
-            return encoding.GetString(bytes, skip, bytes.Length - skip);
+            int skip = encoding is UTF8Encoding && received.Length >= 3 && received[0] == 0xEF && received[1] == 0xBB && received[2] == 0xBF ? 3 : 0;
+            return encoding.GetString(received, skip, received.Length - skip);
         }
 
         // ---- what the request calls ----
@@ -48,6 +42,16 @@ namespace UnityEngine.Networking
 
         /// <summary>The request was aborted (may be called twice: at Abort, and when the transfer stops).</summary>
         internal virtual void Aborted() { }
+
+        /// <summary>A finished request's handler, for the handlers' GetContent: throws as Unity's does on an
+        /// unfinished request, and with the server's error on a protocol error.</summary>
+        internal static T Checked<T>(UnityWebRequest www) where T : DownloadHandler
+        {
+            if (www == null) throw new NullReferenceException("Cannot get content from a null UnityWebRequest object");
+            if (!www.isDone) throw new InvalidOperationException("Cannot get content from an unfinished UnityWebRequest object");
+            if (www.result == UnityWebRequest.Result.ProtocolError) throw new InvalidOperationException(www.error);
+            return (T)www.downloadHandler;
+        }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler
@@ -67,8 +71,6 @@ namespace UnityEngine.Networking
 
         /// <summary>Deletes the file when the request is aborted.</summary>
         public bool removeFileOnAbort { get; set; }
-
-        protected override byte[] GetData() => throw new NotSupportedException("Raw data access is not supported");
 
         protected override string GetText() => throw new NotSupportedException("String access is not supported");
 

@@ -25,8 +25,6 @@ namespace UnityEngine.Networking
 
         public static AudioClip GetContent(UnityWebRequest www) => Checked<DownloadHandlerAudioClip>(www).audioClip;
 
-        protected override byte[] GetData() => throw new NotSupportedException("Raw data access is not supported for audio clips");
-
         protected override string GetText() => throw new NotSupportedException("String access is not supported for audio clips");
 
         internal override string Receive(byte[] bytes, Encoding bodyCharset, bool success)
@@ -36,14 +34,6 @@ namespace UnityEngine.Networking
                 return $"Unsupported audio type {type}: the stand-in decodes PCM WAV";
             audioClip = AudioClip.FromWav(bytes ?? Array.Empty<byte>(), out string failure);
             return audioClip == null ? failure : null;
-        }
-
-        internal static T Checked<T>(UnityWebRequest www) where T : DownloadHandler
-        {
-            if (www == null) throw new NullReferenceException("Cannot get content from a null UnityWebRequest object");
-            if (!www.isDone) throw new InvalidOperationException("Cannot get content from an unfinished UnityWebRequest object");
-            if (www.result == UnityWebRequest.Result.ProtocolError) throw new InvalidOperationException(www.error);
-            return (T)www.downloadHandler;
         }
     }
 
@@ -62,7 +52,7 @@ namespace UnityEngine.Networking
         /// <summary>The texture, or null before the download finished or when the image could not be read.</summary>
         public Texture2D texture { get; private set; }
 
-        public static Texture2D GetContent(UnityWebRequest www) => DownloadHandlerAudioClip.Checked<DownloadHandlerTexture>(www).texture;
+        public static Texture2D GetContent(UnityWebRequest www) => Checked<DownloadHandlerTexture>(www).texture;
 
         internal override string Receive(byte[] bytes, Encoding bodyCharset, bool success)
         {

@@ -159,12 +159,9 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        Vector3 centerValue;
         float radiusValue = 0.5f;
 
         public SphereCollider() { }
-
-        public Vector3 center { get => centerValue; set => centerValue = value; }
 
         public float radius { get => radiusValue; set => radiusValue = value; }
 
@@ -180,7 +177,7 @@ namespace UnityEngine
             return new Bounds(WorldCenter(), new Vector3(r, r, r) * 2f);
         }
 
-        internal override Vector3 WorldCenter() => transform.TransformPoint(centerValue);
+        internal override Vector3 WorldCenter() => transform.TransformPoint(Vector3.zero);
 
         internal override float WorldVolume()
         {

@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public Vector3 direction { get => directionValue; set => directionValue = value.normalized; }
 
-        public Vector3 GetPoint(float distance) => originValue + directionValue * distance;
-
         public override string ToString() => ToString(null, null);
 
         public string ToString(string format, IFormatProvider formatProvider)
@@ -58,37 +56,19 @@ namespace UnityEngine
         public Vector3 normal { get => normalValue; set => normalValue = value; }
 
         public float distance { get => distanceValue; set => distanceValue = value; }
-
-        /// <summary>The rigidbody the hit collider is attached to, or null.</summary>
-        public Rigidbody rigidbody => colliderValue != null ? colliderValue.attachedRigidbody : null;
-
-        /// <summary>The transform of the rigidbody hit, or else of the collider hit.</summary>
-        public Transform transform
-        {
-            get
-            {
-                if (colliderValue == null) return null;
-                Rigidbody body = colliderValue.attachedRigidbody;
-                return body != null ? body.transform : colliderValue.transform;
-            }
-        }
     }
 
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
-
-        static readonly Vector3 defaultGravity = new Vector3(0f, -9.81f, 0f);
-        static Vector3 gravityValue = defaultGravity;
 
         static Physics()
         {
             Engine.FixedStepped += PhysicsWorld.Step;
         }
 
-        public static Vector3 gravity { get => gravityValue; set => gravityValue = value; }
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
 
         /// <summary>A no-op here: queries and the simulation always read the transforms as they are.</summary>
         public static void SyncTransforms() { }
@@ -134,12 +114,8 @@ namespace UnityEngine
 
         internal static void Register(Rigidbody body) => PhysicsWorld.Add(body);
 
-        /// <summary>Back to a fresh process: default gravity, no contacts, no registered colliders or bodies.</summary>
-        internal static void ResetState()
-        {
-            gravityValue = defaultGravity;
-            PhysicsWorld.Clear();
-        }
+        /// <summary>Back to a fresh process: no contacts, no registered colliders or bodies.</summary>
+        internal static void ResetState() => PhysicsWorld.Clear();
 
         static bool First(List<RaycastHit> hits, out RaycastHit hitInfo)
         {

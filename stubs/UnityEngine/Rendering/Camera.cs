@@ -20,10 +20,10 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
 
-        /// <summary>Raised before each camera renders under the built-in pipeline (never under URP, the project's pipeline).</summary>
+        /// <summary>Raised before each camera renders under the built-in pipeline: never here, as the project's pipeline is URP.</summary>
         public static CameraCallback onPreRender;
 
-        /// <summary>Raised after each camera renders under the built-in pipeline (never under URP, the project's pipeline).</summary>
+        /// <summary>Raised after each camera renders under the built-in pipeline: never here, as the project's pipeline is URP.</summary>
         public static CameraCallback onPostRender;
 
         float? aspectOverride;
@@ -241,9 +241,6 @@ namespace UnityEngine
         public static string[] names => (string[])levelNames.Clone();
 
         public static int GetQualityLevel() => 0;
-
-        /// <summary>The quality level's pipeline override: none, so the default pipeline is used.</summary>
-        public static RenderPipelineAsset renderPipeline { get; set; }
     }
 
     /// <summary>Stand-in for UnityEngine.SystemInfo: the machine as the game asks about it.</summary>

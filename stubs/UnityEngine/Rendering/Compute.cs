@@ -76,8 +76,6 @@ namespace UnityEngine
 
         public int stride { get; }
 
-        public bool IsValid() => data != null;
-
         public void SetData(Array data) => SetData(data, 0, 0, data?.Length ?? 0);
 
         /// <summary>Copies <paramref name="count"/> elements of <paramref name="data"/> from <paramref name="managedBufferStartIndex"/>
@@ -115,13 +113,7 @@ namespace UnityEngine.Rendering
 
         internal AsyncGPUReadbackRequest(AsyncGPUReadback.Job job) { this.job = job; }
 
-        public bool done => job == null || job.done;
-
         public bool hasError => job == null;
-
-        public int width => job?.width ?? 0;
-
-        public int height => job?.height ?? 0;
 
         /// <summary>The data read back, as <typeparamref name="T"/>s; only while the request is done and not in error.</summary>
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
@@ -139,7 +131,6 @@ namespace UnityEngine.Rendering
             internal int frame;
             internal bool done;
             internal byte[] bytes;
-            internal int width, height;
             internal Action<AsyncGPUReadbackRequest> callback;
             internal Action<byte[]> deliver;
         }
@@ -150,7 +141,7 @@ namespace UnityEngine.Rendering
         public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null)
         {
             if (src == null) throw new ArgumentNullException(nameof(src));
-            return Start(new Job { bytes = src.Snapshot(), width = src.count * src.stride, height = 1, callback = callback });
+            return Start(new Job { bytes = src.Snapshot(), callback = callback });
         }
 
         /// <summary>Reads a mip level of the texture back: zeroed pixels (nothing is drawn), on a later frame.</summary>
@@ -158,7 +149,7 @@ namespace UnityEngine.Rendering
         {
             if (src == null) throw new ArgumentNullException(nameof(src));
             int w = Math.Max(1, src.width >> mipIndex), h = Math.Max(1, src.height >> mipIndex);
-            return Start(new Job { bytes = new byte[w * h * 4], width = w, height = h, callback = callback });   // every format the game reads is 4 bytes a pixel
+            return Start(new Job { bytes = new byte[w * h * 4], callback = callback });   // every format the game reads is 4 bytes a pixel
         }
 
         /// <summary>Reads the buffer back into <paramref name="output"/> (which must stay alive until the callback), on a later frame.</summary>
@@ -171,8 +162,6 @@ namespace UnityEngine.Rendering
             return Start(new Job
             {
                 bytes = src.Snapshot(),
-                width = src.count * src.stride,
-                height = 1,
                 callback = callback,
                 deliver = bytes =>
                 {

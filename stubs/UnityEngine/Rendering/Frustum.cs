@@ -16,15 +16,7 @@ namespace UnityEngine
             distanceValue = -Vector3.Dot(normalValue, inPoint);
         }
 
-        public Plane(Vector3 inNormal, float d)
-        {
-            normalValue = inNormal.normalized;
-            distanceValue = d;
-        }
-
         public Vector3 normal { get => normalValue; set => normalValue = value; }
-
-        public float distance { get => distanceValue; set => distanceValue = value; }
 
         /// <summary>Positive on the side the normal points to.</summary>
         public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normalValue, point) + distanceValue;

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Material, Shader and MaterialPropertyBlock: property values (colours, floats,
-// textures, texture scale/offset) and keywords kept as set, nothing drawn. A shader
+// Stand-in for UnityEngine.Material, Shader and MaterialPropertyBlock: property values (colours, textures,
+// texture scale/offset) and keywords kept as set, nothing drawn. A shader
 // is known by name; the URP shaders the project uses declare their usual properties, so HasProperty answers
 // as on the real shader. Resources.Load<Shader> reads a .shader's name when there is one; otherwise (as for
 // Shader.Find) a shader of that name stands in. A missing material loads as a blank URP Lit placeholder.
@@ -172,19 +172,12 @@ namespace UnityEngine
         }
 
         /// <summary>True when the shader declares the property or the material holds a value for it.</summary>
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-
         public bool HasProperty(int nameID) => shaderValue.declared.Contains(nameID) || sheet.Has(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => sheet.Set(nameID, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => sheet.Get<Color>(nameID);
-
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => sheet.Set(nameID, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => sheet.Get<float>(nameID);
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
@@ -228,18 +221,6 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => sheet.Set(nameID, value);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => sheet.Get<Color>(nameID);
-
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => sheet.Set(nameID, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => sheet.Get<float>(nameID);
-
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => sheet.Get<Texture>(nameID);
 
         /// <summary>Per-instance light-probe data for instanced drawing: kept under Unity's SH property names.</summary>
         public void CopySHCoefficientArraysFrom(SphericalHarmonicsL2[] lightProbes)

@@ -84,8 +84,6 @@ namespace UnityEngine
 
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
 
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
 
         public void SetUVs(int channel, List<Vector2> uvs)

@@ -15,25 +15,21 @@ namespace UnityEngine.Rendering
 
     public static class GraphicsSettings
     {
-        static RenderPipelineAsset defaultPipeline;
+        static RenderPipelineAsset pipeline;
 
-        /// <summary>The project's pipeline: a URP asset.</summary>
-        public static RenderPipelineAsset defaultRenderPipeline
+        /// <summary>The project's pipeline: a URP asset (the quality level sets none of its own).</summary>
+        public static RenderPipelineAsset currentRenderPipeline
         {
             get
             {
-                if (defaultPipeline == null)
+                if (pipeline == null)
                 {
-                    defaultPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
-                    defaultPipeline.name = "URP Asset";
+                    pipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+                    pipeline.name = "URP Asset";
                 }
-                return defaultPipeline;
+                return pipeline;
             }
-            set => defaultPipeline = value;
         }
-
-        /// <summary>The quality level's pipeline if it sets one, else the default.</summary>
-        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline ?? defaultRenderPipeline;
     }
 
     /// <summary>What a pipeline renders through; here a token handed to the callbacks.</summary>
@@ -43,20 +39,14 @@ namespace UnityEngine.Rendering
 
     public static class RenderPipelineManager
     {
-        static Action<ScriptableRenderContext, List<Camera>> beginContext, endContext;
-        static Action<ScriptableRenderContext, Camera> beginCamera, endCamera;
+        static Action<ScriptableRenderContext, List<Camera>> beginContext;
+        static Action<ScriptableRenderContext, Camera> beginCamera;
 
         /// <summary>Once a frame, before any camera renders, with the cameras about to render.</summary>
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering
         {
             add { RenderLoop.Hook(); beginContext += value; }
             remove => beginContext -= value;
-        }
-
-        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering
-        {
-            add { RenderLoop.Hook(); endContext += value; }
-            remove => endContext -= value;
         }
 
         /// <summary>Before each camera renders.</summary>
@@ -66,35 +56,22 @@ namespace UnityEngine.Rendering
             remove => beginCamera -= value;
         }
 
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering
-        {
-            add { RenderLoop.Hook(); endCamera += value; }
-            remove => endCamera -= value;
-        }
-
         internal static void BeginContext(List<Camera> cameras) => RenderLoop.Raise(beginContext, h => h(default, cameras));
-        internal static void EndContext(List<Camera> cameras) => RenderLoop.Raise(endContext, h => h(default, cameras));
         internal static void BeginCamera(Camera camera) => RenderLoop.Raise(beginCamera, h => h(default, camera));
-        internal static void EndCamera(Camera camera) => RenderLoop.Raise(endCamera, h => h(default, camera));
     }
 
     public enum BuiltinRenderTextureType { CameraTarget = 2, CurrentActive = 1 }
 
-    /// <summary>Names a render target for a command: a built-in one or a texture.</summary>
+    /// <summary>Names a render target for a command: a built-in one.</summary>
     public struct RenderTargetIdentifier
     {
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { builtin = type; texture = null; }
+        readonly BuiltinRenderTextureType? builtin;
 
-        public RenderTargetIdentifier(Texture tex) { builtin = null; texture = tex; }
-
-        internal BuiltinRenderTextureType? builtin;
-        internal Texture texture;
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) => builtin = type;
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
 
-        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
-
-        public override string ToString() => texture != null ? texture.name : builtin?.ToString() ?? "None";
+        public override string ToString() => builtin?.ToString() ?? "None";
     }
 
     /// <summary>A list of rendering commands: kept in order as recorded; executing one draws nothing.</summary>

@@ -1,8 +1,8 @@
 // The stand-in engine's render step (not a Unity API): at the end of each frame, after LateUpdate, it does
 // what the player's rendering does that scripts can see, and draws nothing. It completes GPU readbacks
 // asked for in earlier frames, runs work deferred to the end of the frame, and renders every enabled camera
-// in depth order: under URP (the project's pipeline) by raising RenderPipelineManager's context and camera
-// callbacks; under the built-in pipeline by raising Camera.onPreRender/onPostRender.
+// in depth order as URP (the project's pipeline) does, by raising RenderPipelineManager's context and camera
+// callbacks.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -37,41 +37,15 @@ namespace UnityEngine.StandIn
 
             var cameras = Camera.Enabled();
             cameras.Sort((a, b) => a.depth.CompareTo(b.depth));
-            if (GraphicsSettings.currentRenderPipeline != null)
-            {
-                RenderPipelineManager.BeginContext(cameras);
-                foreach (var cam in cameras) if (cam) RenderUrp(cam);
-                RenderPipelineManager.EndContext(cameras);
-            }
-            else
-            {
-                foreach (var cam in cameras) if (cam) RenderBuiltIn(cam);
-            }
+            RenderPipelineManager.BeginContext(cameras);
+            foreach (var cam in cameras) if (cam) RenderPipelineManager.BeginCamera(cam);
         }
 
         /// <summary>Camera.Render: one camera, now.</summary>
         internal static void RenderCamera(Camera cam)
         {
-            if (GraphicsSettings.currentRenderPipeline != null)
-            {
-                var single = new List<Camera> { cam };
-                RenderPipelineManager.BeginContext(single);
-                RenderUrp(cam);
-                RenderPipelineManager.EndContext(single);
-            }
-            else RenderBuiltIn(cam);
-        }
-
-        static void RenderUrp(Camera cam)
-        {
+            RenderPipelineManager.BeginContext(new List<Camera> { cam });
             RenderPipelineManager.BeginCamera(cam);
-            RenderPipelineManager.EndCamera(cam);
-        }
-
-        static void RenderBuiltIn(Camera cam)
-        {
-            Raise(Camera.onPreRender, h => h(cam));
-            Raise(Camera.onPostRender, h => h(cam));
         }
 
         /// <summary>Calls each handler of <paramref name="handlers"/>; one that throws is logged and the rest still run.</summary>

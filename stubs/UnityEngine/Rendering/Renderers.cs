@@ -72,30 +72,6 @@ namespace UnityEngine
             set => sharedMaterial = Own(value);
         }
 
-        /// <summary>This renderer's own copies of its materials, made on first use; assigning makes the given ones its own.</summary>
-        public Material[] materials
-        {
-            set
-            {
-                var copy = value != null ? (Material[])value.Clone() : Array.Empty<Material>();
-                foreach (var m in copy) Own(m);
-                slots = copy;
-            }
-            get
-            {
-                bool changed = false;
-                var copy = (Material[])slots.Clone();
-                for (int i = 0; i < copy.Length; i++)
-                {
-                    if (copy[i] == null || copy[i].instanceOwner == this) continue;
-                    copy[i] = Instance(copy[i]);
-                    changed = true;
-                }
-                if (changed) slots = copy;
-                return (Material[])slots.Clone();
-            }
-        }
-
         Material Instance(Material shared) => Own(new Material(shared) { name = shared.name + " (Instance)" });
 
         Material Own(Material m)
@@ -149,8 +125,6 @@ namespace UnityEngine
             mesh.uv = sharedMesh.uv;
             mesh.triangles = sharedMesh.triangles;
         }
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
     }
 
     public sealed class LineRenderer : Renderer
@@ -187,8 +161,6 @@ namespace UnityEngine
             if (index < 0 || index >= positions.Length) throw new IndexOutOfRangeException($"LineRenderer.SetPosition index {index} out of bounds (positionCount {positions.Length})");
             Writable()[index] = position;
         }
-
-        public Vector3 GetPosition(int index) => positions[index];
 
         internal override Bounds LocalBounds()
         {

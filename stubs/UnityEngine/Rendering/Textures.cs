@@ -140,8 +140,6 @@ namespace UnityEngine
         /// <summary>The render texture GL calls draw into; null for the screen.</summary>
         public static RenderTexture active { get; set; }
 
-        bool created;
-
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
@@ -161,22 +159,15 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
 
-        /// <summary>Creates the GPU texture: nothing to create here beyond the flag.</summary>
-        public bool Create()
-        {
-            created = true;
-            return true;
-        }
+        /// <summary>Creates the GPU texture: nothing to create here.</summary>
+        public bool Create() => true;
 
-        public bool IsCreated() => created;
-
-        public void Release() => created = false;
+        public void Release() { }
 
         public void GenerateMips() { }
 
         internal override void OnDestroyed()
         {
-            created = false;
             if (active == this) active = null;
         }
     }

@@ -9,8 +9,6 @@ namespace UnityEngine.Rendering
     /// <summary>A post-processing profile applied where the volume is (everywhere when global), blended by weight.</summary>
     public class Volume : MonoBehaviour
     {
-        VolumeProfile instanced;
-
         public bool isGlobal { get; set; } = true;
 
         public float priority { get; set; }
@@ -19,25 +17,8 @@ namespace UnityEngine.Rendering
 
         public VolumeProfile sharedProfile { get; set; }
 
-        /// <summary>This volume's own profile: assigned, else a copy of the shared profile made on first use.</summary>
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (instanced == null)
-                {
-                    instanced = ScriptableObject.CreateInstance<VolumeProfile>();
-                    if (sharedProfile != null)
-                    {
-                        instanced.name = sharedProfile.name + " (Instance)";
-                        foreach (var c in sharedProfile.components) if (c != null) instanced.components.Add(c.Copy());
-                    }
-                }
-                return instanced;
-            }
-            set => instanced = value;
-        }
-
+        /// <summary>This volume's own profile, kept as assigned.</summary>
+        public VolumeProfile profile { get; set; }
     }
 
     /// <summary>An asset holding volume overrides, one of each type.</summary>
@@ -56,13 +37,6 @@ namespace UnityEngine.Rendering
         }
 
         public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = (T)components.Find(c => c is T);
-            return component != null;
-        }
-
     }
 
     /// <summary>One override in a profile: a set of parameters, each applied only when switched on.</summary>
@@ -86,25 +60,11 @@ namespace UnityEngine.Rendering
         {
             foreach (var p in parameters) p.overrideState = state;
         }
-
-        /// <summary>A new component of the same type with the same values and override states.</summary>
-        internal VolumeComponent Copy()
-        {
-            var copy = (VolumeComponent)ScriptableObject.CreateInstance(GetType());
-            copy.name = name;
-            copy.active = active;
-            var from = parameters;
-            var to = copy.parameters;
-            for (int i = 0; i < from.Count && i < to.Count; i++) from[i].CopyTo(to[i]);
-            return copy;
-        }
     }
 
     public abstract class VolumeParameter
     {
         public bool overrideState { get; set; }
-
-        internal abstract void CopyTo(VolumeParameter target);
     }
 
     public class VolumeParameter<T> : VolumeParameter
@@ -124,12 +84,6 @@ namespace UnityEngine.Rendering
         {
             overrideState = true;
             value = x;
-        }
-
-        internal override void CopyTo(VolumeParameter target)
-        {
-            target.overrideState = overrideState;
-            if (target is VolumeParameter<T> t) t.m_Value = m_Value;
         }
 
         public override string ToString() => $"{value} ({(overrideState ? "override" : "default")})";

@@ -1,9 +1,9 @@
 // Stand-in for UI Toolkit's assets: a VisualTreeAsset read from Unity's UXML (elements VisualElement, Label,
 // Button, TextField, DropdownField, Slider, Toggle, ListView, ScrollView, Image, TemplateContainer,
-// Template/Instance, their common and own attributes, an inline style's display/visibility/opacity, and
+// Template/Instance, their common and own attributes, an inline style's display and visibility, and
 // <Style src> sheets), cloned by CloneTree and Instantiate; a StyleSheet (and a panel's ThemeStyleSheet) read
 // from USS: rules with type, class and name selectors, compound and descendant/child selectors and comma
-// lists, relative @import; only display, visibility and opacity are read. Selectors with pseudo-classes
+// lists, relative @import; only display and visibility are read. Selectors with pseudo-classes
 // (:hover, :focus ...) never match.
 using System;
 using System.Collections.Generic;
@@ -178,7 +178,7 @@ namespace UnityEngine.UIElements
 
         static bool Bool(string value) => value.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>style="display: none; opacity: 0.5": the properties the stand-in reads, as inline values.</summary>
+        /// <summary>style="display: none; visibility: hidden": the properties the stand-in reads, as inline values.</summary>
         static void ApplyInlineStyle(VisualElement e, string text)
         {
             foreach (var (property, value) in StyleSheet.Declarations(text))
@@ -190,9 +190,6 @@ namespace UnityEngine.UIElements
                         break;
                     case "visibility" when value == "hidden" || value == "visible":
                         e.style.visibility = value == "hidden" ? Visibility.Hidden : Visibility.Visible;
-                        break;
-                    case "opacity" when float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float f):
-                        e.style.opacity = f;
                         break;
                 }
             }

@@ -1,10 +1,6 @@
 // Stand-in for UI Toolkit's vector drawing: MeshGenerationContext (what generateVisualContent gets: the element
-// and its painter) and Painter2D, which records its path commands and their settings, one text line each
-// ("MoveTo (0.00, 1.00)", "Stroke width 4 RGBA(...) Round Round", "Fill RGBA(...)"), on the element at the
-// panel's repaint. Nothing is tessellated or drawn.
-using System.Collections.Generic;
-using System.Globalization;
-
+// and its painter) and Painter2D, which keeps its line and fill settings as set; its path commands do nothing.
+// Nothing is tessellated or drawn.
 namespace UnityEngine.UIElements
 {
     public enum LineJoin { Miter, Bevel, Round }
@@ -26,8 +22,6 @@ namespace UnityEngine.UIElements
 
     public class Painter2D
     {
-        internal readonly List<string> commands = new List<string>();
-
         internal Painter2D() { }
 
         public float lineWidth { get; set; } = 1f;
@@ -36,22 +30,16 @@ namespace UnityEngine.UIElements
         public LineJoin lineJoin { get; set; } = LineJoin.Miter;
         public LineCap lineCap { get; set; } = LineCap.Butt;
 
-        public void BeginPath() => commands.Add("BeginPath");
+        public void BeginPath() { }
 
-        public void MoveTo(Vector2 pos) => commands.Add("MoveTo " + Point(pos));
+        public void MoveTo(Vector2 pos) { }
 
-        public void LineTo(Vector2 pos) => commands.Add("LineTo " + Point(pos));
+        public void LineTo(Vector2 pos) { }
 
-        public void ClosePath() => commands.Add("ClosePath");
+        public void ClosePath() { }
 
-        /// <summary>Strokes the current path with the line settings as they are now.</summary>
-        public void Stroke()
-            => commands.Add($"Stroke width {lineWidth.ToString(CultureInfo.InvariantCulture)} {strokeColor} {lineJoin} {lineCap}");
+        public void Stroke() { }
 
-        /// <summary>Fills the current path with the fill colour as it is now.</summary>
-        public void Fill() => commands.Add("Fill " + fillColor);
-
-        static string Point(Vector2 p)
-            => "(" + p.x.ToString("F2", CultureInfo.InvariantCulture) + ", " + p.y.ToString("F2", CultureInfo.InvariantCulture) + ")";
+        public void Fill() { }
     }
 }

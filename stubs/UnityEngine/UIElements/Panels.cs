@@ -167,19 +167,15 @@ namespace UnityEngine.UIElements
             Repaint();
         }
 
-        /// <summary>Runs generateVisualContent of each dirty element that is displayed, recording its painter's
-        /// commands on it; an element under display:none stays dirty until shown.</summary>
+        /// <summary>Runs generateVisualContent of each dirty element that is displayed; an element under
+        /// display:none stays dirty until shown.</summary>
         void Repaint()
         {
             foreach (var element in dirty.ToList())
             {
-                bool displayed = true;
-                for (var e = element; e != null && displayed; e = e.parent) displayed = e.resolvedStyle.display != DisplayStyle.None;
-                if (!displayed || !dirty.Remove(element) || element.generateVisualContent == null) continue;
-                var context = new MeshGenerationContext(element);
-                try { element.generateVisualContent(context); }
+                if (!element.displayedInHierarchy || !dirty.Remove(element) || element.generateVisualContent == null) continue;
+                try { element.generateVisualContent(new MeshGenerationContext(element)); }
                 catch (Exception x) { Debug.LogException(x); }
-                element.drawing = context.painter2D.commands;
             }
         }
 
@@ -355,11 +351,15 @@ namespace UnityEngine.StandIn
 
         /// <summary>The visible element of that name (and type) in the top-most panel that has one; in a panel,
         /// the one drawn last (on top).</summary>
-        public static T FindVisible<T>(string name) where T : VisualElement
+        public static T FindVisible<T>(string name) where T : VisualElement => FindVisible<T>(name, null, _ => true);
+
+        /// <summary>The visible element of that type, name and class (when given) that <paramref name="match"/>
+        /// takes, in the top-most panel that has one; in a panel, the one drawn last (on top).</summary>
+        static T FindVisible<T>(string name, string className, Func<T, bool> match) where T : VisualElement
         {
             foreach (var panel in Enumerable.Reverse(All))
             {
-                var found = panel.visualTree.Query<T>(name).ToList().Where(IsVisible).LastOrDefault();
+                var found = panel.visualTree.Query<T>(name, className).ToList().LastOrDefault(e => IsVisible(e) && match(e));
                 if (found != null) return found;
             }
             return null;
@@ -371,7 +371,9 @@ namespace UnityEngine.StandIn
         /// element has that name.</summary>
         public static bool Click(string name)
         {
-            var element = FindVisible<VisualElement>(name) ?? FindVisibleButtonByText(name) ?? FindVisibleListRowByText(name);
+            var element = FindVisible<VisualElement>(name)
+                ?? FindVisible<Button>(null, null, b => string.IsNullOrEmpty(b.name) && SameText(b.text, name))
+                ?? FindVisible<VisualElement>(null, ListView.ItemClass, row => row.Query<TextElement>().ToList().Any(t => SameText(t.text, name)));
             if (element == null) return false;
             if (element.focusable) element.Focus();
             if (element is Button button) button.RaiseClicked();
@@ -379,29 +381,7 @@ namespace UnityEngine.StandIn
             return true;
         }
 
-        static Button FindVisibleButtonByText(string text)
-        {
-            foreach (var panel in Enumerable.Reverse(All))
-            {
-                var found = panel.visualTree.Query<Button>().ToList()
-                    .Where(b => string.IsNullOrEmpty(b.name) && string.Equals(b.text, text, System.StringComparison.OrdinalIgnoreCase) && IsVisible(b))
-                    .LastOrDefault();
-                if (found != null) return found;
-            }
-            return null;
-        }
-
-        static VisualElement FindVisibleListRowByText(string text)
-        {
-            foreach (var panel in Enumerable.Reverse(All))
-            {
-                var found = panel.visualTree.Query<VisualElement>(null, ListView.ItemClass).ToList()
-                    .Where(row => IsVisible(row) && row.Query<TextElement>().ToList().Any(t => string.Equals(t.text, text, StringComparison.OrdinalIgnoreCase)))
-                    .LastOrDefault();
-                if (found != null) return found;
-            }
-            return null;
-        }
+        static bool SameText(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Typing into a control, which takes the focus: a text field's value becomes the text (cut at
         /// maxLength); a slider's becomes the number, as dragging its thumb there (clamped to its range; text that

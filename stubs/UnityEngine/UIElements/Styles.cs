@@ -1,8 +1,8 @@
 // Stand-in for UI Toolkit's styles: an element's inline style (IStyle, whose values are kept as set), the
 // style value types (StyleLength, StyleFloat, StyleColor, StyleEnum<T>, StyleBackground, StyleList<T>,
 // Length, Translate, Scale, Rotate, TimeValue, Background, TextShadow), the style enums, and the resolved
-// style: display, visibility and opacity from the inline style or else the matching USS rules (see
-// StyleSheet); width from the element's layout. Nothing is drawn.
+// style: display and visibility from the inline style or else the matching USS rules (see StyleSheet);
+// width from the element's layout. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 
@@ -352,7 +352,6 @@ namespace UnityEngine.UIElements
     {
         DisplayStyle display { get; }
         Visibility visibility { get; }
-        float opacity { get; }
         float width { get; }
     }
 
@@ -436,18 +435,6 @@ namespace UnityEngine.UIElements
                 var inline = element.style.visibility;
                 if (inline.keyword == StyleKeyword.Undefined) return inline.value;
                 return StyleSheet.Resolve(element, "visibility", out string v) && v == "hidden" ? Visibility.Hidden : Visibility.Visible;
-            }
-        }
-
-        public float opacity
-        {
-            get
-            {
-                var inline = element.style.opacity;
-                if (inline.keyword == StyleKeyword.Undefined) return inline.value;
-                if (StyleSheet.Resolve(element, "opacity", out string v)
-                    && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f)) return f;
-                return 1f;
             }
         }
 

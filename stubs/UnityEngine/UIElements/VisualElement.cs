@@ -1,9 +1,9 @@
 // Stand-in for UI Toolkit's element tree (UnityEngine.UIElements): VisualElement with its name, class list,
 // children (added to its contentContainer), inline and resolved style, enabled state, focus (Focusable and
 // the panel's FocusController), the panel it is in, its style sheets, schedule (items run by the panel
-// on real time while the element is in it) and generateVisualContent (run at the panel's repaint, its
-// painter commands recorded); the Q/Query look-ups. There is no layout pass: a panel's root and the
-// documents' roots fill the panel, other elements have an empty layout.
+// on real time while the element is in it) and generateVisualContent (run at the panel's repaint, nothing
+// drawn); the Q/Query look-ups. There is no layout pass: a panel's root and the documents' roots fill the
+// panel, other elements have an empty layout.
 using System;
 using System.Collections.Generic;
 
@@ -102,10 +102,13 @@ namespace UnityEngine.UIElements
         public void SetEnabled(bool value) => enabled = value;
 
         internal override bool canGrabFocus
+            => elementPanel != null && focusable && enabledInHierarchy && resolvedStyle.visibility != Visibility.Hidden && displayedInHierarchy;
+
+        /// <summary>Neither the element nor an ancestor is under display:none.</summary>
+        internal bool displayedInHierarchy
         {
             get
             {
-                if (elementPanel == null || !focusable || !enabledInHierarchy || resolvedStyle.visibility == Visibility.Hidden) return false;
                 for (var e = this; e != null; e = e.parent) if (e.resolvedStyle.display == DisplayStyle.None) return false;
                 return true;
             }
@@ -183,12 +186,12 @@ namespace UnityEngine.UIElements
             foreach (var child in children) child.SetPanel(next);
         }
 
-        // ---- drawing: recorded, not drawn ----
+        // ---- drawing: run, nothing drawn ----
 
         Action<MeshGenerationContext> generate;
 
         /// <summary>The element's own drawing, called at its panel's repaint when the element is new to the panel
-        /// or marked dirty; what it asks of the painter is recorded (see Painter2D), nothing is drawn.</summary>
+        /// or marked dirty; nothing is drawn (see Painter2D).</summary>
         public Action<MeshGenerationContext> generateVisualContent
         {
             get => generate;
@@ -198,9 +201,6 @@ namespace UnityEngine.UIElements
                 MarkDirtyRepaint();
             }
         }
-
-        /// <summary>The painter commands of the last repaint.</summary>
-        internal IReadOnlyList<string> drawing = Array.Empty<string>();
 
         public void MarkDirtyRepaint() => elementPanel?.MarkDirtyRepaint(this);
 
