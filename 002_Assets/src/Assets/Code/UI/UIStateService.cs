@@ -58,8 +58,11 @@ namespace Eltedor.UI
             {
                 get
                 {
-                    var order = CancelOrder();
-                    return order.Count > 0 && order[0].BlocksGameplay ? order[0] : null;
+                    IUiClaimant top = null;
+                    for (int i = claims.Count - 1; i >= 0; i--)
+                        if (claims[i].BlocksGameplay && (top == null || (int)claims[i].Priority > (int)top.Priority))
+                            top = claims[i];
+                    return top;
                 }
             }
 

@@ -65,8 +65,10 @@ namespace Eltedor.Storefront
 
         public static void OpenAssetPage(string slug)
         {
-            if (string.IsNullOrWhiteSpace(slug) || string.IsNullOrEmpty(BaseUrl)) return;
-            Application.OpenURL(BaseUrl + "/assets/" + Uri.EscapeDataString(slug.Trim()));
+            if (string.IsNullOrWhiteSpace(slug)) return;
+            string baseUrl = BaseUrl;
+            if (string.IsNullOrEmpty(baseUrl)) return;
+            Application.OpenURL(baseUrl + "/assets/" + Uri.EscapeDataString(slug.Trim()));
         }
 
         public static string ListingsUrl(int limit) => BaseUrl + "/api/listings?limit=" + Math.Max(1, limit).ToString(CultureInfo.InvariantCulture);

@@ -78,15 +78,15 @@ namespace Eltedor.UI
             var close = root.Q<Button>("btn-settings-close");
             if (close != null) close.clicked += Close;
 
-            reduceMotion = Toggle("btn-setting-reduce-motion", s => s.reduceMotion = !s.reduceMotion);
-            sessionStats = Toggle("btn-setting-session-stats", s => s.showSessionStats = !s.showSessionStats);
-            prompts = Toggle("btn-setting-prompts", s => s.showInteractionPrompts = !s.showInteractionPrompts);
+            reduceMotion = SettingButton("btn-setting-reduce-motion", s => s.reduceMotion = !s.reduceMotion);
+            sessionStats = SettingButton("btn-setting-session-stats", s => s.showSessionStats = !s.showSessionStats);
+            prompts = SettingButton("btn-setting-prompts", s => s.showInteractionPrompts = !s.showInteractionPrompts);
             masterVolume = root.Q<Label>("master-volume");
             musicVolume = root.Q<Label>("music-volume");
-            Step("btn-master-down", s => s.masterVolume = Mathf.Clamp01(s.masterVolume - 0.1f));
-            Step("btn-master-up", s => s.masterVolume = Mathf.Clamp01(s.masterVolume + 0.1f));
-            Step("btn-music-down", s => s.musicVolume = Mathf.Clamp01(s.musicVolume - 0.1f));
-            Step("btn-music-up", s => s.musicVolume = Mathf.Clamp01(s.musicVolume + 0.1f));
+            SettingButton("btn-master-down", s => s.masterVolume = Mathf.Clamp01(s.masterVolume - 0.1f));
+            SettingButton("btn-master-up", s => s.masterVolume = Mathf.Clamp01(s.masterVolume + 0.1f));
+            SettingButton("btn-music-down", s => s.musicVolume = Mathf.Clamp01(s.musicVolume - 0.1f));
+            SettingButton("btn-music-up", s => s.musicVolume = Mathf.Clamp01(s.musicVolume + 0.1f));
 
             if (pages.TryGetValue(SettingsTab.Controls, out var controls)) rebinding = new RebindingController(controls, assets);
             if (pages.TryGetValue(SettingsTab.Account, out var accountPage)) account = new AccountSettingsPage(accountPage);
@@ -112,17 +112,12 @@ namespace Eltedor.UI
             Render();
         }
 
-        Button Toggle(string name, System.Action<UIStateService.GameSettings> flip)
-        {
-            var button = root.Q<Button>(name);
-            if (button != null) button.clicked += () => Change(flip);
-            return button;
-        }
-
-        void Step(string name, System.Action<UIStateService.GameSettings> change)
+        // A button that changes a setting when clicked (a toggle flips it, a volume step moves it).
+        Button SettingButton(string name, System.Action<UIStateService.GameSettings> change)
         {
             var button = root.Q<Button>(name);
             if (button != null) button.clicked += () => Change(change);
+            return button;
         }
 
         void Change(System.Action<UIStateService.GameSettings> change)

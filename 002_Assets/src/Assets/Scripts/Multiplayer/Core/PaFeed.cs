@@ -23,9 +23,7 @@ namespace Eltedor.Multiplayer.Core
         public string ETag { get; set; }
 
         /// <summary>Seconds until the next poll.</summary>
-        public float NextDelay => failures == 0
-            ? pollSeconds
-            : Math.Max(pollSeconds, Math.Min(MaxBackoffSeconds, pollSeconds * (float)Math.Pow(2, Math.Min(failures, 10))));
+        public float NextDelay => Math.Max(pollSeconds, Backoff.Doubled(pollSeconds, failures, MaxBackoffSeconds));
 
         /// <summary>The query string for the player's scene ("?scene=gym"), or "" with no scene.</summary>
         public string Query(string sceneKey) =>

@@ -42,7 +42,7 @@ namespace Eltedor.Multiplayer.Core
         public void Failed()
         {
             failures++;
-            NextDelay = (float)Math.Min(MaxBackoffSeconds, pollSeconds * Math.Pow(2, Math.Min(failures, 10)));
+            NextDelay = Backoff.Doubled(pollSeconds, failures, MaxBackoffSeconds);
         }
 
         /// <summary>The server answered 304: the programme held is still the programme.</summary>

@@ -16,6 +16,8 @@ namespace Eltedor.Navigation
 
         static readonly Dictionary<Renderer, MaterialPropertyBlock> lit = new Dictionary<Renderer, MaterialPropertyBlock>();
         static readonly HashSet<Renderer> occluders = new HashSet<Renderer>();
+        // Filled from each lit renderer in turn as the glow is applied (once a frame while it fades).
+        static readonly MaterialPropertyBlock scratch = new MaterialPropertyBlock();
         static Renderer[] targets;
         static float intensity;
 
@@ -70,10 +72,9 @@ namespace Eltedor.Navigation
                     r.GetPropertyBlock(own);
                     lit[r] = own;
                 }
-                var block = new MaterialPropertyBlock();
-                r.GetPropertyBlock(block);
-                block.SetColor(EmissionColor, Glow * (intensity * 2f));
-                r.SetPropertyBlock(block);
+                r.GetPropertyBlock(scratch);
+                scratch.SetColor(EmissionColor, Glow * (intensity * 2f));
+                r.SetPropertyBlock(scratch);
             }
         }
 
