@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Eltedor.Server;
@@ -287,8 +286,8 @@ namespace Eltedor.Tests
             var image = new Texture2D(400, 300);
             screen.SetActive(false);
             var ad = screen.AddComponent<AdSpaceDisplay>();
-            Set(ad, "mediaType", AdSpaceMediaType.Image);
-            Set(ad, "imageTexture", image);
+            TestGame.SetField(ad, "mediaType", AdSpaceMediaType.Image);
+            TestGame.SetField(ad, "imageTexture", image);
             screen.SetActive(true);
 
             var shown = renderer.sharedMaterials;
@@ -302,8 +301,5 @@ namespace Eltedor.Tests
             Assert.True(shown[1].IsKeywordEnabled("_EMISSION"));
             Assert.Null(display.mainTexture);
         }
-
-        static void Set(object component, string field, object value)
-            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Eltedor.Training;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -53,7 +52,7 @@ namespace Eltedor.Tests
             zone.size = new Vector3(2f, 2f, 2f);
             zone.center = Vector3.up;
             Station = station.AddComponent<BoxerPunchTrainingController>();
-            Set(Station, "comboLibrary", Resources.Load<ComboLibrary>("Training/HeavyBagCombos"));
+            TestGame.SetField(Station, "comboLibrary", Resources.Load<ComboLibrary>("Training/HeavyBagCombos"));
             station.SetActive(true);
 
             FistHitDetector.PunchLanded += (target, point, direction, impulse) => Landed.Add((target, impulse));
@@ -72,16 +71,13 @@ namespace Eltedor.Tests
             capsule.height = 1f;
             var chain = new GameObject(name + "Chain").transform;
             chain.position = centre + Vector3.up * 0.5f;
-            Set(bag, "suspensionAnchor", chain);
+            TestGame.SetField(bag, "suspensionAnchor", chain);
             // Captured by the component's Reset when it was added in the editor.
-            Set(bag, "hasSerializedRestPose", true);
-            Set(bag, "restLocalPosition", centre);
+            TestGame.SetField(bag, "hasSerializedRestPose", true);
+            TestGame.SetField(bag, "restLocalPosition", centre);
             go.SetActive(true);
             return bag;
         }
-
-        static void Set(object component, string field, object value)
-            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
 
         public TrainingTotals Totals => Station.Drill.Session.Totals;
 

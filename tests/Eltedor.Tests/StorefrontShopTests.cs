@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
 using Eltedor.Server;
 using Eltedor.Server.NorbeRia;
 using Eltedor.Storefront;
@@ -29,7 +26,7 @@ namespace Eltedor.Tests
             Game = new TestGame(beforeBoot: () =>
             {
                 var shop = Resources.Load<GameObject>(StoreOverlay.PrefabResourcePath).GetComponent<StorefrontShopController>();
-                typeof(StorefrontShopController).GetField("commerceBaseUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(shop, StoreUrl);
+                SetField(shop, "commerceBaseUrl", StoreUrl);
                 if (connected) Saved.AccessToken = Store.CreateAccount();
                 connected = false;
             });
@@ -186,12 +183,7 @@ namespace Eltedor.Tests
             game.Online(() => Text("checkout-pairing-code") != null, 10f, "a new code");
             string second = Text("checkout-pairing-code");
             Assert.NotEqual(first, second);
-            using (var browser = shop.Server.CreateBrowserClient())
-            {
-                Assert.Contains(second, browser.GetStringAsync(Engine.LastOpenedUrl).GetAwaiter().GetResult());
-                var confirm = new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = second });
-                browser.PostAsync(shop.StoreUrl + "/pair", confirm).GetAwaiter().GetResult().EnsureSuccessStatusCode();
-            }
+            ConfirmPairingInBrowser(shop.Server, shop.StoreUrl + "/pair", second);
 
             shop.Return();
             game.Online(() => Text("checkout-account") == "Connected as player1@norberia.example", 10f, "the account");

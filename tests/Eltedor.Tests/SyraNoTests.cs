@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Eltedor.Characters;
@@ -23,11 +21,12 @@ namespace Eltedor.Tests
         public readonly StandInServer Server;
         public readonly TestGame Game;
 
-        public OnlineGame(StandInServer server = null, string dataPath = null)
+        /// <summary><paramref name="dataPath"/>: the data folder of an earlier session, else a fresh one.</summary>
+        public OnlineGame(string dataPath = null)
         {
-            Server = server ?? StandInServer.Start(0, TextWriter.Null);
+            Server = StandInServer.Start(0, TextWriter.Null);
             Game = new TestGame(beforeBoot: () =>
-                Resources.Load<MultiplayerConfig>(MultiplayerConfig.ResourcePath).apiBaseUrl = Server.BaseUrl);
+                Resources.Load<MultiplayerConfig>(MultiplayerConfig.ResourcePath).apiBaseUrl = Server.BaseUrl, dataPath: dataPath);
         }
 
         public static SyraNoAccount Account => SyraNoAccount.Instance;
@@ -73,12 +72,7 @@ namespace Eltedor.Tests
 
             string code = Gate(0).text;
             Assert.Equal(online.Server.BaseUrl + "/pair?code=" + code, Engine.LastOpenedUrl);
-            using (var browser = online.Server.CreateBrowserClient())
-            {
-                Assert.Contains(code, browser.GetStringAsync(Engine.LastOpenedUrl).GetAwaiter().GetResult());
-                var confirm = new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code });
-                browser.PostAsync(online.Server.BaseUrl + "/pair", confirm).GetAwaiter().GetResult().EnsureSuccessStatusCode();
-            }
+            ConfirmPairingInBrowser(online.Server, online.Server.BaseUrl + "/pair", code);
             game.Online(() => Visible<TextField>("online-gate-handle") != null, 15f, "the approval");
 
             game.Type("online-gate-handle", "admin");
@@ -143,15 +137,9 @@ namespace Eltedor.Tests
             Assert.NotEqual("", PlayerPrefs.GetString("syrano.v1.token.localhost", ""));
             UnityEngine.Application.Quit();
 
-            using var fresh = StandInServer.Start(0, TextWriter.Null);
-            string data = first.Game.DataPath;
-            using var game = new TestGame(beforeBoot: () =>
-            {
-                Engine.Configure(persistentDataPath: data);
-                Resources.Load<MultiplayerConfig>(MultiplayerConfig.ResourcePath).apiBaseUrl = fresh.BaseUrl;
-            });
+            using var fresh = new OnlineGame(first.Game.DataPath);
             Assert.True(OnlineGame.Account.IsSignedIn);
-            game.Online(() => !OnlineGame.Account.IsSignedIn, 10f, "the 401");
+            fresh.Game.Online(() => !OnlineGame.Account.IsSignedIn, 10f, "the 401");
             Assert.Equal("", PlayerPrefs.GetString("syrano.v1.token.localhost", ""));
         }
 

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Reflection;
 using Eltedor.Player;
+using Eltedor.Server;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -11,17 +15,21 @@ using Xunit;
 
 namespace Eltedor.Tests
 {
-    /// <summary>Starts the game as the Player does, in a fresh data folder: the engine reset, the Player's
-    /// scene table registered, the game booted into <paramref name="scene"/>. <paramref name="beforeBoot"/>
-    /// runs before the game starts, for what the player's machine provides (the servers' addresses).</summary>
+    /// <summary>Starts the game as the Player does, in a fresh data folder (or the caller's
+    /// <paramref name="dataPath"/>, which is left in place at the end): the engine reset, the Player's scene
+    /// table registered, the game booted into <paramref name="scene"/>. <paramref name="beforeBoot"/> runs
+    /// before the game starts, for what the player's machine provides (the servers' addresses).</summary>
     public sealed class TestGame : IDisposable
     {
-        public readonly string DataPath = Path.Combine(Path.GetTempPath(), "eltedor-tests", Guid.NewGuid().ToString("N"));
+        public readonly string DataPath;
+        readonly bool ownsData;
         readonly string scene;
         readonly Action beforeBoot;
 
-        public TestGame(string scene = Scenes.First, Action beforeBoot = null)
+        public TestGame(string scene = Scenes.First, Action beforeBoot = null, string dataPath = null)
         {
+            ownsData = dataPath == null;
+            DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "eltedor-tests", Guid.NewGuid().ToString("N"));
             this.scene = scene;
             this.beforeBoot = beforeBoot;
             Start();
@@ -95,10 +103,25 @@ namespace Eltedor.Tests
 
         public static string Text(string name) => Visible<TextElement>(name)?.text;
 
+        /// <summary>Sets a component's private serialized field, as the scene file would.</summary>
+        public static void SetField(object component, string field, object value)
+            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
+
+        /// <summary>The person at the browser: opens the pairing page the game opened, finds
+        /// <paramref name="code"/> on it and confirms it to <paramref name="pairUrl"/>.</summary>
+        public static void ConfirmPairingInBrowser(StandInServer server, string pairUrl, string code)
+        {
+            using var browser = server.CreateBrowserClient();
+            Assert.Contains(code, browser.GetStringAsync(Engine.LastOpenedUrl).GetAwaiter().GetResult());
+            var confirm = new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code });
+            browser.PostAsync(pairUrl, confirm).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+        }
+
         public void Dispose()
         {
             Engine.Reset();
-            try { Directory.Delete(DataPath, true); } catch (IOException) { }
+            if (ownsData)
+                try { Directory.Delete(DataPath, true); } catch (IOException) { }
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Eltedor.Multiplayer;
 using Eltedor.Multiplayer.Core;
-using Eltedor.Player;
 using Eltedor.Tour;
 using Eltedor.UI.Core;
 using UnityEngine;
@@ -152,14 +151,6 @@ namespace Eltedor.Tests
         static extern int RegOpenKeyEx(IntPtr key, string subKey, int options, int access, out IntPtr result);
         [DllImport("advapi32.dll")] static extern int RegCloseKey(IntPtr key);
 
-        static void Launch(string dataPath)
-        {
-            Engine.Reset();
-            Engine.Configure(persistentDataPath: dataPath);
-            Scenes.Register();
-            Engine.Boot(typeof(TourProgress).Assembly, Scenes.First);
-        }
-
         [Fact]
         public void TheFirstLaunchCarriesTheOldFolderAndPrefsKeyOverOnceNeverOverwriting()
         {
@@ -183,7 +174,7 @@ namespace Eltedor.Tests
                 byte[] volume = { 4, 0, 0, 0, 7, 0, 0, 0 };   // REG_DWORD 7
                 File.WriteAllBytes(Path.Combine(oldKey, "=volume_h3165455238"), volume);
 
-                Launch(newDir);
+                using var first = new TestGame(dataPath: newDir);
                 Assert.Equal("old records", File.ReadAllText(Path.Combine(newDir, "records.json")));
                 Assert.False(File.Exists(Path.Combine(oldDir, "records.json")));
                 Assert.True(File.Exists(Path.Combine(newDir, "replays", "r1.bin")));
@@ -196,7 +187,7 @@ namespace Eltedor.Tests
                 Assert.Equal(volume, File.ReadAllBytes(Path.Combine(newKey, "=volume_h3165455238")));
 
                 File.WriteAllText(Path.Combine(oldDir, "late.json"), "after the move");
-                Launch(newDir);
+                using var again = new TestGame(dataPath: newDir);
                 Assert.False(File.Exists(Path.Combine(newDir, "late.json")));
             }
             finally
