@@ -54,6 +54,9 @@ namespace Eltedor.Tests
             game.Seconds(6.1f);
             Assert.Equal("TRAIN TOGETHER", Text("promo-headline"));
             Assert.NotNull(Visible<Button>("promo-cta"));
+
+            game.Click("promo-cta");
+            game.InScene("LobbyScene");
         }
 
         [Fact]
@@ -111,6 +114,11 @@ namespace Eltedor.Tests
             Assert.False(UIStateService.Instance.GameplayLocked);
 
             game.Tap(Key.Escape);
+            game.Click("pause-controls");
+            game.Tap(Key.Escape);
+            Assert.Null(Visible<VisualElement>("settings-root"));
+            Assert.NotNull(Visible<VisualElement>("pause-root"));
+            Assert.Equal(0f, Time.timeScale);
             Assert.Equal("RETURN TO LOBBY", Text("pause-context-label"));
             game.Click("pause-context");
             game.InScene("LobbyScene");
@@ -214,6 +222,11 @@ namespace Eltedor.Tests
             using var game = new TestGame();
             OpenControls(game);
             Assert.Equal("E", Text("rebind-Interact-kb"));
+
+            game.Click("rebind-Interact-kb");
+            game.Tap(Key.Escape);
+            Assert.Equal("E", Text("rebind-Interact-kb"));
+            Assert.NotNull(Visible<VisualElement>("settings-root"));
 
             game.Click("rebind-Interact-kb");
             Assert.Equal("PRESS ANY KEY", Text("rebind-Interact-kb"));

@@ -65,6 +65,10 @@ namespace Eltedor.UI
         // ------------------------------------------------------------------
 
         InputActionRebindingExtensions.RebindingOperation operation;
+        int canceledFrame = -1;
+
+        /// <summary>True while a rebind listens for a key, and through the frame whose Escape canceled it.</summary>
+        public bool IsListening => operation != null || canceledFrame == Time.frameCount;
 
         static readonly string[] Reserved =
         {
@@ -246,7 +250,7 @@ namespace Eltedor.UI
             }
 
             operation.WithCancelingThrough("<Keyboard>/escape")
-                     .OnCancel(op => Finish(op, action, index, button, wasEnabled))
+                     .OnCancel(op => { canceledFrame = Time.frameCount; Finish(op, action, index, button, wasEnabled); })
                      .OnComplete(op =>
                      {
                          string path = action.bindings[index].effectivePath;

@@ -34,8 +34,11 @@ namespace Eltedor.UI
         AccountSettingsPage account;
         SettingsTab current;
 
-        public override UiClaimPriority Priority => UiClaimPriority.Menu;
+        // The settings overlay sits with the modals, above the pause menu that opens it.
+        public override UiClaimPriority Priority => UiClaimPriority.Modal;
         protected override VisualElement Root => root;
+        // Escape that cancels a key rebind is the rebind's alone.
+        public override bool HandleCancel() => (rebinding != null && rebinding.IsListening) || base.HandleCancel();
         protected override Focusable FirstFocus => tabButtons.TryGetValue(current, out var tab) ? tab : null;
 
         void Awake()
