@@ -1,7 +1,8 @@
 // The Player's scene table: what each scene file of the game would hold (its root objects, their
 // components and serialized settings), built in code since the scene files are engine assets that are not
 // in the repository. The first scene is the one the player starts in. Prefabs that the game loads from
-// Resources (character models, the networked player) are here too.
+// Resources (character models, the networked player) are here too. A level has its own file (Lobby.cs,
+// ...); the player's boxer rig that every level holds is in Rig.cs.
 using System.Reflection;
 using Eltedor.Characters;
 using Eltedor.Multiplayer;
@@ -13,7 +14,7 @@ using UnityEngine.UIElements;
 
 namespace Eltedor.Player
 {
-    public static class Scenes
+    public static partial class Scenes
     {
         public const string First = "Boot";
 
@@ -23,7 +24,8 @@ namespace Eltedor.Player
         {
             Engine.AddScene(First, Boot);
             Engine.AddScene("MainMenuScene", MainMenu);
-            foreach (var level in new[] { "LobbyScene", "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
+            Engine.AddScene("LobbyScene", Lobby);
+            foreach (var level in new[] { "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
                 Engine.AddScene(level, () => { });
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
@@ -76,7 +78,7 @@ namespace Eltedor.Player
         }
 
         /// <summary>A boxer's model as its import makes it: a root with its Animator and humanoid avatar, a body,
-        /// and a Mixamo skeleton down to the hands.</summary>
+        /// and a Mixamo skeleton down to the hands, posed in its guard.</summary>
         static GameObject Model(string name)
         {
             var model = new GameObject(name);
@@ -84,18 +86,19 @@ namespace Eltedor.Player
             var body = new GameObject(name + "_Body");
             body.transform.SetParent(model.transform, false);
             body.AddComponent<SkinnedMeshRenderer>();
-            var hips = Bone("mixamorig:Hips", model.transform);
-            var spine = Bone("mixamorig:Spine", hips);
-            Bone("mixamorig:Head", spine);
-            Bone("mixamorig:LeftHand", spine);
-            Bone("mixamorig:RightHand", spine);
+            var hips = Bone("mixamorig:Hips", model.transform, new Vector3(0f, 1f, 0f));
+            var spine = Bone("mixamorig:Spine", hips, new Vector3(0f, 0.3f, 0f));
+            Bone("mixamorig:Head", spine, new Vector3(0f, 0.35f, 0f));
+            Bone("mixamorig:LeftHand", spine, Rig.LeftGuard);
+            Bone("mixamorig:RightHand", spine, Rig.RightGuard);
             return model;
         }
 
-        static Transform Bone(string name, Transform parent)
+        static Transform Bone(string name, Transform parent, Vector3 localPosition)
         {
             var bone = new GameObject(name).transform;
             bone.SetParent(parent, false);
+            bone.localPosition = localPosition;
             return bone;
         }
 
