@@ -10,20 +10,24 @@
 //       "states": [ { "name": "Idle", "length": 2, "loop": true },
 //                   { "name": "Jab", "clip": "XBot_Jab", "length": 0.6, "speed": 1, "speedParameter": "",
 //                     "events": [ { "time": 0.2, "functionName": "punch" } ],
+//                     "curves": [ { "path": "Hips/Hand_R", "keys": [ { "time": 0, "x": 0.2, "y": 1.3, "z": 0.2 } ] } ],
 //                     "behaviours": [ { "type": "PunchImpactWindowBehaviour", "data": { "impactStartNormalizedTime": 0.2 } } ] },
 //                   { "name": "Sit", "clipPath": "Animations/Sit" } ],
 //       "transitions": [ { "from": "Any State", "to": "Jab", "conditions": [ { "parameter": "Jab", "mode": "If" } ],
 //                          "duration": 0.05, "canTransitionToSelf": false },
 //                        { "from": "Jab", "to": "Idle", "hasExitTime": true, "exitTime": 0.9, "duration": 0.1 } ] } ] }
 // A state plays one clip: inline (clip = its name, default the state's name; length in seconds, default 1;
-// loop; events with time in seconds) or an AnimationClip asset (clipPath). Condition modes are Unity's:
+// loop; events and position keys with time in seconds) or an AnimationClip asset (clipPath). Condition modes are Unity's:
 // If, IfNot (bool, trigger), Greater, Less (float, int), Equals, NotEqual (int), against "threshold".
 // Transition defaults: no exit time (exitTime 1 when used), duration 0, fixedDuration true (seconds; false:
 // a fraction of the source state's length), offset 0 (normalized start time of the destination).
 // Behaviours are StateMachineBehaviour types by full name, "data" overwriting their serialized fields.
 //
 // A clip (Resources.Load<AnimationClip>(path) reads <path>.json): { "name": "Sit", "length": 1.5, "loop": true,
-//   "events": [ { "time": 0.3, "functionName": "NewEvent", "floatParameter": 0, "intParameter": 0, "stringParameter": "" } ] }
+//   "events": [ { "time": 0.3, "functionName": "NewEvent", "floatParameter": 0, "intParameter": 0, "stringParameter": "" } ],
+//   "curves": [ { "path": "Hips", "keys": [ { "time": 0, "x": 0, "y": 0.6, "z": 0 } ] } ] }
+// Curves pose the local position of the transform at that path below the Animator; a transform that the
+// playing states do not animate is back at the position it had when first animated (Unity's write defaults).
 // An avatar (Resources.Load<Avatar>(path) reads <path>.json): { "isHuman": true,
 //   "bones": [ { "humanName": "RightHand", "boneName": "hand_r" } ] }   // bones optional: see Animator.GetBoneTransform
 using System;
@@ -70,7 +74,22 @@ namespace UnityEngine.StandIn
         public float speed = 1f;
         public string speedParameter;
         public List<AnimationEventData> events = new List<AnimationEventData>();
+        public List<AnimationCurveData> curves = new List<AnimationCurveData>();
         public List<StateBehaviourData> behaviours = new List<StateBehaviourData>();
+    }
+
+    [Serializable]
+    public class AnimationCurveData
+    {
+        public string path;
+        public List<PositionKeyData> keys = new List<PositionKeyData>();
+    }
+
+    [Serializable]
+    public class PositionKeyData
+    {
+        public float time;
+        public float x, y, z;
     }
 
     [Serializable]
@@ -109,6 +128,7 @@ namespace UnityEngine.StandIn
         public float length = 1f;
         public bool loop;
         public List<AnimationEventData> events = new List<AnimationEventData>();
+        public List<AnimationCurveData> curves = new List<AnimationCurveData>();
     }
 
     [Serializable]
@@ -170,7 +190,19 @@ namespace UnityEngine.StandIn
         public static AnimationClip ClipFromJson(string json, string name = "")
         {
             var data = JsonUtility.FromJson<AnimationClipData>(json);
-            return CreateClip(string.IsNullOrEmpty(data.name) ? name : data.name, data.length, data.loop, Events(data.events));
+            return WithCurves(CreateClip(string.IsNullOrEmpty(data.name) ? name : data.name, data.length, data.loop, Events(data.events)), data.curves);
+        }
+
+        internal static AnimationClip WithCurves(AnimationClip clip, List<AnimationCurveData> curves)
+        {
+            clip.Curves = (curves ?? new List<AnimationCurveData>())
+                .Where(c => c != null && !string.IsNullOrEmpty(c.path) && c.keys != null && c.keys.Count > 0)
+                .Select(c =>
+                {
+                    var keys = c.keys.OrderBy(k => k.time).ToArray();
+                    return (c.path, keys.Select(k => k.time).ToArray(), keys.Select(k => new Vector3(k.x, k.y, k.z)).ToArray());
+                }).ToArray();
+            return clip;
         }
 
         /// <summary>A clip of <paramref name="length"/> seconds, as an imported .anim would be.</summary>
@@ -308,7 +340,7 @@ namespace UnityEngine.StandIn
                         if (state.clip == null) Warn($"state '{s.name}': no clip at Resources '{s.clipPath}'");
                     }
                     if (state.clip == null)
-                        state.clip = AnimationAssets.CreateClip(string.IsNullOrEmpty(s.clip) ? s.name : s.clip, s.length, s.loop, AnimationAssets.Events(s.events));
+                        state.clip = AnimationAssets.WithCurves(AnimationAssets.CreateClip(string.IsNullOrEmpty(s.clip) ? s.name : s.clip, s.length, s.loop, AnimationAssets.Events(s.events)), s.curves);
                     if (!string.IsNullOrEmpty(s.speedParameter))
                     {
                         state.speedParameter = def.ParameterIndex(Animator.StringToHash(s.speedParameter));

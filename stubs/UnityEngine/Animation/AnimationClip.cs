@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.AnimationClip and AnimationEvent: a clip is its name, its length in seconds,
-// whether it loops and the events on its timeline. There are no curves: nothing is posed. Clips come from
-// Resources (<path>.json, see AnimationAssets) or inline in a controller's states.
+// whether it loops, the events on its timeline and its position curves: the local position of a transform
+// below the Animator (by path) at key times, in between linearly. Clips come from Resources (<path>.json, see
+// AnimationAssets) or inline in a controller's states.
 namespace UnityEngine
 {
     public class AnimationClip : Object
@@ -22,6 +23,18 @@ namespace UnityEngine
         }
 
         internal AnimationEvent[] EventsNoCopy => eventList;
+
+        /// <summary>The position curves: a transform's path below the Animator and its keys in time order.</summary>
+        internal (string path, float[] times, Vector3[] values)[] Curves = new (string, float[], Vector3[])[0];
+
+        /// <summary>The curve's local position at <paramref name="time"/> seconds (held before the first key and after the last).</summary>
+        internal static Vector3 Sample(float[] times, Vector3[] values, float time)
+        {
+            int i = 0;
+            while (i < times.Length - 1 && times[i + 1] <= time) i++;
+            if (i == times.Length - 1 || time <= times[i]) return values[i];
+            return Vector3.Lerp(values[i], values[i + 1], (time - times[i]) / (times[i + 1] - times[i]));
+        }
 
         internal AnimationClip Set(float length, bool loop, AnimationEvent[] events)
         {

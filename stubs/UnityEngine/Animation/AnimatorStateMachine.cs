@@ -5,9 +5,11 @@
 // loops, for clips that do not loop too); send OnStateUpdate; finish a cross-fade whose time is up
 // (OnStateExit of the state left); then take the first transition whose conditions hold (Any State ones
 // first), consuming its triggers (OnStateEnter of the state entered). Animation events crossed in the update
-// are sent afterwards to the scripts on the Animator's GameObject.
+// are sent afterwards to the scripts on the Animator's GameObject, once the states' position curves have posed
+// the transforms below the Animator (cross-fading from the current state's pose to the next one's).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine.StandIn
@@ -59,6 +61,8 @@ namespace UnityEngine.StandIn
         readonly List<(AnimationClip clip, AnimationEvent evt)> fired = new List<(AnimationClip, AnimationEvent)>();
         int generation;
         bool updating;
+        // Each animated transform, and the local position it had when first animated.
+        readonly Dictionary<string, (Transform transform, Vector3 rest)> animated = new Dictionary<string, (Transform, Vector3)>();
 
         /// <summary>Nothing has happened since the last reset (no update, no parameter set).</summary>
         internal bool pristine;
@@ -87,6 +91,8 @@ namespace UnityEngine.StandIn
                 layers[i] = new Layer { current = start != null ? new Playback(start, 0f) { includeStart = true } : null };
             }
             fired.Clear();
+            foreach (var (t, rest) in animated.Values) if (t != null) t.localPosition = rest;
+            animated.Clear();
             pristine = true;
         }
 
@@ -193,6 +199,7 @@ namespace UnityEngine.StandIn
             try
             {
                 for (int i = 0; i < layers.Length && !Broken(gen); i++) StepLayer(i, deltaTime);
+                if (!Broken(gen)) Pose();
                 var events = fired.ToArray();
                 fired.Clear();
                 foreach (var e in events)
@@ -202,6 +209,54 @@ namespace UnityEngine.StandIn
                 }
             }
             finally { updating = false; }
+        }
+
+        void Pose()
+        {
+            var pose = new Dictionary<string, Vector3>();
+            foreach (var layer in layers)
+            {
+                if (layer.current == null) continue;
+                var from = Sample(layer.current);
+                if (layer.next == null)
+                {
+                    foreach (var pair in from) pose[pair.Key] = pair.Value;
+                    continue;
+                }
+                var to = Sample(layer.next);
+                float w = layer.duration > 0f ? Mathf.Clamp01(layer.elapsed / layer.duration) : 1f;
+                foreach (var path in from.Keys.Union(to.Keys))
+                {
+                    if (!Bone(path, out var rest)) continue;
+                    pose[path] = Vector3.Lerp(from.TryGetValue(path, out var a) ? a : rest, to.TryGetValue(path, out var b) ? b : rest, w);
+                }
+            }
+            foreach (var pair in animated)
+                if (pair.Value.transform != null) pair.Value.transform.localPosition = pose.TryGetValue(pair.Key, out var p) ? p : pair.Value.rest;
+        }
+
+        Dictionary<string, Vector3> Sample(Playback p)
+        {
+            var values = new Dictionary<string, Vector3>();
+            var clip = controller.ClipFor(p.state);
+            if (clip == null || clip.Curves.Length == 0) return values;
+            float t = clip.isLooping ? p.time - (float)Math.Floor(p.time) : Mathf.Clamp01(p.time);
+            foreach (var (path, times, keys) in clip.Curves)
+                if (Bone(path, out _)) values[path] = AnimationClip.Sample(times, keys, t * ClipLength(clip));
+            return values;
+        }
+
+        /// <summary>The transform at the path below the Animator, remembered with its rest position.</summary>
+        bool Bone(string path, out Vector3 rest)
+        {
+            if (!animated.TryGetValue(path, out var bone) || bone.transform == null)
+            {
+                var t = animator.transform.Find(path);
+                if (t == null) { rest = default; return false; }
+                animated[path] = bone = (t, t.localPosition);
+            }
+            rest = bone.rest;
+            return true;
         }
 
         void StepLayer(int index, float deltaTime)
