@@ -9,6 +9,7 @@ namespace Eltedor.Player
         {
             Room("Lobby", new Vector2(24f, 24f));
             PlayerRig(new Vector3(0f, 0f, -6f), 0f, "Gym Lobby", "G-01", "MainMenuScene", "RETURN TO MAIN MENU");
+            LobbyAds();
         }
     }
 }

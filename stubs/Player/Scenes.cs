@@ -25,8 +25,10 @@ namespace Eltedor.Player
             Engine.AddScene(First, Boot);
             Engine.AddScene("MainMenuScene", MainMenu);
             Engine.AddScene("LobbyScene", Lobby);
-            foreach (var level in new[] { "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
+            Engine.AddScene("SampleScene", GymAds);
+            foreach (var level in new[] { "StorefrontScene", "TheaterScene", "PollingScene" })
                 Engine.AddScene(level, () => { });
+            Engine.AddScene("AnimLab", AnimLab);
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
             Engine.AddPrefab("Multiplayer/NetworkPlayer", NetworkPlayer);

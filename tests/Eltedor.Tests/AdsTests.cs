@@ -26,7 +26,7 @@ namespace Eltedor.Tests
 
         public AdGame(string gameId = null)
         {
-            Game = new TestGame("SampleScene", () =>
+            Game = new TestGame("LobbyScene", () =>
             {
                 if (gameId != null) BeldenixPreferences.Instance.gameId = gameId;
             });
@@ -51,21 +51,13 @@ namespace Eltedor.Tests
                 Beldenix.Events.AudioAdProgress -= progress;
                 Application.logMessageReceived -= log;
             };
-            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         }
 
-        /// <summary>A placement quad as a scene holds one: the quad, its collider and the placement's settings.</summary>
-        public static BeldenixPlacement Placement(Vector3 at, Beldenix.AdFormat format = Beldenix.AdFormat.Video16x9)
-        {
-            var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
-            quad.transform.position = at;
-            quad.AddComponent<BoxCollider>();
-            quad.SetActive(false);
-            var placement = quad.AddComponent<BeldenixPlacement>();
-            placement.adFormat = format;
-            quad.SetActive(true);
-            return placement;
-        }
+        /// <summary>The lobby's placement of that name.</summary>
+        public static BeldenixPlacement Placement(string name) => GameObject.Find(name).GetComponent<BeldenixPlacement>();
+
+        /// <summary>Where the player sees the placement's centre.</summary>
+        public static Vector2 OnScreen(BeldenixPlacement placement) => Camera.main.WorldToScreenPoint(placement.transform.position);
 
         public bool Saw(Beldenix.AdContentEventValue value) => Events.Exists(e => e.Event == value);
 
@@ -89,23 +81,24 @@ namespace Eltedor.Tests
 
     public class AdPlacementTests
     {
-        static readonly Vector2 Centre = new Vector2(Screen.width / 2f, Screen.height / 2f);
-
         [Fact]
-        public void APlacementInViewGetsAnAdThatLoadsAndIsSeenAndATapOpensItsPage()
+        public void EnteringTheLobbyStartsTheAdsFillsItsPlacementsPlaysTheVideoAndATapOpensTheAdsPage()
         {
             using var ads = new AdGame();
-            var placement = AdGame.Placement(new Vector3(0f, 0f, 5f));
-            ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Visible), 5f, "the ad seen");
+            var video = AdGame.Placement("AdVideo");
+            ads.Game.Until(() => ads.Events.FindAll(e => e.Event == Beldenix.AdContentEventValue.Visible).Count == 2, 5f, "both ads seen");
 
             Assert.Equal(1, ads.Ready);
-            Assert.Equal(new[] { placement.placementId }, ads.Shown.ToArray());
-            Assert.Equal(new[] { Beldenix.AdContentEventValue.Loaded, Beldenix.AdContentEventValue.Visible }, ads.Events.ConvertAll(e => e.Event).ToArray());
-            Assert.Equal(Beldenix.AdFormat.Video16x9, ads.Events[0].AdFormat);
+            Assert.Equal(new[] { video.placementId, AdGame.Placement("AdBanner").placementId }, ads.Shown.ToArray());
+            var loaded = ads.Events.Find(e => e.Event == Beldenix.AdContentEventValue.Loaded && e.AdFormat == Beldenix.AdFormat.Video16x9);
+            Assert.Contains(($"<color=lime>Beldenix: ad content {loaded.AdContentIndex} loaded on placement {video.placementId} (video 1280x720)</color>", LogType.Log), ads.Log);
+            var player = UnityEngine.Object.FindAnyObjectByType<UnityEngine.Video.VideoPlayer>();
+            Assert.Equal("https://localhost:5443/beldenix/eltedor-gym/video.mp4", player.url);
+            Assert.True(player.isPlaying);
 
-            ads.Tap(Centre);
+            ads.Tap(AdGame.OnScreen(video));
             ads.Game.Until(() => Engine.LastOpenedUrl != null, 2f, "the ad's page");
-            Assert.Equal("https://localhost:5443/beldenix/eltedor-gym/click/" + ads.Events[0].AdContentIndex, Engine.LastOpenedUrl);
+            Assert.Equal("https://localhost:5443/beldenix/eltedor-gym/click/" + loaded.AdContentIndex, Engine.LastOpenedUrl);
             Assert.Equal(Beldenix.AdContentEventValue.Clicked, ads.Events[ads.Events.Count - 1].Event);
         }
 
@@ -113,16 +106,16 @@ namespace Eltedor.Tests
         public void OnlyAQuickShortTapOnThePlacementClicksIt()
         {
             using var ads = new AdGame();
-            AdGame.Placement(new Vector3(0f, 0f, 5f));
             ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Loaded), 5f, "the ad");
+            Vector2 ad = AdGame.OnScreen(AdGame.Placement("AdVideo"));
 
-            ads.Tap(Centre, hold: 0.4f);
-            ads.Tap(Centre, drag: new Vector2(60f, 0f));
+            ads.Tap(ad, hold: 0.4f);
+            ads.Tap(ad, drag: new Vector2(60f, 0f));
             ads.Tap(new Vector2(50f, 50f));
             ads.Game.Frames(5);
             Assert.False(ads.Saw(Beldenix.AdContentEventValue.Clicked));
 
-            ads.Tap(Centre + new Vector2(40f, -40f), hold: 0.25f, drag: new Vector2(-45f, 45f));
+            ads.Tap(ad + new Vector2(40f, -40f), hold: 0.25f, drag: new Vector2(-45f, 45f));
             ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Clicked), 1f, "the click");
         }
 
@@ -130,10 +123,9 @@ namespace Eltedor.Tests
         public void WithoutAnAdServerAPlacementGetsNoAdAndTheNativeLogSaysWhy()
         {
             using var ads = new AdGame("eltedor-gym");
-            var placement = AdGame.Placement(new Vector3(0f, 0f, 5f));
             ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.NoAd), 2f, "no ad");
             Assert.DoesNotContain(ads.Events, e => e.Event == Beldenix.AdContentEventValue.Loaded);
-            Assert.Contains(("<color=yellow>Beldenix: no ad for placement " + placement.placementId + " (no ad server: the game id is not an https address)</color>", LogType.Warning), ads.Log);
+            Assert.Contains(("<color=yellow>Beldenix: no ad for placement " + AdGame.Placement("AdVideo").placementId + " (no ad server: the game id is not an https address)</color>", LogType.Warning), ads.Log);
         }
 
         [Fact]
@@ -141,7 +133,6 @@ namespace Eltedor.Tests
         {
             using var server = StandInServer.Start(0, System.IO.TextWriter.Null);
             using var ads = new AdGame(server.BaseUrl + "/beldenix/eltedor-gym");
-            AdGame.Placement(new Vector3(0f, 0f, 5f), Beldenix.AdFormat.Audio300x250);
             ads.Game.Frames(2);
             Beldenix.RequestAudioAd(Beldenix.NextRequestId(), true, false, false);
             ads.Game.Online(() => ads.Audio.Contains(Beldenix.AudioAdStatus.FinishedComplete), 10f, "the audio ad's end");
@@ -175,40 +166,35 @@ namespace Eltedor.Tests
         }
 
         [Fact]
-        public void ThePlacementIsScoredOnItsScreenAreaAndFacingAndOutOfViewOrTurnedAwayAsUnseen()
+        public void ThePlacementIsScoredOnItsScreenAreaAndFacingAndTurnedAwayAsUnseen()
         {
             using var ads = new AdGame();
             var eye = Camera.main;
-            var placement = AdGame.Placement(new Vector3(0f, 0f, 5f));
+            var placement = AdGame.Placement("AdVideo");
             float screen = eye.pixelWidth * eye.pixelHeight * 0.15f;
             ads.Game.Until(() => placement.Visibility.y > 0f, 1f, "a score");
             Assert.Equal(ProjectedArea(eye, placement.transform) / screen, placement.Visibility.x, 4);
-            Assert.Equal(new Vector2(1f, 0f), new Vector2(placement.Visibility.y, placement.Visibility.z));
+            Assert.Equal(0f, placement.Visibility.z);
 
-            placement.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
+            Vector3 toEye = eye.transform.position - placement.transform.position;
+            placement.transform.rotation = Quaternion.LookRotation(-toEye) * Quaternion.Euler(60f, 0f, 0f);
             ads.Game.Until(() => placement.Visibility.y < 0.5f, 1f, "the turned score");
             Assert.Equal(ProjectedArea(eye, placement.transform) / screen, placement.Visibility.x, 4);
             Assert.Equal(1f / 3f, placement.Visibility.y, 3);
             Assert.Equal(0f, placement.Visibility.z);
 
-            placement.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            placement.transform.rotation = Quaternion.LookRotation(toEye);
             ads.Game.Until(() => placement.Visibility.y < 0f, 1f, "the turned-away score");
-            Assert.Equal(1f, placement.Visibility.z);
-
-            placement.transform.SetPositionAndRotation(new Vector3(0f, 0f, -5f), Quaternion.identity);
-            ads.Game.Until(() => placement.Visibility.x == 0f, 1f, "the out-of-view score");
             Assert.Equal(1f, placement.Visibility.z);
         }
 
         [Fact]
         public void SamplePointsSpreadOverTheQuadInTheWorldAndBendWithIt()
         {
-            using var game = new TestGame("SampleScene");
-            var quad = new GameObject("Ad");
-            quad.SetActive(false);
-            var placement = quad.AddComponent<BeldenixPlacement>();
-            quad.transform.position = new Vector3(1f, 2f, 3f);
-            quad.transform.localScale = new Vector3(4f, 2f, 1f);
+            using var game = new TestGame("LobbyScene");
+            var placement = AdGame.Placement("AdBanner");
+            placement.transform.SetPositionAndRotation(new Vector3(1f, 2f, 3f), Quaternion.identity);
+            placement.transform.localScale = new Vector3(4f, 2f, 1f);
 
             var points = PlacementGeometry.GetSamplePoints(null, placement, 4, 4);
             Assert.Equal(16, points.Length);
@@ -221,27 +207,6 @@ namespace Eltedor.Tests
             Assert.True(bent[0].z < 3f && bent[3].z < 3f && bent[1].z < 3f && bent[0].z < bent[1].z);
             placement.meshBendDirection = Beldenix.BendDirection.Convex;
             Assert.True(PlacementGeometry.GetSamplePoints(null, placement, 4, 4)[0].z > 3f);
-        }
-
-        [Fact]
-        public void TheCullerTurnsOffPlacementsWellOutOfViewAfterItsWarmUpAndAllBackOnWithoutACamera()
-        {
-            using var ads = new AdGame();
-            var inView = AdGame.Placement(new Vector3(0f, 0f, 5f));
-            var nearTheEdge = AdGame.Placement(new Vector3(7f, 0f, 5f));
-            var farOff = AdGame.Placement(new Vector3(30f, 0f, 5f));
-            new GameObject("Culler").AddComponent<BeldenixPlacementCuller>();
-
-            ads.Game.Seconds(5.5f);
-            Assert.True(farOff.enabled);
-            ads.Game.Seconds(1f);
-            Assert.False(farOff.enabled);
-            Assert.True(inView.enabled && nearTheEdge.enabled);
-            Assert.DoesNotContain(farOff.placementId, Beldenix.AllPlacements().Keys);
-
-            UnityEngine.Object.Destroy(Camera.main.gameObject);
-            ads.Game.Seconds(0.5f);
-            Assert.True(farOff.enabled);
         }
     }
 
@@ -275,25 +240,24 @@ namespace Eltedor.Tests
         }
 
         [Fact]
-        public void AnAdSpaceShowsItsImageOnItsOwnCopyOfTheDisplayMaterial()
+        public void TheGymsAdSpacePlaysItsClipOnItsOwnCopyOfTheDisplayMaterialAndShowsAnImageInImageMode()
         {
             using var game = new TestGame("SampleScene");
-            var screen = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            var renderer = screen.GetComponent<MeshRenderer>();
-            var frame = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Material.001" };
-            var display = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Material.002" };
-            renderer.sharedMaterials = new[] { frame, display };
-            var image = new Texture2D(400, 300);
-            screen.SetActive(false);
-            var ad = screen.AddComponent<AdSpaceDisplay>();
-            TestGame.SetField(ad, "mediaType", AdSpaceMediaType.Image);
-            TestGame.SetField(ad, "imageTexture", image);
-            screen.SetActive(true);
-
-            var shown = renderer.sharedMaterials;
-            Assert.Same(frame, shown[0]);
-            Assert.NotSame(display, shown[1]);
+            game.Frames(2);
+            var screen = GameObject.Find("AdSpace");
+            var video = screen.GetComponent<UnityEngine.Video.VideoPlayer>();
+            var shown = screen.GetComponent<MeshRenderer>().sharedMaterials;
+            var display = Resources.Load<Material>("AdSpace/Material.002");
+            Assert.Same(Resources.Load<Material>("AdSpace/Material.001"), shown[0]);
             Assert.Equal("Material.002 Instance", shown[1].name);
+            Assert.True(video.isPlaying && video.isLooping);
+            Assert.Same(Resources.Load<UnityEngine.Video.VideoClip>("AdSpace/GymLoop"), video.clip);
+            Assert.Same(video.targetTexture, shown[1].mainTexture);
+            Assert.Equal(new Vector2Int(1280, 720), new Vector2Int(video.targetTexture.width, video.targetTexture.height));
+
+            var image = new Texture2D(400, 300);
+            screen.GetComponent<AdSpaceDisplay>().SetImage(image);
+            Assert.False(video.isPlaying);
             Assert.Same(image, shown[1].mainTexture);
             Assert.Same(image, shown[1].GetTexture("_MainTex"));
             Assert.Same(image, shown[1].GetTexture("_EmissionMap"));

@@ -2,7 +2,7 @@
 // build (002_Assets/src/Assets/Resources): a ScriptableObject from <path>.json, an InputActionAsset from
 // <path>.inputactions, a texture from .png (missing art: a blank placeholder), an AudioClip from .wav, a
 // VisualTreeAsset from .uxml, a StyleSheet from .uss, a TextAsset from any text file, a prefab from the
-// Player's table. Each asset is loaded once and the same object is returned.
+// Player's table, a VideoClip as a blank placeholder. Each asset is loaded once and the same object is returned.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,6 +64,7 @@ namespace UnityEngine
             if (type == typeof(Material)) return Material.Placeholder(Path.GetFileName(path));
             if (type == typeof(Shader)) return Shader.LoadFromFile(FileFor(path, ".shader"), path);
             if (type == typeof(ComputeShader)) return ComputeShader.LoadFromFile(FileFor(path, ".compute"), path);
+            if (type == typeof(Video.VideoClip)) return new Video.VideoClip();
             if (type == typeof(AudioClip)) return AudioClip.LoadFromFile(FileFor(path, ".wav"));
             if (type == typeof(UIElements.VisualTreeAsset)) return UIElements.VisualTreeAsset.LoadFromFile(FileFor(path, ".uxml"));
             if (type == typeof(UIElements.ThemeStyleSheet)) return UIElements.ThemeStyleSheet.LoadFromFile(FileFor(path, ".tss"));
