@@ -9,11 +9,11 @@ namespace Eltedor.Player
 {
     public static partial class Scenes
     {
-        /// <summary>A video billboard on the north wall ahead of the start, a banner on the east wall and the audio
-        /// ads' placement on the west wall.</summary>
+        /// <summary>A video billboard left of the gym door, a banner north of the store door and the audio ads'
+        /// placement north of the theater door.</summary>
         static void LobbyAds()
         {
-            Billboard("AdVideo", Beldenix.AdFormat.Video16x9, new Vector3(0f, 2.2f, 11.85f), 0f, new Vector2(3.2f, 1.8f));
+            Billboard("AdVideo", Beldenix.AdFormat.Video16x9, new Vector3(-4.5f, 2f, 11.85f), 0f, new Vector2(3.2f, 1.8f));
             Billboard("AdBanner", Beldenix.AdFormat.Banner300x250, new Vector3(11.85f, 1.6f, 6f), 90f, new Vector2(1.2f, 1f));
             Billboard("AdAudio", Beldenix.AdFormat.Audio300x250, new Vector3(-11.85f, 1.6f, 6f), -90f, new Vector2(1.2f, 1f));
             new GameObject("PlacementCuller").AddComponent<BeldenixPlacementCuller>();
