@@ -25,7 +25,9 @@ namespace Eltedor.Player
             Engine.AddScene(First, Boot);
             Engine.AddScene("MainMenuScene", MainMenu);
             Engine.AddScene("LobbyScene", Lobby);
-            foreach (var level in new[] { "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
+            Engine.AddScene("StorefrontScene", Storefront);
+            Engine.AddScene("PollingScene", Polling);
+            foreach (var level in new[] { "SampleScene", "TheaterScene" })
                 Engine.AddScene(level, () => { });
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));

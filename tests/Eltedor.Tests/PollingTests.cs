@@ -1,14 +1,92 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Eltedor.Multiplayer;
 using Eltedor.Polling;
+using Eltedor.Server;
+using Eltedor.UI;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 using Xunit;
+using static Eltedor.Tests.TestGame;
 
 namespace Eltedor.Tests
 {
     public class PollingTests
     {
         const string ConfigPath = "Polling/PollingConfig";
+
+        /// <summary>The game, its API at <paramref name="api"/>, from the lobby through its door into the polling
+        /// room, where the player lands at the door back and walks up to the kiosk.</summary>
+        static TestGame AtKiosk(string api)
+        {
+            var game = new TestGame(beforeBoot: () => Resources.Load<MultiplayerConfig>(MultiplayerConfig.ResourcePath).apiBaseUrl = api);
+            game.ToMainMenu();
+            TransitionController.TravelTo("LobbyScene");
+            game.InScene("LobbyScene");
+            TransitionController.TravelTo("PollingScene");
+            game.InScene("PollingScene");
+            var player = Object.FindAnyObjectByType<BoxerMovement>().transform.position;
+            Assert.Equal(new Vector3(0f, 0f, -7.3f), new Vector3(player.x, 0f, player.z));
+            InputFeed.Press(Key.W);
+            game.Until(() => Object.FindAnyObjectByType<PollingKioskStation>().PlayerInRange, 10f, "the kiosk");
+            InputFeed.Release(Key.W);
+            game.Frames(2);
+            return game;
+        }
+
+        /// <summary>The texts on one of the room's big screens.</summary>
+        static string[] Screen(string name) => Object.FindAnyObjectByType<PollingDisplays>().transform.Find(name + " Panel")
+            .GetComponent<UIDocument>().rootVisualElement.Query<Label>().ToList().Select(l => l.text).ToArray();
+
+        [Fact]
+        public void AtTheKioskThePlayerSwitchesCategoriesStepsVotesAndSharesAndTheBigScreensShowTheVote()
+        {
+            string down;
+            using (var server = StandInServer.Start(0, TextWriter.Null)) down = server.BaseUrl;
+            using var game = AtKiosk(down);
+            Assert.Equal("VOTE AT THIS KIOSK", Text("prompt-label"));
+            Assert.Contains("Which station should the gym add next?", Screen("Idle Screen"));
+            game.Tap(Key.E);
+            Assert.Equal(("COMMUNITY", "1 / 3", "TAP AN ANSWER TO VOTE"), (Text("poll-category"), Text("poll-index"), Text("poll-hint")));
+            game.Click("poll-prev");
+            Assert.Equal(("3 / 3", "What gets you in the ring?"), (Text("poll-index"), Text("poll-question")));
+
+            game.Click("tab-events");
+            Assert.Equal(("EVENTS", "BY SYRANO EVENTS", "RESULTS SHOW AFTER YOU VOTE"), (Text("poll-category"), Text("poll-sponsor"), Text("poll-total")));
+            game.Click("option-1");
+            Assert.Equal(("69 VOTES", "VOTE COUNTED - A LEAGUE BADGE WHEN REWARDS LAUNCH"), (Text("poll-total"), Text("kiosk-toast")));
+            Assert.Equal(new[] { "Maybe", "YOUR VOTE", "26%" }, Visible<Button>("option-1").Query<Label>().ToList().Select(l => l.text));
+            game.Click("poll-share");
+            Assert.Equal("Vote with me at SyraNo: \"Would you join a Friday sparring league?\" https://vote-hub.example/polls/friday-league", GUIUtility.systemCopyBuffer);
+            Assert.Contains("JUST ANSWERED - QUESTION 4 OF 5", Screen("Results Wall"));
+            Assert.Equal(new[] { "1", "Would you join a Friday sparring league?", "LEADING: Sign me up  61%", "69 ANSWERS" }, Screen("Rewards Board").Skip(2).Take(4));
+
+            game.Tap(Key.Escape);
+            Assert.Null(Visible<VisualElement>("kiosk-root"));
+            game.Tap(Key.Escape);
+            Assert.Equal(("VOTING & EVENTS", "RETURN TO LOBBY"), (Text("pause-scene-name"), Text("pause-context-label")));
+            game.Click("pause-context");
+            game.InScene("LobbyScene");
+        }
+
+        [Fact]
+        public void WithTheSurveyRunningTheKioskShowsItsQuestionsAndSendsTheVote()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = AtKiosk(server.BaseUrl);
+            var config = Resources.Load<PollingConfig>(ConfigPath);
+            game.Online(() => config.HasLive, 15f, "the survey");
+            game.Tap(Key.E);
+            Assert.Null(Visible<Button>("tab-events"));
+            game.Click("option-2");
+            game.Online(() => PollingSurveyFeed.VotesSent == 1, 15f, "the vote");
+            Assert.Equal(1, server.SyraNo.Survey.Tallies("next-station")["sparring-dummy"]);
+            Assert.Equal("1 VOTES", Text("poll-total"));
+            Assert.Contains("1 ANSWER", Screen("Results Wall"));
+        }
 
         [Fact]
         public void TheConfigShowsItsAuthoredPollsByCategoryUntilLiveOnesStandInForThem()

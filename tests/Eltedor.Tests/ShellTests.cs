@@ -105,7 +105,7 @@ namespace Eltedor.Tests
             game.Click("btn-storefront");
             game.InScene("StorefrontScene");
             game.Tap(Key.Escape);
-            Assert.Equal("STOREFRONTSCENE", Text("pause-scene-name"));
+            Assert.Equal("STOREFRONT", Text("pause-scene-name"));
             Assert.Equal(0f, Time.timeScale);
             Assert.True(UIStateService.Instance.GameplayLocked);
             game.Click("pause-resume");

@@ -5,7 +5,7 @@ using Eltedor.Server;
 using Eltedor.Server.NorbeRia;
 using Eltedor.Storefront;
 using UnityEngine;
-using UnityEngine.SceneManagement;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 using Xunit;
@@ -40,14 +40,25 @@ namespace Eltedor.Tests
 
         public NorbeRiaApi Store => Server.NorbeRia;
 
-        /// <summary>The player goes to the storefront and opens the store, as its counter does.</summary>
+        /// <summary>The player goes to the storefront from the main menu, walks up to the counter and presses E.</summary>
         void Open()
         {
             Game.ToMainMenu();
-            SceneManager.LoadScene("StorefrontScene");
+            Game.Click("btn-storefront");
             Game.InScene("StorefrontScene");
-            Assert.True(StoreOverlay.Instance.Open());
+            Walk(Key.W, () => UnityEngine.Object.FindAnyObjectByType<StorefrontCounterInteraction>().PlayerInRange);
+            Assert.Equal("BROWSE STORE", Text("prompt-label"));
+            Game.Tap(Key.E);
             Game.Until(() => Visible<VisualElement>("product-grid") != null, 5f, "the catalogue");
+        }
+
+        /// <summary>Holds <paramref name="key"/> until <paramref name="there"/>.</summary>
+        public void Walk(Key key, Func<bool> there)
+        {
+            InputFeed.Press(key);
+            Game.Until(there, 10f, "the walk");
+            InputFeed.Release(key);
+            Game.Frames(2);
         }
 
         /// <summary>The player quits and starts the game again, and comes back to the shop.</summary>
@@ -69,6 +80,21 @@ namespace Eltedor.Tests
 
     public class StorefrontShopTests
     {
+        [Fact]
+        public void TheCounterOffersTheStoreWithinReachOnlyAndEscapeClosesTheStoreBackToIt()
+        {
+            using var shop = new ShopGame();
+            var game = shop.Game;
+            Assert.Null(Visible<VisualElement>("prompt"));
+            game.Tap(Key.Escape);
+            Assert.Null(Visible<VisualElement>("shop-overlay"));
+            Assert.Equal("BROWSE STORE", Text("prompt-label"));
+
+            shop.Walk(Key.S, () => Visible<VisualElement>("prompt") == null);
+            game.Tap(Key.E);
+            Assert.Null(Visible<VisualElement>("shop-overlay"));
+        }
+
         static string[] Cards() => Visible<VisualElement>("product-grid").Children().Select(c => c.name.Substring("product-".Length)).ToArray();
 
         [Fact]
