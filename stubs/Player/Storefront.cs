@@ -12,11 +12,11 @@ namespace Eltedor.Player
             DoorToLobby(new Vector3(0f, 1f, -5.3f));
             PlayerRig(new Vector3(0f, 0f, -4f), 0f, "Storefront", "S-01");
 
-            // The desk, and in front of it the counter's zone where the player stands to browse.
+            // The desk, and the counter's zone over its front and where the player stands to browse.
             Block("SM_Fixture_CounterDesk", new Vector3(0f, 0.5f, 2f), new Vector3(3f, 1f, 0.8f));
             var counter = new GameObject("StoreCounter").AddComponent<StorefrontCounterInteraction>();
-            counter.transform.position = new Vector3(0f, 1f, 1.1f);
-            counter.GetComponent<BoxCollider>().size = new Vector3(3f, 2f, 1.4f);
+            counter.transform.position = new Vector3(0f, 1f, 1.2f);
+            counter.GetComponent<BoxCollider>().size = new Vector3(3f, 2f, 1.8f);
         }
 
         /// <summary>A level's doorway back to the lobby, which is also where the player lands from it.</summary>
