@@ -53,6 +53,9 @@ namespace Eltedor.Tests
             Assert.Equal(("COMMUNITY", "1 / 3", "TAP AN ANSWER TO VOTE"), (Text("poll-category"), Text("poll-index"), Text("poll-hint")));
             game.Click("poll-prev");
             Assert.Equal(("3 / 3", "What gets you in the ring?"), (Text("poll-index"), Text("poll-question")));
+            game.Click("option-0"); // a survey question while the survey is down: kept here, not sent
+            game.Online(() => Text("toast-message") == "Couldn't send your vote. Try again in a moment.", 10f, "the failed send");
+            Assert.Equal(("YOU VOTED - TAP ANOTHER ANSWER TO CHANGE IT", 0), (Text("poll-hint"), PollingSurveyFeed.VotesSent));
 
             game.Click("tab-events");
             Assert.Equal(("EVENTS", "BY SYRANO EVENTS", "RESULTS SHOW AFTER YOU VOTE"), (Text("poll-category"), Text("poll-sponsor"), Text("poll-total")));
