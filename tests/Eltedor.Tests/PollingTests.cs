@@ -7,7 +7,6 @@ using Eltedor.Server;
 using Eltedor.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 using Xunit;
 using static Eltedor.Tests.TestGame;
@@ -30,10 +29,7 @@ namespace Eltedor.Tests
             game.InScene("PollingScene");
             var player = Object.FindAnyObjectByType<BoxerMovement>().transform.position;
             Assert.Equal(new Vector3(0f, 0f, -7.3f), new Vector3(player.x, 0f, player.z));
-            InputFeed.Press(Key.W);
-            game.Until(() => Object.FindAnyObjectByType<PollingKioskStation>().PlayerInRange, 10f, "the kiosk");
-            InputFeed.Release(Key.W);
-            game.Frames(2);
+            game.Walk(Key.W, () => Object.FindAnyObjectByType<PollingKioskStation>().PlayerInRange);
             return game;
         }
 

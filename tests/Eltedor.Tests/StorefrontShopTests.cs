@@ -46,19 +46,10 @@ namespace Eltedor.Tests
             Game.ToMainMenu();
             Game.Click("btn-storefront");
             Game.InScene("StorefrontScene");
-            Walk(Key.W, () => UnityEngine.Object.FindAnyObjectByType<StorefrontCounterInteraction>().PlayerInRange);
+            Game.Walk(Key.W, () => UnityEngine.Object.FindAnyObjectByType<StorefrontCounterInteraction>().PlayerInRange);
             Assert.Equal("BROWSE STORE", Text("prompt-label"));
             Game.Tap(Key.E);
             Game.Until(() => Visible<VisualElement>("product-grid") != null, 5f, "the catalogue");
-        }
-
-        /// <summary>Holds <paramref name="key"/> until <paramref name="there"/>.</summary>
-        public void Walk(Key key, Func<bool> there)
-        {
-            InputFeed.Press(key);
-            Game.Until(there, 10f, "the walk");
-            InputFeed.Release(key);
-            Game.Frames(2);
         }
 
         /// <summary>The player quits and starts the game again, and comes back to the shop.</summary>
@@ -90,7 +81,7 @@ namespace Eltedor.Tests
             Assert.Null(Visible<VisualElement>("shop-overlay"));
             Assert.Equal("BROWSE STORE", Text("prompt-label"));
 
-            shop.Walk(Key.S, () => Visible<VisualElement>("prompt") == null);
+            game.Walk(Key.S, () => Visible<VisualElement>("prompt") == null);
             game.Tap(Key.E);
             Assert.Null(Visible<VisualElement>("shop-overlay"));
         }

@@ -99,6 +99,15 @@ namespace Eltedor.Tests
             Frames(2);
         }
 
+        /// <summary>Holds <paramref name="key"/> until <paramref name="there"/>, as a player walking somewhere.</summary>
+        public void Walk(Key key, Func<bool> there)
+        {
+            InputFeed.Press(key);
+            Until(there, 10f, "the walk");
+            InputFeed.Release(key);
+            Frames(2);
+        }
+
         public static T Visible<T>(string name) where T : VisualElement => Panels.FindVisible<T>(name);
 
         public static string Text(string name) => Visible<TextElement>(name)?.text;
