@@ -5,7 +5,7 @@ using Eltedor.Server;
 using Eltedor.Server.NorbeRia;
 using Eltedor.Storefront;
 using UnityEngine;
-using UnityEngine.SceneManagement;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
 using Xunit;
@@ -40,13 +40,15 @@ namespace Eltedor.Tests
 
         public NorbeRiaApi Store => Server.NorbeRia;
 
-        /// <summary>The player goes to the storefront and opens the store, as its counter does.</summary>
+        /// <summary>The player goes to the storefront from the main menu, walks up to the counter and presses E.</summary>
         void Open()
         {
             Game.ToMainMenu();
-            SceneManager.LoadScene("StorefrontScene");
+            Game.Click("btn-storefront");
             Game.InScene("StorefrontScene");
-            Assert.True(StoreOverlay.Instance.Open());
+            Game.Walk(Key.W, () => UnityEngine.Object.FindAnyObjectByType<StorefrontCounterInteraction>().PlayerInRange);
+            Assert.Equal("BROWSE STORE", Text("prompt-label"));
+            Game.Tap(Key.E);
             Game.Until(() => Visible<VisualElement>("product-grid") != null, 5f, "the catalogue");
         }
 
@@ -69,6 +71,21 @@ namespace Eltedor.Tests
 
     public class StorefrontShopTests
     {
+        [Fact]
+        public void TheCounterOffersTheStoreWithinReachOnlyAndEscapeClosesTheStoreBackToIt()
+        {
+            using var shop = new ShopGame();
+            var game = shop.Game;
+            Assert.Null(Visible<VisualElement>("prompt"));
+            game.Tap(Key.Escape);
+            Assert.Null(Visible<VisualElement>("shop-overlay"));
+            Assert.Equal("BROWSE STORE", Text("prompt-label"));
+
+            game.Walk(Key.S, () => Visible<VisualElement>("prompt") == null);
+            game.Tap(Key.E);
+            Assert.Null(Visible<VisualElement>("shop-overlay"));
+        }
+
         static string[] Cards() => Visible<VisualElement>("product-grid").Children().Select(c => c.name.Substring("product-".Length)).ToArray();
 
         [Fact]
