@@ -2,7 +2,10 @@
 // scene from the scene table (Scenes.cs), runs the frame loop at 60 frames a second of real time, and
 // turns commands read from standard input (or --script FILE), one a line, into what a player gives Unity.
 //
-//   dotnet run --project stubs/Player [--scene NAME] [--script FILE] [--data DIR]
+//   dotnet run --project stubs/Player [--scene NAME] [--script FILE] [--data DIR] [-- -cbSWITCH [VALUE] ...]
+//
+// The game's own -cb... switches (and their values) are left to the game, which reads them from
+// Environment.GetCommandLineArgs as it does in a Unity player.
 //
 // Commands: key K | hold K SECONDS | mouse DX DY | click NAME | type NAME TEXT | wait SECONDS | ui | quit
 using System;
@@ -33,8 +36,11 @@ namespace Eltedor.Player
                     case "--scene": scene = value; i++; break;
                     case "--script": script = value; i++; break;
                     case "--data": data = value; i++; break;
+                    case var cb when cb.StartsWith("-cb"):
+                        if (value != null && !value.StartsWith("-")) i++;
+                        break;
                     default:
-                        Console.Error.WriteLine("usage: Player [--scene NAME] [--script FILE] [--data DIR]");
+                        Console.Error.WriteLine("usage: Player [--scene NAME] [--script FILE] [--data DIR] [-cbSWITCH [VALUE] ...]");
                         return 2;
                 }
             }

@@ -8,6 +8,7 @@ using Eltedor.Characters;
 using Eltedor.Multiplayer;
 using Eltedor.UI;
 using Unity.Netcode;
+using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
@@ -18,7 +19,7 @@ namespace Eltedor.Player
     {
         public const string First = "Boot";
 
-        static readonly string[] Boxers = { "Adam", "Rosa", "Kofi", "Mei", "Syra" };
+        static readonly string[] Boxers = { "Adam", "Rosa", "Kofi", "Mei", "Syra", "James" };
 
         public static void Register()
         {
@@ -60,6 +61,7 @@ namespace Eltedor.Player
             var player = new GameObject("NetworkPlayer");
             player.AddComponent<NetworkObject>();
             player.AddComponent<NetworkPlayerLink>();
+            player.AddComponent<NetworkTransform>().AuthorityMode = NetworkTransform.AuthorityModes.Owner;
             return player;
         }
 

@@ -1,6 +1,12 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
+using Eltedor.Characters;
 using Eltedor.Multiplayer;
 using Eltedor.Multiplayer.Core;
 using Eltedor.Server;
@@ -12,11 +18,76 @@ using static Eltedor.Tests.TestGame;
 
 namespace Eltedor.Tests
 {
-    public class MultiplayerJoinTests
+    /// <summary>A program of this build in a process of its own (the room server, another player's game), its
+    /// output kept and its standard input taking the Player's commands.</summary>
+    public sealed class Child : IDisposable
     {
-        /// <summary>The game at the main menu, signed in already as a SyraNo player who has picked <paramref name="handle"/>.</summary>
-        static TestGame SignedIn(StandInServer server, string handle, out string token)
+        readonly Process process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public Child(params string[] programAndArgs)
         {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, programAndArgs[0] + ".dll"));
+            foreach (var arg in programAndArgs.Skip(1)) info.ArgumentList.Add(arg);
+            process = Process.Start(info);
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void Send(params string[] commands)
+        {
+            foreach (var command in commands) process.StandardInput.WriteLine(command);
+        }
+
+        public int Exit()
+        {
+            Assert.True(process.WaitForExit(20000), "still running");
+            return process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
+            process.Dispose();
+        }
+    }
+
+    /// <summary>The room server (stubs/GameServer) on a free port of this machine.</summary>
+    public sealed class RoomServer : IDisposable
+    {
+        public readonly string Url;
+        readonly Child process;
+
+        public RoomServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = "ws://localhost:" + port;
+            process = new Child("GameServer", "--port", port.ToString());
+            var clock = Stopwatch.StartNew();
+            while (!Log.Contains("listening")) { Assert.True(clock.Elapsed.TotalSeconds < 30, "the room server did not start"); System.Threading.Thread.Sleep(50); }
+        }
+
+        public string Log => process.Output;
+
+        public void Dispose() => process.Dispose();
+    }
+
+    public class MultiplayerJoinTests : IClassFixture<RoomServer>
+    {
+        readonly RoomServer rooms;
+
+        public MultiplayerJoinTests(RoomServer rooms) => this.rooms = rooms;
+
+        /// <summary>The game at the main menu, signed in already as a SyraNo player who has picked <paramref name="handle"/>.</summary>
+        TestGame SignedIn(StandInServer server, string handle, out string token)
+        {
+            server.SyraNo.RoomServerUrl = rooms.Url;
             string saved = token = server.SyraNo.CreatePlayer(handle);
             var game = new TestGame(beforeBoot: () =>
             {
@@ -68,6 +139,63 @@ namespace Eltedor.Tests
             game.Online(() => Text("toast-message") == "This account can't play online.", 10f, "the retry");
             Assert.True(Visible<VisualElement>("toast").ClassListContains("cb-toast--danger"));
             Assert.Equal(MultiplayerSession.State.Offline, Session);
+        }
+
+        /// <summary>Kai, signed in, in the lobby's room.</summary>
+        TestGame InTheLobby(StandInServer server)
+        {
+            var game = SignedIn(server, "Kai", out _);
+            TransitionController.TravelTo("LobbyScene");
+            game.InScene("LobbyScene");
+            game.Online(() => Session == MultiplayerSession.State.Online, 10f, "the room");
+            return game;
+        }
+
+        [Fact]
+        public void TwoPlayersInARoomSeeEachOthersBoxerMoveAndOneWhoQuitsIsGone()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = InTheLobby(server);
+            using var lee = new Child("Player", "--data", Path.Combine(game.DataPath, "lee"), "-cbDevServer", rooms.Url, "-cbDevHandle", "Lee");
+            lee.Send("wait 1.5", "click btn-start", "wait 0.5", "click btn-select-confirm", "wait 1", "ui");
+            game.Online(() => Text("remote-name-tag") == "Lee", 20f, "Lee's name tag");
+            game.Online(() => lee.Output.Contains("remote-name-tag \"Kai\""), 10f, "Kai's name tag in Lee's game");
+            var other = NetworkPlayerLink.All.Single(link => !link.IsOwner);
+            Assert.Equal("Adam", other.BoxerId.Value.ToString());
+            Assert.Equal("● ONLINE · 2", Text("online-badge"));
+
+            var from = other.transform.position;
+            var body = other.GetComponentInChildren<Animator>();
+            lee.Send("hold w 1");
+            game.Online(() => other.transform.position.z > from.z + 1f && body.GetFloat(Animator.StringToHash("Speed")) > 0.1f, 10f, "Lee walking");
+            int walking = Animator.StringToHash("Base Layer.Locomotion");
+            Assert.Equal(walking, other.Anim.Value.Hash);
+            game.Online(() => body.GetCurrentAnimatorStateInfo(0).fullPathHash == walking, 2f, "the walk on Lee's boxer");
+
+            lee.Send("quit");
+            Assert.Equal(0, lee.Exit());
+            game.Online(() => NetworkPlayerLink.Count == 1, 5f, "Lee gone");
+            Assert.Null(Text("remote-name-tag"));
+        }
+
+        [Fact]
+        public void ABotTravellingLeavesItsRoomForTheNextAndWritesWhatItMeasured()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = InTheLobby(server);
+            string result = Path.Combine(game.DataPath, "bot.json");
+            using var bot = new Child("Player", "--data", Path.Combine(game.DataPath, "bot"), "--scene", "LobbyScene", "-cbBot", "-cbBotMode", "travel",
+                "-cbBotTravel", "2", "-cbScene", "lobby", "-cbDevServer", rooms.Url, "-cbDevHandle", "Bot", "-cbBotSeconds", "4", "-cbBotResult", result);
+            game.Online(() => NetworkPlayerLink.Count == 2, 20f, "the bot in the lobby");
+            // A bot picks no boxer: its boxer is drawn as the roster's fallback.
+            game.Online(() => NetworkPlayerLink.All.Single(link => !link.IsOwner).GetComponentInChildren<InstalledBoxer>()?.boxerId == "James", 2f, "the bot's boxer");
+            game.Online(() => rooms.Log.Contains("Bot joined gym"), 10f, "the bot in the gym");
+            var clock = Stopwatch.StartNew();
+            game.Online(() => clock.Elapsed.TotalSeconds > 0.5);
+            Assert.Equal(1, NetworkPlayerLink.Count);
+            Assert.Equal(0, bot.Exit());
+            var summary = JsonDocument.Parse(File.ReadAllText(result)).RootElement;
+            Assert.Equal(("gym", 2), (summary.GetProperty("scene").GetString(), summary.GetProperty("joins").GetInt32()));
         }
     }
 

@@ -45,6 +45,9 @@ namespace Eltedor.Server.SyraNo
         /// server (stubs/GameServer) checks them with.</summary>
         public string TicketSecret { get; set; } = "eltedor-dev-shared-secret";
 
+        /// <summary>Where the rooms are: the stand-in room server (stubs/GameServer) on this machine.</summary>
+        public string RoomServerUrl { get; set; } = "ws://localhost:7777";
+
         // ---- what only tests call ----
 
         /// <summary>Makes the player (by any access token issued to them, or by handle) own a boxer.</summary>
@@ -121,7 +124,7 @@ namespace Eltedor.Server.SyraNo
             routes.MapPost("/pair", ctx => PairPage.Confirm(ctx, accounts));
         }
 
-        /// <summary>Where to play a scene: the room beside this API, and a ticket for it (the claims as base64url
+        /// <summary>Where to play a scene: the room server, and a ticket for it (the claims as base64url
         /// JSON, a dot, their HMAC-SHA256 under TicketSecret) good for a minute.</summary>
         async Task Join(HttpContext ctx)
         {
@@ -144,7 +147,7 @@ namespace Eltedor.Server.SyraNo
             string payload = Base64Url(System.Text.Encoding.UTF8.GetBytes(claims));
             using var hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(TicketSecret));
             string ticket = payload + "." + Base64Url(hmac.ComputeHash(System.Text.Encoding.ASCII.GetBytes(payload)));
-            await Http.Json(ctx, new { serverId = "room-" + scene, url = Http.Origin(ctx) + "/rooms/" + scene, ticket, expiresIn = 60 });
+            await Http.Json(ctx, new { serverId = "room-" + scene, url = RoomServerUrl, ticket, expiresIn = 60 });
         }
 
         static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');

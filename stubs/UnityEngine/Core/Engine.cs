@@ -64,6 +64,8 @@ namespace UnityEngine.StandIn
 
         internal static void BuildScene(int index) => scenes[index].build();
 
+        internal static int SceneCount => scenes.Count;
+
         internal static string SceneNameAt(int index) => index >= 0 && index < scenes.Count ? scenes[index].name : null;
 
         internal static GameObject Prefab(string path)
@@ -81,7 +83,6 @@ namespace UnityEngine.StandIn
         public static void Reset()
         {
             foreach (var go in objects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
-            LoopbackServer.ResetState();
             objects.Clear(); behaviours.Clear(); enabledState.Clear(); started.Clear(); pendingStart.Clear();
             pendingDestroy.Clear(); deferred.Clear(); prefabs.Clear(); deferDepth = 0;
             Coroutines.Clear();

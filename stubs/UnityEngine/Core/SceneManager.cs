@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.SceneManagement: scenes come from the Player's scene table (Engine.AddScene).
 // LoadScene takes effect at the start of the next frame, as in Unity: the old scene's objects are
 // destroyed (but those marked DontDestroyOnLoad), the new scene's root objects are built and woken, then
-// sceneLoaded is raised.
+// sceneLoaded is raised. The scenes in the build are the table's, in its order; several loaded scenes
+// (additive loads) have one active scene, where new objects go.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,6 +19,8 @@ namespace UnityEngine.SceneManagement
 
         internal Scene(int handle) { handleValue = handle; }
 
+        internal int handle => handleValue;
+
         public string name => SceneManager.NameOf(handleValue);
         public bool isLoaded => SceneManager.IsLoaded(handleValue);
         public GameObject[] GetRootGameObjects() => Engine.Roots(handleValue);
@@ -27,6 +30,13 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => handleValue;
         public static bool operator ==(Scene a, Scene b) => a.handleValue == b.handleValue;
         public static bool operator !=(Scene a, Scene b) => a.handleValue != b.handleValue;
+    }
+
+    /// <summary>The scenes in the build: the Player's scene table, in its order.</summary>
+    public static class SceneUtility
+    {
+        public static string GetScenePathByBuildIndex(int buildIndex)
+            => Engine.SceneNameAt(buildIndex) is string name ? "Assets/Scenes/" + name + ".unity" : "";
     }
 
     public static class SceneManager
@@ -55,6 +65,19 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene GetActiveScene() => new Scene(activeHandle);
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.isLoaded) return false;
+            activeHandle = scene.handle;
+            return true;
+        }
+
+        public static Scene GetSceneByName(string name) => new Scene(loaded.FirstOrDefault(s => s.Value == name).Key);
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.SetScene(scene.handle);
+
+        public static int sceneCountInBuildSettings => Engine.SceneCount;
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
             => pending.Add((sceneName, mode, null));

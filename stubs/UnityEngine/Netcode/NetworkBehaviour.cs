@@ -1,9 +1,7 @@
 // Stand-in for Netcode's NetworkBehaviour: the script base class of a networked object. Spawn and despawn
 // come from its NetworkObject (OnNetworkSpawn / OnNetworkDespawn); IsServer, IsClient, IsOwner and the rest
-// read the NetworkManager that spawned it. In this one-process stand-in the object's client copy and its
-// loopback server copy are the same object, so "server" is a role the code runs in: the spawn and despawn,
-// [Rpc(SendTo.Server)] bodies and the connection approval run as the server (IsServer true), everything
-// else as the local client. Creating the first instance of a type routes its [Rpc] methods (Rpc.cs).
+// read the NetworkManager that spawned it: the server's copy of an object and each client's copy are
+// objects of their own processes. Creating the first instance of a type routes its [Rpc] methods (Rpc.cs).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -57,11 +55,19 @@ namespace Unity.Netcode
 
         // ---- called by NetworkObject ----
 
+        /// <summary>Its NetworkVariables, in the order both sides number them.</summary>
+        internal List<NetworkVariableBase> Variables;
+
         internal void MarkSpawned()
         {
             spawnedFlag = true;
+            Variables = new List<NetworkVariableBase>();
             foreach (var field in VariableFields(GetType()))
-                if (field.GetValue(this) is NetworkVariableBase variable) variable.Initialize(this, field.Name);
+                if (field.GetValue(this) is NetworkVariableBase variable)
+                {
+                    variable.Initialize(this, field.Name);
+                    Variables.Add(variable);
+                }
         }
 
         internal void MarkDespawned() => spawnedFlag = false;

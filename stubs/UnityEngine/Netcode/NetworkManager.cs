@@ -1,16 +1,28 @@
-// Stand-in for Netcode's NetworkManager, NetworkConfig and NetworkTime, client side. StartClient connects,
-// a frame later (as a real connect would take), to the loopback server that lives in this process
-// (LoopbackServer.cs): it asks that server's approval with NetworkConfig.ConnectionData; once approved the
-// client gets its id, NetworkConfig.PlayerPrefab is spawned for it (its OnNetworkSpawn sees IsClient and
-// IsOwner), IsConnectedClient turns true and OnClientConnectedCallback(LocalClientId) fires. A refusal sets
-// DisconnectReason (the server's reason, "" when none), fires OnClientDisconnectCallback(LocalClientId) and
-// shuts the client down. Shutdown is Netcode's: it takes effect at the end of the frame (ShutdownInProgress
-// until then), despawns what was spawned, fires OnClientDisconnectCallback unless a disconnect was already
-// reported, then IsListening and IsClient turn false. ServerTime ticks at NetworkConfig.TickRate with the
-// engine's unscaled time.
+// Stand-in for Netcode's NetworkManager, NetworkConfig and NetworkTime, over the stand-in transport's wire
+// (Wire.cs). StartServer listens on the transport's listen address and port; StartClient connects to its
+// address and sends NetworkConfig.ConnectionData, which the server's ConnectionApprovalCallback reads as the
+// request's Payload (with none set, or ConnectionApproval off, everyone is approved with a player object).
+// Refused, the client gets the response's Reason as its DisconnectReason ("" when none),
+// OnClientDisconnectCallback(LocalClientId) fires and it shuts down. Approved, the server spawns a copy of
+// NetworkConfig.PlayerPrefab owned by the client (the only prefab spawned here) and sends the client its id
+// and every object it may see (NetworkObject.CheckObjectVisibility); the client spawns them,
+// IsConnectedClient turns true and OnClientConnectedCallback(LocalClientId) fires. A client that goes away
+// has its objects despawned everywhere; a server that goes away, or cannot be reached, drops its clients
+// (reason ""). Messages are taken at the start of a frame and sent at its end. Shutdown takes effect at the
+// end of the frame (ShutdownInProgress until then): what was spawned is despawned, OnClientDisconnectCallback
+// fires unless a disconnect was already reported, then IsListening turns false. ServerTime ticks at
+// NetworkConfig.TickRate on the server's clock, which a client takes on when approved.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
 namespace Unity.Netcode
@@ -25,7 +37,7 @@ namespace Unity.Netcode
         public ushort ProtocolVersion;
         public uint TickRate = 50;
         /// <summary>Seconds the server waits for a pending approval before dropping the client. Kept as set:
-        /// the loopback server answers at once.</summary>
+        /// the approval here answers at once.</summary>
         public int ClientConnectionBufferTimeout = 10;
         /// <summary>Sent with the connect request; the server's approval reads it as the request's Payload.</summary>
         public byte[] ConnectionData = new byte[0];
@@ -56,10 +68,13 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        /// <summary>Never raised here: the loopback transport does not fail.</summary>
+        /// <summary>Never raised here: a connection that fails is reported as a disconnect.</summary>
         public event Action OnTransportFailure;
 
-        /// <summary>What the server asks a connecting client, and answers (server-side approval).</summary>
+        /// <summary>Server-side approval of a connecting client: read request.Payload, then set
+        /// response.Approved / CreatePlayerObject / Reason.</summary>
+        public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
+
         public class ConnectionApprovalRequest
         {
             public byte[] Payload;
@@ -74,20 +89,31 @@ namespace Unity.Netcode
             public string Reason;
         }
 
-        bool listening, client, connected, shuttingDown, disconnectReported;
-        ulong localClientId;
+        static readonly List<NetworkManager> running = new List<NetworkManager>();
+
+        static NetworkManager()
+        {
+            Engine.FrameStarting += () => { foreach (var m in running.ToArray()) m.Receive(); };
+            Engine.FrameEnded += () => { foreach (var m in running.ToArray()) m.SendAndStop(); };
+        }
+
+        bool listening, server, connected, shuttingDown, disconnectReported;
+        ulong localClientId, lastClientId, lastObjectId;
+        double clockOffset;
         string disconnectReason = "";
-        /// <summary>A connect in flight: the frame it reaches the server (0: none) and what it sends.</summary>
-        int connectDueFrame;
-        byte[] connectPayload;
-        readonly List<NetworkObject> spawnedObjects = new List<NetworkObject>();
+        TcpListener listener;
+        TcpClient connecting;
+        Task connectTask;
+        Wire toServer;
+        readonly List<Wire> pending = new List<Wire>();
+        readonly Dictionary<ulong, Wire> clients = new Dictionary<ulong, Wire>();
+        readonly Dictionary<ulong, NetworkObject> spawned = new Dictionary<ulong, NetworkObject>();
 
         public bool IsListening => listening;
 
-        public bool IsClient => client;
+        public bool IsClient => listening && !server;
 
-        /// <summary>True while code runs as the loopback server (see NetworkBehaviour.cs).</summary>
-        public bool IsServer => listening && NetRole.IsServer;
+        public bool IsServer => listening && server;
 
         public bool IsConnectedClient => connected;
 
@@ -98,40 +124,65 @@ namespace Unity.Netcode
         /// <summary>Why the server dropped or refused this client ("" when it gave no reason).</summary>
         public string DisconnectReason => disconnectReason;
 
-        public NetworkTime ServerTime => new NetworkTime(NetworkConfig != null ? NetworkConfig.TickRate : 0, Time.unscaledTimeAsDouble);
+        public NetworkTime ServerTime => new NetworkTime(NetworkConfig != null ? NetworkConfig.TickRate : 0, Time.unscaledTimeAsDouble + clockOffset);
+
+        public bool StartServer()
+        {
+            if (!CanStart()) return false;
+            var data = ((UnityTransport)NetworkConfig.NetworkTransport).ConnectionData;
+            try
+            {
+                listener = new TcpListener(IPAddress.Parse(data.ServerListenAddress ?? data.Address), data.Port);
+                listener.Start();
+            }
+            catch (Exception e) when (e is SocketException || e is FormatException)
+            {
+                Debug.LogError($"[Netcode] Server failed to bind {data.ServerListenAddress ?? data.Address}:{data.Port}: {e.Message}");
+                return false;
+            }
+            Begin(asServer: true);
+            return true;
+        }
 
         public bool StartClient()
         {
-            if (listening)
-            {
-                Debug.LogWarning("[Netcode] Cannot start Client while an instance is already running.");
-                return false;
-            }
-            if (NetworkConfig == null || NetworkConfig.NetworkTransport == null)
-            {
-                Debug.LogError("[Netcode] No transport has been selected!");
-                return false;
-            }
+            if (!CanStart()) return false;
             if (!NetworkConfig.NetworkTransport.CanStartClient(out var problem))
             {
                 Debug.LogError($"[Netcode] {problem} Client is shutting down due to network transport start failure of {NetworkConfig.NetworkTransport.GetType().Name}!");
                 return false;
             }
-
-            listening = true;
-            client = true;
-            connected = false;
-            shuttingDown = false;
-            disconnectReported = false;
-            disconnectReason = "";
-            localClientId = 0;
-            connectDueFrame = Time.frameCount + 1;
-            connectPayload = (byte[])(NetworkConfig.ConnectionData ?? new byte[0]).Clone();
-            LoopbackServer.Add(this);
+            var data = ((UnityTransport)NetworkConfig.NetworkTransport).ConnectionData;
+            connecting = new TcpClient();
+            connectTask = connecting.ConnectAsync(data.Address, data.Port);
+            Begin(asServer: false);
             return true;
         }
 
-        /// <summary>Stops the client at the end of this frame; ShutdownInProgress until then.</summary>
+        bool CanStart()
+        {
+            if (listening)
+            {
+                Debug.LogWarning("[Netcode] Cannot start while an instance is already running.");
+                return false;
+            }
+            if (NetworkConfig != null && NetworkConfig.NetworkTransport != null) return true;
+            Debug.LogError("[Netcode] No transport has been selected!");
+            return false;
+        }
+
+        void Begin(bool asServer)
+        {
+            listening = true;
+            server = asServer;
+            connected = shuttingDown = disconnectReported = false;
+            disconnectReason = "";
+            localClientId = 0;
+            clockOffset = 0;
+            running.Add(this);
+        }
+
+        /// <summary>Stops at the end of this frame; ShutdownInProgress until then.</summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
             if (!listening || shuttingDown) return;
@@ -140,62 +191,255 @@ namespace Unity.Netcode
 
         void OnDestroy()
         {
-            // Destroying the manager drops the connection at once, without callbacks.
+            // Destroying the manager drops the connections at once, without callbacks.
             if (!listening) return;
             disconnectReported = true;
             StopNow();
         }
 
-        // ---- driven by the loopback server once a frame ----
+        // ---- once a frame ----
 
-        internal void FrameStart()
+        void Receive()
         {
             if (!listening || shuttingDown) return;
-            if (connectDueFrame != 0 && Time.frameCount >= connectDueFrame) Connect();
+            if (server)
+            {
+                while (listener.Pending()) pending.Add(new Wire(listener.AcceptTcpClient()));
+            }
+            else if (toServer == null)
+            {
+                if (!connectTask.IsCompleted) return;
+                if (!connectTask.IsCompletedSuccessfully) { connecting.Dispose(); Drop(""); return; }
+                toServer = new Wire(connecting);
+                toServer.Send(Wire.Frame(Msg.Hello, w => { w.Write(NetworkConfig.ConnectionData.Length); w.Write(NetworkConfig.ConnectionData); }));
+            }
+            foreach (var wire in server ? pending.Concat(clients.Values).ToArray() : new[] { toServer })
+                while (listening && !shuttingDown && wire.Incoming.TryDequeue(out var frame))
+                {
+                    if (frame == null) { Closed(wire); break; }
+                    try { Handle(wire, frame); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
         }
 
-        internal void FrameEnd()
+        void SendAndStop()
         {
+            if (toServer != null) toServer.Flush();
+            foreach (var wire in clients.Values) wire.Flush();
             if (shuttingDown) StopNow();
         }
 
-        /// <summary>The connect reaches the server: approved, the client gets its id and its player; refused, it is dropped.</summary>
-        void Connect()
+        void Handle(Wire wire, byte[] frame)
         {
-            ulong clientId = LoopbackServer.NextClientId();
-            var response = LoopbackServer.Approve(this, new ConnectionApprovalRequest { Payload = connectPayload, ClientNetworkId = clientId });
+            var r = new BinaryReader(new MemoryStream(frame));
+            switch ((Msg)r.ReadByte())
+            {
+                case Msg.Hello:
+                    Approve(wire, r.ReadBytes(r.ReadInt32()));
+                    break;
+                case Msg.Approved:
+                    localClientId = r.ReadUInt64();
+                    clockOffset = r.ReadDouble() - Time.unscaledTimeAsDouble;
+                    ReadSpawns(r);
+                    connected = true;
+                    Raise(OnClientConnectedCallback, localClientId);
+                    break;
+                case Msg.Refused:
+                    Drop(r.ReadString());
+                    break;
+                case Msg.Spawn:
+                    ReadSpawns(r);
+                    break;
+                case Msg.Despawn:
+                    if (spawned.TryGetValue(r.ReadUInt64(), out var gone)) gone.Despawn(destroy: true);
+                    break;
+                case Msg.Variable:
+                {
+                    if (!Find(r, out var o, out var b)) break;
+                    var variable = b.Variables[r.ReadByte()];
+                    // A server takes from a client only the owner's writes to its own variables.
+                    if (server && (variable.WritePerm != NetworkVariableWritePermission.Owner || wire.ClientId != o.OwnerClientId)) break;
+                    variable.ReadValue(r, notify: true);
+                    if (server) Forward(o, frame, id => id != wire.ClientId);
+                    break;
+                }
+                case Msg.Rpc:
+                {
+                    if (!Find(r, out var o, out var b)) break;
+                    var method = b.GetType().Module.ResolveMethod(r.ReadInt32());
+                    var args = method.GetParameters().Select(p => Wire.ReadBoxed(r, p.ParameterType)).ToArray();
+                    if (!server)
+                    {
+                        RpcRouting.Deliver(b, method, args, ServerClientId);
+                        break;
+                    }
+                    // A server holding several rooms runs a room's code with that room's scene active.
+                    var active = SceneManager.GetActiveScene();
+                    SceneManager.SetActiveScene(o.gameObject.scene);
+                    try { RpcRouting.Deliver(b, method, args, wire.ClientId); }
+                    finally { SceneManager.SetActiveScene(active); }
+                    break;
+                }
+            }
+        }
+
+        bool Find(BinaryReader r, out NetworkObject o, out NetworkBehaviour b)
+        {
+            b = null;
+            if (!spawned.TryGetValue(r.ReadUInt64(), out o)) return false;
+            b = o.Behaviours[r.ReadByte()];
+            return true;
+        }
+
+        // ---- server ----
+
+        void Approve(Wire wire, byte[] payload)
+        {
+            pending.Remove(wire);
+            ulong id = ++lastClientId;
+            var response = new ConnectionApprovalResponse();
+            var callback = ConnectionApprovalCallback;
+            if (!NetworkConfig.ConnectionApproval || callback == null) response.Approved = response.CreatePlayerObject = true;
+            else
+            {
+                try { callback(new ConnectionApprovalRequest { Payload = payload, ClientNetworkId = id }, response); }
+                catch (Exception e) { Debug.LogException(e); response.Approved = false; }
+            }
             if (!response.Approved)
             {
-                Drop(response.Reason ?? "");
+                wire.Send(Wire.Frame(Msg.Refused, w => w.Write(response.Reason ?? "")));
+                wire.Close();
                 return;
             }
 
-            connectDueFrame = 0;
-            connectPayload = null;
-            localClientId = clientId;
-            if (response.CreatePlayerObject) SpawnPlayer();
-            if (!listening || shuttingDown) return;
-            connected = true;
-            Raise(OnClientConnectedCallback, localClientId);
-        }
-
-        void SpawnPlayer()
-        {
             var prefab = NetworkConfig.PlayerPrefab;
-            if (prefab == null) return;
-            if (prefab.GetComponent<NetworkObject>() == null)
+            if (response.CreatePlayerObject && prefab != null) Spawn(Instantiate(prefab).GetComponent<NetworkObject>(), id);
+            wire.ClientId = id;
+            clients[id] = wire;
+            var visible = spawned.Values.Where(o => o.Visible(id)).ToArray();
+            foreach (var o in visible) o.Observers.Add(id);
+            wire.Send(Wire.Frame(Msg.Approved, w =>
             {
-                Debug.LogError($"[Netcode] The player prefab '{prefab.name}' has no NetworkObject; no player object was spawned.");
-                return;
-            }
-            Instantiate(prefab).GetComponent<NetworkObject>().Spawn(this, localClientId);
+                w.Write(id);
+                w.Write(Time.unscaledTimeAsDouble);
+                WriteSpawns(w, visible);
+            }));
+            Raise(OnClientConnectedCallback, id);
         }
 
-        /// <summary>The server dropped or refused this client: report it, then shut down.</summary>
+        /// <summary>Spawns <paramref name="o"/> here, owned by <paramref name="owner"/>, and on every client that may see it.</summary>
+        void Spawn(NetworkObject o, ulong owner)
+        {
+            o.Spawn(this, ++lastObjectId, owner);
+            var frame = Wire.Frame(Msg.Spawn, w => WriteSpawns(w, new[] { o }));
+            foreach (var pair in clients)
+                if (o.Visible(pair.Key))
+                {
+                    o.Observers.Add(pair.Key);
+                    pair.Value.Send(frame);
+                }
+        }
+
+        /// <summary>An object's id, owner and its behaviours' variables, in order.</summary>
+        static void WriteSpawns(BinaryWriter w, NetworkObject[] objects)
+        {
+            w.Write(objects.Length);
+            foreach (var o in objects)
+            {
+                w.Write(o.Id);
+                w.Write(o.OwnerClientId);
+                foreach (var b in o.Behaviours)
+                foreach (var variable in b.Variables)
+                    variable.WriteValue(w);
+            }
+        }
+
+        void ReadSpawns(BinaryReader r)
+        {
+            for (int n = r.ReadInt32(); n > 0; n--)
+            {
+                ulong id = r.ReadUInt64(), owner = r.ReadUInt64();
+                Instantiate(NetworkConfig.PlayerPrefab).GetComponent<NetworkObject>().Spawn(this, id, owner, r);
+            }
+        }
+
+        /// <summary>Sends <paramref name="frame"/> about <paramref name="o"/> to those of its observers <paramref name="to"/> picks.</summary>
+        void Forward(NetworkObject o, byte[] frame, Func<ulong, bool> to)
+        {
+            foreach (var id in o.Observers)
+                if (to(id) && clients.TryGetValue(id, out var wire)) wire.Send(frame);
+        }
+
+        void Closed(Wire wire)
+        {
+            if (!server) { Drop(""); return; }
+            pending.Remove(wire);
+            if (!clients.Remove(wire.ClientId)) return;
+            foreach (var o in spawned.Values.ToArray())
+                if (o.OwnerClientId == wire.ClientId) o.Despawn(destroy: true);
+            Raise(OnClientDisconnectCallback, wire.ClientId);
+        }
+
+        // ---- both ----
+
+        internal void Spawned(NetworkObject o) => spawned[o.Id] = o;
+
+        internal void Despawned(NetworkObject o)
+        {
+            spawned.Remove(o.Id);
+            if (server) Forward(o, Wire.Frame(Msg.Despawn, w => w.Write(o.Id)), _ => true);
+        }
+
+        /// <summary>A variable's new value, to the server or from it to the object's observers (but the writer).</summary>
+        internal void VariableChanged(NetworkBehaviour b, NetworkVariableBase variable)
+        {
+            var frame = Wire.Frame(Msg.Variable, w =>
+            {
+                w.Write(b.NetworkObject.Id);
+                w.Write((byte)b.NetworkObject.Behaviours.IndexOf(b));
+                w.Write((byte)b.Variables.IndexOf(variable));
+                variable.WriteValue(w);
+            });
+            if (server) Forward(b.NetworkObject, frame, _ => true);
+            else toServer?.Send(frame);
+        }
+
+        /// <summary>Sends an [Rpc] call where its target says (a client through the server); returns whether its
+        /// body runs here. <paramref name="from"/>: the client it came from, or null when called here.</summary>
+        internal bool RouteRpc(NetworkBehaviour b, MethodBase method, SendTo target, object[] args, ulong? from)
+        {
+            if (!server && from != null) return true;
+            var o = b.NetworkObject;
+            var frame = Wire.Frame(Msg.Rpc, w =>
+            {
+                w.Write(o.Id);
+                w.Write((byte)o.Behaviours.IndexOf(b));
+                w.Write(method.MetadataToken);
+                var parameters = method.GetParameters();
+                for (int i = 0; i < parameters.Length; i++) Wire.WriteBoxed(w, parameters[i].ParameterType, args[i]);
+            });
+            bool mine = o.OwnerClientId == localClientId;
+            if (!server)
+            {
+                if (!(target == SendTo.Owner && mine)) toServer?.Send(frame);
+                return target == SendTo.Owner ? mine : target == SendTo.NotOwner && !mine;
+            }
+            switch (target)
+            {
+                case SendTo.Server:
+                    return true;
+                case SendTo.Owner:
+                    if (!mine) Forward(o, frame, id => id == o.OwnerClientId);
+                    return mine;
+                default:
+                    Forward(o, frame, id => id != o.OwnerClientId && id != from);
+                    return !mine;
+            }
+        }
+
+        /// <summary>The server dropped or refused this client, or could not be reached: report it, then shut down.</summary>
         void Drop(string reason)
         {
-            connectDueFrame = 0;
-            connectPayload = null;
             disconnectReason = reason ?? "";
             disconnectReported = true;
             Raise(OnClientDisconnectCallback, localClientId);
@@ -204,27 +448,25 @@ namespace Unity.Netcode
 
         void StopNow()
         {
-            connectDueFrame = 0;
-            connectPayload = null;
-            foreach (var o in spawnedObjects.ToArray())
+            foreach (var o in spawned.Values.ToArray())
                 if (o != null) o.Despawn(destroy: true);
-            spawnedObjects.Clear();
-            if (!disconnectReported)
+            spawned.Clear();
+            if (!disconnectReported && !server)
             {
                 disconnectReported = true;
                 Raise(OnClientDisconnectCallback, localClientId);
             }
-            listening = false;
-            client = false;
-            connected = false;
-            shuttingDown = false;
-            LoopbackServer.Remove(this);
-        }
-
-        internal void Track(NetworkObject o, bool spawned)
-        {
-            if (spawned) { if (!spawnedObjects.Contains(o)) spawnedObjects.Add(o); }
-            else spawnedObjects.Remove(o);
+            toServer?.Close();
+            if (toServer == null) connecting?.Dispose();
+            foreach (var wire in pending.Concat(clients.Values)) wire.Close();
+            listener?.Stop();
+            toServer = null;
+            connecting = null;
+            listener = null;
+            pending.Clear();
+            clients.Clear();
+            listening = connected = shuttingDown = false;
+            running.Remove(this);
         }
 
         static void Raise(Action<ulong> callback, ulong clientId)

@@ -1,39 +1,41 @@
-// Stand-in for Netcode's NetworkObject: the component that makes a GameObject networked. The loopback
-// server spawns it (for a player: a copy of NetworkConfig.PlayerPrefab owned by the client it was made for),
-// which spawns the NetworkBehaviours on it and below it; despawning (the manager's shutdown, or destroying the
-// object) runs their OnNetworkDespawn. Spawn and despawn run as the server (see NetworkBehaviour.cs).
+// Stand-in for Netcode's NetworkObject: the component that makes a GameObject networked. The server spawns
+// it (a copy of NetworkConfig.PlayerPrefab owned by the client it was made for) and sends it to the clients
+// that may see it (CheckObjectVisibility, asked on the server; unset: everyone); each side spawns the
+// NetworkBehaviours on it and below it with the variables' values the server had. Despawning (the owner
+// leaving, the manager's shutdown, or destroying the object) runs their OnNetworkDespawn.
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
-using UnityEngine.StandIn;
 
 namespace Unity.Netcode
 {
     [DisallowMultipleComponent]
     public sealed class NetworkObject : MonoBehaviour
     {
+        public delegate bool VisibilityDelegate(ulong clientId);
+
+        /// <summary>On the server: whether a client may see this object (null: every client may).</summary>
+        public VisibilityDelegate CheckObjectVisibility;
+
         NetworkManager manager;
         bool spawned;
         ulong ownerClientId;
-        List<NetworkBehaviour> spawnedBehaviours;
+        internal ulong Id;
+        internal List<NetworkBehaviour> Behaviours;
+        /// <summary>On the server: the clients this object was sent to.</summary>
+        internal HashSet<ulong> Observers;
 
         public ulong OwnerClientId => ownerClientId;
 
         /// <summary>The manager that spawned this object; null while it is not spawned.</summary>
         public NetworkManager NetworkManager => spawned ? manager : null;
 
-        /// <summary>Owned by the code running now: the local client's objects always; the server's objects
-        /// while running as the server.</summary>
-        public bool IsOwner
-        {
-            get
-            {
-                var m = NetworkManager;
-                if (m == null) return false;
-                return ownerClientId == m.LocalClientId || (m.IsServer && ownerClientId == NetworkManager.ServerClientId);
-            }
-        }
+        /// <summary>Owned here: a client's own objects; on the server, the server's.</summary>
+        public bool IsOwner => spawned && ownerClientId == manager.LocalClientId;
 
         internal NetworkManager SpawnedBy => manager;
+
+        internal bool Visible(ulong clientId) => CheckObjectVisibility == null || CheckObjectVisibility(clientId);
 
         void Awake()
         {
@@ -41,7 +43,9 @@ namespace Unity.Netcode
             manager = null;
             spawned = false;
             ownerClientId = NetworkManager.ServerClientId;
-            spawnedBehaviours = null;
+            Behaviours = null;
+            CheckObjectVisibility = null;
+            Observers = new HashSet<ulong>();
         }
 
         void OnDestroy()
@@ -49,50 +53,45 @@ namespace Unity.Netcode
             if (spawned) Despawn(destroy: false);
         }
 
-        /// <summary>Spawns the object and its behaviours, as the server, owned by <paramref name="owner"/>.</summary>
-        internal void Spawn(NetworkManager by, ulong owner)
+        /// <summary>Spawns the object and its behaviours, owned by <paramref name="owner"/>; a client reads the
+        /// variables' values from <paramref name="values"/> first.</summary>
+        internal void Spawn(NetworkManager by, ulong id, ulong owner, BinaryReader values = null)
         {
-            if (spawned) return;
             manager = by;
+            Id = id;
             ownerClientId = owner;
             spawned = true;
-            by.Track(this, true);
-
-            spawnedBehaviours = new List<NetworkBehaviour>();
+            Behaviours = new List<NetworkBehaviour>();
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true))
-                if (b.NetworkObject == this) spawnedBehaviours.Add(b);
+                if (b.NetworkObject == this) Behaviours.Add(b);
+            foreach (var b in Behaviours) b.MarkSpawned();
+            if (values != null)
+                foreach (var b in Behaviours)
+                foreach (var variable in b.Variables)
+                    variable.ReadValue(values, notify: false);
+            by.Spawned(this);
 
-            using (NetRole.AsServer())
+            foreach (var b in Behaviours.ToArray())
             {
-                foreach (var b in spawnedBehaviours) b.MarkSpawned();
-                foreach (var b in spawnedBehaviours.ToArray())
-                {
-                    if (!spawned) break;
-                    if (b == null || !b.IsSpawned) continue;
-                    try { b.OnNetworkSpawn(); }
-                    catch (System.Exception e) { Debug.LogException(e); }
-                }
+                if (!spawned) break;
+                try { b.OnNetworkSpawn(); }
+                catch (System.Exception e) { Debug.LogException(e); }
             }
         }
 
-        /// <summary>Despawns the object's behaviours, as the server; <paramref name="destroy"/> also destroys it.</summary>
+        /// <summary>Despawns the object's behaviours; <paramref name="destroy"/> also destroys it.</summary>
         internal void Despawn(bool destroy)
         {
             if (!spawned) return;
-            var by = manager;
-            using (NetRole.AsServer())
+            foreach (var b in Behaviours)
             {
-                foreach (var b in spawnedBehaviours)
-                {
-                    if (b == null || !b.IsSpawned) continue;
-                    b.MarkDespawned();
-                    try { b.OnNetworkDespawn(); }
-                    catch (System.Exception e) { Debug.LogException(e); }
-                }
+                if (b == null || !b.IsSpawned) continue;
+                b.MarkDespawned();
+                try { b.OnNetworkDespawn(); }
+                catch (System.Exception e) { Debug.LogException(e); }
             }
             spawned = false;
-            spawnedBehaviours = null;
-            by?.Track(this, false);
+            manager.Despawned(this);
             if (destroy && gameObject != null) Destroy(gameObject);
         }
     }

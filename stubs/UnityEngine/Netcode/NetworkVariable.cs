@@ -2,11 +2,14 @@
 // INetworkSerializeByMemcpy marker. A variable keeps its value and raises OnValueChanged(previous, next) when
 // a write changes it ("changed" is decided by T's Equals: IEquatable<T>.Equals where T has it, so a type's
 // tolerant equality counts). Once its NetworkBehaviour is spawned, a write is refused, with an error in the
-// log, unless the writer may: Server-written variables from server code (an [Rpc(SendTo.Server)] body, the
-// spawn), Owner-written ones from the owning side. Before spawn any write goes, as an initial value. With one
-// process there is no remote copy to send to, so the read permission is taken and not kept.
+// log, unless the writer may: Server-written variables on the server, Owner-written ones on the owner's
+// client. A write that goes is sent, as T's raw bytes, to the server and on to the object's other observers
+// (Wire.cs), where the value changes the same way. Before spawn any write goes, as an initial value. Every
+// client may read every variable here: the read permission is taken and not kept.
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
+using UnityEngine.StandIn;
 
 namespace Unity.Netcode
 {
@@ -50,6 +53,19 @@ namespace Unity.Netcode
                            $"its write permission is {WritePerm}.");
             return false;
         }
+
+        /// <summary>After a write went through: sends the value on once the behaviour is spawned.</summary>
+        protected void Send()
+        {
+            var b = Behaviour;
+            if (!ReferenceEquals(b, null) && b.IsSpawned && b.NetworkManager != null && b.NetworkManager.IsListening)
+                b.NetworkManager.VariableChanged(b, this);
+        }
+
+        internal abstract void WriteValue(BinaryWriter writer);
+
+        /// <summary>Takes the value that arrived; <paramref name="notify"/> raises OnValueChanged if it changed.</summary>
+        internal abstract void ReadValue(BinaryReader reader, bool notify);
     }
 
     public class NetworkVariable<T> : NetworkVariableBase
@@ -79,7 +95,17 @@ namespace Unity.Netcode
                 T previous = internalValue;
                 internalValue = value;
                 OnValueChanged?.Invoke(previous, internalValue);
+                Send();
             }
+        }
+
+        internal override void WriteValue(BinaryWriter writer) => Wire.Write(writer, internalValue);
+
+        internal override void ReadValue(BinaryReader reader, bool notify)
+        {
+            T previous = internalValue;
+            internalValue = Wire.Read<T>(reader);
+            if (notify && !EqualityComparer<T>.Default.Equals(previous, internalValue)) OnValueChanged?.Invoke(previous, internalValue);
         }
     }
 }

@@ -1,16 +1,12 @@
 // Stand-in for Netcode's universal RPCs: RpcAttribute and SendTo, and the routing that Unity's IL
 // post-processor would weave into each [Rpc] method. Game code calls its [Rpc] methods as plain methods; here
 // Lib.Harmony puts a prefix on each of them (when the first instance of the NetworkBehaviour type is
-// created) that decides where the body runs. There are two peers, both in this process: the loopback server
-// and the local client. The body runs at most once, as the side it is sent to:
-//   Server                  - as the server (IsServer reads true inside);
-//   Owner                   - as the local client if it owns the object, as the server if the server does;
-//   NotOwner                - as the local client if someone else (the server) owns the object; otherwise on
-//                             no one: the other peer is the loopback server, a dedicated server with nothing
-//                             to show;
-//   NotServer, ClientsAndHost - as the local client;
-//   NotMe                   - as the local client when the server sends it; on no one when the client does;
-//   Me, Everyone            - here, as the side that called.
+// created) that sends the call where it goes (NetworkManager.RouteRpc: a client sends through the server,
+// the arguments as their raw bytes) and runs the body only where it is sent to:
+//   Server   - on the server;
+//   Owner    - on the owner's client (on the server for a server-owned object);
+//   NotOwner - everywhere the object is seen but the owner's client: the server (a dedicated server's body
+//              returns early, as the game's does) and the other clients.
 // Calling an RPC while the NetworkManager is not listening, or on an object that is not spawned, logs an
 // error and runs nothing. An exception in an RPC body is logged, not thrown at the caller (it ran "remotely").
 using System;
@@ -21,7 +17,7 @@ using Unity.Netcode;
 
 namespace Unity.Netcode
 {
-    public enum SendTo { Owner, NotOwner, Server, NotServer, Me, NotMe, Everyone, ClientsAndHost }
+    public enum SendTo { Owner, NotOwner, Server }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
@@ -86,11 +82,22 @@ namespace UnityEngine.StandIn
             }
         }
 
-        /// <summary>Harmony prefix: false skips the body. <paramref name="__state"/> keeps the caller's side
-        /// (-1: unchanged) for the finalizer to restore.</summary>
-        static bool Prefix(object __instance, MethodBase __originalMethod, out int __state)
+        /// <summary>The client an RPC that arrived came from, while its method is called (null: called here).</summary>
+        [ThreadStatic] static ulong? from;
+
+        /// <summary>Calls an RPC that arrived from <paramref name="sender"/>; the prefix decides where it runs on.</summary>
+        internal static void Deliver(NetworkBehaviour behaviour, MethodBase method, object[] args, ulong sender)
         {
-            __state = -1;
+            from = sender;
+            try { method.Invoke(behaviour, args); }
+            finally { from = null; }
+        }
+
+        /// <summary>Harmony prefix: false skips the body.</summary>
+        static bool Prefix(object __instance, MethodBase __originalMethod, object[] __args)
+        {
+            ulong? sender = from;
+            from = null;
             if (!(__instance is NetworkBehaviour behaviour)) return true;
             SendTo target;
             lock (gate) if (!targets.TryGetValue(__originalMethod, out target)) return true;
@@ -106,51 +113,14 @@ namespace UnityEngine.StandIn
                 Debug.LogError($"[Netcode] {behaviour.GetType().Name}.{__originalMethod.Name} was called on an object that is not spawned.");
                 return false;
             }
-            if (!RunsHere(target, behaviour, manager, out bool asServer)) return false;
-
-            __state = NetRole.IsServer ? 1 : 0;
-            NetRole.Enter(asServer);
-            return true;
+            return manager.RouteRpc(behaviour, __originalMethod, target, __args, sender);
         }
 
-        /// <summary>Harmony finalizer: restores the caller's side; an exception in the body is logged, not rethrown.</summary>
-        static Exception Finalizer(Exception __exception, int __state)
+        /// <summary>Harmony finalizer: an exception in the body is logged, not rethrown.</summary>
+        static Exception Finalizer(Exception __exception)
         {
-            if (__state >= 0) NetRole.Restore(__state == 1);
             if (__exception != null) Debug.LogException(__exception);
             return null;
-        }
-
-        /// <summary>Whether an RPC sent to <paramref name="target"/> runs in this process, and as which side.</summary>
-        internal static bool RunsHere(SendTo target, NetworkBehaviour behaviour, NetworkManager manager, out bool asServer)
-        {
-            ulong owner = behaviour.OwnerClientId;
-            bool ownedByClient = owner == manager.LocalClientId;
-            bool callerIsServer = NetRole.IsServer;
-            asServer = false;
-            switch (target)
-            {
-                case SendTo.Server:
-                    asServer = true;
-                    return true;
-                case SendTo.Owner:
-                    if (ownedByClient) return true;
-                    asServer = owner == NetworkManager.ServerClientId;
-                    return asServer;
-                case SendTo.NotOwner:
-                    return !ownedByClient;
-                case SendTo.NotServer:
-                case SendTo.ClientsAndHost:
-                    return true;
-                case SendTo.NotMe:
-                    return callerIsServer;
-                case SendTo.Me:
-                case SendTo.Everyone:
-                    asServer = callerIsServer;
-                    return true;
-                default:
-                    return false;
-            }
         }
     }
 }

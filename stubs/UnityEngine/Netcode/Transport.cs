@@ -1,7 +1,7 @@
 // Stand-in for Netcode's transport layer: Unity.Netcode.NetworkTransport (the base a NetworkManager talks
 // through) and Unity Transport's UnityTransport (Unity.Netcode.Transports.UTP) with the settings the game
-// makes. No socket is opened: the loopback server lives in this process (LoopbackServer.cs), so a client
-// "connects" to whatever address it was given. The settings are kept as set.
+// makes. The NetworkManager connects to (or listens on) ConnectionData over the stand-in's wire (Wire.cs: a
+// plain TCP stream, whether or not UseWebSockets is set); the other settings are kept as set.
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -60,7 +60,7 @@ namespace Unity.Netcode.Transports.UTP
             ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port, ServerListenAddress = listenAddress };
         }
 
-        /// <summary>Loopback: the server is in this process, so there is no round trip to speak of.</summary>
+        /// <summary>Not measured: on this machine's loopback the round trip is under a millisecond.</summary>
         public override ulong GetCurrentRtt(ulong clientId) => 0;
 
         internal override bool CanStartClient(out string problem)
