@@ -171,6 +171,9 @@ namespace Eltedor.Tests
             int walking = Animator.StringToHash("Base Layer.Locomotion");
             Assert.Equal(walking, other.Anim.Value.Hash);
             game.Online(() => body.GetCurrentAnimatorStateInfo(0).fullPathHash == walking, 2f, "the walk on Lee's boxer");
+            lee.Send("key 1");
+            int jab = Animator.StringToHash("Base Layer.Jab");
+            game.Online(() => other.Anim.Value.Hash == jab && (body.IsInTransition(0) ? body.GetNextAnimatorStateInfo(0) : body.GetCurrentAnimatorStateInfo(0)).fullPathHash == jab, 3f, "Lee's jab on his boxer");
 
             lee.Send("quit");
             Assert.Equal(0, lee.Exit());
