@@ -157,8 +157,9 @@ namespace Eltedor.Tests
             using var server = StandInServer.Start(0, TextWriter.Null);
             using var game = InTheLobby(server);
             using var lee = new Child("Player", "--data", Path.Combine(game.DataPath, "lee"), "-cbDevServer", rooms.Url, "-cbDevHandle", "Lee");
-            lee.Send("wait 1.5", "click btn-start", "wait 0.5", "click btn-select-confirm", "wait 1", "ui");
+            lee.Send("wait 1.5", "click btn-start", "wait 0.5", "click btn-select-confirm");
             game.Online(() => Text("remote-name-tag") == "Lee", 20f, "Lee's name tag");
+            lee.Send("wait 0.5", "ui");
             game.Online(() => lee.Output.Contains("remote-name-tag \"Kai\""), 10f, "Kai's name tag in Lee's game");
             var other = NetworkPlayerLink.All.Single(link => !link.IsOwner);
             Assert.Equal("Adam", other.BoxerId.Value.ToString());
