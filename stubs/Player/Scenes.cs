@@ -25,7 +25,8 @@ namespace Eltedor.Player
             Engine.AddScene(First, Boot);
             Engine.AddScene("MainMenuScene", MainMenu);
             Engine.AddScene("LobbyScene", Lobby);
-            foreach (var level in new[] { "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
+            Engine.AddScene("TheaterScene", Theater);
+            foreach (var level in new[] { "SampleScene", "StorefrontScene", "PollingScene" })
                 Engine.AddScene(level, () => { });
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
