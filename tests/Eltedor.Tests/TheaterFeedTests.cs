@@ -201,7 +201,7 @@ namespace Eltedor.Tests
         }
 
         [Fact]
-        public void FromTheLobbyThePlayerArrivesAtTheDoorAndThePauseMenuReturnsToTheLobby()
+        public void FromTheLobbyThePlayerArrivesAtTheDoorWalksOnAfterSittingAndThePauseMenuReturnsToTheLobby()
         {
             using var visit = new TheaterVisit(Scenes.First);
             var game = visit.Game;
@@ -212,8 +212,15 @@ namespace Eltedor.Tests
             game.InScene("LobbyScene");
             TransitionController.TravelTo("TheaterScene");   // as the lobby's doorway to the theater does
             game.InScene("TheaterScene");
-            var arrived = Object.FindAnyObjectByType<BoxerMovement>().transform.position;
-            Assert.Equal((0f, 6.5f), ((float)Math.Round(arrived.x, 2), (float)Math.Round(arrived.z, 2)));
+            var player = Object.FindAnyObjectByType<BoxerMovement>();
+            Assert.Equal((0f, 6.5f), ((float)Math.Round(player.transform.position.x, 2), (float)Math.Round(player.transform.position.z, 2)));
+
+            // sitting holds the boxer through the UI shell, standing up lets it walk on
+            var seating = Object.FindAnyObjectByType<TheaterSeating>();
+            Assert.True(seating.Sit(0));
+            Assert.False(player.MovementEnabled);
+            game.Tap(Key.E);
+            Assert.True(player.MovementEnabled);
 
             game.Tap(Key.Escape);
             Assert.Equal("THEATER", Text("pause-scene-name"));

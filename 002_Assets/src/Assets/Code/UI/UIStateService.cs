@@ -262,6 +262,8 @@ namespace Eltedor.UI
             if (suppressed) movementOwners.Add(owner);
             else movementOwners.Remove(owner);
             RefreshGameplayLock();
+            var player = FindAnyObjectByType<BoxerMovement>();
+            if (player != null) player.SetMovementEnabled(movementOwners.Count == 0);
         }
 
         // ------------------------------------------------------------------
