@@ -1,4 +1,4 @@
-// The Player's scene table, part 4: the theater (TheaterScene): the screen on the south wall (its video player,
+// The Player's scene table: the theater (TheaterScene): the screen on the south wall (its video player,
 // audio and the YouTube embed beside the programme), the lights its picture spills into the room, two rows of
 // seats facing it (drawn instanced by the seat field, taken through the seating), the doorway back to the lobby
 // in the north wall, and the player in the aisle before it.
