@@ -28,7 +28,8 @@ namespace Eltedor.Player
             Engine.AddScene("LobbyScene", Lobby);
             Engine.AddScene("StorefrontScene", Storefront);
             Engine.AddScene("PollingScene", Polling);
-            foreach (var level in new[] { "SampleScene", "TheaterScene" })
+            Engine.AddScene("TheaterScene", Theater);
+            foreach (var level in new[] { "SampleScene" })
                 Engine.AddScene(level, () => { });
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
