@@ -1,5 +1,5 @@
-// The Player's scene table: the AnimLab tool scene, where the clips of the anim pack library play on a subject
-// boxer beside a ghost, under the lab's panels and its orbit camera.
+// The Player's scene table: the AnimLab tool scene, where the clips of the anim pack library play on the house
+// boxer (James) beside a ghost boxer, under the lab's panels and its orbit camera.
 using Eltedor.AnimLab;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -14,8 +14,8 @@ namespace Eltedor.Player
             ui.panelSettings = Resources.Load<PanelSettings>("UI/ScreenPanel");
             ui.visualTreeAsset = Resources.Load<VisualTreeAsset>("AnimLab/AnimLab");
 
-            var subject = Model(Boxers[0]).GetComponent<Animator>();
-            var ghost = Model(Boxers[1]).GetComponent<Animator>();
+            var subject = Model("James").GetComponent<Animator>();
+            var ghost = Model(Boxers[0]).GetComponent<Animator>();
             ghost.transform.position = new Vector3(-1.2f, 0f, 0f);
 
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };

@@ -8,6 +8,7 @@ using Eltedor.Characters;
 using Eltedor.Multiplayer;
 using Eltedor.UI;
 using Unity.Netcode;
+using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
@@ -18,16 +19,17 @@ namespace Eltedor.Player
     {
         public const string First = "Boot";
 
-        static readonly string[] Boxers = { "Adam", "Rosa", "Kofi", "Mei", "Syra" };
+        static readonly string[] Boxers = { "Adam", "Rosa", "Kofi", "Mei", "Syra", "James" };
 
         public static void Register()
         {
             Engine.AddScene(First, Boot);
             Engine.AddScene("MainMenuScene", MainMenu);
             Engine.AddScene("LobbyScene", Lobby);
+            Engine.AddScene("StorefrontScene", Storefront);
+            Engine.AddScene("PollingScene", Polling);
+            Engine.AddScene("TheaterScene", Theater);
             Engine.AddScene("SampleScene", GymAds);
-            foreach (var level in new[] { "StorefrontScene", "TheaterScene", "PollingScene" })
-                Engine.AddScene(level, () => { });
             Engine.AddScene("AnimLab", AnimLab);
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
@@ -62,6 +64,7 @@ namespace Eltedor.Player
             var player = new GameObject("NetworkPlayer");
             player.AddComponent<NetworkObject>();
             player.AddComponent<NetworkPlayerLink>();
+            player.AddComponent<NetworkTransform>().AuthorityMode = NetworkTransform.AuthorityModes.Owner;
             return player;
         }
 
