@@ -4,7 +4,8 @@
 //
 //   dotnet run --project stubs/Player [--scene NAME] [--script FILE] [--data DIR]
 //
-// Commands: key K | hold K SECONDS | mouse DX DY | click NAME | type NAME TEXT | wait SECONDS | ui | quit
+// Commands: key K | hold K[+K...] SECONDS | mouse DX DY | point X Y | button left|right|middle [SECONDS] | click NAME |
+// type NAME TEXT | wait SECONDS | ui | quit
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -106,13 +107,21 @@ namespace Eltedor.Player
                 case "key" when InputFeed.TryParseKey(arg, out Key key):
                     InputFeed.Tap(key);
                     return 2 * Program.FrameSeconds;
-                case "hold" when args.Length == 2 && InputFeed.TryParseKey(args[0], out Key held) && TryNumber(args[1], out double seconds):
-                    InputFeed.Press(held);
-                    timers.Add((now + seconds, () => InputFeed.Release(held)));
+                case "hold" when args.Length == 2 && Keys(args[0]) is Key[] held && TryNumber(args[1], out double seconds):
+                    foreach (Key k in held) InputFeed.Press(k);
+                    timers.Add((now + seconds, () => { foreach (Key k in held) InputFeed.Release(k); }));
                     return seconds + 2 * Program.FrameSeconds;
                 case "mouse" when args.Length == 2 && TryNumber(args[0], out double dx) && TryNumber(args[1], out double dy):
                     InputFeed.MoveMouse((float)dx, (float)dy);
                     return 2 * Program.FrameSeconds;
+                case "point" when args.Length == 2 && TryNumber(args[0], out double x) && TryNumber(args[1], out double y):
+                    InputFeed.PointMouse((float)x, (float)y);
+                    return 2 * Program.FrameSeconds;
+                case "button" when args.Length >= 1 && (args[0] == "left" || args[0] == "right" || args[0] == "middle"):
+                    double down = args.Length > 1 && TryNumber(args[1], out double d) ? d : 0;
+                    InputFeed.MouseButton(true, args[0]);
+                    timers.Add((now + down, () => InputFeed.MouseButton(false, args[0])));
+                    return down + 2 * Program.FrameSeconds;
                 case "click" when args.Length >= 1:
                     if (!Panels.Click(arg)) Console.Out.WriteLine("no visible element " + arg);
                     return 2 * Program.FrameSeconds;
@@ -132,6 +141,16 @@ namespace Eltedor.Player
                     Console.Out.WriteLine("unknown command: " + line);
                     return 0;
             }
+        }
+
+        /// <summary>The keys of "w" or "w+leftShift" (held together), or null.</summary>
+        static Key[] Keys(string names)
+        {
+            var keys = new List<Key>();
+            foreach (string name in names.Split('+'))
+                if (InputFeed.TryParseKey(name, out Key key)) keys.Add(key);
+                else return null;
+            return keys.ToArray();
         }
 
         static bool TryNumber(string text, out double value) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);

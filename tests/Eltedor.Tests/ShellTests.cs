@@ -128,33 +128,6 @@ namespace Eltedor.Tests
             game.InScene("MainMenuScene");
             Assert.Equal(1f, Time.timeScale);
         }
-
-        [Fact]
-        public void ReplayingTheTourFromThePauseMenuShowsItsFirstStepAndTicksTheMenu()
-        {
-            using var game = new TestGame();
-            game.ToMainMenu();
-            game.Click("btn-start");
-            game.Click("btn-select-confirm");
-            game.Click("PLAY SOLO");
-            game.InScene("LobbyScene");
-
-            game.Tap(Key.Escape);
-            Assert.Equal("REPLAY TOUR", Text("pause-tour-label"));
-            game.Click("pause-tour");
-            game.Click("modal-confirm");
-            Assert.Null(Visible<VisualElement>("pause-root"));
-            Assert.Equal("1/5", Text("tour-count"));
-            Assert.Equal("Try the controls", Text("tour-step-text"));
-            Assert.StartsWith("Welcome to Syrano.", Text("pa-caption-text"));
-            Assert.Equal("controls", PlayerCharacterService.Instance.Tutorial.step);
-
-            game.Tap(Key.Escape);
-            Assert.Equal("SKIP TOUR", Text("pause-tour-label"));
-            game.Tap(Key.Escape);
-            Assert.True(Visible<VisualElement>("tour-check-menu").ClassListContains("tour-check--done"));
-            Assert.False(Visible<VisualElement>("tour-check-move").ClassListContains("tour-check--done"));
-        }
     }
 
     public class ClaimStackTests

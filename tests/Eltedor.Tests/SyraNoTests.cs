@@ -148,11 +148,7 @@ namespace Eltedor.Tests
         {
             using var online = new OnlineGame();
             var game = online.Game;
-            game.ToMainMenu();
-            game.Click("btn-start");
-            game.Click("btn-select-confirm");
-            game.Click("PLAY SOLO");
-            game.InScene("LobbyScene");
+            game.ToLobby();
             Assert.False(OnlineGame.Account.IsSignedIn);
 
             Eltedor.UI.TransitionController.TravelTo("MainMenuScene");

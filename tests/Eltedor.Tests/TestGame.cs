@@ -79,6 +79,16 @@ namespace Eltedor.Tests
         /// <summary>Boot, then the main menu.</summary>
         public void ToMainMenu() => InScene("MainMenuScene");
 
+        /// <summary>The main menu, then the way a new player goes in: ENTER GYM, CONFIRM, PLAY SOLO.</summary>
+        public void ToLobby()
+        {
+            ToMainMenu();
+            Click("btn-start");
+            Click("btn-select-confirm");
+            Click("PLAY SOLO");
+            InScene("LobbyScene");
+        }
+
         public void InScene(string name) => Until(() => SceneManager.GetActiveScene().name == name && !Eltedor.UI.TransitionController.IsBusy, 10f, name);
 
         public void Click(string name)
@@ -97,6 +107,15 @@ namespace Eltedor.Tests
         {
             InputFeed.Tap(key);
             Frames(2);
+        }
+
+        /// <summary>Holds <paramref name="keys"/> down together for <paramref name="seconds"/>, then lets the boxer stop.</summary>
+        public void Hold(float seconds, params Key[] keys)
+        {
+            foreach (Key key in keys) InputFeed.Press(key);
+            Seconds(seconds);
+            foreach (Key key in keys) InputFeed.Release(key);
+            Frames(10);
         }
 
         public static T Visible<T>(string name) where T : VisualElement => Panels.FindVisible<T>(name);

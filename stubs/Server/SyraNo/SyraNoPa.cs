@@ -4,7 +4,9 @@
 // withdrawn - with an ETag over that reply; a request whose If-None-Match carries it gets 304 and no body.
 // GET /api/game/pa/{id}/audio answers a live announcement's voice: a 16 kHz mono 16-bit PCM WAV made here, a
 // soft tone as long as the line takes to read; 404 for an unknown or withdrawn one. Both are unauthenticated.
-// Announcements are posted and withdrawn only by a test's own call (Post, Cancel); kept in memory.
+// Announcements are posted and withdrawn by a test's own call (Post, Cancel) or by the admin from the command line:
+// POST /admin/pa (form fields `text`, optional `audience`, default "all") answers {id}; DELETE /admin/pa/{id}
+// withdraws it (404 if there is no such live one). Kept in memory.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,6 +63,15 @@ namespace Eltedor.Server.SyraNo
         {
             routes.MapGet("/api/game/pa", Feed);
             routes.MapGet("/api/game/pa/{id:int}/audio", Audio);
+            routes.MapPost("/admin/pa", async ctx =>
+            {
+                var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
+                string text = form?["text"].ToString() ?? "", audience = form?["audience"].ToString() ?? "";
+                if (text.Trim().Length == 0) await Http.Error(ctx, 400, "invalid_body", "text is empty");
+                else await Http.Json(ctx, new { id = Post(text, audience.Length > 0 ? audience : "all") });
+            });
+            routes.MapDelete("/admin/pa/{id:int}", (HttpContext ctx, int id) =>
+                Cancel(id) ? Http.Json(ctx, new { id }) : Http.Error(ctx, 404, "not_found", "no live announcement " + id));
         }
 
         Task Feed(HttpContext ctx)

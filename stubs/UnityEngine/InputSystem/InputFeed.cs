@@ -26,8 +26,11 @@ namespace UnityEngine.StandIn
             m.position.value += new Vector2(dx, dy);
         });
 
-        /// <summary>Presses (down) or releases the left mouse button.</summary>
-        public static void MouseButton(bool down) => Devices.Queue(() => Mouse.current.leftButton.Set(down));
+        /// <summary>Puts the pointer on screen pixel (x, y) without a move of the mouse (no delta).</summary>
+        public static void PointMouse(float x, float y) => Devices.Queue(() => Mouse.current.position.value = new Vector2(x, y));
+
+        /// <summary>Presses (down) or releases a mouse button: "left", "right" or "middle".</summary>
+        public static void MouseButton(bool down, string button = "left") => Devices.Queue(() => ((ButtonControl)Mouse.current.Control(button + "Button")).Set(down));
 
         /// <summary>The key a name stands for: "e", "E", "space", "1", "leftShift", "tab", "escape".</summary>
         public static bool TryParseKey(string name, out Key key)
