@@ -24,7 +24,7 @@ namespace Eltedor.Tests
             => Assert.True(Mathf.Abs(at.x - x) < within && Mathf.Abs(at.z - z) < within, $"at {at}, not ({x}, {z})");
 
         [Fact]
-        public void TheBoxerWalksWithWasdAndTheMouseTurnsTheViewAndItsWalk()
+        public void TheBoxerWalksWithWasdAndTheMouseTurnsTheViewAndTheWayItWalks()
         {
             using var game = new TestGame();
             game.ToLobby();
