@@ -66,9 +66,8 @@ namespace Eltedor.Server.SyraNo
             routes.MapPost("/admin/pa", async ctx =>
             {
                 var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
-                string text = form?["text"].ToString() ?? "", audience = form?["audience"].ToString() ?? "";
-                if (text.Trim().Length == 0) await Http.Error(ctx, 400, "invalid_body", "text is empty");
-                else await Http.Json(ctx, new { id = Post(text, audience.Length > 0 ? audience : "all") });
+                string audience = form?["audience"].ToString() ?? "";
+                await Http.Json(ctx, new { id = Post(form?["text"].ToString(), audience.Length > 0 ? audience : "all") });
             });
             routes.MapDelete("/admin/pa/{id:int}", (HttpContext ctx, int id) =>
                 Cancel(id) ? Http.Json(ctx, new { id }) : Http.Error(ctx, 404, "not_found", "no live announcement " + id));
