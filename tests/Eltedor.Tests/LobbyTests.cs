@@ -40,6 +40,25 @@ namespace Eltedor.Tests
         }
 
         [Fact]
+        public void TheMouseButtonsThrowTheLeadAndRearPunchesWhoseClipsCarryTheirGloveForward()
+        {
+            using var game = new TestGame();
+            game.ToLobby();
+            var animator = Player.GetComponent<Animator>();
+            foreach (var (button, state, glove) in new[] { ("left", "Jab", "LeftHandGlove"), ("right", "Cross", "RightHandGlove") })
+            {
+                float guard = Player.InverseTransformPoint(GameObject.Find(glove).transform.position).z, reach = guard;
+                InputFeed.MouseButton(true, button);
+                game.Frames(1);
+                InputFeed.MouseButton(false, button);
+                game.Until(() => animator.GetCurrentAnimatorStateInfo(0).IsName(state), 0.5f, state);
+                game.Until(() => (reach = Mathf.Max(reach, Player.InverseTransformPoint(GameObject.Find(glove).transform.position).z)) > guard + 0.5f, 0.5f, "the glove's reach");
+                game.Until(() => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle"), 1.5f, "the guard");
+                Assert.Equal(guard, Player.InverseTransformPoint(GameObject.Find(glove).transform.position).z, 2);
+            }
+        }
+
+        [Fact]
         public void TheTourStartsByItselfAndTryingEachControlSendsThePlayerToTheGym()
         {
             using var game = new TestGame();
