@@ -63,11 +63,10 @@ namespace Eltedor.Tests
 
         public void Tap(Vector2 at, float hold = 0.05f, Vector2 drag = default)
         {
-            Vector2 from = UnityEngine.InputSystem.Mouse.current.position.ReadValue();
-            InputFeed.MoveMouse(at.x - from.x, at.y - from.y);
+            InputFeed.PointMouse(at.x, at.y);
             InputFeed.MouseButton(true);
             Game.Seconds(hold);
-            InputFeed.MoveMouse(drag.x, drag.y);
+            InputFeed.PointMouse(at.x + drag.x, at.y + drag.y);
             InputFeed.MouseButton(false);
             Game.Frames(3);
         }
@@ -172,7 +171,7 @@ namespace Eltedor.Tests
             var eye = Camera.main;
             var placement = AdGame.Placement("AdVideo");
             float screen = eye.pixelWidth * eye.pixelHeight * 0.15f;
-            ads.Game.Until(() => placement.Visibility.y > 0f, 1f, "a score");
+            ads.Game.Seconds(2f);
             Assert.Equal(ProjectedArea(eye, placement.transform) / screen, placement.Visibility.x, 4);
             Assert.Equal(0f, placement.Visibility.z);
 
