@@ -7,8 +7,8 @@
 // The game's own -cb... switches (and their values) are left to the game, which reads them from
 // Environment.GetCommandLineArgs as it does in a Unity player.
 //
-// Commands: key K | hold K[+K...] SECONDS | mouse DX DY | point X Y | button left|right|middle [SECONDS] | click NAME |
-// type NAME TEXT | wait SECONDS | ui | quit
+// Commands: key K | hold K[+K...] SECONDS | mouse DX DY | point X Y | button left|right|middle [SECONDS] |
+// drag left|right|middle DX DY | wheel DY | click NAME | type NAME TEXT | wait SECONDS | ui | quit
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -128,6 +128,15 @@ namespace Eltedor.Player
                     InputFeed.MouseButton(true, args[0]);
                     timers.Add((now + down, () => InputFeed.MouseButton(false, args[0])));
                     return down + 2 * Program.FrameSeconds;
+                case "drag" when args.Length == 3 && (args[0] == "left" || args[0] == "right" || args[0] == "middle")
+                                 && TryNumber(args[1], out double ddx) && TryNumber(args[2], out double ddy):
+                    InputFeed.MouseButton(true, args[0]);
+                    InputFeed.MoveMouse((float)ddx, (float)ddy);
+                    timers.Add((now + 2 * Program.FrameSeconds, () => InputFeed.MouseButton(false, args[0])));
+                    return 4 * Program.FrameSeconds;
+                case "wheel" when TryNumber(arg, out double wheel):
+                    InputFeed.Scroll((float)wheel);
+                    return 2 * Program.FrameSeconds;
                 case "click" when args.Length >= 1:
                     if (!Panels.Click(arg)) Console.Out.WriteLine("no visible element " + arg);
                     return 2 * Program.FrameSeconds;

@@ -207,6 +207,38 @@ namespace Eltedor.Tests
             placement.meshBendDirection = Beldenix.BendDirection.Convex;
             Assert.True(PlacementGeometry.GetSamplePoints(null, placement, 4, 4)[0].z > 3f);
         }
+
+        [Fact]
+        public void TurnedAwayFromThePlacementsTheyAreUnseenAndAfterTheWarmUpThoseWellOffScreenCulledUntilTheBoxerTurnsBack()
+        {
+            using var ads = new AdGame();
+            var video = AdGame.Placement("AdVideo");
+            var banner = AdGame.Placement("AdBanner");
+            ads.Game.Seconds(2f);
+            Assert.True(video.Visibility.x > 0f && banner.Visibility.x > 0f);
+
+            InputFeed.MoveMouse(850f, 0f);
+            ads.Game.Seconds(1f);
+            Assert.Equal(new Vector2(0f, 1f), new Vector2(video.Visibility.x, video.Visibility.z));
+            Assert.Equal(new Vector2(0f, 1f), new Vector2(banner.Visibility.x, banner.Visibility.z));
+            Assert.True(video.enabled);
+            ads.Game.Seconds(3.5f);
+            Assert.False(video.enabled);
+            Assert.True(banner.enabled);
+            Assert.DoesNotContain(video.placementId, Beldenix.AllPlacements().Keys);
+
+            ads.Events.Clear();
+            InputFeed.MoveMouse(-850f, 0f);
+            ads.Game.Until(() => ads.Saw(Beldenix.AdContentEventValue.Visible), 3f, "the billboard's new ad seen");
+            Assert.True(video.enabled);
+
+            InputFeed.MoveMouse(850f, 0f);
+            ads.Game.Seconds(1f);
+            Assert.False(video.enabled);
+            UnityEngine.Object.Destroy(Camera.main.gameObject);
+            ads.Game.Seconds(0.5f);
+            Assert.True(video.enabled);
+        }
     }
 
     public class AdSupportTests

@@ -2,6 +2,7 @@ using System.IO;
 using Eltedor.AnimLab;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Eltedor.Tests
@@ -100,6 +101,39 @@ namespace Eltedor.Tests
             game.Seconds(1f);
             Assert.Equal("PLAY", TestGame.Text("btn-play"));
             Assert.Equal("1.00 / 1.00s   frame 30 / 30", TestGame.Text("time-label"));
+        }
+
+        [Fact]
+        public void TheOrbitCameraTurnsWithARightDragZoomsWithTheWheelPansWithAMiddleDragAndFFramesTheSubjectAgain()
+        {
+            using var game = Lab();
+            var hips = Object.FindAnyObjectByType<AnimLabController>().Subject.GetBoneTransform(HumanBodyBones.Hips);
+            var eye = Camera.main.transform;
+            float Distance() => Vector3.Dot(new Vector3(hips.position.x, 1f, hips.position.z) - eye.position, eye.forward);
+            void Drag(string button, float dx, float dy)
+            {
+                InputFeed.MouseButton(true, button);
+                InputFeed.MoveMouse(dx, dy);
+                game.Frames(2);
+                InputFeed.MouseButton(false, button);
+                game.Frames(2);
+            }
+            Assert.Equal(205f, eye.eulerAngles.y, 3);
+            Assert.Equal(4.2f, Distance(), 3);
+
+            Drag("right", 100f, -40f);
+            Assert.Equal(20f, eye.eulerAngles.x, 3);
+            Assert.Equal(230f, eye.eulerAngles.y, 3);
+            InputFeed.Scroll(120f);
+            game.Frames(2);
+            Assert.Equal(3.78f, Distance(), 3);
+            float framed = eye.position.y;
+            Drag("middle", 0f, 100f);
+            Assert.Equal(framed - 100f * 3.78f * 0.0015f, eye.position.y, 3);
+
+            game.Tap(Key.F);
+            Assert.Equal(4.2f, Distance(), 3);
+            Assert.Equal(1f - eye.forward.y * 4.2f, eye.position.y, 3);
         }
     }
 }

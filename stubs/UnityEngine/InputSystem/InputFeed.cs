@@ -29,6 +29,9 @@ namespace UnityEngine.StandIn
         /// <summary>Puts the pointer on screen pixel (x, y) without a move of the mouse (no delta).</summary>
         public static void PointMouse(float x, float y) => Devices.Queue(() => Mouse.current.position.value = new Vector2(x, y));
 
+        /// <summary>Turns the mouse wheel by <paramref name="dy"/> over the next frame (up: positive).</summary>
+        public static void Scroll(float dy) => Devices.Queue(() => Mouse.current.scroll.value += new Vector2(0f, dy));
+
         /// <summary>Presses (down) or releases a mouse button: "left", "right" or "middle".</summary>
         public static void MouseButton(bool down, string button = "left") => Devices.Queue(() => ((ButtonControl)Mouse.current.Control(button + "Button")).Set(down));
 
