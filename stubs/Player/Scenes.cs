@@ -25,7 +25,8 @@ namespace Eltedor.Player
             Engine.AddScene(First, Boot);
             Engine.AddScene("MainMenuScene", MainMenu);
             Engine.AddScene("LobbyScene", Lobby);
-            foreach (var level in new[] { "SampleScene", "StorefrontScene", "TheaterScene", "PollingScene" })
+            Engine.AddScene("SampleScene", Gym);
+            foreach (var level in new[] { "StorefrontScene", "TheaterScene", "PollingScene" })
                 Engine.AddScene(level, () => { });
             foreach (var boxer in Boxers)
                 Engine.AddPrefab("Characters/" + boxer, () => Model(boxer));
@@ -102,8 +103,12 @@ namespace Eltedor.Player
             return bone;
         }
 
-        /// <summary>Sets a serialized field, as the scene file would.</summary>
+        /// <summary>Sets a serialized field (the component's own or a base class's), as the scene file would.</summary>
         static void Set(Object component, string field, object value)
-            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(component, value);
+        {
+            var type = component.GetType();
+            while (type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null) type = type.BaseType;
+            type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(component, value);
+        }
     }
 }

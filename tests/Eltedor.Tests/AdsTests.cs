@@ -26,7 +26,7 @@ namespace Eltedor.Tests
 
         public AdGame(string gameId = null)
         {
-            Game = new TestGame("SampleScene", () =>
+            Game = new TestGame("MainMenuScene", () =>
             {
                 if (gameId != null) BeldenixPreferences.Instance.gameId = gameId;
             });
@@ -203,7 +203,7 @@ namespace Eltedor.Tests
         [Fact]
         public void SamplePointsSpreadOverTheQuadInTheWorldAndBendWithIt()
         {
-            using var game = new TestGame("SampleScene");
+            using var game = new TestGame("MainMenuScene");
             var quad = new GameObject("Ad");
             quad.SetActive(false);
             var placement = quad.AddComponent<BeldenixPlacement>();
@@ -277,7 +277,7 @@ namespace Eltedor.Tests
         [Fact]
         public void AnAdSpaceShowsItsImageOnItsOwnCopyOfTheDisplayMaterial()
         {
-            using var game = new TestGame("SampleScene");
+            using var game = new TestGame("MainMenuScene");
             var screen = GameObject.CreatePrimitive(PrimitiveType.Cube);
             var renderer = screen.GetComponent<MeshRenderer>();
             var frame = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Material.001" };

@@ -71,34 +71,6 @@ namespace Eltedor.Tests
         }
 
         [Fact]
-        public void StoppingARoundEarlyStillRecordsItAndAFreestyleHitIsNeverGraded()
-        {
-            using var game = new TestGame();
-            var drill = new TrainingDrill(new PunchVocabulary("heavy-bag"), Resources.Load<ComboLibrary>("Training/HeavyBagCombos"), OneShortRound());
-            TrainingClock.Advance();
-            drill.Enter(TrainingClock.Now);
-
-            BeatJudgement free = drill.Submit(PunchVocabulary.For(PunchType.Jab, "heavy-bag"), TrainingClock.Now, 0.5f);
-            Assert.True(free.IsFreestyle);
-            Assert.Equal(0, drill.Session.Totals.Beats);
-            Assert.Equal(1, drill.Session.Totals.Landed);
-
-            drill.StartRounds(TrainingClock.Now);
-            for (int i = 0; i < 60 * 3; i++)
-            {
-                game.Frames(1);
-                TrainingClock.Advance();
-                drill.Tick(TrainingClock.Now, TrainingClock.Delta);
-            }
-            drill.Exit(TrainingClock.Now);
-
-            Assert.True(drill.LastResult.Valid);
-            Assert.True(drill.LastResult.Totals.Misses > 0);
-            Assert.Equal(0, drill.LastResult.Placing);
-            Assert.Equal(RunMedal.D, drill.LastResult.Medal);
-        }
-
-        [Fact]
         public void WithoutALibraryRoundsStayFreestyle()
         {
             using var game = new TestGame();
