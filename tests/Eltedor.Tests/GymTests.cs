@@ -212,7 +212,7 @@ namespace Eltedor.Tests
     public class GymStationTests
     {
         [Fact]
-        public void TheSpeedBagClimbsAGearEveryFiveCleanTapsAndEndsTheRoundWhenItsLivesAreGone()
+        public void TheSpeedBagClimbsAGearEveryFiveCleanTapsDropsOneOnAWrongHandAndEndsTheRoundWhenItsLivesAreGone()
         {
             using var game = Gym.Start();
             Gym.Walk(game, (Key.W, 6f), (Key.A, 2f));
@@ -223,6 +223,8 @@ namespace Eltedor.Tests
             Gym.Answer(game, station.Drill, beat => (Key.Digit1 + beat.Call.Code, 0f), () => station.Gear == 2);
             Assert.Equal(10, station.Drill.Session.Totals.Perfects + station.Drill.Session.Totals.Goods);
             Assert.EndsWith("GEAR 3/5   ●●●", station.Snapshot.ComboName);
+            Gym.Answer(game, station.Drill, beat => (Key.Digit2 - beat.Call.Code, 0f), () => station.Gear == 1, 3f);
+            Assert.Equal(3, station.LivesLeft);
 
             // Left alone, each dropped beat costs a gear and a life; the third ends the round.
             game.Until(() => station.Drill.Mode == DrillMode.Freestyle, 10f, "the round's end");
