@@ -76,10 +76,8 @@ namespace Eltedor.Player
             ball.center = new Vector3(0f, -0.63f, 0f);
             ball.radius = 0.2f;
             pad.AddComponent<PunchMachinePad>();
-            var machine = Station<PunchMachineStation>("Station", Vector3.zero, 0f, null);
-            machine.transform.SetParent(cabinet.transform, false);
-            machine.transform.localPosition = new Vector3(0f, 0f, 1.1f);
-            machine.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            var machine = Station<PunchMachineStation>("Station", new Vector3(4f, 0f, -5f), 90f, null);
+            machine.transform.SetParent(cabinet.transform, true);
             Set(machine, "sfx", machine.gameObject.AddComponent<AudioSource>());
 
             // The leaderboard screen on the north wall, left of the middle.
