@@ -19,12 +19,14 @@ namespace Eltedor.Player
             new GameObject("PlacementCuller").AddComponent<BeldenixPlacementCuller>();
         }
 
-        /// <summary>The gym's ad space (a screen whose second material shows its clip) on the north wall, a video
-        /// billboard and a tall banner on the side walls.</summary>
+        /// <summary>The gym's ad space (a screen whose second material shows its clip) in the middle of the north
+        /// wall, a video billboard on the east wall and a tall banner on the west wall.</summary>
         static void GymAds()
         {
-            var screen = Block("AdSpace", new Vector3(0f, 2f, 11.8f), new Vector3(3.2f, 1.8f, 0.1f));
-            screen.GetComponent<MeshRenderer>().sharedMaterials = new[] { Resources.Load<Material>("AdSpace/Material.001"), Resources.Load<Material>("AdSpace/Material.002") };
+            var screen = new GameObject("AdSpace");
+            screen.transform.position = new Vector3(0f, 2f, 11.85f);
+            screen.AddComponent<MeshFilter>();
+            screen.AddComponent<MeshRenderer>().sharedMaterials = new[] { Resources.Load<Material>("AdSpace/Material.001"), Resources.Load<Material>("AdSpace/Material.002") };
             Set(screen.AddComponent<AdSpaceDisplay>(), "videoClip", Resources.Load<VideoClip>("AdSpace/GymLoop"));
             Billboard("AdVideo", Beldenix.AdFormat.Video4x3, new Vector3(11.895f, 1.8f, 0f), 90f, new Vector2(2f, 1.5f));
             Billboard("AdBanner", Beldenix.AdFormat.Banner160x600, new Vector3(-11.895f, 1.5f, 0f), -90f, new Vector2(0.6f, 2.2f));
