@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Eltedor.Tests
 {
-    /// <summary>The ad SDK in the game, its native library being the stand-in: what it reports comes through its
-    /// events (and its log lines through the game's log), kept here.</summary>
+    /// <summary>The lobby with its ad placements, the SDK's native library being the stand-in: what it reports comes
+    /// through its events (and its log lines through the game's log), kept here.</summary>
     sealed class AdGame : IDisposable
     {
         public readonly TestGame Game;
