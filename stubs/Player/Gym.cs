@@ -14,13 +14,10 @@ namespace Eltedor.Player
         static void Gym()
         {
             Room("Gym", new Vector2(24f, 24f));
-            var boxer = PlayerRig(new Vector3(0f, 0f, -9f), 0f, "Gym Floor", "G-02");
+            var boxer = PlayerRig(new Vector3(0f, 0f, -8.5f), 0f, "Gym Floor", "G-02");
             var hud = Resources.Load<PanelSettings>("UI/HudPanel");
 
-            var door = Block("LobbyDoor", new Vector3(0f, 1.25f, -11.4f), new Vector3(2f, 2.5f, 1f)).AddComponent<LobbyDoorway>();
-            Set(door, "targetSceneName", "LobbyScene");
-            Set(door, "promptText", "Back to the Lobby");
-            Set(door, "arrivalPoint", new GameObject("LobbyDoorArrival") { transform = { position = new Vector3(0f, 0f, -9f) } }.transform);
+            Doorway("LobbyScene", "Back to the Lobby", new Vector3(0f, 1.25f, -11f), 0f);
 
             // The heavy bag 1.2 m long on its chain, left of the way in, the station's trigger in front of it. At Champion
             // it offers every combo of its library, the slips and the reflex targets among them.

@@ -4,7 +4,6 @@
 // door, the wayfinding service with its floor trail, the ambience and a ball. The tour's director, tracker,
 // marker, announcer and PA listener live on the UI rig (UIStateService).
 using Eltedor.Feedback;
-using Eltedor.Navigation;
 using Eltedor.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -21,10 +20,6 @@ namespace Eltedor.Player
             Doorway("StorefrontScene", "Enter the Store", new Vector3(11f, 1.25f, 0f), 270f);
             Doorway("TheaterScene", "Enter the Theater", new Vector3(-11f, 1.25f, 0f), 90f);
             Doorway("PollingScene", "Enter the Voting Hall", new Vector3(0f, 1.25f, -11f), 0f);
-
-            var wayfinding = new GameObject("Wayfinding");
-            wayfinding.AddComponent<WayfindingService>();
-            wayfinding.AddComponent<FloorTrail>();
 
             var screen = new GameObject("SuggestionBoxScreen");
             var document = screen.AddComponent<UIDocument>();
@@ -67,22 +62,6 @@ namespace Eltedor.Player
             ball.transform.position = new Vector3(10f, 0.5f, -10f);
             ball.AddComponent<SphereCollider>().radius = 0.5f;
             ball.AddComponent<BallController>();
-        }
-
-        /// <summary>A doorway to <paramref name="scene"/>: its trigger, 3 m wide and 2 m deep along the wall at
-        /// <paramref name="centre"/>, and its arrival point 2.5 m further into the room, facing <paramref name="heading"/>.</summary>
-        static void Doorway(string scene, string prompt, Vector3 centre, float heading)
-        {
-            var door = new GameObject("Doorway_" + scene);
-            door.transform.SetPositionAndRotation(centre, Quaternion.Euler(0f, heading, 0f));
-            door.AddComponent<BoxCollider>().size = new Vector3(3f, 2.5f, 2f);
-            var doorway = door.AddComponent<LobbyDoorway>();
-            Set(doorway, "targetSceneName", scene);
-            Set(doorway, "promptText", prompt);
-            var arrival = new GameObject("Arrival").transform;
-            arrival.SetParent(door.transform, false);
-            arrival.localPosition = new Vector3(0f, -1.25f, 2.5f);
-            Set(doorway, "arrivalPoint", arrival);
         }
     }
 }

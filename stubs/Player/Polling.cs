@@ -12,8 +12,8 @@ namespace Eltedor.Player
         static void Polling()
         {
             Room("PollingRoom", new Vector2(16f, 16f));
-            DoorToLobby(new Vector3(0f, 1f, -7.3f));
-            PlayerRig(new Vector3(0f, 0f, -5f), 0f, "Voting & Events", "P-01");
+            Doorway("LobbyScene", "Back to the Lobby", new Vector3(0f, 1.25f, -7f), 0f);
+            PlayerRig(new Vector3(0f, 0f, -4.5f), 0f, "Voting & Events", "P-01");
             var config = Resources.Load<PollingConfig>("Polling/PollingConfig");
             var theme = Resources.Load<PanelSettings>("UI/ScreenPanel");
             var displays = new GameObject("Displays").AddComponent<PollingDisplays>();

@@ -55,6 +55,22 @@ namespace Eltedor.Player
             return boxer;
         }
 
+        /// <summary>A doorway to <paramref name="scene"/>: its trigger, 3 m wide and 2 m deep along the wall at
+        /// <paramref name="centre"/>, and its arrival point 2.5 m further into the room, facing <paramref name="heading"/>.</summary>
+        static void Doorway(string scene, string prompt, Vector3 centre, float heading)
+        {
+            var door = new GameObject("Doorway_" + scene);
+            door.transform.SetPositionAndRotation(centre, Quaternion.Euler(0f, heading, 0f));
+            door.AddComponent<BoxCollider>().size = new Vector3(3f, 2.5f, 2f);
+            var doorway = door.AddComponent<LobbyDoorway>();
+            Set(doorway, "targetSceneName", scene);
+            Set(doorway, "promptText", prompt);
+            var arrival = new GameObject("Arrival").transform;
+            arrival.SetParent(door.transform, false);
+            arrival.localPosition = new Vector3(0f, -1.25f, 2.5f);
+            Set(doorway, "arrivalPoint", arrival);
+        }
+
         /// <summary>A solid box: a floor, a wall, a counter.</summary>
         static GameObject Block(string name, Vector3 centre, Vector3 size, Transform parent = null)
         {

@@ -6,6 +6,7 @@
 using System.Reflection;
 using Eltedor.Characters;
 using Eltedor.Multiplayer;
+using Eltedor.Navigation;
 using Eltedor.UI;
 using Unity.Netcode;
 using Unity.Netcode.Components;
@@ -45,6 +46,9 @@ namespace Eltedor.Player
             services.AddComponent<SyraNoAccount>();
             services.AddComponent<BoxerOwnership>();
             services.AddComponent<MultiplayerSession>();
+            // The route to the tour's target outlives each scene load, with the trail drawing it.
+            services.AddComponent<WayfindingService>();
+            services.AddComponent<FloorTrail>();
         }
 
         static void MainMenu()

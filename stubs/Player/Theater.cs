@@ -14,7 +14,7 @@ namespace Eltedor.Player
         static void Theater()
         {
             Room("Theater", new Vector2(12f, 20f));
-            PlayerRig(new Vector3(0f, 0f, 5f), 180f, "Theater", "T-01");
+            PlayerRig(new Vector3(0f, 0f, 6.5f), 180f, "Theater", "T-01");
 
             var config = Resources.Load<TheaterConfig>(TheaterFilmCache.ResourcePath);
             var screen = Block("Screen", new Vector3(0f, 1.6f, -9.85f), new Vector3(6f, 2.4f, 0.1f));
@@ -59,16 +59,7 @@ namespace Eltedor.Player
             Set(seating, "seats", seats);
             Set(seating, "sitClip", Resources.Load<AnimationClip>("Theater/Sit"));
 
-            var door = new GameObject("Doorway_LobbyScene");
-            door.transform.SetPositionAndRotation(new Vector3(0f, 1.25f, 9f), Quaternion.Euler(0f, 180f, 0f));
-            door.AddComponent<BoxCollider>().size = new Vector3(3f, 2.5f, 2f);
-            var doorway = door.AddComponent<LobbyDoorway>();
-            Set(doorway, "targetSceneName", "LobbyScene");
-            Set(doorway, "promptText", "Back to the Lobby");
-            var arrival = new GameObject("Arrival").transform;
-            arrival.SetParent(door.transform, false);
-            arrival.localPosition = new Vector3(0f, -1.25f, 2.5f);
-            Set(doorway, "arrivalPoint", arrival);
+            Doorway("LobbyScene", "Back to the Lobby", new Vector3(0f, 1.25f, 9f), 180f);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Eltedor.Tests
             TransitionController.TravelTo("PollingScene");
             game.InScene("PollingScene");
             var player = Object.FindAnyObjectByType<BoxerMovement>().transform.position;
-            Assert.Equal(new Vector3(0f, 0f, -7.3f), new Vector3(player.x, 0f, player.z));
+            Assert.Equal(new Vector3(0f, 0f, -4.5f), new Vector3(player.x, 0f, player.z));
             game.Walk(Key.W, () => Object.FindAnyObjectByType<PollingKioskStation>().PlayerInRange);
             return game;
         }

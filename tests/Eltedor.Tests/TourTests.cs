@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Eltedor.Characters;
 using Eltedor.Multiplayer;
 using Eltedor.Multiplayer.Core;
 using Eltedor.Tour;
@@ -11,6 +12,7 @@ using Eltedor.UI.Core;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static Eltedor.Tests.TestGame;
 
 namespace Eltedor.Tests
 {
@@ -66,6 +68,112 @@ namespace Eltedor.Tests
 
     public class TourTests
     {
+        /// <summary>Walks the boxer with w, a, s and d towards the next corner of the route the marker shows, as a
+        /// player follows it, until <paramref name="there"/>.</summary>
+        static void FollowTheMarker(TestGame game, Func<bool> there)
+        {
+            var keys = new[] { UnityEngine.InputSystem.Key.W, UnityEngine.InputSystem.Key.S, UnityEngine.InputSystem.Key.A, UnityEngine.InputSystem.Key.D };
+            game.Until(() =>
+            {
+                foreach (var key in keys) InputFeed.Release(key);
+                var way = Navigation.WayfindingService.Instance;
+                if (there() || way.Player == null || way.Corners.Count < 2) return there();
+                Vector3 to = Vector3.ProjectOnPlane(way.Corners[1] - way.Player.position, Vector3.up);
+                Vector3 forward = Vector3.ProjectOnPlane(Camera.main.transform.forward, Vector3.up).normalized;
+                float ahead = Vector3.Dot(to, forward), right = Vector3.Dot(to, Vector3.Cross(Vector3.up, forward));
+                if (Mathf.Abs(ahead) > 0.15f) InputFeed.Press(ahead > 0f ? keys[0] : keys[1]);
+                if (Mathf.Abs(right) > 0.15f) InputFeed.Press(right > 0f ? keys[3] : keys[2]);
+                return false;
+            }, 30f, "the marker's goal");
+            foreach (var key in keys) InputFeed.Release(key);
+            game.Frames(10);
+        }
+
+        /// <summary>Follows the marker through each doorway on the way, then to the step's target in its scene.</summary>
+        static void GoToTheTarget(TestGame game)
+        {
+            var way = Navigation.WayfindingService.Instance;
+            while (true)
+            {
+                game.Seconds(0.3f);   // the route is refreshed four times a second
+                game.Until(() => way.HasGoal && Visible<UnityEngine.UIElements.Label>("nav-marker-distance") != null, 3f, "the marker");
+                FollowTheMarker(game, () => way.Arrived);
+                if (!way.Goal.IsDoorway) return;
+                string from = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+
+                game.Tap(UnityEngine.InputSystem.Key.E);
+                game.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != from && !UI.TransitionController.IsBusy, 10f, "the next scene");
+                game.Seconds(0.5f);
+            }
+        }
+
+        static string Step => PlayerCharacterService.Instance.Tutorial.step;
+
+        /// <summary>Into the lobby, where the tour starts, and through its controls step.</summary>
+        static TestGame ToThePunchStep()
+        {
+            var game = new TestGame();
+            game.ToLobby();
+            game.Seconds(1.5f);
+            game.Hold(0.5f, UnityEngine.InputSystem.Key.W, UnityEngine.InputSystem.Key.LeftShift);
+            InputFeed.MoveMouse(300f, 0f);
+            game.Tap(UnityEngine.InputSystem.Key.E);
+            game.Tap(UnityEngine.InputSystem.Key.Escape);
+            game.Tap(UnityEngine.InputSystem.Key.Escape);
+            game.Until(() => Step == "punch", 3f, "the punch step");
+            return game;
+        }
+
+        [Fact]
+        public void WhenEveryStationOfTheStepIsTakenThePauseMenuSkipsThatStepAlone()
+        {
+            using var game = ToThePunchStep();
+            TourTargets.ForceAllBusy = true;
+            try
+            {
+                GoToTheTarget(game);
+                Assert.Equal("ALL IN USE · WAIT OR ESC > SKIP STEP", Text("tour-hint"));
+                game.Tap(UnityEngine.InputSystem.Key.Escape);
+                game.Click("pause-tour-step");
+                game.Until(() => Step == "store", 3f, "the store step");
+            }
+            finally { TourTargets.ForceAllBusy = false; }
+        }
+
+        [Fact]
+        public void TheTourLeadsFromTheLobbyThroughEveryStepInTheirScenesToItsEnd()
+        {
+            using var game = ToThePunchStep();
+            GoToTheTarget(game);
+            Assert.Equal("SampleScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            game.Tap(UnityEngine.InputSystem.Key.E);
+            var machine = UnityEngine.Object.FindAnyObjectByType<Training.PunchMachine.PunchMachineStation>();
+            game.Until(() => machine.Sweeping, 5f, "the machine's bar");
+            game.Tap(UnityEngine.InputSystem.Key.Digit2);
+            game.Until(() => Step == "store", 5f, "the store step");
+            game.Tap(UnityEngine.InputSystem.Key.Escape);
+
+            GoToTheTarget(game);
+            Assert.Equal("StorefrontScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            game.Tap(UnityEngine.InputSystem.Key.E);
+            game.Until(() => Step == "vote", 5f, "the vote step");
+            game.Tap(UnityEngine.InputSystem.Key.Escape);
+
+            GoToTheTarget(game);
+            Assert.Equal("PollingScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            game.Tap(UnityEngine.InputSystem.Key.E);
+            game.Click("option-1");
+            game.Until(() => Step == "seat", 5f, "the seat step");
+            game.Tap(UnityEngine.InputSystem.Key.Escape);
+
+            GoToTheTarget(game);
+            Assert.Equal("TheaterScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            game.Tap(UnityEngine.InputSystem.Key.E);
+            game.Until(() => Step == "done", 5f, "the tour's end");
+            game.Until(() => Visible<UnityEngine.UIElements.VisualElement>("tour-complete") != null, 3f, "the complete card");
+            Assert.False(Navigation.WayfindingService.Instance.HasGoal);
+        }
+
         [Fact]
         public void TheTourRunsItsScriptedStepsInOrderEachCompletingOnlyWhileCurrent()
         {
