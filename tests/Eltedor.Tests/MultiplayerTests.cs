@@ -9,9 +9,13 @@ using System.Text.Json;
 using Eltedor.Characters;
 using Eltedor.Multiplayer;
 using Eltedor.Multiplayer.Core;
+using Eltedor.Polling;
 using Eltedor.Server;
+using Eltedor.Theater;
 using Eltedor.UI;
+using Unity.Collections;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
 using static Eltedor.Tests.TestGame;
@@ -100,6 +104,8 @@ namespace Eltedor.Tests
         }
 
         static MultiplayerSession.State Session => MultiplayerSession.Instance.Current;
+        static NetworkPlayerLink Mine => NetworkPlayerLink.All.Single(link => link.IsOwner);
+        static NetworkPlayerLink Other => NetworkPlayerLink.All.Single(link => !link.IsOwner);
 
         [Fact]
         public void ARoomSceneJoinsItsRoomWithTheTicketSyraNoSignsAndLeavesOnTravel()
@@ -141,12 +147,12 @@ namespace Eltedor.Tests
             Assert.Equal(MultiplayerSession.State.Offline, Session);
         }
 
-        /// <summary>Kai, signed in, in the lobby's room.</summary>
-        TestGame InTheLobby(StandInServer server)
+        /// <summary>Kai, signed in, in the room of <paramref name="scene"/>.</summary>
+        TestGame InRoom(StandInServer server, string scene = "LobbyScene")
         {
             var game = SignedIn(server, "Kai", out _);
-            TransitionController.TravelTo("LobbyScene");
-            game.InScene("LobbyScene");
+            TransitionController.TravelTo(scene);
+            game.InScene(scene);
             game.Online(() => Session == MultiplayerSession.State.Online, 10f, "the room");
             return game;
         }
@@ -155,13 +161,13 @@ namespace Eltedor.Tests
         public void TwoPlayersInARoomSeeEachOthersBoxerMoveAndOneWhoQuitsIsGone()
         {
             using var server = StandInServer.Start(0, TextWriter.Null);
-            using var game = InTheLobby(server);
+            using var game = InRoom(server);
             using var lee = new Child("Player", "--data", Path.Combine(game.DataPath, "lee"), "-cbDevServer", rooms.Url, "-cbDevHandle", "Lee");
             lee.Send("wait 1.5", "click btn-start", "wait 0.5", "click btn-select-confirm");
             game.Online(() => Text("remote-name-tag") == "Lee", 20f, "Lee's name tag");
             lee.Send("wait 0.5", "ui");
             game.Online(() => lee.Output.Contains("remote-name-tag \"Kai\""), 10f, "Kai's name tag in Lee's game");
-            var other = NetworkPlayerLink.All.Single(link => !link.IsOwner);
+            var other = Other;
             Assert.Equal("Adam", other.BoxerId.Value.ToString());
             Assert.Equal("● ONLINE · 2", Text("online-badge"));
 
@@ -182,24 +188,136 @@ namespace Eltedor.Tests
             Assert.Null(Text("remote-name-tag"));
         }
 
+        /// <summary>A headless bot (-cbBot) in the room of level <paramref name="key"/>, quitting after
+        /// <paramref name="seconds"/>; it writes what it measured to <c>Result(game, name)</c>.</summary>
+        Child Bot(TestGame game, string name, string mode, string key, int seconds, params string[] more) => new Child(new[] { "Player",
+            "--data", Path.Combine(game.DataPath, name), "--scene", SceneKeys.UnitySceneFor(key) ?? "LobbyScene", "-cbBot", "-cbBotMode", mode, "-cbScene", key,
+            "-cbDevServer", rooms.Url, "-cbDevHandle", name, "-cbBotSeconds", seconds.ToString(), "-cbBotResult", Result(game, name) }.Concat(more).ToArray());
+
+        static string Result(TestGame game, string name) => Path.Combine(game.DataPath, name + ".json");
+
         [Fact]
         public void ABotTravellingLeavesItsRoomForTheNextAndWritesWhatItMeasured()
         {
             using var server = StandInServer.Start(0, TextWriter.Null);
-            using var game = InTheLobby(server);
-            string result = Path.Combine(game.DataPath, "bot.json");
-            using var bot = new Child("Player", "--data", Path.Combine(game.DataPath, "bot"), "--scene", "LobbyScene", "-cbBot", "-cbBotMode", "travel",
-                "-cbBotTravel", "2", "-cbScene", "lobby", "-cbDevServer", rooms.Url, "-cbDevHandle", "Bot", "-cbBotSeconds", "4", "-cbBotResult", result);
+            using var game = InRoom(server);
+            using var bot = Bot(game, "Bot", "travel", "lobby", 4, "-cbBotTravel", "2");
             game.Online(() => NetworkPlayerLink.Count == 2, 20f, "the bot in the lobby");
             // A bot picks no boxer: its boxer is drawn as the roster's fallback.
-            game.Online(() => NetworkPlayerLink.All.Single(link => !link.IsOwner).GetComponentInChildren<InstalledBoxer>()?.boxerId == "James", 2f, "the bot's boxer");
+            game.Online(() => Other.GetComponentInChildren<InstalledBoxer>()?.boxerId == "James", 2f, "the bot's boxer");
             game.Online(() => rooms.Log.Contains("Bot joined gym"), 10f, "the bot in the gym");
             var clock = Stopwatch.StartNew();
             game.Online(() => clock.Elapsed.TotalSeconds > 0.5);
             Assert.Equal(1, NetworkPlayerLink.Count);
             Assert.Equal(0, bot.Exit());
-            var summary = JsonDocument.Parse(File.ReadAllText(result)).RootElement;
+            var summary = JsonDocument.Parse(File.ReadAllText(Result(game, "Bot"))).RootElement;
             Assert.Equal(("gym", 2), (summary.GetProperty("scene").GetString(), summary.GetProperty("joins").GetInt32()));
+        }
+
+        static readonly FixedString128Bytes HeavyBag = new FixedString128Bytes("HeavyBagStation");
+
+        /// <summary>A station bot in the gym, once it holds the heavy bag.</summary>
+        Child BotOnTheHeavyBag(TestGame game, int seconds)
+        {
+            var bot = Bot(game, "Holder", "station", "gym", seconds);
+            game.Online(() => NetworkPlayerLink.Count == 2 && Other.Station.Value == HeavyBag, 20f, "the bot on the heavy bag");
+            return bot;
+        }
+
+        [Fact]
+        public void AStationOnePlayerHoldsIsRefusedToTheOtherAndFreedWhenTheyLeaveIt()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = InRoom(server, "SampleScene");
+            Gym.Walk(game, (Key.W, 2f), (Key.A, 2f));
+            using var bot = BotOnTheHeavyBag(game, 3);
+            var station = Gym.Find<BoxerPunchTrainingController>();
+            game.Tap(Key.E);
+            Assert.Equal("Someone's training here — try another station.", Text("toast-message"));
+            Assert.False(station.TrainingActive);
+
+            Assert.Equal(0, bot.Exit());
+            game.Online(() => NetworkPlayerLink.Count == 1, 5f, "the bot gone");
+            game.Tap(Key.E);
+            Assert.True(station.TrainingActive);
+            game.Online(() => Mine.Station.Value == HeavyBag, 5f, "the room granting the bag");
+            game.Tap(Key.E);
+            game.Online(() => Mine.Station.Value == default, 5f, "the bag freed");
+        }
+
+        [Fact]
+        public void APunchThatLandsOnAHeavyBagSwingsThatBagInTheOtherGame()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = InRoom(server, "SampleScene");
+            using var bot = BotOnTheHeavyBag(game, 4);
+            var bag = Gym.Find<HeavyBagPhysics>();
+            Assert.False(bag.InteractionEnabled);
+            bot.Send("wait 1", "key 2");
+            game.Online(() => bag.Body.linearVelocity.magnitude > 0.05f, 5f, "the bot's cross swinging the bag");
+            // The bag, idle here, takes the punch and is idle again once the swing has settled.
+            Assert.True(bag.InteractionEnabled);
+            game.Seconds(6.1f);
+            Assert.False(bag.InteractionEnabled);
+        }
+
+        [Fact]
+        public void EachBotModeWorksItsLevelAndOfTwoAimedAtOneSeatOrKioskOneGetsIt()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = InRoom(server, "SampleScene");
+            var modes = new[] { ("SpeedBag", "speedbag", "gym"), ("SitA", "sit", "theater"), ("SitB", "sit", "theater"), ("VoteA", "vote", "polling"), ("VoteB", "vote", "polling"), ("Lost", "idle", "nowhere") };
+            var bots = modes.Select(bot => Bot(game, bot.Item1, bot.Item2, bot.Item3, 6)).ToArray();
+            try
+            {
+                // The speed bag bot's boxer works the bag in this game too.
+                game.Online(() => NetworkPlayerLink.Count == 2, 20f, "the speed bag bot");
+                var body = Other.GetComponentInChildren<Animator>();
+                game.Online(() => body.GetCurrentAnimatorStateInfo(0).fullPathHash == Animator.StringToHash("Base Layer.Speed Bag") && body.GetBool(Animator.StringToHash("IsSpeedBagging")), 10f, "the speed bag on the bot's boxer");
+
+                Assert.Equal(new[] { 0, 0, 0, 0, 0, 2 }, bots.Select(bot => bot.Exit()));
+                foreach (var (name, mode, key) in modes.Take(5))
+                {
+                    var summary = JsonDocument.Parse(File.ReadAllText(Result(game, name))).RootElement;
+                    Assert.Equal((mode, key, 1, 1), (summary.GetProperty("mode").GetString(), summary.GetProperty("scene").GetString(),
+                        summary.GetProperty("joins").GetInt32(), summary.GetProperty("maxPeers").GetInt32()));
+                }
+                Assert.Contains("[Bot] Speed bag SpeedBagStation: working it.", bots[0].Output);
+                Assert.Single(bots[1..3], bot => bot.Output.Contains("stillSeated=True"));
+                Assert.Single(bots[3..5], bot => bot.Output.Contains("stillOpen=True"));
+                Assert.Contains("[Bot] Unknown -cbScene 'nowhere'.", bots[5].Output);
+                Assert.DoesNotMatch("(?m)^(Error|Exception): ", rooms.Log);
+            }
+            finally
+            {
+                foreach (var bot in bots) bot.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ASeatOrAKioskClaimedFromOutOfReachIsRefused()
+        {
+            using var server = StandInServer.Start(0, TextWriter.Null);
+            using var game = InRoom(server, "TheaterScene");
+            // From the aisle by the door, the front row's end seat is beyond the room's 3 m.
+            var clock = Stopwatch.StartNew();
+            game.Online(() => clock.Elapsed.TotalSeconds > 0.5);
+            var seating = UnityEngine.Object.FindAnyObjectByType<TheaterSeating>();
+            Assert.True(seating.Sit(5));
+            game.Online(() => !seating.IsSeated, 5f, "the seat refused");
+            Assert.Equal("That seat's taken.", Text("toast-message"));
+            Assert.Equal(-1, Mine.TheaterSeat.Value);
+
+            // The kiosk from the polling room's door, beyond the room's 4 m.
+            TransitionController.TravelTo("PollingScene");
+            game.InScene("PollingScene");
+            game.Online(() => NetworkPlayerLink.Count == 1, 10f, "the polling room");
+            clock.Restart();
+            game.Online(() => clock.Elapsed.TotalSeconds > 0.5);
+            var kiosk = UnityEngine.Object.FindAnyObjectByType<PollingKioskStation>();
+            Assert.True(kiosk.Open());
+            game.Online(() => !kiosk.IsOpen, 5f, "the kiosk refused");
+            Assert.Equal("Someone's voting here - try another station.", Text("toast-message"));
         }
     }
 
