@@ -4,9 +4,8 @@
 //
 //   dotnet run --project stubs/GameServer [--port N]      (default port 7777)
 using System;
-using System.Diagnostics;
+using System.Collections.Concurrent;
 using System.Reflection;
-using System.Threading;
 using Eltedor.Multiplayer;
 using UnityEngine.StandIn;
 
@@ -29,16 +28,7 @@ namespace Eltedor.GameServer
             if (!GameServerHost.Start(port)) return 1;
             Console.WriteLine($"Room server listening on ws://localhost:{port} (every scene's room). Ctrl+C stops it.");
 
-            var clock = Stopwatch.StartNew();
-            double last = 0;
-            while (true)
-            {
-                double now = clock.Elapsed.TotalSeconds;
-                Engine.Step((float)(now - last));
-                last = now;
-                double next = last + 1.0 / 60.0 - clock.Elapsed.TotalSeconds;
-                if (next > 0) Thread.Sleep(TimeSpan.FromSeconds(next));
-            }
+            return Player.Program.Run(new BlockingCollection<string>());   // no commands: it runs until stopped
         }
     }
 }

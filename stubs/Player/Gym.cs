@@ -44,8 +44,8 @@ namespace Eltedor.Player
             var line = new GameObject("JumpRope").AddComponent<JumpRopeVisual>();
             Set(rope, "ropeVisual", line);
             Set(line, "playerRoot", boxer.transform);
-            var left = Find(boxer.transform, "mixamorig:LeftHand");
-            var right = Find(boxer.transform, "mixamorig:RightHand");
+            var left = boxer.transform.Find(Rig.Spine + "mixamorig:LeftHand");
+            var right = boxer.transform.Find(Rig.Spine + "mixamorig:RightHand");
             Set(line, "leftHand", left);
             Set(line, "rightHand", right);
             Set(line, "leftHandle", Prop("JumpRopeHandle", left, Vector3.zero).transform);

@@ -63,7 +63,9 @@ namespace Eltedor.Player
             while ((line = input.ReadLine()) != null) commands.Add(line);
         }
 
-        static int Run(BlockingCollection<string> commands)
+        /// <summary>The frame loop at 60 frames a second of real time, taking <paramref name="commands"/> as they
+        /// come, until the game quits; its exit code.</summary>
+        public static int Run(BlockingCollection<string> commands)
         {
             var clock = Stopwatch.StartNew();
             double last = 0, waitUntil = 0;
@@ -123,13 +125,12 @@ namespace Eltedor.Player
                 case "point" when args.Length == 2 && TryNumber(args[0], out double x) && TryNumber(args[1], out double y):
                     InputFeed.PointMouse((float)x, (float)y);
                     return 2 * Program.FrameSeconds;
-                case "button" when args.Length >= 1 && (args[0] == "left" || args[0] == "right" || args[0] == "middle"):
+                case "button" when args.Length >= 1 && IsButton(args[0]):
                     double down = args.Length > 1 && TryNumber(args[1], out double d) ? d : 0;
                     InputFeed.MouseButton(true, args[0]);
                     timers.Add((now + down, () => InputFeed.MouseButton(false, args[0])));
                     return down + 2 * Program.FrameSeconds;
-                case "drag" when args.Length == 3 && (args[0] == "left" || args[0] == "right" || args[0] == "middle")
-                                 && TryNumber(args[1], out double ddx) && TryNumber(args[2], out double ddy):
+                case "drag" when args.Length == 3 && IsButton(args[0]) && TryNumber(args[1], out double ddx) && TryNumber(args[2], out double ddy):
                     InputFeed.MouseButton(true, args[0]);
                     InputFeed.MoveMouse((float)ddx, (float)ddy);
                     timers.Add((now + 2 * Program.FrameSeconds, () => InputFeed.MouseButton(false, args[0])));
@@ -167,6 +168,8 @@ namespace Eltedor.Player
                 else return null;
             return keys.ToArray();
         }
+
+        static bool IsButton(string name) => name == "left" || name == "right" || name == "middle";
 
         static bool TryNumber(string text, out double value) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
     }

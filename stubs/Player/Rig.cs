@@ -12,6 +12,9 @@ namespace Eltedor.Player
     {
         public static readonly Vector3 LeftGuard = new Vector3(-0.16f, 0.05f, 0.28f);
         public static readonly Vector3 RightGuard = new Vector3(0.16f, 0.05f, 0.22f);
+
+        /// <summary>The hand bones' parent, from the boxer's root.</summary>
+        public const string Spine = "mixamorig:Hips/mixamorig:Spine/";
     }
 
     public static partial class Scenes
@@ -35,7 +38,7 @@ namespace Eltedor.Player
             foreach (var hand in new[] { "mixamorig:LeftHand", "mixamorig:RightHand" })
             {
                 var glove = new GameObject(hand.Substring("mixamorig:".Length) + "Glove");
-                glove.transform.SetParent(Find(boxer.transform, hand), false);
+                glove.transform.SetParent(boxer.transform.Find(Rig.Spine + hand), false);
                 glove.AddComponent<SphereCollider>().radius = 0.07f;
                 glove.AddComponent<FistHitDetector>();
             }
@@ -93,17 +96,6 @@ namespace Eltedor.Player
             Block("Wall_E", new Vector3(size.x / 2f, 1.5f, 0f), new Vector3(0.2f, 3f, size.y), room);
             Block("Wall_W", new Vector3(-size.x / 2f, 1.5f, 0f), new Vector3(0.2f, 3f, size.y), room);
             return room;
-        }
-
-        static Transform Find(Transform root, string name)
-        {
-            if (root.name == name) return root;
-            foreach (Transform child in root)
-            {
-                var found = Find(child, name);
-                if (found != null) return found;
-            }
-            return null;
         }
     }
 }

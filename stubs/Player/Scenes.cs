@@ -114,9 +114,10 @@ namespace Eltedor.Player
         /// <summary>Sets a serialized field (the component's own or a base class's), as the scene file would.</summary>
         static void Set(Object component, string field, object value)
         {
-            var type = component.GetType();
-            while (type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null) type = type.BaseType;
-            type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(component, value);
+            FieldInfo found = null;
+            for (var type = component.GetType(); found == null; type = type.BaseType)
+                found = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            found.SetValue(component, value);
         }
     }
 }

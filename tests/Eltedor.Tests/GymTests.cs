@@ -38,13 +38,7 @@ namespace Eltedor.Tests
         /// <summary>Holds each key for its time, as the Player's <c>hold</c> does: w, a, s, d walk the boxer.</summary>
         public static void Walk(TestGame game, params (Key key, float seconds)[] legs)
         {
-            foreach (var (key, seconds) in legs)
-            {
-                InputFeed.Press(key);
-                game.Seconds(seconds);
-                InputFeed.Release(key);
-                game.Frames(2);
-            }
+            foreach (var (key, seconds) in legs) game.Hold(seconds, key);
         }
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();

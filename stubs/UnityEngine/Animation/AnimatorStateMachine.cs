@@ -213,6 +213,8 @@ namespace UnityEngine.StandIn
 
         void Pose()
         {
+            // Most animators never pose anything: no dictionaries for them each frame.
+            if (animated.Count == 0 && !layers.Any(l => HasCurves(l.current) || HasCurves(l.next))) return;
             var pose = new Dictionary<string, Vector3>();
             foreach (var layer in layers)
             {
@@ -234,6 +236,8 @@ namespace UnityEngine.StandIn
             foreach (var pair in animated)
                 if (pair.Value.transform != null) pair.Value.transform.localPosition = pose.TryGetValue(pair.Key, out var p) ? p : pair.Value.rest;
         }
+
+        bool HasCurves(Playback p) => p != null && controller.ClipFor(p.state)?.Curves.Length > 0;
 
         Dictionary<string, Vector3> Sample(Playback p)
         {
