@@ -216,7 +216,7 @@ namespace Eltedor.Tests
             game.Tap(Key.R);
             Gym.Answer(game, station.Drill, beat => (Key.Digit1 + beat.Call.Code, 0f), () => station.Gear == 2);
             Assert.Equal(10, station.Drill.Session.Totals.Perfects + station.Drill.Session.Totals.Goods);
-            Assert.EndsWith("GEAR 3/5   ●●●", station.Snapshot.ComboName);
+            Assert.EndsWith("GEAR 3/5   ●●●", Text("combo-name"));
             Gym.Answer(game, station.Drill, beat => (Key.Digit2 - beat.Call.Code, 0f), () => station.Gear == 1, 3f);
             Assert.Equal(3, station.LivesLeft);
 
@@ -337,6 +337,32 @@ namespace Eltedor.Tests
             game.Tap(Key.Escape);
             game.Click("pause-context");
             game.InScene("LobbyScene");
+        }
+
+        [Fact]
+        public void UnderThePauseMenuTheBagAndTheBoxerWaitAndPlayGoesOnOnceItCloses()
+        {
+            using var game = Gym.Start();
+            Gym.Walk(game, (Key.W, 2f), (Key.A, 2f));
+            var station = Gym.Find<BoxerPunchTrainingController>();
+            var boxer = Gym.Find<BoxerMovement>();
+            Vector3 standing = boxer.transform.position;
+
+            game.Tap(Key.Escape);
+            game.Tap(Key.E);
+            game.Tap(Key.R);
+            game.Tap(Key.Digit2);
+            game.Hold(0.5f, Key.W);
+            Assert.False(station.TrainingActive);
+            Assert.Equal(standing, boxer.transform.position);
+
+            game.Tap(Key.Escape);
+            game.Seconds(0.3f);
+            Assert.True(boxer.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName("Idle"));
+            game.Tap(Key.E);
+            game.Tap(Key.R);
+            Assert.True(station.TrainingActive);
+            Assert.Equal("GET READY", Text("round-phase"));
         }
 
         [Fact]

@@ -137,18 +137,18 @@ namespace Eltedor.Tests
         }
 
         [Fact]
-        public void EachDoorwayTakesThePlayerToItsSceneAndThePauseMenuBringsThemBackToThatDoor()
+        public void EachDoorwayTakesThePlayerToItsSceneAndThePauseMenuBringsThemBackToThatDoorFacingIntoTheRoom()
         {
             using var game = new TestGame();
             game.ToLobby();
-            var walks = new (string scene, float x, float z, (float seconds, Key key)[] walk)[]
+            var walks = new (string scene, float x, float z, float heading, (float seconds, Key key)[] walk)[]
             {
-                ("SampleScene", 0f, 8.5f, new[] { (10f, Key.W) }),
-                ("PollingScene", 0f, -8.5f, new[] { (12f, Key.S) }),
-                ("StorefrontScene", 8.5f, 0f, new[] { (4.45f, Key.W), (7f, Key.D) }),
-                ("TheaterScene", -8.5f, 0f, new[] { (12f, Key.A) }),
+                ("SampleScene", 0f, 8.5f, 180f, new[] { (10f, Key.W) }),
+                ("PollingScene", 0f, -8.5f, 0f, new[] { (12f, Key.W) }),
+                ("StorefrontScene", 8.5f, 0f, 270f, new[] { (4.45f, Key.W), (7f, Key.D) }),
+                ("TheaterScene", -8.5f, 0f, 90f, new[] { (12f, Key.W) }),
             };
-            foreach (var (scene, x, z, walk) in walks)
+            foreach (var (scene, x, z, heading, walk) in walks)
             {
                 foreach (var (seconds, key) in walk) game.Hold(seconds, key);
                 game.Tap(Key.E);
@@ -158,6 +158,9 @@ namespace Eltedor.Tests
                 game.Click("pause-context");
                 game.InScene("LobbyScene");
                 Near(x, z, Player.position, 0.01f);
+                game.Seconds(0.5f);
+                foreach (var facing in new[] { Player, Camera.main.transform })
+                    Assert.True(Mathf.Abs((facing.eulerAngles.y - heading + 540f) % 360f - 180f) < 1f, $"{facing.name} faces {facing.eulerAngles.y}");
             }
         }
 

@@ -81,6 +81,8 @@ public static class SceneArrival
         {
             var cam = cameras[i];
             if (cam == null) continue;
+            // A camera that keeps its own heading takes the arrival's, so it snaps behind the player.
+            cam.transform.rotation = player.rotation;
             cam.SetTarget(player, true);
         }
     }

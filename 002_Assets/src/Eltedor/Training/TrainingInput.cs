@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Eltedor.UI;
 
 /// <summary>
 /// How the drill reads the keyboard and the mouse.
@@ -32,6 +33,9 @@ public static class TrainingInput
     /// </summary>
     public static bool MoveHeld()
     {
+        if (Blocked)
+            return false;
+
         var move = Resolve("Move");
         if (move != null && move.enabled)
             return move.ReadValue<Vector2>().sqrMagnitude > 0.25f;
@@ -114,6 +118,9 @@ public static class TrainingInput
     /// </summary>
     public static PunchType? ReadPunch()
     {
+        if (Blocked)
+            return null;
+
         if (Time.frameCount == scriptedFrame)
             return scriptedPunch;
 
@@ -181,8 +188,24 @@ public static class TrainingInput
         modBody = map.FindAction("ModBody", false);
     }
 
+    /// <summary>
+    /// While the UI blocks gameplay (the pause menu, a modal, the results, the store, a kiosk)
+    /// nothing reads here, so no station acts under the screen. A station's own claim does not block.
+    /// </summary>
+    private static bool Blocked
+    {
+        get
+        {
+            var gate = UIStateService.Instance;
+            return gate != null && gate.Claims.BlocksGameplay;
+        }
+    }
+
     private static bool ActionPressed(string actionName, Key fallback)
     {
+        if (Blocked)
+            return false;
+
         var action = Resolve(actionName);
         if (action != null && action.enabled)
             return action.WasPressedThisFrame();

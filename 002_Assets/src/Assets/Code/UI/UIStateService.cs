@@ -253,6 +253,11 @@ namespace Eltedor.UI
         public void RefreshGameplayLock()
         {
             GameplayLocked = Claims.BlocksGameplay || movementOwners.Count > 0;
+            // The player's boxer holds still while locked, and throws no punch under a blocking claim.
+            var player = FindAnyObjectByType<BoxerMovement>();
+            if (player == null) return;
+            player.SetMovementEnabled(!GameplayLocked);
+            player.SetPunchEnabled(!Claims.BlocksGameplay);
         }
 
         /// <summary>Holds the player still while <paramref name="owner"/> asks for it.</summary>
@@ -262,8 +267,6 @@ namespace Eltedor.UI
             if (suppressed) movementOwners.Add(owner);
             else movementOwners.Remove(owner);
             RefreshGameplayLock();
-            var player = FindAnyObjectByType<BoxerMovement>();
-            if (player != null) player.SetMovementEnabled(movementOwners.Count == 0);
         }
 
         // ------------------------------------------------------------------

@@ -141,6 +141,14 @@ namespace Eltedor.UI
 
             TrainingHudSnapshot snap = active.Snapshot;
 
+            // A station that dresses its combo label (the speed bag's gear and lives in rounds) shows it as given;
+            // otherwise the combo and its difficulty, as when it was picked.
+            ComboDefinition combo = active.Drill != null ? active.Drill.SelectedCombo : null;
+            if (comboName != null && combo != null && snap.ComboName != combo.displayName)
+                comboName.text = snap.ComboName;
+            else if (combo != null)
+                OnComboSelected(active, combo, active.Drill.Difficulty);
+
             if (staminaFill != null)
             {
                 staminaFill.style.width = Length.Percent(Mathf.Clamp01(snap.Stamina01) * 100f);
