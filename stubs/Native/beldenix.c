@@ -17,11 +17,14 @@
  *  - Init: Ready (the country of the locale's LANG, GdprApplies as set, no IP: the stand-in sends no request);
  *  - once initialised and while ads loading is enabled, each placement of a display format gets one ad content
  *    (CreateAdContent, AdContentPlacements with that placement), within MaxActiveAdContents live contents and
- *    MaxConcurrentAdRequests loading ones (negative: no limit): a video format's content is the server's video,
- *    played through the video bridge at the format's size, Loaded when the bridge reports its first frame; a
- *    banner's is a blank image made here (ResourceTexture, ResourceReady), Loaded at once, its pixels given to
- *    Unity's texture-update callback (GetUpdateTextureCallback: opaque white). NoAd when there is no ad server or
- *    the media type is not supported (SetSupportedMediaType), Failed when the player reports an error;
+ *    MaxConcurrentAdRequests loading ones (negative: no limit), its resource named to the placement by a
+ *    PlacementInteraction not pressed (the one event that joins a placement and a resource): a video format's
+ *    content is the server's video, played through the video bridge at the format's size, Loaded (and its
+ *    resource ready) when the bridge reports its first frame; a banner's is a blank image made here
+ *    (ResourceTexture, ResourceReady), Loaded at once, its pixels given to Unity's texture-update callback
+ *    (GetUpdateTextureCallback: opaque white); a content that goes (RemoveAdContent) releases its resource
+ *    (ResourceReleased). NoAd when there is no ad server or the media type is not supported
+ *    (SetSupportedMediaType), Failed when the player reports an error;
  *  - a loaded content is Visible (once) when the visibility checker's last scores for its placement
  *    (SetPlacementVisibility) give it screen area, facing and less than full occlusion, and, when the placement's
  *    position and the visibility ray are known, it lies within the placement's near and far distances of the ray's
@@ -245,6 +248,7 @@ static void fill(placement_t *p)
         return;
     }
     p->resource = ++resource_ids;
+    push((event_t){ .type = EV_INTERACTION, .a = p->index, .b = 0, .c = p->resource });
     if (formats[at].video)
     {
         p->kind = KIND_VIDEO;

@@ -102,6 +102,22 @@ namespace Eltedor.Tests
         }
 
         [Fact]
+        public void TheBillboardShowsItsAdsPictureOnceLoadedAndItsOwnAgainWhenCulled()
+        {
+            using var ads = new AdGame();
+            var video = AdGame.Placement("AdVideo");
+            var material = video.GetComponent<MeshRenderer>().material;
+            Texture own = material.mainTexture;
+            ads.Game.Until(() => ads.Events.Exists(e => e.Event == Beldenix.AdContentEventValue.Loaded && e.AdFormat == Beldenix.AdFormat.Video16x9), 5f, "the billboard's ad");
+            Assert.Same(UnityEngine.Object.FindAnyObjectByType<UnityEngine.Video.VideoPlayer>().targetTexture, material.mainTexture);
+            Assert.Equal(250, AdGame.Placement("AdBanner").GetComponent<MeshRenderer>().material.mainTexture.height);
+
+            InputFeed.MoveMouse(850f, 0f);
+            ads.Game.Until(() => !video.enabled, 6f, "the billboard culled");
+            Assert.Same(own, material.mainTexture);
+        }
+
+        [Fact]
         public void OnlyAQuickShortTapOnThePlacementClicksIt()
         {
             using var ads = new AdGame();

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using GarveBex.Support;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -9,7 +10,8 @@ namespace GarveBex
     /// An ad placement: a quad in the scene (or a RawImage on a screen canvas) that the SDK fills with ads.
     /// While enabled it is registered with the SDK (started first when needed) and keeps it told where the
     /// placement is and how large; it takes the visibility scores of the SDK's checker and hands taps on it,
-    /// and its mute, to the SDK.
+    /// and its mute, to the SDK. It shows the picture of the ad content placed on it, and its own again when the
+    /// content goes.
     /// </summary>
     public class BeldenixPlacement : MonoBehaviour
     {
@@ -25,6 +27,8 @@ namespace GarveBex
         internal static Dictionary<int, BeldenixPlacement> AllPlacements => _57fdf9f_264;
 
         private static int nextPlacementId;
+
+        private static bool pluginTexturesJoined;
 
         public Beldenix.AdFormat adFormat = Beldenix.AdFormat.Video16x9;
         public int channelNumber;
@@ -59,6 +63,7 @@ namespace GarveBex
         private Vector3 sentScale;
         private bool textureOverridden;
         private Texture shownTexture;
+        private Texture contentTexture;
 
         private void Awake()
         {
@@ -74,12 +79,21 @@ namespace GarveBex
             {
                 Beldenix.Init();
             }
+            if (!pluginTexturesJoined)
+            {
+                // The SDK makes and releases the plugin textures (an image ad's picture) as the native side reports them.
+                Beldenix.Events.ResourceTexture += PluginTexture.CreateResource;
+                Beldenix.Events.ResourceReleased += PluginTexture.ReleaseResource;
+                pluginTexturesJoined = true;
+            }
             if (placementId == -1)
             {
                 placementId = nextPlacementId++;
             }
             _57fdf9f_264[placementId] = this;
             Beldenix.Events.PlacementInteraction += OnPlacementInteraction;
+            Beldenix.Events.ResourceReady += OnResourceReady;
+            Beldenix.Events.ResourceReleased += OnResourceReleased;
             Beldenix.SetPlacement2(placementId, adFormat, channelNumber, clickInteraction, loadingMode, remoteId, fallbackTextureMode);
             Beldenix.SetPlacementDistances(placementId, nearDistance, farDistance);
             SendTransform(true);
@@ -88,9 +102,13 @@ namespace GarveBex
         private void OnDisable()
         {
             Beldenix.Events.PlacementInteraction -= OnPlacementInteraction;
+            Beldenix.Events.ResourceReady -= OnResourceReady;
+            Beldenix.Events.ResourceReleased -= OnResourceReleased;
             _57fdf9f_264.Remove(placementId);
             Beldenix.RemovePlacement2(placementId);
             resourceId = -1;
+            contentTexture = null;
+            _57fdf9f_749(null);
         }
 
         private void Update()
@@ -112,7 +130,7 @@ namespace GarveBex
             Beldenix.SetPlacementSize(placementId, Mathf.Max(scale.x, scale.y), scale.x, scale.y);
         }
 
-        // The SDK names the resource a placement's interaction concerns: the one its mute applies to.
+        // The SDK names the resource a placement's interaction concerns, its ad content's: the one its mute applies to.
         private void OnPlacementInteraction(Beldenix.Events.PlacementInteractionArgs args)
         {
             if (args.PlacementIndex2 == placementId)
@@ -122,6 +140,29 @@ namespace GarveBex
                 {
                     Beldenix.SetAudioMute(resourceId, true);
                 }
+            }
+        }
+
+        // Its content's resource ready: its picture (an image's plugin texture, a video's content texture) shows.
+        private void OnResourceReady(Beldenix.Events.ResourceReadyArgs args)
+        {
+            if (args.ResourceId3 == resourceId)
+            {
+                contentTexture = args.Kind2 == Beldenix.ResourceKind.Image
+                    ? PluginTexture.Find(resourceId)?.Texture
+                    : MediaResource.Instances.Get(resourceId)?.GetTexture();
+                _57fdf9f_749(null);
+            }
+        }
+
+        // Its content's resource released: its own picture again, or none when it has no fallback.
+        private void OnResourceReleased(Beldenix.Events.ResourceReleasedArgs args)
+        {
+            if (args.ResourceId4 == resourceId)
+            {
+                resourceId = -1;
+                contentTexture = fallbackTextureMode == Beldenix.FallbackTextureMode.None ? Texture2D.blackTexture : null;
+                _57fdf9f_749(null);
             }
         }
 
@@ -200,28 +241,46 @@ namespace GarveBex
         /// <summary>Whether the placement keeps its own picture through the GPU check: one whose mesh is not drawn is not painted.</summary>
         internal bool _57fdf9f_729() => IsRenderingBlocked();
 
-        /// <summary>Shows <paramref name="texture"/> instead of the placement's own; null shows its own again.</summary>
+        /// <summary>Shows <paramref name="texture"/> instead of the placement's own; null shows its ad content's
+        /// picture, or its own again when it has none.</summary>
         internal void _57fdf9f_749(Texture texture)
         {
-            if (meshRenderer == null)
+            if (meshRenderer == null && rawImage == null)
             {
                 return;
             }
-            Material material = meshRenderer.material;
+            texture = texture != null ? texture : contentTexture;
             if (texture != null)
             {
                 if (!textureOverridden)
                 {
-                    shownTexture = material.mainTexture;
+                    shownTexture = Picture;
                     textureOverridden = true;
                 }
-                material.mainTexture = texture;
+                Picture = texture;
             }
             else if (textureOverridden)
             {
-                material.mainTexture = shownTexture;
+                Picture = shownTexture;
                 textureOverridden = false;
                 shownTexture = null;
+            }
+        }
+
+        // The picture it shows: its RawImage's on a canvas, else its material's.
+        private Texture Picture
+        {
+            get => IsUiPlacement() ? rawImage.texture : meshRenderer.material.mainTexture;
+            set
+            {
+                if (IsUiPlacement())
+                {
+                    rawImage.texture = value;
+                }
+                else
+                {
+                    meshRenderer.material.mainTexture = value;
+                }
             }
         }
     }
