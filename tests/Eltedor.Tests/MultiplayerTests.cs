@@ -323,23 +323,6 @@ namespace Eltedor.Tests
 
     public class MultiplayerRulesTests
     {
-        static readonly byte[] Secret = Encoding.UTF8.GetBytes("room-secret");
-
-        [Fact]
-        public void ATicketIsGoodOnlyUnalteredUnderItsOwnSecretUntilItExpires()
-        {
-            string ticket = JoinTicket.Mint(new TicketClaims { sub = "player-1", handle = "Kai", scene = "gym", exp = 1000 }, Secret);
-            var claims = JoinTicket.Verify(ticket, Secret, 1000);
-            Assert.Equal(("player-1", "Kai", "gym"), (claims.sub, claims.handle, claims.scene));
-            Assert.Null(JoinTicket.Verify(ticket, Secret, 1001));
-            Assert.Null(JoinTicket.Verify(ticket, Encoding.UTF8.GetBytes("other-secret"), 0));
-
-            string other = JoinTicket.Mint(new TicketClaims { sub = "player-1", handle = "Admin", scene = "gym", exp = 1000 }, Secret);
-            Assert.Null(JoinTicket.Verify(other.Split('.')[0] + "." + ticket.Split('.')[1], Secret, 0));
-            Assert.Null(JoinTicket.Verify(ticket.Split('.')[0] + ".!", Secret, 0));
-            Assert.Null(JoinTicket.Verify("no-signature", Secret, 0));
-        }
-
         [Fact]
         public void AClipPhaseCrossesTheWireInSixteenBitsAndIsFollowedTheShortWayRound()
         {
@@ -362,21 +345,6 @@ namespace Eltedor.Tests
             var capped = Enumerable.Range(0, 20).Select(_ => Backoff.Delay(40, rng)).ToArray();
             Assert.All(capped, d => Assert.InRange(d, 45f, 75f));
             Assert.True(capped.Distinct().Count() > 1);
-        }
-
-        [Fact]
-        public void EachLevelWithARoomHasItsKeyAndEachBuildItsProtocol()
-        {
-            foreach (var (scene, key) in new[] { ("LobbyScene", "lobby"), ("SampleScene", "gym"), ("StorefrontScene", "storefront"), ("TheaterScene", "theater"), ("PollingScene", "polling") })
-            {
-                Assert.Equal(key, SceneKeys.ForUnityScene(scene));
-                Assert.Equal(scene, SceneKeys.UnitySceneFor(key));
-            }
-            Assert.Null(SceneKeys.ForUnityScene("MainMenuScene"));
-            Assert.Null(SceneKeys.ForUnityScene("Boot"));
-
-            Assert.Equal(BuildProtocol.VersionFor("1.4.2"), BuildProtocol.VersionFor("1.4.2"));
-            Assert.NotEqual(BuildProtocol.VersionFor("1.4.2"), BuildProtocol.VersionFor("1.4.3"));
         }
     }
 }

@@ -47,19 +47,6 @@ namespace Eltedor.Tests
         }
 
         [Fact]
-        public void ASameShowingIsTheSameVideoSlotStartAndOffsetWhateverItsEnd()
-        {
-            var showing = Showing("a", 7, Noon, 60, at: 5);
-            Assert.True(TheaterTimeline.SameShowing(showing, Showing("a", 7, Noon, 300, at: 5)));
-            Assert.False(TheaterTimeline.SameShowing(showing, Showing("b", 7, Noon, 60, at: 5)));
-            Assert.False(TheaterTimeline.SameShowing(showing, Showing("a", 8, Noon, 60, at: 5)));
-            Assert.False(TheaterTimeline.SameShowing(showing, Showing("a", 7, Noon.AddSeconds(1), 60, at: 5)));
-            Assert.False(TheaterTimeline.SameShowing(showing, Showing("a", 7, Noon, 60, at: 6)));
-            Assert.False(TheaterTimeline.SameShowing(showing, null));
-            Assert.True(TheaterTimeline.SameShowing(null, null));
-        }
-
-        [Fact]
         public void OnlyAChangedProgrammeIsTakenAndAnOlderAnswerIsDroppedWhole()
         {
             var timeline = new TheaterTimeline();

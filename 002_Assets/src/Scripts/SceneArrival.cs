@@ -50,7 +50,7 @@ public static class SceneArrival
 
     private static LobbyDoorway FindDoorwayBackTo(string sceneName)
     {
-        var doorways = Object.FindObjectsByType<LobbyDoorway>(FindObjectsSortMode.None);
+        var doorways = Object.FindObjectsByType<LobbyDoorway>();
         for (int i = 0; i < doorways.Length; i++)
         {
             var doorway = doorways[i];
@@ -76,7 +76,7 @@ public static class SceneArrival
 
     private static void ResnapCameras(Transform player)
     {
-        var cameras = Object.FindObjectsByType<PlayerCameraFollow>(FindObjectsSortMode.None);
+        var cameras = Object.FindObjectsByType<PlayerCameraFollow>();
         for (int i = 0; i < cameras.Length; i++)
         {
             var cam = cameras[i];

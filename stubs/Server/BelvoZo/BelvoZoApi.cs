@@ -51,18 +51,6 @@ namespace Eltedor.Server.BelvoZo
             get { lock (gate) return listings.ToArray(); }
         }
 
-        /// <summary>Sets what is left of a listing (0: sold out). Throws for an unknown slug.</summary>
-        public void SetRemainingStock(string slug, int remainingStock)
-        {
-            if (remainingStock < 0) throw new ArgumentOutOfRangeException(nameof(remainingStock), "stock can't be negative");
-            lock (gate)
-            {
-                int at = listings.FindIndex(l => l.Slug == slug);
-                if (at < 0) throw new ArgumentException("no BelvoZo listing " + slug, nameof(slug));
-                listings[at] = listings[at] with { RemainingStock = remainingStock };
-            }
-        }
-
         internal BelvoZoItem Find(string slug)
         {
             lock (gate) return listings.FirstOrDefault(l => l.Slug == slug);

@@ -46,45 +46,22 @@ namespace Eltedor.Server.NorbeRia
         /// the same order; an attempt that has ended otherwise (cancelled, expired, failed) throws.</summary>
         public NorbeRiaOrder ConfirmCheckout(string attemptId) => store.Snapshot(store.Confirm(Attempt(attemptId)));
 
-        /// <summary>The payment session failed for this open attempt: its status becomes "failed".</summary>
-        public void FailCheckout(string attemptId) => store.Fail(Attempt(attemptId));
-
         /// <summary>Sets a catalogue variant's stock (throws for a variant the catalogue doesn't have).</summary>
         public void SetStock(string variantId, int stock) => store.Catalogue.SetStock(variantId, stock);
 
-        /// <summary>A catalogue variant's stock now, or null for a variant the catalogue doesn't have.</summary>
-        public int? GetStock(string variantId)
-        {
-            var variant = store.Catalogue.Find(variantId);
-            return variant == null ? null : store.Catalogue.Snapshot(variant).Stock;
-        }
-
         /// <summary>The catalogue as the store read it (Catalog.json beside the server), with stock now.</summary>
         public IReadOnlyList<NorbeRiaVariant> Variants => store.Catalogue.Snapshot();
-
-        /// <summary>Where the catalogue was read from, or null when there was no Catalog.json (then nothing is in stock).</summary>
-        public string CatalogueSource => store.Catalogue.Source;
 
         public IReadOnlyList<NorbeRiaAccount> Accounts => store.AccountSnapshots();
 
         /// <summary>Every checkout attempt, oldest first, statuses up to date with the server clock.</summary>
         public IReadOnlyList<NorbeRiaAttempt> Attempts => store.AttemptSnapshots();
 
-        /// <summary>Every paid order, oldest first.</summary>
-        public IReadOnlyList<NorbeRiaOrder> Orders => store.OrderSnapshots();
-
         /// <summary>The attempt by id, or null.</summary>
         public NorbeRiaAttempt FindAttempt(string attemptId)
         {
             var attempt = store.FindAttempt(attemptId);
             return attempt == null ? null : store.Snapshot(attempt);
-        }
-
-        /// <summary>The account by any access token issued to it, or by its id; or null.</summary>
-        public NorbeRiaAccount FindAccount(string accessTokenOrAccountId)
-        {
-            var a = store.Resolve(accessTokenOrAccountId);
-            return a == null ? null : new NorbeRiaAccount(a.Id, a.Name, a.Email);
         }
 
         /// <summary>True while the token would be accepted (issued, not revoked, not expired).</summary>

@@ -26,20 +26,16 @@ namespace Eltedor.Server.NorbeRia
         readonly List<Variant> variants = new List<Variant>();
         readonly Dictionary<string, Variant> byId = new Dictionary<string, Variant>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Where the catalogue was read from, or null when there was none.</summary>
-        public string Source { get; }
-
         public object Gate => gate;
 
         /// <summary>The catalogue beside the server (AppContext.BaseDirectory/Catalog.json); empty when it is missing.</summary>
         public static NorbeRiaCatalogue Load() => Load(Path.Combine(AppContext.BaseDirectory, FileName));
 
         public static NorbeRiaCatalogue Load(string path) =>
-            File.Exists(path) ? new NorbeRiaCatalogue(File.ReadAllText(path), path) : new NorbeRiaCatalogue(null, null);
+            File.Exists(path) ? new NorbeRiaCatalogue(File.ReadAllText(path)) : new NorbeRiaCatalogue(null);
 
-        NorbeRiaCatalogue(string json, string source)
+        NorbeRiaCatalogue(string json)
         {
-            Source = source;
             if (json == null) return;
             using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
             if (!doc.RootElement.TryGetProperty("products", out var products) || products.ValueKind != JsonValueKind.Array) return;

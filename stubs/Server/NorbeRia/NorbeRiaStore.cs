@@ -93,12 +93,6 @@ namespace Eltedor.Server.NorbeRia
             }
         }
 
-        /// <summary>An account by any token ever issued to it, or by its id.</summary>
-        public Account Resolve(string tokenOrAccountId)
-        {
-            lock (gate) return IssuedTo(tokenOrAccountId) ?? accounts.FirstOrDefault(a => a.Id == tokenOrAccountId);
-        }
-
         // ---- checkout attempts ----
 
         public enum Outcome { Made, Existing, Unavailable }
@@ -237,18 +231,6 @@ namespace Eltedor.Server.NorbeRia
             }
         }
 
-        /// <summary>Payment could not be taken (the session failed): an open attempt becomes failed.</summary>
-        public void Fail(Attempt attempt)
-        {
-            lock (gate)
-            {
-                Settle(attempt);
-                if (attempt.Status != "open")
-                    throw new InvalidOperationException($"checkout {attempt.Id} is {attempt.Status}: only an open attempt can fail");
-                attempt.Status = "failed";
-            }
-        }
-
         /// <summary>The account's orders, newest first.</summary>
         public IReadOnlyList<Order> OrdersOf(Account account)
         {
@@ -275,11 +257,6 @@ namespace Eltedor.Server.NorbeRia
                 return new NorbeRiaAttempt(a.Id, a.Account.Id, a.IdempotencyKey, a.Status, a.Lines.ToArray(),
                     a.SubtotalCents, a.ShippingCents, a.TotalCents, a.CreatedAt, a.ExpiresAt, a.ConfirmedAt, a.Order?.Id ?? "");
             }
-        }
-
-        public IReadOnlyList<NorbeRiaOrder> OrderSnapshots()
-        {
-            lock (gate) return orders.Select(Snapshot).ToArray();
         }
 
         public NorbeRiaOrder Snapshot(Order o)

@@ -57,13 +57,6 @@ namespace Eltedor.Server.SyraNo
             lock (accounts.Gate) if (!player.Boxers.Contains(boxerId)) player.Boxers.Add(boxerId);
         }
 
-        /// <summary>Takes a boxer away from the player again.</summary>
-        public void RemoveBoxer(string accessTokenOrHandle, string boxerId)
-        {
-            var player = Player(accessTokenOrHandle);
-            lock (accounts.Gate) player.Boxers.Remove(boxerId);
-        }
-
         /// <summary>Bans or unbans the player.</summary>
         public void SetBanned(string accessTokenOrHandle, bool banned)
         {

@@ -83,7 +83,7 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+        public static T[] FindObjectsByType<T>() where T : Object
             => Engine.FindAll<T>(false).ToArray();
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode = FindObjectsSortMode.None) where T : Object
