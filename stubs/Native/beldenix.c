@@ -44,6 +44,7 @@
  * Bridge callbacks it hands the managed players are handles (resource id × 8 + role) that the CallN functions
  * resolve. Dispose releases the players and forgets placements and contents, keeping settings and registrations.
  */
+#include <math.h>
 #include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -276,13 +277,6 @@ static void mapped(const double *v, double *out)
     for (int i = 0; i < 3; i++) out[i] = axis_on[i] && axis[i] >= 1 && axis[i] <= 3 ? v[axis[i] - 1] : 0;
 }
 
-static double root(double v)
-{
-    double r = v > 1 ? v : 1;
-    for (int i = 0; i < 64 && v > 0; i++) r = (r + v / r) / 2;
-    return v > 0 ? r : 0;
-}
-
 /* the placement's distance from the visibility ray's origin, -1 when either is unknown */
 static double distance_to(const placement_t *p)
 {
@@ -291,7 +285,7 @@ static double distance_to(const placement_t *p)
     mapped(p->position, at);
     mapped(ray, eye);
     for (int i = 0; i < 3; i++) { d = at[i] - eye[i]; distance += d * d; }
-    return root(distance);
+    return sqrt(distance);
 }
 
 /* on screen by the visibility checker's last scores, and within its distances when they can be told */

@@ -112,7 +112,7 @@ namespace Eltedor.Player
         }
 
         /// <summary>Sets a serialized field (the component's own or a base class's), as the scene file would.</summary>
-        static void Set(Object component, string field, object value)
+        public static void Set(Object component, string field, object value)
         {
             FieldInfo found = null;
             for (var type = component.GetType(); found == null; type = type.BaseType)

@@ -6,10 +6,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using static Eltedor.Server.Http;
 
 namespace Eltedor.Server
 {
@@ -169,11 +169,7 @@ namespace Eltedor.Server
 
         // ---- secrets ----
 
-        static string NewSecret()
-        {
-            var bytes = RandomNumberGenerator.GetBytes(32);
-            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
+        static string NewSecret() => System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
         static string NewUserCode()
         {
@@ -231,9 +227,5 @@ namespace Eltedor.Server
             ? $"<input type=\"hidden\" name=\"code\" value=\"{Enc(code)}\">"
             : "<input name=\"code\" id=\"code-input\" autocomplete=\"off\" placeholder=\"ABCD-EFGH\">") +
             "<button type=\"submit\" id=\"confirm\">Confirm</button></form>";
-
-        static string Said(string text) => $"<p id=\"error\" class=\"error\">{Enc(text)}</p>";
-
-        static string Enc(string text) => WebUtility.HtmlEncode(text ?? "");
     }
 }

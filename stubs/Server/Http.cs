@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -107,6 +108,15 @@ namespace Eltedor.Server
             return ctx.Response.WriteAsync(html);
         }
 
+        /// <summary>Text made safe to put in a page.</summary>
+        public static string Enc(string text) => WebUtility.HtmlEncode(text ?? "");
+
+        /// <summary>A page's error line.</summary>
+        public static string Said(string text) => $"<p id=\"error\" class=\"error\">{Enc(text)}</p>";
+
+        /// <summary>A price in cents as dollars, e.g. $12.50.</summary>
+        public static string Money(int cents) => "$" + (cents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
         /// <summary>The body as a JSON object, or null when it is empty or not a JSON object.</summary>
         public static async Task<JsonElement?> ReadObject(HttpContext ctx)
         {
@@ -125,6 +135,13 @@ namespace Eltedor.Server
         /// <summary>A string member of a JSON object, or null.</summary>
         public static string String(JsonElement? body, string name) =>
             body.HasValue && body.Value.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+        /// <summary>A string member of a JSON object, or "".</summary>
+        public static string Text(JsonElement? body, string name) => String(body, name) ?? "";
+
+        /// <summary>A whole-number member of a JSON object, or 0.</summary>
+        public static int Int(JsonElement? body, string name) =>
+            body.HasValue && body.Value.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : 0;
 
         /// <summary>The token of an "Authorization: Bearer X" header, or null.</summary>
         public static string Bearer(HttpContext ctx)

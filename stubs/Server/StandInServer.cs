@@ -43,7 +43,6 @@ namespace Eltedor.Server
             Clock = clock;
             SyraNo = groups.OfType<SyraNo.SyraNoApi>().Single();
             NorbeRia = groups.OfType<NorbeRia.NorbeRiaApi>().Single();
-            BelvoZo = groups.OfType<BelvoZo.BelvoZoApi>().Single();
             this.log = log;
         }
 
@@ -63,9 +62,6 @@ namespace Eltedor.Server
 
         /// <summary>The NorbeRia apparel store's commerce API (under /norberia): pairing, checkout attempts, the locker.</summary>
         public NorbeRia.NorbeRiaApi NorbeRia { get; }
-
-        /// <summary>The BelvoZo marketplace (under /belvozo): listings, their media and pages.</summary>
-        public BelvoZo.BelvoZoApi BelvoZo { get; }
 
         /// <summary>Every request answered so far, oldest first (the last 2000).</summary>
         public IReadOnlyList<RecordedRequest> Requests

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Eltedor.Player;
 using Eltedor.Server;
 using Eltedor.Server.NorbeRia;
 using Eltedor.Storefront;
@@ -26,7 +27,7 @@ namespace Eltedor.Tests
             Game = new TestGame(beforeBoot: () =>
             {
                 var shop = Resources.Load<GameObject>(StoreOverlay.PrefabResourcePath).GetComponent<StorefrontShopController>();
-                SetField(shop, "commerceBaseUrl", StoreUrl);
+                Scenes.Set(shop, "commerceBaseUrl", StoreUrl);
                 if (connected) Saved.AccessToken = Store.CreateAccount();
                 connected = false;
             });

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using Eltedor.Player;
 using Eltedor.Server;
 using UnityEngine.InputSystem;
@@ -130,10 +129,6 @@ namespace Eltedor.Tests
         public static T Visible<T>(string name) where T : VisualElement => Panels.FindVisible<T>(name);
 
         public static string Text(string name) => Visible<TextElement>(name)?.text;
-
-        /// <summary>Sets a component's private serialized field, as the scene file would.</summary>
-        public static void SetField(object component, string field, object value)
-            => component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
 
         /// <summary>The person at the browser: opens the pairing page the game opened, finds
         /// <paramref name="code"/> on it and confirms it to <paramref name="pairUrl"/>.</summary>

@@ -205,11 +205,7 @@ namespace Eltedor.Tests
         {
             using var visit = new TheaterVisit(Scenes.First);
             var game = visit.Game;
-            game.ToMainMenu();
-            game.Click("btn-start");
-            game.Click("btn-select-confirm");
-            game.Click("PLAY SOLO");
-            game.InScene("LobbyScene");
+            game.ToLobby();
             TransitionController.TravelTo("TheaterScene");   // as the lobby's doorway to the theater does
             game.InScene("TheaterScene");
             var player = Object.FindAnyObjectByType<BoxerMovement>();

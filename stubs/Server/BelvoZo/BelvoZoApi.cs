@@ -15,25 +15,22 @@ using Microsoft.AspNetCore.Routing;
 
 namespace Eltedor.Server.BelvoZo
 {
-    /// <summary>A BelvoZo listing as tests see it: a snapshot, not live. HasVideo: it has a clip (media/{slug}.mp4).</summary>
+    /// <summary>A BelvoZo listing. HasVideo: it has a clip (media/{slug}.mp4).</summary>
     public sealed record BelvoZoItem(
         string Slug, string Name, string Collection, string Description, int PriceCents, int RemainingStock, bool IsBoxer, bool HasVideo);
 
     public sealed class BelvoZoApi : IEndpointGroup
     {
         public const string Prefix = "/belvozo";
-        public const string BoxerSlug = "syrano-boxer-sample";
-        public const string SoldOutSlug = "first-bell-poster";
 
-        readonly object gate = new object();
-        readonly List<BelvoZoItem> listings = new List<BelvoZoItem>
+        readonly BelvoZoItem[] listings =
         {
-            new BelvoZoItem(BoxerSlug, "Syra", "SyraNo Boxers",
+            new BelvoZoItem("syrano-boxer-sample", "Syra", "SyraNo Boxers",
                 "The sample boxer from the SyraNo store: an orthodox welterweight. Unlocks Syra in the game once bought.",
                 100, 1000, true, true),
             new BelvoZoItem("title-night-poster", "Title Night Poster", "Eltedor Gym Posters",
                 "The gym's title-night bill, signed by the house trainers.", 1500, 25, false, false),
-            new BelvoZoItem(SoldOutSlug, "First Bell Poster", "Eltedor Gym Posters",
+            new BelvoZoItem("first-bell-poster", "First Bell Poster", "Eltedor Gym Posters",
                 "The poster from the gym's first open night.", 2000, 0, false, false),
             new BelvoZoItem("heavy-bag-clip", "Heavy Bag Clip", "Training Clips",
                 "Ten seconds of a heavy bag taking a combination, looped.", 500, 100, false, true),
@@ -43,18 +40,7 @@ namespace Eltedor.Server.BelvoZo
 
         internal BelvoZoApi() { }
 
-        // ---- what only tests call ----
-
-        /// <summary>The listings, in the order the API serves them.</summary>
-        public IReadOnlyList<BelvoZoItem> Listings
-        {
-            get { lock (gate) return listings.ToArray(); }
-        }
-
-        internal BelvoZoItem Find(string slug)
-        {
-            lock (gate) return listings.FirstOrDefault(l => l.Slug == slug);
-        }
+        BelvoZoItem Find(string slug) => listings.FirstOrDefault(l => l.Slug == slug);
 
         // ---- HTTP ----
 
@@ -73,7 +59,7 @@ namespace Eltedor.Server.BelvoZo
             if (limitText.Length > 0 && (!int.TryParse(limitText, out limit) || limit < 1))
                 return Http.Error(ctx, 400, "invalid_request", "limit must be a whole number of at least 1");
             string media = Http.Origin(ctx) + Prefix + "/media/";
-            var page = Listings.Take(limit).Select(l => new
+            var page = listings.Take(limit).Select(l => new
             {
                 slug = l.Slug,
                 name = l.Name,

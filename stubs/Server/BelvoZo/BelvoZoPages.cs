@@ -1,10 +1,9 @@
 // Stand-in for the BelvoZo marketplace's listing pages a person opens in a browser (the game opens
 // /belvozo/assets/{slug} to buy a boxer or a collectible): the listing's name, collection, description,
 // price and what is left, with a notice that nothing can be bought here; a not-found page for an unknown slug.
-using System.Globalization;
-using System.Net;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using static Eltedor.Server.Http;
 
 namespace Eltedor.Server.BelvoZo
 {
@@ -13,7 +12,7 @@ namespace Eltedor.Server.BelvoZo
         public static Task ShowAsset(HttpContext ctx, BelvoZoItem listing, string slug)
         {
             if (listing == null)
-                return Http.Html(ctx, Page("Listing not found", $"<p id=\"error\" class=\"error\">There is no listing called {Enc(slug)}.</p>"), 404);
+                return Http.Html(ctx, Page("Listing not found", Said($"There is no listing called {slug}.")), 404);
             string stock = listing.RemainingStock > 0 ? $"{listing.RemainingStock} left" : "Sold out";
             string media = BelvoZoApi.Prefix + "/media/" + System.Uri.EscapeDataString(listing.Slug);
             return Http.Html(ctx, Page(listing.Name,
@@ -26,14 +25,10 @@ namespace Eltedor.Server.BelvoZo
                 "marketplace, and nothing is sold or owned through it.</p>"));
         }
 
-        static string Money(int cents) => "$" + (cents / 100m).ToString("0.00", CultureInfo.InvariantCulture);
-
         static string Page(string title, string body) =>
             "<!doctype html><html><head><meta charset=\"utf-8\"><title>" + Enc(title) + " · BelvoZo</title>" +
             "<style>body{font-family:sans-serif;max-width:36em;margin:3em auto}.price{font-size:1.6em}" +
             ".error{color:#b00}.notice{background:#fff4d6;padding:.6em}img{image-rendering:pixelated}</style>" +
             "</head><body><h1>" + Enc(title) + "</h1>" + body + "</body></html>";
-
-        static string Enc(string text) => WebUtility.HtmlEncode(text ?? "");
     }
 }

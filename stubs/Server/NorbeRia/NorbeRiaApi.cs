@@ -8,6 +8,7 @@
 // catalogue's. No payment is ever taken: an attempt stays open until it expires or is cancelled, unless a
 // test's own call (ConfirmCheckout) says it was paid.
 using System;
+using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -27,15 +28,9 @@ namespace Eltedor.Server.NorbeRia
 
         readonly NorbeRiaStore store;
 
-        internal NorbeRiaApi(ServerClock clock) : this(clock, NorbeRiaCatalogue.Load()) { }
-
-        internal NorbeRiaApi(ServerClock clock, NorbeRiaCatalogue catalogue) { store = new NorbeRiaStore(clock, catalogue); }
+        internal NorbeRiaApi(ServerClock clock) { store = new NorbeRiaStore(clock, NorbeRiaCatalogue.Load()); }
 
         // ---- what only tests call ----
-
-        /// <summary>What a person confirming the code in the browser does (POST /norberia/pair): a new store
-        /// account and a fresh access token, which the next poll hands to the game. Returns that token.</summary>
-        public string ApproveDevice(string userCode) => store.ApproveDevice(userCode);
 
         /// <summary>A store account connected already, without pairing (for a test that starts with a saved
         /// connection): returns its access token.</summary>
@@ -48,9 +43,6 @@ namespace Eltedor.Server.NorbeRia
 
         /// <summary>Sets a catalogue variant's stock (throws for a variant the catalogue doesn't have).</summary>
         public void SetStock(string variantId, int stock) => store.Catalogue.SetStock(variantId, stock);
-
-        /// <summary>The catalogue as the store read it (Catalog.json beside the server), with stock now.</summary>
-        public IReadOnlyList<NorbeRiaVariant> Variants => store.Catalogue.Snapshot();
 
         public IReadOnlyList<NorbeRiaAccount> Accounts => store.AccountSnapshots();
 
@@ -149,8 +141,7 @@ namespace Eltedor.Server.NorbeRia
             foreach (var line in lines.EnumerateArray())
             {
                 string variantId = line.ValueKind == JsonValueKind.Object ? Http.String(line, "variantId") : null;
-                int quantity = line.ValueKind == JsonValueKind.Object && line.TryGetProperty("quantity", out var q)
-                    && q.ValueKind == JsonValueKind.Number && q.TryGetInt32(out int n) ? n : 0;
+                int quantity = line.ValueKind == JsonValueKind.Object ? Http.Int(line, "quantity") : 0;
                 if (string.IsNullOrWhiteSpace(variantId) || quantity < 1)
                 {
                     await Fail(ctx, 400, "Each line needs a variantId and a quantity of at least 1.");
@@ -314,16 +305,13 @@ namespace Eltedor.Server.NorbeRia
             }).ToArray(),
         };
 
-        static string WriteCursor(int sequence) =>
-            Convert.ToBase64String(Encoding.UTF8.GetBytes("before:" + sequence)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        static string WriteCursor(int sequence) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes("before:" + sequence));
 
         static int? ReadCursor(string cursor)
         {
             try
             {
-                string b64 = cursor.Replace('-', '+').Replace('_', '/');
-                b64 += new string('=', (4 - b64.Length % 4) % 4);
-                string text = Encoding.UTF8.GetString(Convert.FromBase64String(b64));
+                string text = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(cursor));
                 return text.StartsWith("before:", StringComparison.Ordinal) && int.TryParse(text.Substring(7), out int n) ? n : null;
             }
             catch (FormatException) { return null; }

@@ -4,14 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
 
 namespace Eltedor.Server.NorbeRia
 {
-    /// <summary>A catalogue variant as tests see it: a snapshot, not live.</summary>
-    public sealed record NorbeRiaVariant(string Id, string ProductId, string ProductName, string Size, string Colour, int PriceCents, int Stock);
-
     internal sealed class NorbeRiaCatalogue
     {
         public const string FileName = "Catalog.json";
@@ -23,16 +19,16 @@ namespace Eltedor.Server.NorbeRia
         }
 
         readonly object gate = new object();
-        readonly List<Variant> variants = new List<Variant>();
         readonly Dictionary<string, Variant> byId = new Dictionary<string, Variant>(StringComparer.OrdinalIgnoreCase);
 
         public object Gate => gate;
 
         /// <summary>The catalogue beside the server (AppContext.BaseDirectory/Catalog.json); empty when it is missing.</summary>
-        public static NorbeRiaCatalogue Load() => Load(Path.Combine(AppContext.BaseDirectory, FileName));
-
-        public static NorbeRiaCatalogue Load(string path) =>
-            File.Exists(path) ? new NorbeRiaCatalogue(File.ReadAllText(path)) : new NorbeRiaCatalogue(null);
+        public static NorbeRiaCatalogue Load()
+        {
+            string path = Path.Combine(AppContext.BaseDirectory, FileName);
+            return new NorbeRiaCatalogue(File.Exists(path) ? File.ReadAllText(path) : null);
+        }
 
         NorbeRiaCatalogue(string json)
         {
@@ -46,16 +42,15 @@ namespace Eltedor.Server.NorbeRia
                 {
                     var variant = new Variant
                     {
-                        Id = Text(v, "id"),
-                        ProductId = Text(product, "id"),
-                        ProductName = Text(product, "name"),
-                        Size = Text(v, "size"),
-                        Colour = Text(v, "colour"),
-                        PriceCents = Number(v, "priceCents"),
-                        Stock = Math.Max(0, Number(v, "stock")),
+                        Id = Http.Text(v, "id"),
+                        ProductId = Http.Text(product, "id"),
+                        ProductName = Http.Text(product, "name"),
+                        Size = Http.Text(v, "size"),
+                        Colour = Http.Text(v, "colour"),
+                        PriceCents = Http.Int(v, "priceCents"),
+                        Stock = Math.Max(0, Http.Int(v, "stock")),
                     };
                     if (variant.Id.Length == 0 || byId.ContainsKey(variant.Id)) continue;
-                    variants.Add(variant);
                     byId[variant.Id] = variant;
                 }
             }
@@ -76,21 +71,5 @@ namespace Eltedor.Server.NorbeRia
                 variant.Stock = stock;
             }
         }
-
-        public IReadOnlyList<NorbeRiaVariant> Snapshot()
-        {
-            lock (gate) return variants.Select(Snapshot).ToArray();
-        }
-
-        public NorbeRiaVariant Snapshot(Variant v)
-        {
-            lock (gate) return new NorbeRiaVariant(v.Id, v.ProductId, v.ProductName, v.Size, v.Colour, v.PriceCents, v.Stock);
-        }
-
-        static string Text(JsonElement e, string name) =>
-            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
-        static int Number(JsonElement e, string name) =>
-            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : 0;
     }
 }

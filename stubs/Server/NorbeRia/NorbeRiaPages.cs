@@ -3,11 +3,10 @@
 // form field `code`, confirms it, which connects the game to a new store account; an unknown, expired or
 // already-confirmed code gets an error page) and the checkout page the game opens (GET
 // /norberia/checkout/{id}: the order summary and a notice that no payment can be taken here).
-using System.Globalization;
-using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using static Eltedor.Server.Http;
 
 namespace Eltedor.Server.NorbeRia
 {
@@ -57,18 +56,12 @@ namespace Eltedor.Server.NorbeRia
             _ => status,
         };
 
-        static string Money(int cents) => "$" + (cents / 100m).ToString("0.00", CultureInfo.InvariantCulture);
-
         // ---- page frame ----
-
-        static string Said(string text) => $"<p id=\"error\" class=\"error\">{Enc(text)}</p>";
 
         static string Page(string title, string body) =>
             "<!doctype html><html><head><meta charset=\"utf-8\"><title>" + Enc(title) + " · NorbeRia</title>" +
             "<style>body{font-family:sans-serif;max-width:36em;margin:3em auto}.code{font-size:2em;letter-spacing:.2em}" +
             "td,th{padding:.2em .6em;text-align:left}.error{color:#b00}.notice{background:#fff4d6;padding:.6em}</style>" +
             "</head><body><h1>" + Enc(title) + "</h1>" + body + "</body></html>";
-
-        static string Enc(string text) => WebUtility.HtmlEncode(text ?? "");
     }
 }

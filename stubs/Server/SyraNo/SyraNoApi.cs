@@ -137,13 +137,11 @@ namespace Eltedor.Server.SyraNo
                 sub = "player-" + p.Id, aud = "room-" + scene, jti = Guid.NewGuid().ToString(), handle, pid = p.Id.ToString(),
                 scene, build = Http.String(body, "build") ?? "", iat = now, exp = now + 60,
             });
-            string payload = Base64Url(System.Text.Encoding.UTF8.GetBytes(claims));
+            string payload = System.Buffers.Text.Base64Url.EncodeToString(System.Text.Encoding.UTF8.GetBytes(claims));
             using var hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(TicketSecret));
-            string ticket = payload + "." + Base64Url(hmac.ComputeHash(System.Text.Encoding.ASCII.GetBytes(payload)));
+            string ticket = payload + "." + System.Buffers.Text.Base64Url.EncodeToString(hmac.ComputeHash(System.Text.Encoding.ASCII.GetBytes(payload)));
             await Http.Json(ctx, new { serverId = "room-" + scene, url = RoomServerUrl, ticket, expiresIn = 60 });
         }
-
-        static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
         Task DeviceStart(HttpContext ctx) => Http.Json(ctx, accounts.StartDevice(Http.Origin(ctx) + "/pair"));
 

@@ -33,11 +33,10 @@ namespace Eltedor.Server.SyraNo
         readonly object gate = new object();
         readonly List<Question> questions = new List<Question>();
 
-        internal SyraNoSurvey(ServerClock clock) : this(clock, Path.Combine(AppContext.BaseDirectory, FileName)) { }
-
-        internal SyraNoSurvey(ServerClock clock, string configPath)
+        internal SyraNoSurvey(ServerClock clock)
         {
             this.clock = clock;
+            string configPath = Path.Combine(AppContext.BaseDirectory, FileName);
             if (File.Exists(configPath)) Read(File.ReadAllText(configPath));
         }
 
@@ -47,7 +46,7 @@ namespace Eltedor.Server.SyraNo
             if (!doc.RootElement.TryGetProperty("polls", out var polls) || polls.ValueKind != JsonValueKind.Array) return;
             foreach (var poll in polls.EnumerateArray())
             {
-                var q = new Question { Id = Text(poll, "id"), Text = Text(poll, "question"), Labels = Texts(poll, "options"), Keys = Texts(poll, "optionKeys") };
+                var q = new Question { Id = Http.Text(poll, "id"), Text = Http.Text(poll, "question"), Labels = Texts(poll, "options"), Keys = Texts(poll, "optionKeys") };
                 // a poll without a key per option is local to the game: the survey doesn't run it
                 if (q.Id.Length == 0 || q.Labels.Length == 0 || q.Keys.Length != q.Labels.Length || questions.Any(o => o.Id == q.Id)) continue;
                 questions.Add(q);
@@ -123,9 +122,6 @@ namespace Eltedor.Server.SyraNo
         }
 
         Question Find(string id) => id == null ? null : questions.Find(q => q.Id == id);
-
-        static string Text(JsonElement e, string name) =>
-            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
         static string[] Texts(JsonElement e, string name) =>
             e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array

@@ -41,11 +41,10 @@ namespace Eltedor.Server.SyraNo
         readonly DateTimeOffset epoch = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
         readonly List<TheaterWatch> watches = new List<TheaterWatch>();
 
-        internal SyraNoTheater(ServerClock clock) : this(clock, Path.Combine(AppContext.BaseDirectory, ConfigFileName)) { }
-
-        internal SyraNoTheater(ServerClock clock, string configPath)
+        internal SyraNoTheater(ServerClock clock)
         {
             this.clock = clock;
+            string configPath = Path.Combine(AppContext.BaseDirectory, ConfigFileName);
             if (!File.Exists(configPath)) return;
             using var doc = JsonDocument.Parse(File.ReadAllText(configPath));
             var root = doc.RootElement;
@@ -127,8 +126,7 @@ namespace Eltedor.Server.SyraNo
             var body = await Http.ReadObject(ctx);
             string viewer = Http.String(body, "viewer");
             string videoId = Http.String(body, "videoId");
-            int seconds = body.HasValue && body.Value.TryGetProperty("seconds", out var s) && s.ValueKind == JsonValueKind.Number
-                          && s.TryGetInt32(out var n) ? n : 0;
+            int seconds = Http.Int(body, "seconds");
             if (string.IsNullOrEmpty(viewer) || string.IsNullOrEmpty(videoId) || seconds < 1 || seconds > 120)
             {
                 await Http.Error(ctx, 400, "invalid_request", "viewer, videoId and seconds (1-120) are required");
