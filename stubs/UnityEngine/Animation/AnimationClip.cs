@@ -63,8 +63,6 @@ namespace UnityEngine
 
         public Object objectReferenceParameter { get; set; }
 
-        public SendMessageOptions messageOptions { get; set; } = SendMessageOptions.RequireReceiver;
-
         /// <summary>The copy a receiver that takes an AnimationEvent gets.</summary>
         internal AnimationEvent Copy() => (AnimationEvent)MemberwiseClone();
     }

@@ -1,9 +1,8 @@
 // Stand-in for UnityEngine.Animator and AnimatorCullingMode: plays a RuntimeAnimatorController's state
 // machine (AnimatorStateMachine.cs) on its GameObject: parameters by name or hash, the current and next state
 // per layer and their normalized time, transitions, cross-fades, Play, StateMachineBehaviour callbacks and
-// animation events. Nothing is posed: there are no curves. Animators update once a frame after Update and
-// before LateUpdate, as in Unity (the stand-in runs them from the main-thread context, which the frame loop
-// pumps right after Update), by Time.deltaTime x speed; Update(deltaTime) steps one by hand. An Animator that
+// animation events; transforms are posed from the clips' position curves. Animators update once a frame after
+// Update and before LateUpdate, as in Unity (the frame loop's AnimatorsUpdating), by Time.deltaTime x speed; Update(deltaTime) steps one by hand. An Animator that
 // is disabled or whose GameObject goes inactive is back at its default state and parameters (Unity's default,
 // keepAnimatorStateOnDisable off). A PlayableGraph playing a clip on it (AnimationPlayableUtilities.PlayClip)
 // holds its state machine still until the graph is destroyed. Parameter and state names are hashed with a

@@ -173,7 +173,7 @@ namespace UnityEngine.StandIn
 
         internal AnimatorStateInfo NextInfo(int layer) => HasLayer(layer) && layers[layer].next != null ? Info(layers[layer].next) : default;
 
-        static float ClipLength(AnimationClip clip) => clip != null && clip.length > 0f ? clip.length : 1f;
+        internal static float ClipLength(AnimationClip clip) => clip != null && clip.length > 0f ? clip.length : 1f;
 
         float Multiplier(StateDef state) => state.speedParameter >= 0 ? values[state.speedParameter] : 1f;
 
@@ -533,10 +533,9 @@ namespace UnityEngine.StandIn
                 if (m == null) m = Messages.Find(mb.GetType(), evt.functionName, 0);
                 if (m == null) continue;
                 received = true;
-                try { m.Invoke(mb, m.GetParameters().Length == 0 ? null : new[] { arg }); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                Engine.Call(m, mb, m.GetParameters().Length == 0 ? null : new[] { arg });
             }
-            if (!received && evt.messageOptions == SendMessageOptions.RequireReceiver)
+            if (!received)
                 Debug.LogError($"'{go.name}' AnimationEvent '{evt.functionName}' on animation '{clip?.name}' has no receiver! Are you missing a component?");
         }
     }

@@ -91,7 +91,7 @@ namespace UnityEngine.StandIn
                 var a = g.animator;
                 if (a == null || !a.enabled || !a.gameObject.activeInHierarchy || a.gameObject.isAsset) continue;
                 if (LastOn(a) != g) continue;
-                float length = g.clip != null && g.clip.length > 0f ? g.clip.length : 1f;
+                float length = AnimatorStateMachine.ClipLength(g.clip);
                 float from = g.seconds / length;
                 g.seconds += deltaTime;
                 float to = g.seconds / length;

@@ -341,7 +341,7 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Calls a script's method; an exception it throws is logged, as the engine does.</summary>
-        static object Call(MethodInfo m, object target, object[] args)
+        internal static object Call(MethodInfo m, object target, object[] args)
         {
             try { return m.Invoke(target, args); }
             catch (TargetInvocationException e)

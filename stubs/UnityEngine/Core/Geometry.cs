@@ -68,6 +68,17 @@ namespace UnityEngine
 
         public Vector3 max => center + extents;
 
+        /// <summary>The axis-aligned box around this one carried by <paramref name="m"/>.</summary>
+        internal Bounds Transformed(Matrix4x4 m)
+        {
+            Vector3 e = extents;
+            var ext = new Vector3(
+                Math.Abs(m.m00 * e.x) + Math.Abs(m.m01 * e.y) + Math.Abs(m.m02 * e.z),
+                Math.Abs(m.m10 * e.x) + Math.Abs(m.m11 * e.y) + Math.Abs(m.m12 * e.z),
+                Math.Abs(m.m20 * e.x) + Math.Abs(m.m21 * e.y) + Math.Abs(m.m22 * e.z));
+            return new Bounds(m.MultiplyPoint3x4(center), ext * 2f);
+        }
+
         public void SetMinMax(Vector3 min, Vector3 max)
         {
             extents = (max - min) * 0.5f;

@@ -70,7 +70,7 @@ namespace UnityEngine
 
         internal void NewIdentity() { instanceId = ++nextId; destroyed = false; }
 
-        /// <summary>After Instantiate's memberwise copy of an engine asset: copy what must not be shared.</summary>
+        /// <summary>After Instantiate's copy of an engine asset or component: copy what must not be shared.</summary>
         internal virtual void AfterClone() { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null);

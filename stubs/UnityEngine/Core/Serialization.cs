@@ -89,7 +89,11 @@ namespace UnityEngine.StandIn
                 if (!(pair.Key is Component source) || source is Transform) continue;
                 var target = (Component)pair.Value;
                 if (source is Behaviour sb) ((Behaviour)target).SetEnabledSilently(sb.enabled);
-                if (source.GetType().Assembly == typeof(Object).Assembly) CopyEngineFields(source, target, map);
+                if (source.GetType().Assembly == typeof(Object).Assembly)
+                {
+                    CopyEngineFields(source, target, map);
+                    target.AfterClone();
+                }
                 else foreach (var f in Serialization.Fields(source.GetType())) f.SetValue(target, Clone(f.GetValue(source), map));
             }
         }

@@ -147,12 +147,13 @@ namespace Unity.Netcode
         public bool StartClient()
         {
             if (!CanStart()) return false;
-            if (!NetworkConfig.NetworkTransport.CanStartClient(out var problem))
+            var transport = (UnityTransport)NetworkConfig.NetworkTransport;
+            if (!transport.CanStartClient(out var problem))
             {
-                Debug.LogError($"[Netcode] {problem} Client is shutting down due to network transport start failure of {NetworkConfig.NetworkTransport.GetType().Name}!");
+                Debug.LogError($"[Netcode] {problem} Client is shutting down due to network transport start failure of {transport.GetType().Name}!");
                 return false;
             }
-            var data = ((UnityTransport)NetworkConfig.NetworkTransport).ConnectionData;
+            var data = transport.ConnectionData;
             connecting = new TcpClient();
             connectTask = connecting.ConnectAsync(data.Address, data.Port);
             Begin(asServer: false);

@@ -10,13 +10,6 @@ namespace Unity.Netcode
     {
         /// <summary>Round-trip time to <paramref name="clientId"/> in milliseconds.</summary>
         public abstract ulong GetCurrentRtt(ulong clientId);
-
-        /// <summary>Checks the settings before a client starts; false fails StartClient.</summary>
-        internal virtual bool CanStartClient(out string problem)
-        {
-            problem = null;
-            return true;
-        }
     }
 }
 
@@ -63,7 +56,8 @@ namespace Unity.Netcode.Transports.UTP
         /// <summary>Not measured: on this machine's loopback the round trip is under a millisecond.</summary>
         public override ulong GetCurrentRtt(ulong clientId) => 0;
 
-        internal override bool CanStartClient(out string problem)
+        /// <summary>Checks the settings before a client starts; false fails StartClient.</summary>
+        internal bool CanStartClient(out string problem)
         {
             problem = null;
             if (string.IsNullOrEmpty(ConnectionData.Address)) problem = "Invalid network endpoint: no address set.";

@@ -80,16 +80,7 @@ namespace UnityEngine
 
         public Vector3 size { get => sizeValue; set => sizeValue = value; }
 
-        internal override Bounds WorldBounds()
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Vector3 e = sizeValue * 0.5f;
-            Vector3 world = new Vector3(
-                Mathf.Abs(m.m00 * e.x) + Mathf.Abs(m.m01 * e.y) + Mathf.Abs(m.m02 * e.z),
-                Mathf.Abs(m.m10 * e.x) + Mathf.Abs(m.m11 * e.y) + Mathf.Abs(m.m12 * e.z),
-                Mathf.Abs(m.m20 * e.x) + Mathf.Abs(m.m21 * e.y) + Mathf.Abs(m.m22 * e.z));
-            return new Bounds(m.MultiplyPoint3x4(centerValue), world * 2f);
-        }
+        internal override Bounds WorldBounds() => new Bounds(centerValue, sizeValue).Transformed(transform.localToWorldMatrix);
 
         internal override Vector3 WorldCenter() => transform.TransformPoint(centerValue);
 

@@ -92,11 +92,11 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>The body's principal moments and the world rotation of their axes, from its largest solid collider.</summary>
-        static void Inertia(Rigidbody body, out Vector3 principal, out Quaternion frame)
+        static void Inertia(Rigidbody body, List<Collider> solids, out Vector3 principal, out Quaternion frame)
         {
             Collider best = null;
             float bestVolume = -1f;
-            foreach (var c in SolidCollidersOf(body))
+            foreach (var c in solids)
             {
                 float v = c.WorldVolume();
                 if (v > bestVolume) { best = c; bestVolume = v; }
@@ -152,12 +152,13 @@ namespace UnityEngine.StandIn
             Vector3 comLocal = body.centerOfMass;
             Vector3 com = pos + rot * comLocal;
             float m = body.mass;
-            Inertia(body, out Vector3 principal, out Quaternion frame);
+            var solids = SolidCollidersOf(body);
+            Inertia(body, solids, out Vector3 principal, out Quaternion frame);
             var inertia = new InertiaTensor { principal = principal, frame = frame, inverseFrame = Quaternion.Inverse(frame) };
 
             bool constrained = false;
             foreach (var j in joints) constrained |= LinearAxes(j, out _) > 0;
-            Bounds? before = constrained ? (Bounds?)null : SolidBounds(body);
+            Bounds? before = constrained ? (Bounds?)null : SolidBounds(solids);
 
             // Gravity, forces and impulses, then damping.
             Vector3 v = body.velocityRaw;
@@ -188,7 +189,7 @@ namespace UnityEngine.StandIn
                 ProjectAnchor(j);
             }
 
-            if (before.HasValue) StopAgainstSolids(body, before.Value, ref v);
+            if (before.HasValue) StopAgainstSolids(body, solids, before.Value, ref v);
 
             body.velocityRaw = v;
             body.angularVelocityRaw = w;
@@ -204,11 +205,11 @@ namespace UnityEngine.StandIn
             else body.quietTime = 0f;
         }
 
-        /// <summary>The world box around the body's solid colliders, or null without any.</summary>
-        static Bounds? SolidBounds(Rigidbody body)
+        /// <summary>The world box around a body's solid colliders, or null without any.</summary>
+        static Bounds? SolidBounds(List<Collider> solids)
         {
             Bounds? box = null;
-            foreach (var c in SolidCollidersOf(body))
+            foreach (var c in solids)
             {
                 Bounds b = c.WorldBounds();
                 if (box.HasValue) { var u = box.Value; u.Encapsulate(b); box = u; }
@@ -218,9 +219,9 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>A free body stops where its box meets a solid collider that is not another moving body.</summary>
-        static void StopAgainstSolids(Rigidbody body, Bounds before, ref Vector3 v)
+        static void StopAgainstSolids(Rigidbody body, List<Collider> solids, Bounds before, ref Vector3 v)
         {
-            Bounds? after = SolidBounds(body);
+            Bounds? after = SolidBounds(solids);
             if (!after.HasValue) return;
             Vector3 motion = after.Value.center - before.center;
             var obstacles = new List<Bounds>();

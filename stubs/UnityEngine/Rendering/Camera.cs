@@ -27,7 +27,6 @@ namespace UnityEngine
         public static CameraCallback onPostRender;
 
         float? aspectOverride;
-        List<(CameraEvent evt, CommandBuffer buffer)> commandBuffers = new List<(CameraEvent, CommandBuffer)>();
 
         public Camera() { RenderLoop.Hook(); }
 
@@ -205,7 +204,6 @@ namespace UnityEngine
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
             if (buffer == null) throw new NullReferenceException("buffer is null");
-            commandBuffers = new List<(CameraEvent, CommandBuffer)>(commandBuffers) { (evt, buffer) };   // a copy made by Instantiate shares the old list
         }
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.ComputeShader, ComputeBuffer and UnityEngine.Rendering.AsyncGPUReadback: no GPU
 // code runs. A compute shader loads from a .compute file in Resources and knows its kernels (the `#pragma
 // kernel` lines) and their thread-group sizes (`[numthreads(x,y,z)]`); a missing file loads as a blank
-// placeholder with no kernels. Parameters and buffers set on it are kept. A compute buffer keeps the bytes
+// placeholder with no kernels. Parameters and buffers set on it are not kept (no kernel runs). A compute buffer keeps the bytes
 // written to it. A readback completes on a later frame (or at WaitAllRequests) and calls its callback: a
 // buffer's readback holds the bytes the buffer holds (nothing on the GPU changed them); a texture's is zeroed.
 using System;
@@ -17,8 +17,6 @@ namespace UnityEngine
     public sealed class ComputeShader : Object
     {
         readonly List<(string name, uint x, uint y, uint z)> kernels = new List<(string, uint, uint, uint)>();
-        readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-        readonly Dictionary<(int, string), ComputeBuffer> buffers = new Dictionary<(int, string), ComputeBuffer>();
 
         ComputeShader() { }
 
@@ -54,9 +52,9 @@ namespace UnityEngine
             (_, x, y, z) = kernels[kernelIndex];
         }
 
-        public void SetInt(string name, int val) => ints[name] = val;
+        public void SetInt(string name, int val) { }
 
-        public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => buffers[(kernelIndex, name)] = buffer;
+        public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) { }
     }
 
     public sealed class ComputeBuffer : IDisposable

@@ -1,7 +1,7 @@
 // Stand-in for the render pipeline's scripting hooks: GraphicsSettings (the project's pipeline is URP, so
 // currentRenderPipeline is a UniversalRenderPipelineAsset), RenderPipelineManager's per-frame callbacks
-// (raised by the render loop, RenderLoop.cs), ScriptableRenderContext, CommandBuffer (commands kept, not
-// run), and Graphics (Blit, ExecuteCommandBuffer, RenderMeshInstanced with its RenderParams), which draw nothing.
+// (raised by the render loop, RenderLoop.cs), ScriptableRenderContext, CommandBuffer (its commands are not
+// kept or run), and Graphics (Blit, ExecuteCommandBuffer, RenderMeshInstanced with its RenderParams), which draw nothing.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering.Universal;
@@ -56,6 +56,8 @@ namespace UnityEngine.Rendering
             remove => beginCamera -= value;
         }
 
+        internal static bool HasListeners => beginContext != null || beginCamera != null;
+
         internal static void BeginContext(List<Camera> cameras) => RenderLoop.Raise(beginContext, h => h(default, cameras));
         internal static void BeginCamera(Camera camera) => RenderLoop.Raise(beginCamera, h => h(default, camera));
     }
@@ -65,35 +67,26 @@ namespace UnityEngine.Rendering
     /// <summary>Names a render target for a command: a built-in one.</summary>
     public struct RenderTargetIdentifier
     {
-        readonly BuiltinRenderTextureType? builtin;
-
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) => builtin = type;
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { }
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
-
-        public override string ToString() => builtin?.ToString() ?? "None";
     }
 
-    /// <summary>A list of rendering commands: kept in order as recorded; executing one draws nothing.</summary>
+    /// <summary>A list of rendering commands: nothing draws here, so recording one does nothing.</summary>
     public class CommandBuffer : IDisposable
     {
-        internal readonly List<string> commands = new List<string>();
+        public void Clear() { }
 
-        public void Clear() => commands.Clear();
+        public void Release() { }
 
-        public void Release() => commands.Clear();
+        public void Dispose() { }
 
-        public void Dispose() => Release();
+        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, RenderTargetIdentifier rt) { }
 
-        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, RenderTargetIdentifier rt)
-            => commands.Add($"SetComputeTextureParam {computeShader?.name} {kernelIndex} {name} {rt}");
-
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
-            => commands.Add($"DispatchCompute {computeShader?.name} {kernelIndex} {threadGroupsX} {threadGroupsY} {threadGroupsZ}");
+        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
 
         /// <summary>Asks a native plugin to update a texture when the buffer runs (it is never run here).</summary>
-        public void IssuePluginCustomTextureUpdateV2(IntPtr callback, Texture targetTexture, uint userData)
-            => commands.Add($"IssuePluginCustomTextureUpdateV2 {callback} {targetTexture?.name} {userData}");
+        public void IssuePluginCustomTextureUpdateV2(IntPtr callback, Texture targetTexture, uint userData) { }
     }
 }
 

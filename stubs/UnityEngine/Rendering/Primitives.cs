@@ -1,7 +1,6 @@
 // Stand-in for what GameObject.CreatePrimitive builds: a GameObject named after the shape with a MeshFilter
-// holding Unity's primitive mesh (cube 1 m; sphere 0.5 m radius; capsule and cylinder 2 m tall, 0.5 m
-// radius; plane 10x10 m facing up; quad 1x1 m facing -Z), a MeshRenderer with the default material, and
-// the matching collider (box, sphere, capsule; mesh for plane and quad) when the physics module has it.
+// holding Unity's primitive mesh (the shapes called: quad 1x1 m facing -Z; cylinder 2 m tall, 0.5 m radius)
+// and a MeshRenderer with the default material; no collider (the stand-in has no mesh collider).
 // Not a Unity API: GameObject.CreatePrimitive calls Create.
 using System;
 using System.Collections.Generic;
@@ -19,7 +18,6 @@ namespace UnityEngine.StandIn
             go.AddComponent<MeshFilter>().sharedMesh = MeshFor(type);
             if (defaultMaterial == null) defaultMaterial = Material.Placeholder("Lit");
             go.AddComponent<MeshRenderer>().sharedMaterial = defaultMaterial;
-            AddCollider(go, type);
             return go;
         }
 
@@ -29,32 +27,12 @@ namespace UnityEngine.StandIn
             if (meshes.TryGetValue(type, out var m) && m != null) return m;
             m = type switch
             {
-                PrimitiveType.Cube => Cube(),
-                PrimitiveType.Quad => Grid(1, 1f, false),
-                PrimitiveType.Plane => Grid(10, 10f, true),
-                PrimitiveType.Sphere => Revolved(0f),
-                PrimitiveType.Capsule => Revolved(0.5f),
-                _ => Cylinder(),
+                PrimitiveType.Quad => Quad(),
+                PrimitiveType.Cylinder => Cylinder(),
+                _ => throw new NotSupportedException("the stand-in builds only the quad and the cylinder, not a " + type),
             };
             m.name = type.ToString();
             return meshes[type] = m;
-        }
-
-        // The collider types live in the physics module; they are looked up by name so this module builds without it.
-        static void AddCollider(GameObject go, PrimitiveType type)
-        {
-            string name = type switch
-            {
-                PrimitiveType.Cube => "BoxCollider",
-                PrimitiveType.Sphere => "SphereCollider",
-                PrimitiveType.Capsule or PrimitiveType.Cylinder => "CapsuleCollider",
-                _ => "MeshCollider",
-            };
-            Type colliderType = typeof(Object).Assembly.GetType("UnityEngine." + name);
-            if (colliderType == null) return;
-            var collider = go.AddComponent(colliderType);
-            var meshProperty = colliderType.GetProperty("sharedMesh");
-            if (meshProperty != null && meshProperty.CanWrite) meshProperty.SetValue(collider, go.GetComponent<MeshFilter>().sharedMesh);
         }
 
         // ---- shapes ----
@@ -101,69 +79,15 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static Mesh Cube()
+        /// <summary>A 1 m square in XY facing -Z.</summary>
+        static Mesh Quad()
         {
             var b = new Builder();
-            Vector3[] normals = { Vector3.forward, Vector3.back, Vector3.up, Vector3.down, Vector3.right, -Vector3.right };
-            foreach (var n in normals)
-            {
-                Vector3 up = Math.Abs(n.y) > 0.5f ? Vector3.forward : Vector3.up;
-                Vector3 side = Vector3.Cross(n, up);
-                Vector3 c = n * 0.5f;
-                int i0 = b.Add(c - side * 0.5f - up * 0.5f, n, new Vector2(0f, 0f));
-                int i1 = b.Add(c + side * 0.5f - up * 0.5f, n, new Vector2(1f, 0f));
-                int i2 = b.Add(c + side * 0.5f + up * 0.5f, n, new Vector2(1f, 1f));
-                int i3 = b.Add(c - side * 0.5f + up * 0.5f, n, new Vector2(0f, 1f));
-                b.Quad(i0, i1, i2, i3);
-            }
-            return b.Build();
-        }
-
-        /// <summary>A flat grid of <paramref name="cells"/>² squares, <paramref name="size"/> across: in XZ facing up
-        /// (plane), or in XY facing -Z (quad).</summary>
-        static Mesh Grid(int cells, float size, bool horizontal)
-        {
-            var b = new Builder();
-            Vector3 front = horizontal ? Vector3.up : Vector3.back;
-            for (int j = 0; j <= cells; j++)
-                for (int i = 0; i <= cells; i++)
-                {
-                    float x = (i / (float)cells - 0.5f) * size, y = (j / (float)cells - 0.5f) * size;
-                    b.Add(horizontal ? new Vector3(-x, 0f, -y) : new Vector3(x, y, 0f), front, new Vector2(i / (float)cells, j / (float)cells));
-                }
-            for (int j = 0; j < cells; j++)
-                for (int i = 0; i < cells; i++)
-                {
-                    int a = j * (cells + 1) + i, c = a + cells + 2;
-                    int b1 = a + 1, d = a + cells + 1;
-                    // Flat: wind by the facing direction rather than by the centre.
-                    Vector3 n = Vector3.Cross(b.v[b1] - b.v[a], b.v[c] - b.v[a]);
-                    if (Vector3.Dot(n, front) >= 0f) { b.t.AddRange(new[] { a, b1, c, a, c, d }); }
-                    else { b.t.AddRange(new[] { a, c, b1, a, d, c }); }
-                }
-            return b.Build();
-        }
-
-        /// <summary>A sphere of radius 0.5, its two halves pulled apart by <paramref name="halfStretch"/> (a capsule).</summary>
-        static Mesh Revolved(float halfStretch)
-        {
-            const int rings = 16, segments = 24;
-            var b = new Builder();
-            var rows = new List<int[]>();
-            for (int r = 0; r <= rings; r++)
-            {
-                float theta = Mathf.PI * r / rings;
-                float y = 0.5f * Mathf.Cos(theta) + (r < rings / 2 ? halfStretch : r > rings / 2 ? -halfStretch : 0f);
-                if (r == rings / 2 && halfStretch > 0f)
-                {
-                    rows.Add(Ring(b, 0.5f, halfStretch, halfStretch, segments, 1f - r / (float)rings));
-                    rows.Add(Ring(b, 0.5f, -halfStretch, -halfStretch, segments, 1f - r / (float)rings));
-                    continue;
-                }
-                float centre = r < rings / 2 ? halfStretch : r > rings / 2 ? -halfStretch : 0f;
-                rows.Add(Ring(b, 0.5f * Mathf.Sin(theta), y, centre, segments, 1f - r / (float)rings));
-            }
-            Stitch(b, rows, segments);
+            for (int j = 0; j <= 1; j++)
+                for (int i = 0; i <= 1; i++)
+                    b.Add(new Vector3(i - 0.5f, j - 0.5f, 0f), Vector3.back, new Vector2(i, j));
+            // Flat: wound to face -Z rather than by the centre.
+            b.t.AddRange(new[] { 0, 3, 1, 0, 2, 3 });
             return b.Build();
         }
 

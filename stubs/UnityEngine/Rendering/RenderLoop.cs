@@ -35,6 +35,7 @@ namespace UnityEngine.StandIn
             atFrameEnd.Clear();
             foreach (var action in due) Run(action);
 
+            if (!RenderPipelineManager.HasListeners) return;
             var cameras = Camera.Enabled();
             cameras.Sort((a, b) => a.depth.CompareTo(b.depth));
             RenderPipelineManager.BeginContext(cameras);

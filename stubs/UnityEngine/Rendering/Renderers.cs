@@ -27,18 +27,7 @@ namespace UnityEngine
         /// <summary>The box in the renderer's own space (world space for a world-space line).</summary>
         internal virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.zero);
 
-        internal virtual Bounds WorldBounds() => Transformed(LocalBounds(), transform.localToWorldMatrix);
-
-        /// <summary>The axis-aligned box around <paramref name="b"/> carried by <paramref name="m"/>.</summary>
-        internal static Bounds Transformed(Bounds b, Matrix4x4 m)
-        {
-            Vector3 c = m.MultiplyPoint3x4(b.center), e = b.extents;
-            var ext = new Vector3(
-                Math.Abs(m.m00) * e.x + Math.Abs(m.m01) * e.y + Math.Abs(m.m02) * e.z,
-                Math.Abs(m.m10) * e.x + Math.Abs(m.m11) * e.y + Math.Abs(m.m12) * e.z,
-                Math.Abs(m.m20) * e.x + Math.Abs(m.m21) * e.y + Math.Abs(m.m22) * e.z);
-            return new Bounds(c, ext * 2f);
-        }
+        internal virtual Bounds WorldBounds() => LocalBounds().Transformed(transform.localToWorldMatrix);
 
         // ---- materials ----
 
@@ -130,13 +119,9 @@ namespace UnityEngine
     public sealed class LineRenderer : Renderer
     {
         Vector3[] positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
-        int positionsOwner;   // the instance id that owns the array: an Instantiate'd copy shares it until it writes
 
-        Vector3[] Writable()
-        {
-            if (positionsOwner != GetInstanceID()) { positions = (Vector3[])positions.Clone(); positionsOwner = GetInstanceID(); }
-            return positions;
-        }
+        // An Instantiate'd copy gets its own positions.
+        internal override void AfterClone() => positions = (Vector3[])positions.Clone();
 
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
@@ -152,14 +137,13 @@ namespace UnityEngine
                 var resized = new Vector3[value];
                 Array.Copy(positions, resized, Math.Min(value, positions.Length));
                 positions = resized;
-                positionsOwner = GetInstanceID();
             }
         }
 
         public void SetPosition(int index, Vector3 position)
         {
             if (index < 0 || index >= positions.Length) throw new IndexOutOfRangeException($"LineRenderer.SetPosition index {index} out of bounds (positionCount {positions.Length})");
-            Writable()[index] = position;
+            positions[index] = position;
         }
 
         internal override Bounds LocalBounds()
