@@ -201,7 +201,8 @@ namespace Eltedor.Server
             finally { await app.DisposeAsync().ConfigureAwait(false); }
         }));
 
-        static int FreePort()
+        /// <summary>A port of this machine that nothing listens on now.</summary>
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

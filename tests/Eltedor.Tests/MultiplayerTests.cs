@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Eltedor.Characters;
@@ -67,10 +65,7 @@ namespace Eltedor.Tests
 
         public RoomServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = StandInServer.FreePort();
             Url = "ws://localhost:" + port;
             process = new Child("GameServer", "--port", port.ToString());
             var clock = Stopwatch.StartNew();

@@ -351,6 +351,20 @@ namespace UnityEngine.StandIn
             }
         }
 
+        /// <summary>Calls each handler of <paramref name="handlers"/>; one that throws is logged and the rest still run.</summary>
+        internal static void Raise<T>(T handlers, Action<T> call) where T : Delegate
+        {
+            if (handlers == null) return;
+            foreach (var d in handlers.GetInvocationList()) Run(() => call((T)d));
+        }
+
+        /// <summary>Runs an engine callback; an exception it throws is logged.</summary>
+        internal static void Run(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
         // ---- destruction ----
 
         internal static void ScheduleDestroy(Object target, float delay)

@@ -243,7 +243,7 @@ namespace Unity.Netcode
                     clockOffset = r.ReadDouble() - Time.unscaledTimeAsDouble;
                     ReadSpawns(r);
                     connected = true;
-                    Raise(OnClientConnectedCallback, localClientId);
+                    Engine.Raise(OnClientConnectedCallback, h => h(localClientId));
                     break;
                 case Msg.Refused:
                     Drop(r.ReadString());
@@ -325,7 +325,7 @@ namespace Unity.Netcode
                 w.Write(Time.unscaledTimeAsDouble);
                 WriteSpawns(w, visible);
             }));
-            Raise(OnClientConnectedCallback, id);
+            Engine.Raise(OnClientConnectedCallback, h => h(id));
         }
 
         /// <summary>Spawns <paramref name="o"/> here, owned by <paramref name="owner"/>, and on every client that may see it.</summary>
@@ -378,7 +378,7 @@ namespace Unity.Netcode
             if (!clients.Remove(wire.ClientId)) return;
             foreach (var o in spawned.Values.ToArray())
                 if (o.OwnerClientId == wire.ClientId) o.Despawn(destroy: true);
-            Raise(OnClientDisconnectCallback, wire.ClientId);
+            Engine.Raise(OnClientDisconnectCallback, h => h(wire.ClientId));
         }
 
         // ---- both ----
@@ -443,7 +443,7 @@ namespace Unity.Netcode
         {
             disconnectReason = reason ?? "";
             disconnectReported = true;
-            Raise(OnClientDisconnectCallback, localClientId);
+            Engine.Raise(OnClientDisconnectCallback, h => h(localClientId));
             Shutdown();
         }
 
@@ -455,7 +455,7 @@ namespace Unity.Netcode
             if (!disconnectReported && !server)
             {
                 disconnectReported = true;
-                Raise(OnClientDisconnectCallback, localClientId);
+                Engine.Raise(OnClientDisconnectCallback, h => h(localClientId));
             }
             toServer?.Close();
             if (toServer == null) connecting?.Dispose();
@@ -468,16 +468,6 @@ namespace Unity.Netcode
             clients.Clear();
             listening = connected = shuttingDown = false;
             running.Remove(this);
-        }
-
-        static void Raise(Action<ulong> callback, ulong clientId)
-        {
-            if (callback == null) return;
-            foreach (Action<ulong> handler in callback.GetInvocationList())
-            {
-                try { handler(clientId); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
         }
     }
 }

@@ -191,8 +191,7 @@ namespace UnityEngine.Rendering
             job.done = true;
             job.deliver?.Invoke(job.bytes);
             if (job.callback == null) return;
-            try { job.callback(new AsyncGPUReadbackRequest(job)); }
-            catch (Exception e) { Debug.LogException(e); }
+            Engine.Run(() => job.callback(new AsyncGPUReadbackRequest(job)));
         }
 
         /// <summary>At the end of each frame: completes the readbacks asked for in earlier frames.</summary>

@@ -58,8 +58,8 @@ namespace UnityEngine.Rendering
 
         internal static bool HasListeners => beginContext != null || beginCamera != null;
 
-        internal static void BeginContext(List<Camera> cameras) => RenderLoop.Raise(beginContext, h => h(default, cameras));
-        internal static void BeginCamera(Camera camera) => RenderLoop.Raise(beginCamera, h => h(default, camera));
+        internal static void BeginContext(List<Camera> cameras) => Engine.Raise(beginContext, h => h(default, cameras));
+        internal static void BeginCamera(Camera camera) => Engine.Raise(beginCamera, h => h(default, camera));
     }
 
     public enum BuiltinRenderTextureType { CameraTarget = 2, CurrentActive = 1 }

@@ -33,7 +33,7 @@ namespace UnityEngine.StandIn
             AsyncGPUReadback.CompleteDue();
             var due = atFrameEnd.ToArray();
             atFrameEnd.Clear();
-            foreach (var action in due) Run(action);
+            foreach (var action in due) Engine.Run(action);
 
             if (!RenderPipelineManager.HasListeners) return;
             var cameras = Camera.Enabled();
@@ -47,19 +47,6 @@ namespace UnityEngine.StandIn
         {
             RenderPipelineManager.BeginContext(new List<Camera> { cam });
             RenderPipelineManager.BeginCamera(cam);
-        }
-
-        /// <summary>Calls each handler of <paramref name="handlers"/>; one that throws is logged and the rest still run.</summary>
-        internal static void Raise<T>(T handlers, Action<T> call) where T : Delegate
-        {
-            if (handlers == null) return;
-            foreach (var d in handlers.GetInvocationList()) Run(() => call((T)d));
-        }
-
-        static void Run(Action action)
-        {
-            try { action(); }
-            catch (Exception e) { Debug.LogException(e); }
         }
 
         /// <summary>A fresh process's state, for Engine.Reset: no readbacks in flight, no deferred work, the cursor free.</summary>
