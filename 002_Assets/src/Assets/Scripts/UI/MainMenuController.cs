@@ -80,7 +80,7 @@ namespace Eltedor.UI
             promoBody = root.Q<Label>("promo-body");
             promoArt = root.Q<VisualElement>("promo-art");
             promoCta = root.Q<Button>("promo-cta");
-            if (promoCta != null) promoCta.clicked += () => { Play(clickSound); Travel(seasonPromo.slides[slideIndex].ctaSceneName); };
+            BindRow(root, "promo-cta", () => Travel(seasonPromo.slides[slideIndex].ctaSceneName));
             promoIndicators = root.Q<VisualElement>("promo-indicators");
 
             var build = root.Q<Label>("footer-build");
