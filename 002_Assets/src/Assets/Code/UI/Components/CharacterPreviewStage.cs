@@ -33,6 +33,14 @@ namespace Eltedor.UI
             pivot.SetParent(stageRoot, false);
         }
 
+        void OnDestroy()
+        {
+            if (Texture == null) return;
+            Texture.Release();
+            Destroy(Texture);
+            Texture = null;
+        }
+
         public void Show(BoxerRosterEntry entry)
         {
             if (entry == null || string.Equals(entry.id, shownId, StringComparison.OrdinalIgnoreCase)) return;
