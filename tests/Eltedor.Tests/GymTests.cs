@@ -128,6 +128,8 @@ namespace Eltedor.Tests
                 : beat.Index == 4 ? (Key.Q, 0.17f) : (Key.None, 0f), () => judged.Count == 6);
             Assert.Equal(new[] { BeatGrade.Perfect, BeatGrade.Perfect, BeatGrade.Perfect, BeatGrade.Perfect, BeatGrade.Early, BeatGrade.Miss },
                 judged.Select(j => j.Grade));
+            Assert.DoesNotContain(Visible<VisualElement>("combo-strip").Children(), c => c.style.display == DisplayStyle.Flex
+                && (c.ClassListContains("hud-chip--hit") || c.ClassListContains("hud-chip--missed")));
             TrainingTotals totals = station.Drill.Session.Totals;
             Assert.Equal(totals.Score.ToString(), Text("drill-score"));
             Assert.Equal("—", Text("drill-streak"));

@@ -72,6 +72,8 @@ namespace UnityEngine.UIElements
 
         public string tooltip { get; set; }
 
+        public object userData { get; set; }
+
         public PickingMode pickingMode { get; set; }
 
         public VisualElement parent { get; private set; }

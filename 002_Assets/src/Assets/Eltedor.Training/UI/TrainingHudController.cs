@@ -315,6 +315,12 @@ namespace Eltedor.UI
             {
                 ScheduledBeat beat = pending[i];
                 Label chip = chips[i];
+                if (!(chip.userData is int shownBeat) || shownBeat != beat.Index)
+                {
+                    chip.userData = beat.Index;
+                    chip.RemoveFromClassList("hud-chip--hit");
+                    chip.RemoveFromClassList("hud-chip--missed");
+                }
                 if (chip.text != beat.Call.Token)
                     chip.text = beat.Call.Token;
                 bool live = now >= beat.OpenTime && now <= beat.CloseTime;
