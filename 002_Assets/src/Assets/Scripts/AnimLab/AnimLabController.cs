@@ -492,6 +492,10 @@ namespace Eltedor.AnimLab
             if (ghost != null)
             {
                 ghost.gameObject.SetActive(on);
+                if (on)
+                {
+                    ghost.SetBool("Mirror", mirror);
+                }
             }
             if (on && Current != null)
             {
