@@ -651,6 +651,7 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
             return;
         }
 
+        RegisterPunchHit(impactWindowKey);
         NotifyAcceptedPunchImpact(contactPoint, direction, impulse);
     }
 
