@@ -104,6 +104,7 @@ namespace Eltedor.Characters
             if (account == null || account.Api == null || !account.IsSignedIn)
             {
                 // Signed out: nothing is proven.
+                inFlight?.Cancel();
                 characters?.SetOwnedBoxers(Array.Empty<string>());
                 SetStatus(State.SignedOut);
                 return;
