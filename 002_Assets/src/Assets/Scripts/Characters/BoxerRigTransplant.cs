@@ -23,6 +23,18 @@ namespace Eltedor.Characters
                 return false;
             }
 
+            // Check the new model before destroying anything.
+            var incoming = Object.Instantiate(model);
+            var animator = incoming.GetComponentInChildren<Animator>(true);
+            var avatar = animator != null ? animator.avatar : null;
+            if (avatar == null || !avatar.isValid)
+            {
+                Debug.LogError($"[Characters] {boxerId}'s model carries no valid avatar; keeping the current " +
+                               "character. Run 'Import Mixamo Boxers' if this is a fresh clone.");
+                Object.Destroy(incoming);
+                return false;
+            }
+
             // 1. Attachments off first: any non-rig child of a hand bone.
             var attachments = new System.Collections.Generic.List<
                 (Transform bone, bool leftHand, Vector3 localPosition, Quaternion localRotation, Vector3 localScale)>();
@@ -59,17 +71,6 @@ namespace Eltedor.Characters
             {
                 Debug.LogError($"[Characters] Aborting {boxerId}: {strays} of {attachments.Count} attachments " +
                                "could not be moved clear of the old rig. Nothing was deleted.");
-                return false;
-            }
-
-            // Check the new model before destroying anything.
-            var incoming = Object.Instantiate(model);
-            var animator = incoming.GetComponentInChildren<Animator>(true);
-            var avatar = animator != null ? animator.avatar : null;
-            if (avatar == null || !avatar.isValid)
-            {
-                Debug.LogError($"[Characters] {boxerId}'s model carries no valid avatar; keeping the current " +
-                               "character. Run 'Import Mixamo Boxers' if this is a fresh clone.");
                 Object.Destroy(incoming);
                 return false;
             }
