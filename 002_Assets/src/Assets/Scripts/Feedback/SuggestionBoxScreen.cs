@@ -57,6 +57,7 @@ namespace Eltedor.Feedback
         private void OnDisable()
         {
             sending?.Cancel();
+            bound = false;
         }
 
         private void Bind()

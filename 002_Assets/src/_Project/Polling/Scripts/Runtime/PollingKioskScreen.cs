@@ -57,6 +57,7 @@ namespace Eltedor.Polling
         {
             PollingVoteStore.Changed -= OnTallyChanged;
             if (config != null) config.LiveChanged -= OnQuestionsChanged;
+            bound = false;
         }
 
         private void OnQuestionsChanged()
