@@ -331,7 +331,10 @@ public sealed class HeavyBagPhysics : MonoBehaviour, IPunchTarget
         }
         if (resetToRestPose)
         {
-            ResolveRestPose();
+            if (hasSerializedRestPose)
+            {
+                ResolveRestPose();
+            }
             restRotation = NormalizeRotation(restRotation);
             transform.SetPositionAndRotation(restPosition, restRotation);
             body.position = restPosition;
