@@ -328,6 +328,7 @@ namespace Eltedor.Multiplayer
         {
             // A dedicated server draws nothing, so it has nothing to strike.
             if (IsServer && !IsClient) return;
+            if (!float.IsFinite(impulse) || !IsFinite(point) || !IsFinite(direction)) return;
 
             var target = StationAccess.Resolve(key.ToString());
             if (target == null) return;
@@ -343,6 +344,8 @@ namespace Eltedor.Multiplayer
             if (target.TryGetComponent<IPunchTarget>(out var punchable))
                 punchable.ApplyPunch(point, direction, Mathf.Clamp(impulse, 0f, 50f));
         }
+
+        static bool IsFinite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
 
         public readonly NetworkVariable<AnimState> Anim = new(
             writePerm: NetworkVariableWritePermission.Owner);
