@@ -25,7 +25,8 @@ namespace Eltedor.Multiplayer
         /// </summary>
         public static void Apply(HeavyBagPhysics bag, Vector3 point, Vector3 direction, float impulse)
         {
-            var swing = bag.GetComponent<RemoteBagSwing>() ?? bag.gameObject.AddComponent<RemoteBagSwing>();
+            var swing = bag.GetComponent<RemoteBagSwing>();
+            if (swing == null) swing = bag.gameObject.AddComponent<RemoteBagSwing>();
             swing.bag = bag;
             swing.Hit(point, direction, impulse);
         }
