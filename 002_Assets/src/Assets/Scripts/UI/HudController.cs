@@ -124,7 +124,7 @@ namespace Eltedor.UI
             {
                 if (punches < 0)
                 {
-                    if (lastPunchCountShown != -1)
+                    if (punchCount.text != "—")
                     {
                         punchCount.text = "—";
                         lastPunchCountShown = -1;
