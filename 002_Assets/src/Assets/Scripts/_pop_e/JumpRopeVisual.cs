@@ -385,6 +385,9 @@ public sealed class JumpRopeVisual : MonoBehaviour
     // (previous < target <= current) or the wrap case (previous > current).
     private static bool CrossedPhase(float previousPhase, float currentPhase, float targetPhase)
     {
+        // A step of more than half a turn forward is read as a small step backward, which crosses nothing.
+        float step = Mathf.Repeat(currentPhase - previousPhase, FullTurnRadians);
+        if (step > FullTurnRadians * 0.5f) return false;
         if (previousPhase <= currentPhase) return previousPhase < targetPhase && currentPhase >= targetPhase;
         return previousPhase < targetPhase || currentPhase >= targetPhase;
     }
