@@ -151,7 +151,7 @@ public sealed class HeavyBagDeformer : MonoBehaviour
             Impact impact = impacts[i];
             impact.Age += deltaTime;
 
-            if (impact.Strength * Envelope(impact.Age) <= cullThreshold)
+            if (impact.Strength * Mathf.Exp(-damping * impact.Age) <= cullThreshold)
             {
                 impacts.RemoveAt(i);
             }
