@@ -238,7 +238,7 @@ public sealed class AdSpaceDisplay : MonoBehaviour
                 firstRenderer = renderer;
             }
 
-            if (ResolveMaterialSlot(renderer.sharedMaterials) >= 0)
+            if (HasNamedDisplayMaterial(renderer.sharedMaterials))
             {
                 return renderer;
             }
@@ -276,6 +276,26 @@ public sealed class AdSpaceDisplay : MonoBehaviour
 
         // Fallback for common ad platforms: one frame/body material, one display material.
         return materials.Length > 1 ? 1 : 0;
+    }
+
+    private bool HasNamedDisplayMaterial(Material[] materials)
+    {
+        if (materials == null || string.IsNullOrWhiteSpace(displayMaterialName))
+        {
+            return false;
+        }
+
+        string target = NormalizeName(displayMaterialName);
+
+        foreach (Material material in materials)
+        {
+            if (material != null && NormalizeName(material.name).Contains(target))
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private static string NormalizeName(string value)
