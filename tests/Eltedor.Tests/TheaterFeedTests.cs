@@ -183,7 +183,9 @@ namespace Eltedor.Tests
 
             game.Tap(Key.E);
             Assert.False(seating.IsSeated);
-            Assert.Equal(seat.standPoint, player.position);
+            Assert.Equal((seat.standPoint.x, seat.standPoint.z), (player.position.x, player.position.z));
+            game.Hold(0.5f, Key.W);
+            Assert.True(Vector3.Distance(seat.standPoint, player.position) > 0.3f, "the boxer walks on from the stand point");
         }
 
         [Fact]

@@ -187,6 +187,7 @@ namespace Eltedor.Theater
                     controller.enabled = true;
                 }
                 player.SetPunchAnimationSuppressed(false);
+                player.SetMovementEnabled(true);
             }
 
             Eltedor.UI.UIStateService.Instance?.RemoveClaim(this);
