@@ -412,6 +412,7 @@ namespace Eltedor.Theater
                 screen.StopVideo();
                 State = Mode.Starting;
                 currentKey = null;
+                current = null;
             }
 
             var now = timeline.ServerNow(DateTime.UtcNow);
