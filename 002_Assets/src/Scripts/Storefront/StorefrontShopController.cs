@@ -224,7 +224,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             Eltedor.Characters.BoxerOwnership.Instance.RefreshAsync(false);
         }
 
-        root.schedule.Execute(delegate
+        root.schedule.Execute(delegate ()
         {
             VisualElement grid = boxersGrid;
             if (grid == null)
@@ -554,7 +554,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             RefreshLockerAsync(false, string.Empty);
         }
 
-        root.schedule.Execute(delegate { if (lockerOwnedTabButton != null) lockerOwnedTabButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (lockerOwnedTabButton != null) lockerOwnedTabButton.Focus(); }).StartingIn(1);
     }
 
     private void OpenLockerFromConfirmation()
@@ -897,7 +897,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             ? "Tracking will appear when NorbeRia ships the order."
             : "Tracking number: " + order.trackingNumber;
         PushOverlay(StorefrontOverlay.LockerDetails);
-        root.schedule.Execute(delegate { if (lockerDetailCloseButton != null) lockerDetailCloseButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (lockerDetailCloseButton != null) lockerDetailCloseButton.Focus(); }).StartingIn(1);
     }
 
     private void ShowLockerContent(VisualElement visible)
@@ -923,7 +923,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             StartPairingAsync();
         }
 
-        root.schedule.Execute(delegate { if (accountCloseButton != null) accountCloseButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (accountCloseButton != null) accountCloseButton.Focus(); }).StartingIn(1);
     }
 
     private void RenderAccountPanel(string pairingCode = "")
@@ -1272,7 +1272,7 @@ public sealed class StorefrontShopController : MonoBehaviour
         }
 
         ShowNftsState(nftsScroll);
-        root.schedule.Execute(delegate { if (first != null) first.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (first != null) first.Focus(); }).StartingIn(1);
     }
 
     private void ShowNftsState(VisualElement visible)
@@ -1313,7 +1313,7 @@ public sealed class StorefrontShopController : MonoBehaviour
 
         PushOverlay(StorefrontOverlay.NftDetails);
         PlayNftVideo(listing.VideoUrl);
-        root.schedule.Execute(delegate { if (nftCloseButton != null) nftCloseButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (nftCloseButton != null) nftCloseButton.Focus(); }).StartingIn(1);
     }
 
     private void PlayNftVideo(string url)
@@ -1780,7 +1780,7 @@ public sealed class StorefrontShopController : MonoBehaviour
         }
 
         RenderCart();
-        root.schedule.Execute(delegate { if (cartCloseButton != null) cartCloseButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (cartCloseButton != null) cartCloseButton.Focus(); }).StartingIn(1);
     }
 
     public bool OpenProductById(string productId)
@@ -1823,7 +1823,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             PollCheckoutOnceAsync();
         }
 
-        root.schedule.Execute(delegate { if (checkoutCloseButton != null) checkoutCloseButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (checkoutCloseButton != null) checkoutCloseButton.Focus(); }).StartingIn(1);
     }
 
     private void InitializeCommerce()
@@ -2310,7 +2310,7 @@ public sealed class StorefrontShopController : MonoBehaviour
 
     private void BindUI()
     {
-        if (isBound)
+        if (isBound && uiDocument != null && root == uiDocument.rootVisualElement)
         {
             return;
         }
@@ -2883,7 +2883,7 @@ public sealed class StorefrontShopController : MonoBehaviour
         selectedQuantity = 1;
         RenderDetails();
         PushOverlay(StorefrontOverlay.Details);
-        root.schedule.Execute(delegate { if (detailsCloseButton != null) detailsCloseButton.Focus(); }).StartingIn(1);
+        root.schedule.Execute(delegate () { if (detailsCloseButton != null) detailsCloseButton.Focus(); }).StartingIn(1);
     }
 
     private void RenderDetails()
@@ -2983,7 +2983,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             sourceButton.text = "ADDED";
             sourceButton.AddToClassList("is-added");
             sourceButton.SetEnabled(false);
-            sourceButton.schedule.Execute(delegate
+            sourceButton.schedule.Execute(delegate ()
             {
                 sourceButton.text = "ADD";
                 sourceButton.RemoveFromClassList("is-added");
@@ -3035,7 +3035,7 @@ public sealed class StorefrontShopController : MonoBehaviour
         if (cartCount != null)
         {
             cartCount.AddToClassList("is-updated");
-            cartCount.schedule.Execute(delegate { cartCount.RemoveFromClassList("is-updated"); }).StartingIn(320);
+            cartCount.schedule.Execute(delegate () { cartCount.RemoveFromClassList("is-updated"); }).StartingIn(320);
         }
 
         RenderCart();
@@ -3222,7 +3222,7 @@ public sealed class StorefrontShopController : MonoBehaviour
             return;
         }
 
-        root.schedule.Execute(delegate
+        root.schedule.Execute(delegate ()
         {
             if (TopOverlay == StorefrontOverlay.Details)
             {

@@ -34,7 +34,7 @@ namespace Eltedor.UI
                 child.style.translate = new Translate(new Length(-16f), new Length(0f));
 
                 VisualElement captured = child;
-                captured.schedule.Execute(delegate
+                captured.schedule.Execute(delegate ()
                 {
                     captured.style.opacity = 1f;
                     captured.style.translate = new Translate(new Length(0f), new Length(0f));
