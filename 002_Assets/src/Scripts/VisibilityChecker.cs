@@ -411,6 +411,9 @@ namespace GarveBex
                 cap *= 2;
             }
 
+            // Let any readback into the current buffers finish before they are replaced.
+            AsyncGPUReadback.WaitAllRequests();
+
             inputBuffer?.Release();
             outputBuffer?.Release();
 
@@ -738,7 +741,10 @@ namespace GarveBex
         {
             if (camera != null && camera == GetSourceCamera())
             {
-                afterCheck();
+                if (afterCheck != null)
+                {
+                    afterCheck();
+                }
 
                 ReadResults();
             }
