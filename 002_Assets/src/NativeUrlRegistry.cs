@@ -49,25 +49,19 @@ namespace GarveBex {
 
             [MonoPInvokeCallback(typeof(LogCallback2))]
             public static void OnLogReceived(int code, IntPtr ip1, IntPtr ip2, int type) {
-                var               logCode = code;
                   string firstText = Bind.PtrToString(ip1);
                   string secondText = Bind.PtrToString(ip2);
-                var               logType = type;
 
                 if (!Bind.IsMainThread()) {
-                    Bind.RunOnMainThread(() => { Dispatch(logCode, firstText, secondText, logType); });
+                    Bind.RunOnMainThread(() => { Dispatch(code, firstText, secondText, type); });
                     return;
                 }
 
-                Dispatch(logCode, firstText, secondText, logType);
+                Dispatch(code, firstText, secondText, type);
             }
 
             private static void Dispatch(int code, string ip1, string ip2, int type) {
-                var logCode = code;
-                var firstText = ip1;
-                var secondText = ip2;
-                var logType = type;
-                ConsoleLogger2.LogMessage(logCode, firstText, secondText, logType);
+                ConsoleLogger2.LogMessage(code, ip1, ip2, type);
             }
 
             public static void RegisterCallback() {
