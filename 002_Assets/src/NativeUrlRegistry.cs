@@ -41,31 +41,31 @@ namespace GarveBex {
         internal class NativeLogRegistry {
 
             [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-            delegate void LogCallback2(int code, IntPtr ip1, IntPtr ip2, int type);
+            delegate void LogCallback(int level, IntPtr message, IntPtr file, int line);
             [System.Runtime.InteropServices.DllImport("beldenix.dll", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
             private static extern void CS_GarveBex_Support_UnityLogger_RegisterMethod(int id, IntPtr functionPointer) ;
             // Keeps the delegates alive.
             static readonly List<Delegate> callbacks = new List<Delegate>();
 
-            [MonoPInvokeCallback(typeof(LogCallback2))]
-            public static void OnLogReceived(int code, IntPtr ip1, IntPtr ip2, int type) {
-                  string firstText = Bind.PtrToString(ip1);
-                  string secondText = Bind.PtrToString(ip2);
+            [MonoPInvokeCallback(typeof(LogCallback))]
+            public static void OnLogReceived(int level, IntPtr message, IntPtr file, int line) {
+                  string messageText = Bind.PtrToString(message);
+                  string fileText = Bind.PtrToString(file);
 
                 if (!Bind.IsMainThread()) {
-                    Bind.RunOnMainThread(() => { Dispatch(code, firstText, secondText, type); });
+                    Bind.RunOnMainThread(() => { Dispatch(level, messageText, fileText, line); });
                     return;
                 }
 
-                Dispatch(code, firstText, secondText, type);
+                Dispatch(level, messageText, fileText, line);
             }
 
-            private static void Dispatch(int code, string ip1, string ip2, int type) {
-                ConsoleLogger2.LogMessage(code, ip1, ip2, type);
+            private static void Dispatch(int level, string message, string file, int line) {
+                ConsoleLogger2.LogMessage(level, message, file, line);
             }
 
             public static void RegisterCallback() {
-                var callback = new LogCallback2(OnLogReceived);
+                var callback = new LogCallback(OnLogReceived);
                 callbacks.Add(callback);
                 System.IntPtr functionPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(callback);
                 CS_GarveBex_Support_UnityLogger_RegisterMethod(0, functionPointer);
