@@ -127,11 +127,11 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
         get
         {
             var totals = drill == null ? default : drill.Session.Totals;
-            int best_record = 0;
+            int bestScore = 0;
             if (drill != null && drill.SelectedCombo != null
                 && TrainingRecords.Bests.TryGet(StationId, drill.SelectedCombo.id, drill.Difficulty, out var bestRecord))
             {
-                best_record = bestRecord.bestScore;
+                bestScore = bestRecord.bestScore;
             }
 
             return new TrainingHudSnapshot(
@@ -153,7 +153,7 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
                 totals.PerMinute,
                 lastPunchTime,
                 drill != null && drill.SelectedCombo != null ? drill.SelectedCombo.displayName : "",
-                best_record);
+                bestScore);
         }
     }
 
@@ -176,8 +176,8 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
         }
 
         var kind = PunchType.Jab;
-        var windupSeconds = 0.3f;
-        bool thrownWindow = thrown != null && thrown.TryConsume(Time.time, out kind, out windupSeconds);
+        var pressedAt = 0.3f;
+        bool thrownWindow = thrown != null && thrown.TryConsume(Time.time, out kind, out pressedAt);
 
         if (drill.IsReflexRound)
         {
@@ -308,16 +308,16 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
         }
 
         var shape = BagTargetZones.Get(zone);
-        var rb = heavyBag.transform;
+        var bag = heavyBag.transform;
 
         float planeY = player.position.y + shape.Height;
-        var up = rb.up;
+        var up = bag.up;
         if (Mathf.Abs(up.y) < 0.15f)
         {
             up = Vector3.up;
         }
 
-        var planeCenter = rb.position + up * ((planeY - rb.position.y) / up.y);
+        var planeCenter = bag.position + up * ((planeY - bag.position.y) / up.y);
 
         var towards = player.position - planeCenter;
         towards.y = 0f;
@@ -375,10 +375,10 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
 
         if (trainingActive && thrown != null)
         {
-            var animatorCall = thrown.Poll(Time.time);
-            if (animatorCall.HasValue && !PunchDefinitions.DoesLand(animatorCall.Value))
+            var pressed = thrown.Poll(Time.time);
+            if (pressed.HasValue && !PunchDefinitions.DoesLand(pressed.Value))
             {
-                SubmitDefensiveMove(animatorCall.Value);
+                SubmitDefensiveMove(pressed.Value);
             }
         }
 
@@ -840,11 +840,11 @@ public sealed class BoxerPunchTrainingController : MonoBehaviour, IUiClaimant, I
             tracked.y = trackedTarget.y;
             MovePlayerRootTo(tracked);
 
-            var tracked_target_rotation = Quaternion.LookRotation(
+            var trackedTargetRotation = Quaternion.LookRotation(
                 GetDirectionToBag(player.position),
                 Vector3.up);
             player.rotation = Quaternion.Slerp(
-                player.rotation, tracked_target_rotation,
+                player.rotation, trackedTargetRotation,
                 1f - Mathf.Exp(-faceBagSharpness * Time.deltaTime));
             return;
         }
