@@ -353,14 +353,14 @@ namespace Eltedor.Gym
 
         private static string Initials(string name)
         {
-            var sb = new List<char>(2);
+            var letters = new List<char>(2);
             for (int i = 0; i < name.Length; i++)
             {
                 char c = name[i];
-                if (char.IsLetter(c)) sb.Add(char.ToUpperInvariant(c));
-                if (sb.Count == 2) break;
+                if (char.IsLetter(c)) letters.Add(char.ToUpperInvariant(c));
+                if (letters.Count == 2) break;
             }
-            return new string(sb.ToArray());
+            return new string(letters.ToArray());
         }
 
         private void Build()

@@ -69,15 +69,15 @@ namespace Eltedor.Training
                 landingCount++;
 
                 float x = d.ContactPoint.x;
-                float z = d.ContactPoint.y;
+                float y = d.ContactPoint.y;
 
                 Cluster target = null;
                 float best = MergeRadius * MergeRadius;
                 for (int i = 0; i < clusters.Count; i++)
                 {
                     float dx = x - clusters[i].X;
-                    float dz = z - clusters[i].Y;
-                    float dist = dx * dx + dz * dz;
+                    float dy = y - clusters[i].Y;
+                    float dist = dx * dx + dy * dy;
                     if (dist <= best)
                     {
                         best = dist;
@@ -90,7 +90,7 @@ namespace Eltedor.Training
                     clusters.Add(target);
                 }
                 target.SumX += x;
-                target.SumY += z;
+                target.SumY += y;
                 target.PunchCount++;
                 target.Punches.Add(d.Type);
             }

@@ -260,9 +260,9 @@ namespace Eltedor.UI
             {
                 BeatWindow w = caller.NextBeatWindow;
                 float width = Mathf.Clamp(w.Span / lead * 100f, 1f, 100f);
-                float early = Mathf.Clamp(w.Late / lead * 100f, 0f, 100f);
+                float late = Mathf.Clamp(w.Late / lead * 100f, 0f, 100f);
                 beatWindow.style.width = Length.Percent(width);
-                beatWindow.style.left = Length.Percent(Mathf.Max(0f, 100f - width + early));
+                beatWindow.style.left = Length.Percent(Mathf.Max(0f, 100f - width + late));
             }
         }
 

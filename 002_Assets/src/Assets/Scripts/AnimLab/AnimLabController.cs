@@ -148,17 +148,17 @@ namespace Eltedor.AnimLab
         public static float LowestVertex(Animator a)
         {
             float lowest = float.MaxValue;
-            var tmp = new Mesh();
+            var baked = new Mesh();
             foreach (SkinnedMeshRenderer r in a.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
-                r.BakeMesh(tmp, useScale: true);
+                r.BakeMesh(baked, useScale: true);
                 var m = Matrix4x4.TRS(r.transform.position, r.transform.rotation, Vector3.one);
-                foreach (Vector3 v in tmp.vertices)
+                foreach (Vector3 v in baked.vertices)
                 {
                     lowest = Mathf.Min(lowest, m.MultiplyPoint3x4(v).y);
                 }
             }
-            Object.Destroy(tmp);
+            Object.Destroy(baked);
             return lowest;
         }
 
