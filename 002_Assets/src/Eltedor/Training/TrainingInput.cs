@@ -131,14 +131,13 @@ public static class TrainingInput
         bool rearDown = WasPressed(punchRear);
         if (leadDown || rearDown)
         {
-            bool lead = leadDown;
             if (IsHeld(modBody))
-                return lead ? PunchType.LeadBody : PunchType.RearBody;
+                return leadDown ? PunchType.LeadBody : PunchType.RearBody;
             if (IsHeld(modUppercut))
-                return lead ? PunchType.LeadUppercut : PunchType.RearUppercut;
+                return leadDown ? PunchType.LeadUppercut : PunchType.RearUppercut;
             if (IsHeld(modHook))
-                return lead ? PunchType.LeadHook : PunchType.RearHook;
-            return lead ? PunchType.Jab : PunchType.Cross;
+                return leadDown ? PunchType.LeadHook : PunchType.RearHook;
+            return leadDown ? PunchType.Jab : PunchType.Cross;
         }
 
         var slipIn = Resolve("SlipIn");

@@ -137,7 +137,6 @@ public sealed class SpeedBagPhysics : MonoBehaviour, IPunchTarget
 
         energy = Mathf.Max(0f, energy - energyDecayPerSecond * Time.deltaTime);
 
-        float swingPhase;
         float swing;
         int  strikeIndex;
 
@@ -155,8 +154,7 @@ public sealed class SpeedBagPhysics : MonoBehaviour, IPunchTarget
         }
 
         // The swing oscillates 1.5 times per punch cycle, scaled by the remaining energy.
-        swingPhase  = phase;
-        swing       = Mathf.Sin(swingPhase * Mathf.PI * 2f * 1.5f);
+        swing       = Mathf.Sin(phase * Mathf.PI * 2f * 1.5f);
         swing       = maxSwingDegrees * energy * swing;
         Pose(swing);
 

@@ -183,8 +183,7 @@ public sealed class SpeedBagTrainingController : PunchStation
         if (animator != null) stepper.Tick(animator, Time.deltaTime);
 
         // The bag's swing follows the drill's beat clock, offset so the strike frame lands on the platform.
-        double tNow = TrainingClock.Now;
-        double cyclePhase = Drill.Beat.BeatAt(tNow);
+        double cyclePhase = Drill.Beat.BeatAt(TrainingClock.Now);
         float t = (float)(cyclePhase - System.Math.Floor(cyclePhase));
         speedBag.SetDrivenPhase(Mathf.Repeat(t + drumPhaseOffset, 1f));
 

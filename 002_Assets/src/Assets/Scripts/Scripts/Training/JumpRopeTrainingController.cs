@@ -125,7 +125,6 @@ public sealed class JumpRopeTrainingController : MonoBehaviour, IUiClaimant, ITr
     void ApplyTempo()
     {
         if (drill == null) return;
-        float beatsPerSecond = drill.Beat.BeatsPerSecond;
         if (CanUseAnimator())
         {
             // Parameter first, explicit cursor second.
