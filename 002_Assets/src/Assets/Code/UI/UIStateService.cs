@@ -60,7 +60,7 @@ namespace Eltedor.UI
                 {
                     IUiClaimant top = null;
                     for (int i = claims.Count - 1; i >= 0; i--)
-                        if (claims[i].BlocksGameplay && (top == null || (int)claims[i].Priority > (int)top.Priority))
+                        if (claims[i].BlocksGameplay && (top == null || claims[i].Priority > top.Priority))
                             top = claims[i];
                     return top;
                 }
@@ -82,7 +82,7 @@ namespace Eltedor.UI
                 var sorted = new List<IUiClaimant>();
                 foreach (var c in open)
                 {
-                    int at = sorted.FindIndex(s => (int)s.Priority < (int)c.Priority);
+                    int at = sorted.FindIndex(s => s.Priority < c.Priority);
                     sorted.Insert(at < 0 ? sorted.Count : at, c);
                 }
                 sorted.AddRange(waiting);
