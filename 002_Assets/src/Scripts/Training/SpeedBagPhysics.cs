@@ -148,7 +148,7 @@ public sealed class SpeedBagPhysics : MonoBehaviour, IPunchTarget
         }
         else
         {
-            float swingRate = (strikesPerSecond / 3f) * 1f;
+            float swingRate = strikesPerSecond / 3f;
             phase += swingRate * Time.deltaTime;
             if (phase >= 1f) phase -= Mathf.Floor(phase);
         }
