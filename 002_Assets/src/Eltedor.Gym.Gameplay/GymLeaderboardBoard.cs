@@ -265,7 +265,7 @@ namespace Eltedor.Gym
                 Enter(rows[i].Root, t, 0.25f + i * 0.07f, outK, 70f, 0f);
                 rows[i].Score.text = Mathf.RoundToInt(rows[i].Target * EaseOut((t - 0.25f - i * 0.07f) / 1f)).ToString();
             }
-            Enter(youRow, t, 0.25f + 7 * 0.07f + 0.1f, outK, 70f, 0f);
+            Enter(youRow, t, 0.25f + ListRows * 0.07f + 0.1f, outK, 70f, 0f);
 
             Enter(titleLabel, t, 0f, outK, -40f, 0f);
 

@@ -211,7 +211,7 @@ namespace Eltedor.Training.PunchMachine
             var rows = El(housing);
             rows.style.flexGrow = 1f;
             rows.style.flexDirection = FlexDirection.ColumnReverse;
-            segs = new VisualElement[24];
+            segs = new VisualElement[PunchMachineScoring.Segments];
             for (int i = 0; i < segs.Length; i++)
             {
                 var seg = El(rows);

@@ -10,7 +10,7 @@ namespace Eltedor.Training.PunchMachine
         public int Centre => (Lo + Hi) / 2;
         public bool Contains(int segment) => segment >= Lo && segment <= Hi;
         /// <summary>1–2 segments outside the zone on either side still counts as a good hit.</summary>
-        public bool InGood(int segment) => !Contains(segment) && segment >= Lo - 2 && segment <= Hi + 2;
+        public bool InGood(int segment) => !Contains(segment) && segment >= Lo - PunchMachineScoring.GoodMargin && segment <= Hi + PunchMachineScoring.GoodMargin;
     }
 
     /// <summary>Pure bag-punch arithmetic. No Unity objects, no scene reads — the scene owns the bar's

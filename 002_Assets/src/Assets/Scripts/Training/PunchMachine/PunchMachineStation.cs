@@ -245,7 +245,7 @@ namespace Eltedor.Training.PunchMachine
                 case Phase.Result:
                     if (phaseTime >= resultDuration && calm)
                     {
-                        if (attempt < 3)
+                        if (attempt < PunchMachineScoring.Attempts)
                         {
                             BeginAttempt();
                         }
@@ -511,7 +511,7 @@ namespace Eltedor.Training.PunchMachine
                 hud.Show(true);
             }
             display.SetStrips(t, true);
-            string tag = "TRY " + Mathf.Max(1, attempt) + " / " + 3;
+            string tag = "TRY " + Mathf.Max(1, attempt) + " / " + PunchMachineScoring.Attempts;
             switch (phase)
             {
                 case Phase.Starting:
