@@ -16,7 +16,7 @@ public sealed class JumpRopeTrainingController : MonoBehaviour, IUiClaimant, ITr
 
     static readonly int IsJumpRopingHash = Animator.StringToHash("IsJumpRoping");
     static readonly int JumpRopeStateHash = Animator.StringToHash("Jump Rope");
-    static readonly int JumpRopeRateHash = Animator.StringToHash("JumpRopeRate");
+    static readonly int JumpRopeRateHash = Animator.StringToHash(JumpRopeRateParam);
 
     // ----- inspector -------------------------------------------------------
 
