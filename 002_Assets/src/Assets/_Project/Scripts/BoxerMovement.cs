@@ -35,7 +35,7 @@ public sealed class BoxerMovement : MonoBehaviour
     [SerializeField] private Transform movementCamera;
     [Tooltip("Maximum speed used to face a newly requested movement direction.")]
     [SerializeField] private float facingTurnSpeed = 720f;
-    [Tooltip("M3: face where the camera looks instead of where you walk, so A/D strafe and S backpedals instead of spinning the boxer around. Required for the 2D locomotion blend tree and for any future combat.")]
+    [Tooltip("Face where the camera looks instead of where you walk, so A/D strafe and S backpedals instead of spinning the boxer around. Required for the 2D locomotion blend tree and for any future combat.")]
     [SerializeField] private bool faceCameraForward = true;
     [Tooltip("Keeps a held movement direction stable while the follow camera turns behind the boxer.")]
     [SerializeField] private bool holdCameraBasisWhileMoving = true;
