@@ -43,7 +43,7 @@ namespace Eltedor.Polling
         public bool         IsOpen { get; private set; }
         public PollingConfig Config => config;
         public PollCategory Category => category;
-        public Poll         Current => Current0();
+        public Poll         Current => CurrentPoll();
 
         private void OnEnable()
         {
@@ -71,7 +71,7 @@ namespace Eltedor.Polling
         private void OnTallyChanged(string pollId)
         {
             if (!IsOpen) return;
-            if (Current0()?.id == pollId) Render();
+            if (CurrentPoll()?.id == pollId) Render();
         }
 
         private void Update()
@@ -209,7 +209,7 @@ namespace Eltedor.Polling
 
         public void Vote(int option)
         {
-            var poll = Current0();
+            var poll = CurrentPoll();
             if (poll == null) return;
 
             bool first = PollingVoteStore.MyVote(poll) < 0;
@@ -222,7 +222,7 @@ namespace Eltedor.Polling
             ShowToast(first ? receipt : "ANSWER CHANGED");
         }
 
-        private Poll Current0()
+        private Poll CurrentPoll()
         {
             if (config == null) return null;
 
@@ -236,7 +236,7 @@ namespace Eltedor.Polling
 
             var list = config != null ? config.InCategory(category) : new List<Poll>();
             pollIndex = Mathf.Clamp(pollIndex, 0, Mathf.Max(0, list.Count - 1));
-            var poll = Current0();
+            var poll = CurrentPoll();
 
             categoryLabel.text = PollingConfig.CategoryLabel(category);
             index.text = list.Count == 0 ? "0 / 0" : $"{pollIndex + 1} / {list.Count}";
@@ -305,7 +305,7 @@ namespace Eltedor.Polling
 
         private void Share()
         {
-            var poll = Current0();
+            var poll = CurrentPoll();
             if (poll == null) return;
 
             GUIUtility.systemCopyBuffer = $"Vote with me at SyraNo: \"{poll.question}\" {shareUrl}{poll.id}";
