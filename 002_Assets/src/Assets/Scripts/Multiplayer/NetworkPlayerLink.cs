@@ -169,9 +169,9 @@ namespace Eltedor.Multiplayer
                     Speed = localAnimator.GetFloat(SpeedParam),
                     SpeedBagRate = localAnimator.GetFloat(SpeedBagRateParam),
                     JumpRopeRate = localAnimator.GetFloat(JumpRopeRateParam),
-                    Flags = (byte)((localAnimator.GetBool(JumpRopingParam) ? 1 : 0) |
-                                   (localAnimator.GetBool(SpeedBaggingParam) ? 2 : 0) |
-                                   (localAnimator.GetBool(PushingUpParam) ? 4 : 0)),
+                    Flags = (byte)((localAnimator.GetBool(JumpRopingParam) ? AnimParams.JumpRoping : 0) |
+                                   (localAnimator.GetBool(SpeedBaggingParam) ? AnimParams.SpeedBagging : 0) |
+                                   (localAnimator.GetBool(PushingUpParam) ? AnimParams.PushingUp : 0)),
                 };
                 if (!p.Equals(Params.Value)) Params.Value = p;
             }
