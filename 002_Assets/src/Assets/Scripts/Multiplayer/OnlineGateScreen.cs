@@ -102,7 +102,7 @@ namespace Eltedor.Multiplayer
             code.style.marginBottom = 12f;
             modal.Add(code);
 
-            handleField = new TextField { maxLength = 16, name = "online-gate-handle" };
+            handleField = new TextField { maxLength = HandleRules.MaxLength, name = "online-gate-handle" };
             handleField.style.fontSize = 26f;
             handleField.style.marginTop = 12f;
             handleField.RegisterValueChangedCallback(_ => ScheduleAvailabilityCheck());
