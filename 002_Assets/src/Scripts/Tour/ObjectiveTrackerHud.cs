@@ -11,21 +11,20 @@ namespace Eltedor.Tour
     /// <summary>The syrano tour's objective tracker — its own element, never the gameplay
     /// HUD's task panel. One number and one step at a time, each step ticking its controls
     /// as the player performs them; the tick holds a moment before the card slides up and
-    /// the next one eases in (markup §3.4/§3.5/§5.4). The completion beat fades its own
-    /// card in over the park, holds, and fades back out (§4e.9).
+    /// the next one eases in. The completion beat fades its own
+    /// card in over the park, holds, and fades back out.
     /// </summary>
     public sealed class ObjectiveTrackerHud : MonoBehaviour
     {
         /// <summary>Title over the first card. Spelled out, not the old "LEARN THE GROUND":
         ///    glyph trouble in this font stack is the reason that string dropped its
-        ///    apostrophe, and the dedicated tracker has the room to say the full thing
-        ///    (markup §2.11, §3.4).</summary>
+        ///    apostrophe, and the dedicated tracker has the room to say the full thing.</summary>
         private const string TourTitle = "SYRANO TOUR";
         /// <summary>Title over a pure wayfinding card (the arrival destination) — not part
         ///    of the tour, so it carries no step count.</summary>
         private const string DestinationTitle = "MAP DESTINATION";
 
-        /// <summary>The checklist is a packed-card grid (markup §3.5): keycap + label, in
+        /// <summary>The checklist is a packed-card grid: keycap + label, in
         ///    display order. Bindings resolve through the profile first — sprint reads back
         ///    as its current key, not a stale KEY_LEFT_SHIFT.</summary>
         private static readonly Dictionary<string, (string key, string label)> ControlRows =
@@ -39,9 +38,9 @@ namespace Eltedor.Tour
         };
 
         /// <summary>How long a ticked card holds before the slide — the deliberate pause
-        ///    the spec wants before the next objective arrives (§4e.4).</summary>
+        ///    before the next objective arrives.</summary>
         private const float TickHoldSeconds = 0.7f;
-        /// <summary>The slide itself (§4e.4 / §5.4: in 260 ms, out 220 ms, ease-out).</summary>
+        /// <summary>The slide itself (in 260 ms, out 220 ms, ease-out).</summary>
         private const float SlideSeconds = 0.26f;
 
         private readonly Dictionary<string, VisualElement> checkRows = new Dictionary<string, VisualElement>();
@@ -116,7 +115,7 @@ namespace Eltedor.Tour
         }
 
         /// <summary>Cut visibility without the slide — how the tracker appears fresh when a
-        ///    player's established, and how it hides through menus and the greeting (§5.6).</summary>
+        ///    player's established, and how it hides through menus and the greeting.</summary>
         public void SetVisible(bool value)
         {
             if (tracker == null || visible == value) return;
@@ -160,7 +159,7 @@ namespace Eltedor.Tour
 
         /// <summary>The step card turned into a wayfinding card — the arrival destination,
         ///    not a tour objective: its own title, no step count, the controls checklist
-        ///    hidden while the marked tile is the card's reason to exist (§3.5).</summary>
+        ///    hidden while the marked tile is the card's reason to exist.</summary>
         public void ShowDestination(string label)
         {
             shownStep = null;
@@ -197,7 +196,7 @@ namespace Eltedor.Tour
             row.Q<VisualElement>(className: "tour-box")?.EnableInClassList("tour-box--done", done);
         }
 
-        /// <summary>The completion beat: tick, hold, slide away, the next arrives (§4e.4).</summary>
+        /// <summary>The completion beat: tick, hold, slide away, the next arrives.</summary>
         public void AdvanceAnimated(Action swap)
         {
             if (completeRoutine != null) StopCoroutine(completeRoutine);
@@ -222,7 +221,7 @@ namespace Eltedor.Tour
         }
 
         /// <summary>The content card — distance and the key hint live here now, not on the
-        ///    old shared objective banner (markup §3.4's client wiring).</summary>
+        ///    old shared objective banner.</summary>
         public void SetFooter(string distanceText, string hintText, bool busy)
         {
             if (distance != null) distance.text = distanceText ?? string.Empty;
@@ -234,7 +233,7 @@ namespace Eltedor.Tour
         }
 
         /// <summary>The completion beat's own card: the tour set aside, the ground being
-        ///    there to cross (§4e.9) — outside the tracker, because there is no tracker
+        ///    there to cross — outside the tracker, because there is no tracker
         ///    left to hold it: its own fade-in, held, fade-out.</summary>
         public void ShowCompleteCard(float seconds)
         {
@@ -245,7 +244,7 @@ namespace Eltedor.Tour
         private IEnumerator CompleteCard(float seconds)
         {
             /// Uncut -> fade-out state -> settle a frame -> release: the same two-class
-            ///    transition the banner uses (the notice fix).
+            ///    transition the banner uses.
             completeCard.RemoveFromClassList("cb-hidden");
             completeCard.AddToClassList("hud-fade--out");
             yield return null;

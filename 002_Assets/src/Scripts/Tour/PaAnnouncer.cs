@@ -10,13 +10,13 @@ namespace Eltedor.Tour
     /// <summary>
     /// The facility's public address: a soft chime leads a line of park narration, which
     /// plays with radio crackle while a caption mirrors every word for muted or absent
-    /// speakers (tour/AUDIO §2.10, §7.1; spec §4.2 — the closed-caption allowance the
+    /// speakers (the closed-caption allowance the
     /// guideline set permits for voice over gameplay). Lines never overlap: a new tour
     /// line replaces the current one, and admin lines queue behind each other.
     ///
     /// One owner — TourCompletionBeat performs the reveal, the tutorial's completion
     /// notice uses the same line, and MiniGameManager reads IsSpeaking so gym scoreboards
-    /// never speak over an announcement (§6.6).
+    /// never speak over an announcement.
     /// </summary>
     public sealed class PaAnnouncer : MonoBehaviour
     {
@@ -26,7 +26,7 @@ namespace Eltedor.Tour
         private const float TailSeconds = 0.6f;      /// Room kept after a clip's voice before the next line.
 
         /// <summary>The duck an admin-channel spoken line holds gameplay music and sound
-        ///    to, linear (syrano-admin-pa Part IV: roughly −12 dB). Held until the
+        ///    to, linear (roughly −12 dB). Held until the
         ///    admin queue empties.</summary>
         public const float AdminDuckLinear = 0.25f;
         private const string DuckOwner = "pa";
@@ -36,7 +36,7 @@ namespace Eltedor.Tour
         private Label captionText;
         private Coroutine routine;
 
-        /// <summary>One line as the loop receives it (admin-pa Part IV.1's Announce trio).
+        /// <summary>One line as the loop receives it.
         ///    AdminId names the cue it answers — replacement and cancellation locate
         ///    queued and current lines by it. Tour callers leave it zero, and tour lines
         ///    never carry an admin id: the two channels meet only in the resume rule.</summary>
@@ -54,8 +54,8 @@ namespace Eltedor.Tour
 
         /// <summary>The tour channel's current line, for the preempt-and-resume rule —
         ///    an admin line that arrives while one is speaking records it in tourResume,
-        ///    and Next() starts it again once the admin queue empties (syrano-admin-pa
-        ///    Part IV.3, the resume, not the abort). Set at Begin only for tour lines.</summary>
+        ///    and Next() starts it again once the admin queue empties
+        ///    (the resume, not the abort). Set at Begin only for tour lines.</summary>
         private Line? tourLine;
         private Line? tourResume;
 
@@ -67,7 +67,7 @@ namespace Eltedor.Tour
         public AudioClip LastVoice { get; private set; }
         public bool VoicePlaying => source != null && source.isPlaying;
         /// <summary>Whether an admin-channel line is what is on the air right now — the
-        ///    campaign manager defers campaign stage lines while it is (Entry 60: a
+        ///    campaign manager defers campaign stage lines while it is (a
         ///    campaign event waits out a speaking admin clip).</summary>
         public bool AdminSpeaking => adminId != 0;
         /// <summary>The cue id of the admin line on the air, or 0.</summary>
@@ -78,7 +78,7 @@ namespace Eltedor.Tour
         /// <summary>Admin-channel lines whose speaking completed or was cancelled. The
         ///    campaign walkthrough counts these — every campaign line travels the admin
         ///    channel, so a tour line finishing in the same moment can never satisfy a
-        ///    campaign beat (campaign-tour-cases Part I.4).</summary>
+        ///    campaign beat.</summary>
         public int AdminLinesPlayed { get; private set; }
 
         private void Awake()
@@ -108,7 +108,7 @@ namespace Eltedor.Tour
             source.playOnAwake = false;
             source.spatialBlend = 0f;
             source.ignoreListenerPause = true;
-            /// Plays over the pause menu too (tour/UI §2.6.10) — ignoreListenerPause keeps it running.
+            /// Plays over the pause menu too — ignoreListenerPause keeps it running.
             source.outputAudioMixerGroup = voiceGroup;
         }
 
@@ -117,19 +117,19 @@ namespace Eltedor.Tour
         public void Announce(string text, AudioClip voice, AudioClip chime = null, float chimeLead = 1.15f)
         {
             var line = new Line { Text = text, Voice = voice, Chime = chime, ChimeLead = chimeLead };
-            /// §3.1's resume: an admin line on the air holds the tour channel's arrival
+            /// The resume: an admin line on the air holds the tour channel's arrival
             /// line aside rather than cutting it off — the chime belongs to the line that
-            /// carried it, so the resume omits the jingle (§3.3).
+            /// carried it, so the resume omits the jingle.
             if (AdminSpeaking) { tourResume = WithoutChime(line); return; }
             Halt();
             Begin(line);
         }
 
-        /// <summary>The player-facing lever (syrano-admin-pa §III.3): lines by cue id,
+        /// <summary>The player-facing lever: lines by cue id,
         ///    replaceable and cancellable, every line its own chime. A line arriving
-        ///    while another is airborne queues behind it in arrival order (§All decisions);
+        ///    while another is airborne queues behind it in arrival order;
         ///    a tour line speaking when the first admin line takes the air is held aside
-        ///    for §3.1's resume — the one cross-channel rule of this announcer.</summary>
+        ///    for the resume — the one cross-channel rule of this announcer.</summary>
         public void AnnounceAdmin(int id, string text, AudioClip voice, AudioClip chime,
             float chimeLead = 1.15f)
         {
@@ -142,10 +142,10 @@ namespace Eltedor.Tour
                 adminQueue.Enqueue(line);
                 return;
             }
-            /// §3.1's resume (Part IV.3): the line arriving on an empty admin queue
+            /// The resume: the line arriving on an empty admin queue
             /// preempts whatever the tour channel is saying. The chime is omitted on
             /// the resumed line — speak, not a second hello for a line that already
-            /// had its chime (§3.3).
+            /// had its chime.
             if (tourLine.HasValue)
                 tourResume = WithoutChime(tourLine.Value);
             Halt();
