@@ -3007,7 +3007,7 @@ public sealed class StorefrontShopController : MonoBehaviour
 
     private void SetDetailsQuantity(int value)
     {
-        selectedQuantity = Mathf.Clamp(value, 1, 10);
+        selectedQuantity = Mathf.Clamp(value, 1, StorefrontCart.MaxQuantityPerLine);
         if (detailsQuantity != null)
         {
             detailsQuantity.text = selectedQuantity.ToString(CultureInfo.InvariantCulture);
