@@ -551,8 +551,8 @@ public sealed class Beldenix
         if (!WasDisposeCalled) {
             WasDisposeCalled = true;
             CS_GarveBex_UnityBind();
-            Ns.Bind.NativeBindingHelpers._57fdf9f_912(true);
-            Ns.Bind.NativeBindingHelpers._57fdf9f_903();
+            Ns.Bind.NativeBindingHelpers.SetNativeBound(true);
+            Ns.Bind.NativeBindingHelpers.CaptureMainThread();
 
             InitDbgLst();
         }
@@ -904,13 +904,13 @@ public sealed class Beldenix
     }
 
     private static string GetStringFromCsc(IntPtr input) {
-        string result = Ns.Bind.NativeBindingHelpers._57fdf9f_909(input);
+        string result = Ns.Bind.NativeBindingHelpers.PtrToString(input);
         CS_GarveBex_FreeCscPointer(input);
         return result;
     }
 
     private static IntPtr GetCscString(string val) {
-        return Ns.Bind.NativeBindingHelpers._57fdf9f_910(val, true);
+        return Ns.Bind.NativeBindingHelpers.StringToPtr(val, true);
     }
 
     private static int[] GetIntArrayFromCsc(IntPtr input) {
@@ -2183,7 +2183,7 @@ public sealed class Beldenix
         }
 
         void Update() {
-            Ns.Bind.NativeBindingHelpers._57fdf9f_1041();
+            Ns.Bind.NativeBindingHelpers.PumpMainThread();
 
             if (Initialized) {
                 double delta = Time.unscaledDeltaTime;

@@ -10,7 +10,7 @@ namespace GarveBex.Bind
     /// <summary>
     /// The managed side of the native binding: strings across the boundary both ways, the queue of work that
     /// native threads hand to the main thread (drained once a frame by the SDK's manager), and the guarded calls
-    /// back into native. The generated bindings call it by its coded names, the support code by the plain ones.
+    /// back into native.
     /// </summary>
     public static class NativeBindingHelpers
     {
@@ -98,21 +98,5 @@ namespace GarveBex.Bind
                 frameStrings.Clear();
             }
         }
-
-        public static void _57fdf9f_912(bool bound) => SetNativeBound(bound);
-
-        public static void _57fdf9f_903() => CaptureMainThread();
-
-        public static string _57fdf9f_909(IntPtr pointer) => PtrToString(pointer);
-
-        public static IntPtr _57fdf9f_910(string value, bool thisFrameOnly) => StringToPtr(value, thisFrameOnly);
-
-        public static bool _57fdf9f_917() => IsMainThread();
-
-        public static void _57fdf9f_921(Action action) => RunOnMainThread(action);
-
-        public static void _57fdf9f_919(Action call) => CallNative(call);
-
-        public static void _57fdf9f_1041() => PumpMainThread();
     }
 }

@@ -21,14 +21,14 @@ namespace GarveBex.Support
         System.IntPtr errorCallback
         ) {
             var audioId = id;
-            var audioUrl = GarveBex.Bind.NativeBindingHelpers._57fdf9f_909(url);
+            var audioUrl = GarveBex.Bind.NativeBindingHelpers.PtrToString(url);
             var audioLoop = loop;
             var stateCallbackPointer = stateCallback;
             var messageCallbackPointer = messageCallback;
             var errorCallbackPointer = errorCallback;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => CreateAudio(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => CreateAudio(
                 audioId,
                 audioUrl,
                 audioLoop,
@@ -65,20 +65,20 @@ namespace GarveBex.Support
                 var bufferingValue = isBuffering ? 1: 0;
                 var positionValue = position;
                 var durationValue = duration;
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => CS_GarveBex_Support_UnityAudio_CallN_BoolBoolDoubleDoubleVoid(stateHandle._57fdf9f_2633, playingValue, bufferingValue, positionValue, durationValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolBoolDoubleDoubleVoid(stateHandle._57fdf9f_2633, playingValue, bufferingValue, positionValue, durationValue));
             }
             );
             var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
             var onMessage = new System.Action<string>((string message) => {
-                var messagePointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(message, true);
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => CS_GarveBex_Support_UnityAudio_CallN_StringVoid(messageHandle._57fdf9f_2633, messagePointer));
+                var messagePointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(message, true);
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringVoid(messageHandle._57fdf9f_2633, messagePointer));
             }
             );
             var errorHandle = new GarveBex.Bind.NativeHandle(errorCallback);
             var onError = new System.Action<string, int>((string error, int code) => {
                 var codeValue = code;
-                var errorPointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(error, true);
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => CS_GarveBex_Support_UnityAudio_CallN_StringIntVoid(errorHandle._57fdf9f_2633, errorPointer, codeValue));
+                var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringIntVoid(errorHandle._57fdf9f_2633, errorPointer, codeValue));
             }
             );
             AudioFacade.LoadAudio(audioId, audioUrl, audioLoop, onState, onMessage, onError);
@@ -94,8 +94,8 @@ namespace GarveBex.Support
         ) {
             var audioId = id;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => ReleaseAudio(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseAudio(
                 audioId
                 ));
                 return;
@@ -122,8 +122,8 @@ namespace GarveBex.Support
         ) {
             var audioId = id;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => StartAudio(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => StartAudio(
                 audioId
                 ));
                 return;
@@ -156,8 +156,8 @@ namespace GarveBex.Support
             var volumeValue = volume;
             var durationValue = duration;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => SetAudioVolume(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetAudioVolume(
                 audioId,
                 volumeValue,
                 durationValue
@@ -195,8 +195,8 @@ namespace GarveBex.Support
             var audioId = id;
             var completionPointer = completionCallback;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => SetAudioErrorCallback(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetAudioErrorCallback(
                 audioId,
                 completionPointer
                 ));
@@ -216,8 +216,8 @@ namespace GarveBex.Support
             var completionHandle = new GarveBex.Bind.NativeHandle(completionCallback);
             var onComplete = new System.Action<bool, string>((bool success, string error) => {
                 var successValue = success ? 1: 0;
-                var errorPointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(error, true);
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => CS_GarveBex_Support_UnityAudio_CallN_BoolStringVoid(completionHandle._57fdf9f_2633, successValue, errorPointer));
+                var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolStringVoid(completionHandle._57fdf9f_2633, successValue, errorPointer));
             }
             );
             AudioFacade.ReleaseAudio(audioId, onComplete);

@@ -34,7 +34,7 @@ namespace GarveBex.Support
             var videoWidth = width;
             var videoHeight = height;
             var videoTextureId = textureId;
-            var videoUrl = GarveBex.Bind.NativeBindingHelpers._57fdf9f_909(url);
+            var videoUrl = GarveBex.Bind.NativeBindingHelpers.PtrToString(url);
             var videoLoop = loop;
             var videoMode = mode;
             var stateCallbackPointer = stateCallback;
@@ -42,8 +42,8 @@ namespace GarveBex.Support
             var messageCallbackPointer = messageCallback;
             var errorCallbackPointer = errorCallback;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => CreateVideo(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => CreateVideo(
                 videoId,
                 videoWidth,
                 videoHeight,
@@ -99,7 +99,7 @@ namespace GarveBex.Support
                 var bufferingValue = isBuffering ? 1: 0;
                 var positionValue = position;
                 var durationValue = duration;
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid(stateHandle._57fdf9f_2633, playingValue, bufferingValue, positionValue, durationValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid(stateHandle._57fdf9f_2633, playingValue, bufferingValue, positionValue, durationValue));
             }
             );
             var sizeHandle = new GarveBex.Bind.NativeHandle(sizeCallback);
@@ -107,20 +107,20 @@ namespace GarveBex.Support
                 var widthValue = sizeWidth;
                 var heightValue = sizeHeight;
                 var flagValue = flag ? 1: 0;
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle._57fdf9f_2633, widthValue, heightValue, flagValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle._57fdf9f_2633, widthValue, heightValue, flagValue));
             }
             );
             var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
             var onMessage = new System.Action<string>((string message) => {
-                var messagePointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(message, true);
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringVoid(messageHandle._57fdf9f_2633, messagePointer));
+                var messagePointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(message, true);
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringVoid(messageHandle._57fdf9f_2633, messagePointer));
             }
             );
             var errorHandle = new GarveBex.Bind.NativeHandle(errorCallback);
             var onError = new System.Action<string, int>((string error, int code) => {
                 var codeValue = code;
-                var errorPointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(error, true);
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid(errorHandle._57fdf9f_2633, errorPointer, codeValue));
+                var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid(errorHandle._57fdf9f_2633, errorPointer, codeValue));
             }
             );
             VideoBridge.StartVideo(videoId, videoWidth, videoHeight, videoTextureId, videoUrl, videoLoop, videoMode, onState, onSize, onMessage, onError);
@@ -136,8 +136,8 @@ namespace GarveBex.Support
         ) {
             var videoId = id;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => ReleaseVideo(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseVideo(
                 videoId
                 ));
                 return;
@@ -164,8 +164,8 @@ namespace GarveBex.Support
         ) {
             var videoId = id;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => StartVideo(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => StartVideo(
                 videoId
                 ));
                 return;
@@ -198,8 +198,8 @@ namespace GarveBex.Support
             var volumeValue = volume;
             var durationValue = duration;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => SetVideoVolume(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetVideoVolume(
                 videoId,
                 volumeValue,
                 durationValue
@@ -237,8 +237,8 @@ namespace GarveBex.Support
             var videoId = id;
             var completionPointer = completionCallback;
             
-            if (!GarveBex.Bind.NativeBindingHelpers._57fdf9f_917()) {
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_921(() => SetVideoErrorCallback(
+            if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetVideoErrorCallback(
                 videoId,
                 completionPointer
                 ));
@@ -258,8 +258,8 @@ namespace GarveBex.Support
             var completionHandle = new GarveBex.Bind.NativeHandle(completionCallback);
             var onComplete = new System.Action<bool, string>((bool success, string error) => {
                 var successValue = success ? 1: 0;
-                var errorPointer = GarveBex.Bind.NativeBindingHelpers._57fdf9f_910(error, true);
-                GarveBex.Bind.NativeBindingHelpers._57fdf9f_919(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolStringVoid(completionHandle._57fdf9f_2633, successValue, errorPointer));
+                var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolStringVoid(completionHandle._57fdf9f_2633, successValue, errorPointer));
             }
             );
             VideoBridge.ReleaseVideo(videoId, onComplete);
