@@ -65,20 +65,20 @@ namespace GarveBex.Support
                 var bufferingValue = isBuffering ? 1: 0;
                 var positionValue = position;
                 var durationValue = duration;
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolBoolDoubleDoubleVoid(stateHandle._57fdf9f_2633, playingValue, bufferingValue, positionValue, durationValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolBoolDoubleDoubleVoid(stateHandle.Pointer, playingValue, bufferingValue, positionValue, durationValue));
             }
             );
             var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
             var onMessage = new System.Action<string>((string message) => {
                 var messagePointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(message, true);
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringVoid(messageHandle._57fdf9f_2633, messagePointer));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringVoid(messageHandle.Pointer, messagePointer));
             }
             );
             var errorHandle = new GarveBex.Bind.NativeHandle(errorCallback);
             var onError = new System.Action<string, int>((string error, int code) => {
                 var codeValue = code;
                 var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringIntVoid(errorHandle._57fdf9f_2633, errorPointer, codeValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringIntVoid(errorHandle.Pointer, errorPointer, codeValue));
             }
             );
             AudioFacade.LoadAudio(audioId, audioUrl, audioLoop, onState, onMessage, onError);
@@ -217,7 +217,7 @@ namespace GarveBex.Support
             var onComplete = new System.Action<bool, string>((bool success, string error) => {
                 var successValue = success ? 1: 0;
                 var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolStringVoid(completionHandle._57fdf9f_2633, successValue, errorPointer));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolStringVoid(completionHandle.Pointer, successValue, errorPointer));
             }
             );
             AudioFacade.ReleaseAudio(audioId, onComplete);
