@@ -599,7 +599,7 @@ public sealed class Beldenix
     private static IBeldenixInputBackend inputBackend = null;
     private static EventSystem eventSystem = null;
     private static bool interactionsEnabled = true;
-    private static bool showVisibilityRays = BeldenixPreferences._57fdf9f_2629 != null ? BeldenixPreferences._57fdf9f_2629.showVisibilityRays : false;
+    private static bool showVisibilityRays = BeldenixPreferences.Instance != null ? BeldenixPreferences.Instance.showVisibilityRays : false;
     private static bool placementDebugOverlayEnabled = false;
     private static int maxConcurrentAdRequests = -1;
     private static int maxActiveAdContents = -1;
@@ -644,22 +644,22 @@ public sealed class Beldenix
     public static Camera RenderCamera => cameraProvider != null ? cameraProvider.GetSourceCamera() : null;
 
     public static int MaxConcurrentAdRequests {
-        get => maxConcurrentAdRequests < 0 ? BeldenixPreferences._57fdf9f_2629.maxConcurrentRequests : maxConcurrentAdRequests;
+        get => maxConcurrentAdRequests < 0 ? BeldenixPreferences.Instance.maxConcurrentRequests : maxConcurrentAdRequests;
         set { maxConcurrentAdRequests = value; SetMaxConcurrentAdRequests(value); }
     }
 
     public static int MaxActiveAdContents {
-        get => maxActiveAdContents < 0 ? BeldenixPreferences._57fdf9f_2629.maxActiveAdContents : maxActiveAdContents;
+        get => maxActiveAdContents < 0 ? BeldenixPreferences.Instance.maxActiveAdContents : maxActiveAdContents;
         set { maxActiveAdContents = value; SetMaxActiveAdContents(value); }
     }
 
     public static double VideoMasterVolume {
-        get => videoMasterVolume >= 0 ? videoMasterVolume : BeldenixPreferences._57fdf9f_2629.videoAdVolume;
+        get => videoMasterVolume >= 0 ? videoMasterVolume : BeldenixPreferences.Instance.videoAdVolume;
         set { videoMasterVolume = value; SetVideoMasterVolume(value); }
     }
 
     public static LogLevel CurrentLogLevel {
-        get => CSC_LogLevel < 0 ? BeldenixPreferences._57fdf9f_2629.logLevel : CSC_LogLevel;
+        get => CSC_LogLevel < 0 ? BeldenixPreferences.Instance.logLevel : CSC_LogLevel;
         set { CSC_LogLevel = value; SetLogLevel(value); }
     }
 
@@ -704,21 +704,21 @@ public sealed class Beldenix
 
         CheckEnvironment();
 
-        string gameId = BeldenixPreferences._57fdf9f_2629 != null ? BeldenixPreferences._57fdf9f_2629.gameId : null;
+        string gameId = BeldenixPreferences.Instance != null ? BeldenixPreferences.Instance.gameId : null;
         if (!string.IsNullOrWhiteSpace(gameId)) {
             SetGameId(gameId);
         }
 
-        if (BeldenixPreferences._57fdf9f_2629 != null) {
-            if (BeldenixPreferences._57fdf9f_2629.forceSandbox) {
+        if (BeldenixPreferences.Instance != null) {
+            if (BeldenixPreferences.Instance.forceSandbox) {
                 SetForceSandbox(true);
             }
 
-            MaxActiveAdContents = BeldenixPreferences._57fdf9f_2629.maxActiveAdContents;
-            MaxConcurrentAdRequests = BeldenixPreferences._57fdf9f_2629.maxConcurrentRequests;
-            VideoMasterVolume = BeldenixPreferences._57fdf9f_2629.videoAdVolume;
-            CurrentLogLevel = BeldenixPreferences._57fdf9f_2629.logLevel;
-            PlacementDebugOverlayEnabled = BeldenixPreferences._57fdf9f_2629.placementDebugOverlay;
+            MaxActiveAdContents = BeldenixPreferences.Instance.maxActiveAdContents;
+            MaxConcurrentAdRequests = BeldenixPreferences.Instance.maxConcurrentRequests;
+            VideoMasterVolume = BeldenixPreferences.Instance.videoAdVolume;
+            CurrentLogLevel = BeldenixPreferences.Instance.logLevel;
+            PlacementDebugOverlayEnabled = BeldenixPreferences.Instance.placementDebugOverlay;
         }
 
         SetTextureFormat(TextureFormat.Rgba8888);

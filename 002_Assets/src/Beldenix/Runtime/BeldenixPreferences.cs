@@ -19,7 +19,5 @@ namespace GarveBex
         public int interactionLayerMask = -1;
 
         public static BeldenixPreferences Instance => Resources.Load<BeldenixPreferences>("BeldenixPreferences");
-
-        public static BeldenixPreferences _57fdf9f_2629 => Instance;
     }
 }
