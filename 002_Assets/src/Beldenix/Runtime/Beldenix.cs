@@ -801,7 +801,7 @@ public sealed class Beldenix
     }
 
     public static IReadOnlyDictionary<int, BeldenixPlacement> AllPlacements() {
-        return BeldenixPlacement._57fdf9f_264;
+        return BeldenixPlacement.AllPlacements;
     }
 
     public static bool CanPlayAudioAdsWithCurrentDeviceVolume() {
@@ -892,8 +892,8 @@ public sealed class Beldenix
     }
 
     internal static void PushTextureToPlacements(Texture texture, bool respectExisting = true) {
-        if (BeldenixPlacement._57fdf9f_264 != null) {
-            foreach (BeldenixPlacement placement in BeldenixPlacement._57fdf9f_264.Values) {
+        if (BeldenixPlacement.AllPlacements != null) {
+            foreach (BeldenixPlacement placement in BeldenixPlacement.AllPlacements.Values) {
                 if (placement != null) {
                     if (!respectExisting || !placement._57fdf9f_729()) {
                         placement._57fdf9f_749(texture);

@@ -22,9 +22,7 @@ namespace GarveBex
         private static extern void CS_GarveBex_PlacementInteract(int placementIndex, double u, double v);
 
         /// <summary>The enabled placements by placement id.</summary>
-        internal static readonly Dictionary<int, BeldenixPlacement> _57fdf9f_264 = new Dictionary<int, BeldenixPlacement>();
-
-        internal static Dictionary<int, BeldenixPlacement> AllPlacements => _57fdf9f_264;
+        internal static readonly Dictionary<int, BeldenixPlacement> AllPlacements = new Dictionary<int, BeldenixPlacement>();
 
         private static int nextPlacementId;
 
@@ -90,7 +88,7 @@ namespace GarveBex
             {
                 placementId = nextPlacementId++;
             }
-            _57fdf9f_264[placementId] = this;
+            AllPlacements[placementId] = this;
             Beldenix.Events.PlacementInteraction += OnPlacementInteraction;
             Beldenix.Events.ResourceReady += OnResourceReady;
             Beldenix.Events.ResourceReleased += OnResourceReleased;
@@ -104,7 +102,7 @@ namespace GarveBex
             Beldenix.Events.PlacementInteraction -= OnPlacementInteraction;
             Beldenix.Events.ResourceReady -= OnResourceReady;
             Beldenix.Events.ResourceReleased -= OnResourceReleased;
-            _57fdf9f_264.Remove(placementId);
+            AllPlacements.Remove(placementId);
             Beldenix.RemovePlacement2(placementId);
             resourceId = -1;
             contentTexture = null;
