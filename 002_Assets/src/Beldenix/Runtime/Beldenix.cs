@@ -895,7 +895,7 @@ public sealed class Beldenix
         if (BeldenixPlacement.AllPlacements != null) {
             foreach (BeldenixPlacement placement in BeldenixPlacement.AllPlacements.Values) {
                 if (placement != null) {
-                    if (!respectExisting || !placement._57fdf9f_729()) {
+                    if (!respectExisting || !placement.IsRenderingBlocked()) {
                         placement._57fdf9f_749(texture);
                     }
                 }

@@ -236,9 +236,6 @@ namespace GarveBex
             }
         }
 
-        /// <summary>Whether the placement keeps its own picture through the GPU check: one whose mesh is not drawn is not painted.</summary>
-        internal bool _57fdf9f_729() => IsRenderingBlocked();
-
         /// <summary>Shows <paramref name="texture"/> instead of the placement's own; null shows its ad content's
         /// picture, or its own again when it has none.</summary>
         internal void _57fdf9f_749(Texture texture)
