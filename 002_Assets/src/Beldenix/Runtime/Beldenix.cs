@@ -896,7 +896,7 @@ public sealed class Beldenix
             foreach (BeldenixPlacement placement in BeldenixPlacement.AllPlacements.Values) {
                 if (placement != null) {
                     if (!respectExisting || !placement.IsRenderingBlocked()) {
-                        placement._57fdf9f_749(texture);
+                        placement.OverrideTexture(texture);
                     }
                 }
             }

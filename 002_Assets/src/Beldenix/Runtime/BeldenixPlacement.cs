@@ -106,7 +106,7 @@ namespace GarveBex
             Beldenix.RemovePlacement2(placementId);
             resourceId = -1;
             contentTexture = null;
-            _57fdf9f_749(null);
+            OverrideTexture(null);
         }
 
         private void Update()
@@ -149,7 +149,7 @@ namespace GarveBex
                 contentTexture = args.Kind2 == Beldenix.ResourceKind.Image
                     ? PluginTexture.Find(resourceId)?.Texture
                     : MediaResource.Instances.Get(resourceId)?.GetTexture();
-                _57fdf9f_749(null);
+                OverrideTexture(null);
             }
         }
 
@@ -160,7 +160,7 @@ namespace GarveBex
             {
                 resourceId = -1;
                 contentTexture = fallbackTextureMode == Beldenix.FallbackTextureMode.None ? Texture2D.blackTexture : null;
-                _57fdf9f_749(null);
+                OverrideTexture(null);
             }
         }
 
@@ -238,7 +238,7 @@ namespace GarveBex
 
         /// <summary>Shows <paramref name="texture"/> instead of the placement's own; null shows its ad content's
         /// picture, or its own again when it has none.</summary>
-        internal void _57fdf9f_749(Texture texture)
+        internal void OverrideTexture(Texture texture)
         {
             if (meshRenderer == null && rawImage == null)
             {
