@@ -3,7 +3,7 @@ using UnityEngine;
 namespace GarveBex
 {
     /// <summary>
-    /// Feature flag nine: runs the two visibility checks in turns (the fast raycast check and the GPU check)
+    /// Feature flag EnableRenderABTester: runs the two visibility checks in turns (the fast raycast check and the GPU check)
     /// and logs what each costs on this device when it hands over to the other.
     /// </summary>
     internal class BeldenixRenderABTester : MonoBehaviour

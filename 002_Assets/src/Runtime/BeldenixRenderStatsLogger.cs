@@ -3,7 +3,7 @@ using UnityEngine;
 namespace GarveBex
 {
     /// <summary>
-    /// Feature flag eight: logs what the visibility checks cost, every few seconds, from the counters the
+    /// Feature flag EnableRenderStatsLogger: logs what the visibility checks cost, every few seconds, from the counters the
     /// visibility checker keeps.
     /// </summary>
     internal class BeldenixRenderStatsLogger : MonoBehaviour

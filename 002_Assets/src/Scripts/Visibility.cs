@@ -247,7 +247,7 @@ namespace GarveBex
         private void CheckWithRaycasts(Camera camera, bool orthographic, BeldenixPlacement[] placements)
         {
             lastProcessedCount = placements.Length;
-            bool useFrustumCulling = (FeatureFlags.EnableFeatureFive);
+            bool useFrustumCulling = (FeatureFlags.EnableFrustumCulling);
             if (useFrustumCulling)
             {
                 GeometryUtility.CalculateFrustumPlanes(camera, this.frustumPlanes);
@@ -296,7 +296,7 @@ namespace GarveBex
             {
                 return; // wait for previous request to fulfill before issuing another
             }
-            if (FeatureFlags.EnableFeatureFive)
+            if (FeatureFlags.EnableFrustumCulling)
             {
                 GeometryUtility.CalculateFrustumPlanes(camera, this.frustumPlanes);
                 
@@ -333,7 +333,7 @@ namespace GarveBex
                 return;
             }
             int pointCount = pendingCount * RaysPerPlacement;
-            if (FeatureFlags.EnableFeatureThree)
+            if (FeatureFlags.EnablePointBufferReuse)
             {
                 EnsurePointBuffer(pointCount); // reuse the shared point buffer
                 this.requestedPoints = pointBuffer;

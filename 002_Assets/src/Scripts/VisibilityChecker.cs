@@ -131,7 +131,7 @@ namespace GarveBex
             renderPending = false;
 
             // Release the buffers captured against the old pipeline.
-            if (!FeatureFlags.EnableFeatureOne)
+            if (!FeatureFlags.EnableComputeBufferPooling)
             {
                 if (inputBuffer != null)
                 {
@@ -181,7 +181,7 @@ namespace GarveBex
 
             // Load the compute shader and pick the configured kernel.
             computeShader = Resources.Load<ComputeShader>("ComputeShaders/BeldenixColorVisibilityComputeShader");
-            string kernelName = FeatureFlags.EnableFeatureFour ? "CheckVisibilityParallel" : "CheckVisibility";
+            string kernelName = FeatureFlags.EnableParallelVisibilityKernel ? "CheckVisibilityParallel" : "CheckVisibility";
             int kernel = -1;
             try
             {
@@ -425,7 +425,7 @@ namespace GarveBex
                 pooledPositions = new Vector2[cap];
             }
 
-            if (FeatureFlags.EnableFeatureTwo)
+            if (FeatureFlags.EnableNativeArrayReadback)
             {
                 if (readbackData.IsCreated)
                 {
@@ -542,7 +542,7 @@ namespace GarveBex
             }
 
             // world to screen positions (only the used portion of the input buffer)
-            if (FeatureFlags.EnableFeatureOne)
+            if (FeatureFlags.EnableComputeBufferPooling)
             {
                 EnsureBufferCapacity(numberOfPoints);
                 for (var i = 0; i < numberOfPoints; i++)
@@ -729,7 +729,7 @@ namespace GarveBex
                     renderFailureCount = 0;
                 }
 
-                if (!FeatureFlags.EnableFeatureTen)
+                if (!FeatureFlags.EnableRestoreAtVisibilityCameraEnd)
                 {
                     // restore colors
                     Beldenix.PushTextureToPlacements(null, true);
@@ -748,7 +748,7 @@ namespace GarveBex
 
                 ReadResults();
             }
-            else if (camera != null && camera == visibilityCamera && FeatureFlags.EnableFeatureTen)
+            else if (camera != null && camera == visibilityCamera && FeatureFlags.EnableRestoreAtVisibilityCameraEnd)
             {
                 Beldenix.PushTextureToPlacements(null, true);
             }
@@ -773,7 +773,7 @@ namespace GarveBex
         {
             renderPending = false;
 
-            if (!FeatureFlags.EnableFeatureOne && inputBuffer != null)
+            if (!FeatureFlags.EnableComputeBufferPooling && inputBuffer != null)
             {
                 inputBuffer.Release();
             }
@@ -783,7 +783,7 @@ namespace GarveBex
                 var readbackBuffer = outputBuffer;
                 if (!computeShaderFailed && SystemInfo.supportsAsyncGPUReadback)
                 {
-                    if (FeatureFlags.EnableFeatureOne && FeatureFlags.EnableFeatureTwo && readbackData.IsCreated)
+                    if (FeatureFlags.EnableComputeBufferPooling && FeatureFlags.EnableNativeArrayReadback && readbackData.IsCreated)
                     {
                         // Zero managed allocations. Iterate only the points actually used this frame.
                         readbackPointCount = activePointCount;
@@ -849,7 +849,7 @@ namespace GarveBex
                                 ResultsReady(result);
                             }
 
-                            if (!FeatureFlags.EnableFeatureOne)
+                            if (!FeatureFlags.EnableComputeBufferPooling)
                             {
                                 readbackBuffer.Release(); // make room for next textures
                                 if (rebindCurrentBuffer)
@@ -868,7 +868,7 @@ namespace GarveBex
                             {
                                 ResultsReady(result);
                             }
-                            if (!FeatureFlags.EnableFeatureOne)
+                            if (!FeatureFlags.EnableComputeBufferPooling)
                             {
                                 readbackBuffer.Release();
                                 if (rebindCurrentBuffer)
@@ -894,7 +894,7 @@ namespace GarveBex
                         ResultsReady(result);
                     }
 
-                    if (!FeatureFlags.EnableFeatureOne)
+                    if (!FeatureFlags.EnableComputeBufferPooling)
                     {
                         readbackBuffer.Release();
                         outputBuffer = null;

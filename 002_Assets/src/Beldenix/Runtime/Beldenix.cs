@@ -738,11 +738,11 @@ public sealed class Beldenix
             renderDriver = managerObject.AddComponent<PlacementVisibilityChecker>();
             renderDriver.hideFlags = HideFlags.HideInInspector;
 
-            if (FeatureFlags.EnableFeatureEight) {
+            if (FeatureFlags.EnableRenderStatsLogger) {
                 managerObject.AddComponent<BeldenixRenderStatsLogger>().hideFlags = HideFlags.HideInInspector;
             }
 
-            if (FeatureFlags.EnableFeatureNine) {
+            if (FeatureFlags.EnableRenderABTester) {
                 managerObject.AddComponent<BeldenixRenderABTester>().hideFlags = HideFlags.HideInInspector;
             }
         }
