@@ -85,27 +85,27 @@ namespace GarveBex.Support
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        delegate void AudioReleaseHandler(
+        delegate void AudioPlayHandler(
         int id
         );
-        [AOT.MonoPInvokeCallback(typeof(AudioReleaseHandler))]
-        public static void HandleReleaseAudio(
+        [AOT.MonoPInvokeCallback(typeof(AudioPlayHandler))]
+        public static void HandlePlayAudio(
         int id
         ) {
             var audioId = id;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
-                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseAudio(
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PlayAudio(
                 audioId
                 ));
                 return;
             }
             
-            ReleaseAudio(
+            PlayAudio(
             audioId
             );
         }
-        private static void ReleaseAudio(
+        private static void PlayAudio(
         int id
         ) {
             var audioId = id;
@@ -113,27 +113,27 @@ namespace GarveBex.Support
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        delegate void AudioStartHandler(
+        delegate void AudioPauseHandler(
         int id
         );
-        [AOT.MonoPInvokeCallback(typeof(AudioStartHandler))]
-        public static void HandleStartAudio(
+        [AOT.MonoPInvokeCallback(typeof(AudioPauseHandler))]
+        public static void HandlePauseAudio(
         int id
         ) {
             var audioId = id;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
-                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => StartAudio(
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PauseAudio(
                 audioId
                 ));
                 return;
             }
             
-            StartAudio(
+            PauseAudio(
             audioId
             );
         }
-        private static void StartAudio(
+        private static void PauseAudio(
         int id
         ) {
             var audioId = id;
@@ -183,12 +183,12 @@ namespace GarveBex.Support
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        delegate void AudioErrorHandler(
+        delegate void AudioReleaseHandler(
         int id,
         System.IntPtr completionCallback
         );
-        [AOT.MonoPInvokeCallback(typeof(AudioErrorHandler))]
-        public static void HandleSetAudioErrorCallback(
+        [AOT.MonoPInvokeCallback(typeof(AudioReleaseHandler))]
+        public static void HandleReleaseAudio(
         int id,
         System.IntPtr completionCallback
         ) {
@@ -196,19 +196,19 @@ namespace GarveBex.Support
             var completionPointer = completionCallback;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
-                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetAudioErrorCallback(
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseAudio(
                 audioId,
                 completionPointer
                 ));
                 return;
             }
             
-            SetAudioErrorCallback(
+            ReleaseAudio(
             audioId,
             completionPointer
             );
         }
-        private static void SetAudioErrorCallback(
+        private static void ReleaseAudio(
         int id,
         System.IntPtr completionCallback
         ) {
@@ -245,22 +245,22 @@ namespace GarveBex.Support
             registeredDelegates.Add(createHandler);
             var createPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(createHandler);
             CS_GarveBex_Support_UnityAudio_RegisterMethod(0, createPointer);
-            var releaseHandler = new AudioReleaseHandler(HandleReleaseAudio);
-            registeredDelegates.Add(releaseHandler);
-            var releasePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(releaseHandler);
-            CS_GarveBex_Support_UnityAudio_RegisterMethod(1, releasePointer);
-            var startHandler = new AudioStartHandler(HandleStartAudio);
-            registeredDelegates.Add(startHandler);
-            var startPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(startHandler);
-            CS_GarveBex_Support_UnityAudio_RegisterMethod(2, startPointer);
+            var playHandler = new AudioPlayHandler(HandlePlayAudio);
+            registeredDelegates.Add(playHandler);
+            var playPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(playHandler);
+            CS_GarveBex_Support_UnityAudio_RegisterMethod(1, playPointer);
+            var pauseHandler = new AudioPauseHandler(HandlePauseAudio);
+            registeredDelegates.Add(pauseHandler);
+            var pausePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(pauseHandler);
+            CS_GarveBex_Support_UnityAudio_RegisterMethod(2, pausePointer);
             var volumeHandler = new AudioSetVolumeHandler(HandleSetAudioVolume);
             registeredDelegates.Add(volumeHandler);
             var volumePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(volumeHandler);
             CS_GarveBex_Support_UnityAudio_RegisterMethod(3, volumePointer);
-            var errorHandler = new AudioErrorHandler(HandleSetAudioErrorCallback);
-            registeredDelegates.Add(errorHandler);
-            var errorPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(errorHandler);
-            CS_GarveBex_Support_UnityAudio_RegisterMethod(4, errorPointer);
+            var releaseHandler = new AudioReleaseHandler(HandleReleaseAudio);
+            registeredDelegates.Add(releaseHandler);
+            var releasePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(releaseHandler);
+            CS_GarveBex_Support_UnityAudio_RegisterMethod(4, releasePointer);
         }
     }
 }

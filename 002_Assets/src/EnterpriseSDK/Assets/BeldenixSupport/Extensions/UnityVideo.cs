@@ -127,27 +127,27 @@ namespace GarveBex.Support
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        delegate void VideoReleaseHandler(
+        delegate void VideoPlayHandler(
         int id
         );
-        [AOT.MonoPInvokeCallback(typeof(VideoReleaseHandler))]
-        public static void HandleReleaseVideo(
+        [AOT.MonoPInvokeCallback(typeof(VideoPlayHandler))]
+        public static void HandlePlayVideo(
         int id
         ) {
             var videoId = id;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
-                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseVideo(
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PlayVideo(
                 videoId
                 ));
                 return;
             }
             
-            ReleaseVideo(
+            PlayVideo(
             videoId
             );
         }
-        private static void ReleaseVideo(
+        private static void PlayVideo(
         int id
         ) {
             var videoId = id;
@@ -155,27 +155,27 @@ namespace GarveBex.Support
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        delegate void VideoStartHandler(
+        delegate void VideoPauseHandler(
         int id
         );
-        [AOT.MonoPInvokeCallback(typeof(VideoStartHandler))]
-        public static void HandleStartVideo(
+        [AOT.MonoPInvokeCallback(typeof(VideoPauseHandler))]
+        public static void HandlePauseVideo(
         int id
         ) {
             var videoId = id;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
-                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => StartVideo(
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PauseVideo(
                 videoId
                 ));
                 return;
             }
             
-            StartVideo(
+            PauseVideo(
             videoId
             );
         }
-        private static void StartVideo(
+        private static void PauseVideo(
         int id
         ) {
             var videoId = id;
@@ -225,12 +225,12 @@ namespace GarveBex.Support
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        delegate void VideoErrorHandler(
+        delegate void VideoReleaseHandler(
         int id,
         System.IntPtr completionCallback
         );
-        [AOT.MonoPInvokeCallback(typeof(VideoErrorHandler))]
-        public static void HandleSetVideoErrorCallback(
+        [AOT.MonoPInvokeCallback(typeof(VideoReleaseHandler))]
+        public static void HandleReleaseVideo(
         int id,
         System.IntPtr completionCallback
         ) {
@@ -238,19 +238,19 @@ namespace GarveBex.Support
             var completionPointer = completionCallback;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
-                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetVideoErrorCallback(
+                GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseVideo(
                 videoId,
                 completionPointer
                 ));
                 return;
             }
             
-            SetVideoErrorCallback(
+            ReleaseVideo(
             videoId,
             completionPointer
             );
         }
-        private static void SetVideoErrorCallback(
+        private static void ReleaseVideo(
         int id,
         System.IntPtr completionCallback
         ) {
@@ -290,22 +290,22 @@ namespace GarveBex.Support
             registeredDelegates.Add(createHandler);
             var createPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(createHandler);
             CS_GarveBex_Support_UnityVideo_RegisterMethod(0, createPointer);
-            var releaseHandler = new VideoReleaseHandler(HandleReleaseVideo);
-            registeredDelegates.Add(releaseHandler);
-            var releasePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(releaseHandler);
-            CS_GarveBex_Support_UnityVideo_RegisterMethod(1, releasePointer);
-            var startHandler = new VideoStartHandler(HandleStartVideo);
-            registeredDelegates.Add(startHandler);
-            var startPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(startHandler);
-            CS_GarveBex_Support_UnityVideo_RegisterMethod(2, startPointer);
+            var playHandler = new VideoPlayHandler(HandlePlayVideo);
+            registeredDelegates.Add(playHandler);
+            var playPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(playHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(1, playPointer);
+            var pauseHandler = new VideoPauseHandler(HandlePauseVideo);
+            registeredDelegates.Add(pauseHandler);
+            var pausePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(pauseHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(2, pausePointer);
             var volumeHandler = new VideoSetVolumeHandler(HandleSetVideoVolume);
             registeredDelegates.Add(volumeHandler);
             var volumePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(volumeHandler);
             CS_GarveBex_Support_UnityVideo_RegisterMethod(3, volumePointer);
-            var errorHandler = new VideoErrorHandler(HandleSetVideoErrorCallback);
-            registeredDelegates.Add(errorHandler);
-            var errorPointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(errorHandler);
-            CS_GarveBex_Support_UnityVideo_RegisterMethod(4, errorPointer);
+            var releaseHandler = new VideoReleaseHandler(HandleReleaseVideo);
+            registeredDelegates.Add(releaseHandler);
+            var releasePointer = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(releaseHandler);
+            CS_GarveBex_Support_UnityVideo_RegisterMethod(4, releasePointer);
         }
     }
 }
