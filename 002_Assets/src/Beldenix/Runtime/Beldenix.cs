@@ -536,7 +536,7 @@ public sealed class Beldenix
 
     #region Init
 
-    private static bool WasDisposeCalled = false;
+    private static bool NativeReady = false;
     private static bool Initialized = false;
     private static LifecycleBehaviour Manager = null;
     internal static VisibilityChecker cameraProvider = null;
@@ -548,8 +548,8 @@ public sealed class Beldenix
     private static string SDK_Commit = null;
 
     public static void EnsureNativeReady() {
-        if (!WasDisposeCalled) {
-            WasDisposeCalled = true;
+        if (!NativeReady) {
+            NativeReady = true;
             CS_GarveBex_UnityBind();
             Ns.Bind.NativeBindingHelpers.SetNativeBound(true);
             Ns.Bind.NativeBindingHelpers.CaptureMainThread();
@@ -589,7 +589,7 @@ public sealed class Beldenix
     }
 
     private static void CreateThread() {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -691,7 +691,7 @@ public sealed class Beldenix
     }
 
     public static void Init() {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -762,7 +762,7 @@ public sealed class Beldenix
     }
 
     public static int StartAudit() {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -770,7 +770,7 @@ public sealed class Beldenix
     }
 
     public static void StopAudit(int sessionId) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -778,7 +778,7 @@ public sealed class Beldenix
     }
 
     public static string GetAuditJson(int sessionId) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -786,7 +786,7 @@ public sealed class Beldenix
     }
 
     public static void PrintAuditReport(int sessionId) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1420,7 +1420,7 @@ public sealed class Beldenix
 
         public static event Action<ReadyArgs> Ready {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (readyCallback == null) {
@@ -1442,7 +1442,7 @@ public sealed class Beldenix
         
         public static event Action<ImpressionArgs> Impression {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (impressionCallback == null) {
@@ -1470,7 +1470,7 @@ public sealed class Beldenix
         
         public static event Action<SetPlacementArgs> SetPlacement {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (setPlacementCallback == null) {
@@ -1496,7 +1496,7 @@ public sealed class Beldenix
         
         public static event Action<RemovePlacementArgs> RemovePlacement {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (removePlacementCallback == null) {
@@ -1516,7 +1516,7 @@ public sealed class Beldenix
 
         public static event Action<PlacementInteractionArgs> PlacementInteraction {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (placementInteractionCallback == null) {
@@ -1538,7 +1538,7 @@ public sealed class Beldenix
         
         public static event Action<CreateAdContentArgs> CreateAdContent {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (createAdContentCallback == null) {
@@ -1558,7 +1558,7 @@ public sealed class Beldenix
         
         public static event Action<AdContentPlacementsArgs> AdContentPlacements {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (adContentPlacementsCallback == null) {
@@ -1580,7 +1580,7 @@ public sealed class Beldenix
         
         public static event Action<AdContentEventArgs> AdContentEvent {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (adContentEventCallback == null) {
@@ -1602,7 +1602,7 @@ public sealed class Beldenix
         
         public static event Action<RemoveAdContentArgs> RemoveAdContent {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (removeAdContentCallback == null) {
@@ -1622,7 +1622,7 @@ public sealed class Beldenix
         
         public static event Action<PauseArgs> Pause {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (pauseCallback == null) {
@@ -1642,7 +1642,7 @@ public sealed class Beldenix
         
         public static event Action<AudioAdStatusArgs> AudioAdStatus {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (audioAdStatusCallback == null) {
@@ -1663,7 +1663,7 @@ public sealed class Beldenix
 
         public static event Action<AudioAdProgressArgs> AudioAdProgress {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (audioAdProgressCallback == null) {
@@ -1686,7 +1686,7 @@ public sealed class Beldenix
 
         public static event Action<ResourceReadyArgs> ResourceReady {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (resourceReadyCallback == null) {
@@ -1707,7 +1707,7 @@ public sealed class Beldenix
 
         public static event Action<ResourceReleasedArgs> ResourceReleased {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (resourceReleasedCallback == null) {
@@ -1728,7 +1728,7 @@ public sealed class Beldenix
 
         public static event Action<ResourceTextureArgs> ResourceTexture {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (resourceTextureCallback == null) {
@@ -1753,7 +1753,7 @@ public sealed class Beldenix
 
         public static event Action<DelegatedTextureReadyArgs> DelegatedTextureReady {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (delegatedTextureReadyCallback == null) {
@@ -1777,7 +1777,7 @@ public sealed class Beldenix
 
         public static event Action<DebugOverlayStateArgs> DebugOverlayState {
             add {
-                if (!WasDisposeCalled) {
+                if (!NativeReady) {
                     EnsureNativeReady();
                 }
                 if (debugOverlayStateCallback == null) {
@@ -1859,7 +1859,7 @@ public sealed class Beldenix
     #region Methods
 
     public static void SetForceSandbox(bool forceSandbox) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1867,7 +1867,7 @@ public sealed class Beldenix
     }
 
     public static void SetMaxConcurrentAdRequests(int maxConcurrentAdRequests) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1875,7 +1875,7 @@ public sealed class Beldenix
     }
 
     public static void SetMaxActiveAdContents(int maxActiveAdContents) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1883,7 +1883,7 @@ public sealed class Beldenix
     }
 
     public static void SetEventsSimulatedDelay(double delaySeconds) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1891,7 +1891,7 @@ public sealed class Beldenix
     }
 
     public static void SetVideoMasterVolume(double videoMasterVolume) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1899,7 +1899,7 @@ public sealed class Beldenix
     }
 
     public static void SetVideoVolume(int resourceId, double videoVolume) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1907,7 +1907,7 @@ public sealed class Beldenix
     }
 
     public static void SetTextureFormat(TextureFormat textureFormat) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1915,7 +1915,7 @@ public sealed class Beldenix
     }
     
     public static void SetAdTagFilter(string adTagFilter) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1923,7 +1923,7 @@ public sealed class Beldenix
     }
 
     public static void SetAdTagValue(string adTagValue) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1931,7 +1931,7 @@ public sealed class Beldenix
     }
 
     public static void SetGameId(string gameId) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1939,7 +1939,7 @@ public sealed class Beldenix
     }
 
     public static void SetUserId(string userId) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1947,7 +1947,7 @@ public sealed class Beldenix
     }
 
     public static void SetBundleId(string bundleId) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1955,7 +1955,7 @@ public sealed class Beldenix
     }
 
     public static void SetUserAge(int userAge) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1963,7 +1963,7 @@ public sealed class Beldenix
     }
 
     public static void SetUserGender(Gender userGender) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1971,7 +1971,7 @@ public sealed class Beldenix
     }
 
     public static void SetGdprApplies(OptionalBool gdprApplies) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1979,7 +1979,7 @@ public sealed class Beldenix
     }
 
     public static void SetGdprConsentString(string gdprConsentString) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1987,7 +1987,7 @@ public sealed class Beldenix
     }
 
     public static void SetGdprConsent(OptionalBool gdprConsent) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -1995,7 +1995,7 @@ public sealed class Beldenix
     }
 
     public static void SetCoppa(bool coppa) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2003,7 +2003,7 @@ public sealed class Beldenix
     }
 
     public static void SetAllowConsentDialog(bool allowConsentDialog) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2011,7 +2011,7 @@ public sealed class Beldenix
     }
     
     public static void SetLogLevel(LogLevel logLevel) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2019,7 +2019,7 @@ public sealed class Beldenix
     }
     
     public static void SetLogFormat(bool colorsEnabled, bool showTimestamp, string prefix) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2027,7 +2027,7 @@ public sealed class Beldenix
     }
 
     public static void SetSupportedMediaType(MediaType mediaType, bool supported) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2036,7 +2036,7 @@ public sealed class Beldenix
 
     public static void SetRayAxisOrder(Axis axisX, Axis axisY, Axis axisZ, bool enableX,
         bool enableY, bool enableZ) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2046,7 +2046,7 @@ public sealed class Beldenix
 
     public static void SetPlacement2(int placementIndex, AdFormat adFormat, int channelNumber,
         bool clickable, PlacementLoadingMode loadingMode, string remoteId, FallbackTextureMode fallbackTextureMode) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2055,7 +2055,7 @@ public sealed class Beldenix
     }
 
     public static void RemovePlacement2(int placementIndex) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2063,7 +2063,7 @@ public sealed class Beldenix
     }
 
     public static void SetPlacementPosition(int placementIndex, double x, double y, double z) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2071,7 +2071,7 @@ public sealed class Beldenix
     }
 
     public static void SetVisibilityRay(double x, double y, double z, double directionX, double directionY, double directionZ) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2079,7 +2079,7 @@ public sealed class Beldenix
     }
 
     public static void SetPlacementSize(int placementIndex, double size, double width, double height) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2087,7 +2087,7 @@ public sealed class Beldenix
     }
 
     public static void SetPlacementDistances(int placementIndex, double nearDistance, double farDistance) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2095,7 +2095,7 @@ public sealed class Beldenix
     }
 
     public static void SetAdsLoadingEnabled(bool adsLoadingEnabled) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2103,7 +2103,7 @@ public sealed class Beldenix
     }
 
     public static void RefreshStaticAds() {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2111,7 +2111,7 @@ public sealed class Beldenix
     }
 
     public static void SetPlacementAudioVolumeControl(int placementIndex, AudioVolumeControl control) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2119,7 +2119,7 @@ public sealed class Beldenix
     }
 
     public static void SetPlacementDebugOverlayEnabled(bool enabled) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2127,7 +2127,7 @@ public sealed class Beldenix
     }
 
     public static void RequestAudioAd(int requestId, bool autoplay, bool rewarded, bool skippable) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2135,7 +2135,7 @@ public sealed class Beldenix
     }
 
     public static void StopAudioAd() {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2143,7 +2143,7 @@ public sealed class Beldenix
     }
 
     public static void SetAudioMute(int resourceId, bool mute) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2151,7 +2151,7 @@ public sealed class Beldenix
     }
 
     public static void SetPositionDependantAudioVolumeDistance(double maxVolumeDistance, double muteDistance) {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
@@ -2159,7 +2159,7 @@ public sealed class Beldenix
     }
 
     public static void LogCurrentVisibility() {
-        if (!WasDisposeCalled) {
+        if (!NativeReady) {
             EnsureNativeReady();
         }
 
