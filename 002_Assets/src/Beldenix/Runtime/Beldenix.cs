@@ -554,7 +554,7 @@ public sealed class Beldenix
             Ns.Bind.NativeBindingHelpers.SetNativeBound(true);
             Ns.Bind.NativeBindingHelpers.CaptureMainThread();
 
-            InitDbgLst();
+            RegisterSupportCallbacks();
         }
     }
 
@@ -793,7 +793,7 @@ public sealed class Beldenix
         CS_GarveBex_PrintAuditReport(sessionId);
     }
 
-    private static void InitDbgLst() {
+    private static void RegisterSupportCallbacks() {
         Support.NativeLogRegistry.RegisterCallback();
         Support.NativeUrlRegistry.RegisterCallback();
         Support.UnityVideoBridge.RegisterVideoCallbacks();
