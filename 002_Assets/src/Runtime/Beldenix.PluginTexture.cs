@@ -31,29 +31,29 @@ namespace GarveBex
 
     public static void CreateResource(Beldenix.Events.ResourceTextureArgs args)
     {
-      if (s_Textures.ContainsKey(args.ResourceId5))
+      if (s_Textures.ContainsKey(args.ResourceId))
       {
         return;
       }
 
       var pluginTexture = new PluginTexture(
-        args.ResourceId5,
-        args.Kind4,
-        args.TextureFormat2,
+        args.ResourceId,
+        args.Kind,
+        args.TextureFormat,
         args.Width,
         args.Height,
         args.Flags
       );
 
-      s_Textures.Add(args.ResourceId5, pluginTexture);
+      s_Textures.Add(args.ResourceId, pluginTexture);
     }
 
     public static void ReleaseResource(Beldenix.Events.ResourceReleasedArgs args)
     {
-      if (s_Textures != null && s_Textures.ContainsKey(args.ResourceId4))
+      if (s_Textures != null && s_Textures.ContainsKey(args.ResourceId))
       {
-        var pluginTexture = s_Textures[args.ResourceId4];
-        s_Textures.Remove(args.ResourceId4);
+        var pluginTexture = s_Textures[args.ResourceId];
+        s_Textures.Remove(args.ResourceId);
         pluginTexture.Destroy();
       }
     }

@@ -1233,9 +1233,9 @@ public sealed class Beldenix
     private static void OnPlacementInteraction(int placementIndex, int pressed, int resourceId) {
         try {
             Events.PlacementInteractionArgs args = new Events.PlacementInteractionArgs {
-                PlacementIndex2 = placementIndex,
+                PlacementIndex = placementIndex,
                 Pressed = pressed == 1,
-                ResourceId2 = resourceId
+                ResourceId = resourceId
             };
             placementInteractionHandlers?.Invoke(args);
         } catch (Exception e) {
@@ -1341,8 +1341,8 @@ public sealed class Beldenix
     private static void OnResourceReady(int resourceId, int resourceKind) {
         try {
             Events.ResourceReadyArgs args = new Events.ResourceReadyArgs {
-                ResourceId3 = resourceId,
-                Kind2 = (ResourceKind)resourceKind
+                ResourceId = resourceId,
+                Kind = (ResourceKind)resourceKind
             };
             resourceReadyHandlers?.Invoke(args);
         } catch (Exception e) {
@@ -1355,8 +1355,8 @@ public sealed class Beldenix
     private static void OnResourceReleased(int resourceId, int resourceKind) {
         try {
             Events.ResourceReleasedArgs args = new Events.ResourceReleasedArgs {
-                ResourceId4 = resourceId,
-                Kind3 = (ResourceKind)resourceKind
+                ResourceId = resourceId,
+                Kind = (ResourceKind)resourceKind
             };
             resourceReleasedHandlers?.Invoke(args);
         } catch (Exception e) {
@@ -1370,9 +1370,9 @@ public sealed class Beldenix
         int width, int height, int flags) {
         try {
             Events.ResourceTextureArgs args = new Events.ResourceTextureArgs {
-                ResourceId5 = resourceId,
-                Kind4 = (ResourceKind)resourceKind,
-                TextureFormat2 = (TextureFormat)textureFormat,
+                ResourceId = resourceId,
+                Kind = (ResourceKind)resourceKind,
+                TextureFormat = (TextureFormat)textureFormat,
                 Width = width,
                 Height = height,
                 Flags = flags
@@ -1531,9 +1531,9 @@ public sealed class Beldenix
             }
         }
         public struct PlacementInteractionArgs {
-            public int PlacementIndex2;
+            public int PlacementIndex;
             public bool Pressed;
-            public int ResourceId2;
+            public int ResourceId;
         }
         
         public static event Action<CreateAdContentArgs> CreateAdContent {
@@ -1701,8 +1701,8 @@ public sealed class Beldenix
             }
         }
         public struct ResourceReadyArgs {
-            public int ResourceId3;
-            public Beldenix.ResourceKind Kind2;
+            public int ResourceId;
+            public Beldenix.ResourceKind Kind;
         }
 
         public static event Action<ResourceReleasedArgs> ResourceReleased {
@@ -1722,8 +1722,8 @@ public sealed class Beldenix
             }
         }
         public struct ResourceReleasedArgs {
-            public int ResourceId4;
-            public Beldenix.ResourceKind Kind3;
+            public int ResourceId;
+            public Beldenix.ResourceKind Kind;
         }
 
         public static event Action<ResourceTextureArgs> ResourceTexture {
@@ -1743,9 +1743,9 @@ public sealed class Beldenix
             }
         }
         public struct ResourceTextureArgs {
-            public int ResourceId5;
-            public Beldenix.ResourceKind Kind4;
-            public Beldenix.TextureFormat TextureFormat2;
+            public int ResourceId;
+            public Beldenix.ResourceKind Kind;
+            public Beldenix.TextureFormat TextureFormat;
             public int Width;
             public int Height;
             public int Flags;

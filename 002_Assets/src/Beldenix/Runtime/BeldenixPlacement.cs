@@ -131,9 +131,9 @@ namespace GarveBex
         // The SDK names the resource a placement's interaction concerns, its ad content's: the one its mute applies to.
         private void OnPlacementInteraction(Beldenix.Events.PlacementInteractionArgs args)
         {
-            if (args.PlacementIndex2 == placementId)
+            if (args.PlacementIndex == placementId)
             {
-                resourceId = args.ResourceId2;
+                resourceId = args.ResourceId;
                 if (Muted)
                 {
                     Beldenix.SetAudioMute(resourceId, true);
@@ -144,9 +144,9 @@ namespace GarveBex
         // Its content's resource ready: its picture (an image's plugin texture, a video's content texture) shows.
         private void OnResourceReady(Beldenix.Events.ResourceReadyArgs args)
         {
-            if (args.ResourceId3 == resourceId)
+            if (args.ResourceId == resourceId)
             {
-                contentTexture = args.Kind2 == Beldenix.ResourceKind.Image
+                contentTexture = args.Kind == Beldenix.ResourceKind.Image
                     ? PluginTexture.Find(resourceId)?.Texture
                     : MediaResource.Instances.Get(resourceId)?.GetTexture();
                 OverrideTexture(null);
@@ -156,7 +156,7 @@ namespace GarveBex
         // Its content's resource released: its own picture again, or none when it has no fallback.
         private void OnResourceReleased(Beldenix.Events.ResourceReleasedArgs args)
         {
-            if (args.ResourceId4 == resourceId)
+            if (args.ResourceId == resourceId)
             {
                 resourceId = -1;
                 contentTexture = fallbackTextureMode == Beldenix.FallbackTextureMode.None ? Texture2D.blackTexture : null;
