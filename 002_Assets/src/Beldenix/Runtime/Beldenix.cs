@@ -2044,7 +2044,7 @@ public sealed class Beldenix
             enableZ ? 1 : 0);
     }
 
-    public static void SetPlacement2(int placementIndex, AdFormat adFormat, int channelNumber,
+    public static void SetPlacement(int placementIndex, AdFormat adFormat, int channelNumber,
         bool clickable, PlacementLoadingMode loadingMode, string remoteId, FallbackTextureMode fallbackTextureMode) {
         if (!NativeReady) {
             EnsureNativeReady();
@@ -2054,7 +2054,7 @@ public sealed class Beldenix
             GetCscString(remoteId), (int)fallbackTextureMode);
     }
 
-    public static void RemovePlacement2(int placementIndex) {
+    public static void RemovePlacement(int placementIndex) {
         if (!NativeReady) {
             EnsureNativeReady();
         }

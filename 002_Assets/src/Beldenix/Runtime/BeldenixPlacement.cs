@@ -92,7 +92,7 @@ namespace GarveBex
             Beldenix.Events.PlacementInteraction += OnPlacementInteraction;
             Beldenix.Events.ResourceReady += OnResourceReady;
             Beldenix.Events.ResourceReleased += OnResourceReleased;
-            Beldenix.SetPlacement2(placementId, adFormat, channelNumber, clickInteraction, loadingMode, remoteId, fallbackTextureMode);
+            Beldenix.SetPlacement(placementId, adFormat, channelNumber, clickInteraction, loadingMode, remoteId, fallbackTextureMode);
             Beldenix.SetPlacementDistances(placementId, nearDistance, farDistance);
             SendTransform(true);
         }
@@ -103,7 +103,7 @@ namespace GarveBex
             Beldenix.Events.ResourceReady -= OnResourceReady;
             Beldenix.Events.ResourceReleased -= OnResourceReleased;
             AllPlacements.Remove(placementId);
-            Beldenix.RemovePlacement2(placementId);
+            Beldenix.RemovePlacement(placementId);
             resourceId = -1;
             contentTexture = null;
             OverrideTexture(null);
