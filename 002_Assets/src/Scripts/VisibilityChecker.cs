@@ -962,7 +962,7 @@ namespace GarveBex
                 return Beldenix.mainCameraRef;
             }
 
-            var camera = (Camera)null;
+            Camera camera = null;
             foreach (var cam in Camera.allCameras)
             {
                 if (IsCandidateCamera(cam))

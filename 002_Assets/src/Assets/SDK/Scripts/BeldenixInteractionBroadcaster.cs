@@ -373,7 +373,7 @@ internal class PlacementInputHandler : MonoBehaviour
                 // detect physics collider
 				{
 					RaycastHit hit;
-					if (Physics.Raycast(camera.ScreenPointToRay(touchUp), out hit, Mathf.Infinity, (int)BeldenixPreferences.Instance.interactionLayerMask)) {
+					if (Physics.Raycast(camera.ScreenPointToRay(touchUp), out hit, Mathf.Infinity, BeldenixPreferences.Instance.interactionLayerMask)) {
 						
 						var placement = hit.collider.GetComponent<BeldenixPlacement>();
 						if (placement != null && !placement.IsRenderingBlocked() && placement.clickInteraction)

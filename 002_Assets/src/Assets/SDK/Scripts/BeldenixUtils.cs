@@ -91,7 +91,7 @@ public sealed class BeldenixUtilities
     static public Mesh BendMesh(Mesh mesh, float curvature, Beldenix.BendAxis curvatureAxis, Beldenix.BendDirection curvatureDirection, float offset = 0.0f, int Segments = -1)
     {
         Vector3[] vertices = mesh.vertices;
-        float segment = 1.0f / (float)Segments;
+        float segment = 1.0f / Segments;
 
         for (int i = 0; i < vertices.Length; i++)
         {
@@ -155,7 +155,7 @@ public sealed class BeldenixUtilities
         {
             for (int j = 0; j <= resolution; j++)
             {
-                vertices[index] = new Vector3(((float)j - ((float)resolution / 2f)) / (float)resolution, ((float)i - ((float)resolution / 2f)) / (float)resolution);
+                vertices[index] = new Vector3((j - (resolution / 2f)) / resolution, (i - (resolution / 2f)) / resolution);
                 index++;
             }
         }

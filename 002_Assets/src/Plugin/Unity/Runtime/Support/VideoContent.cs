@@ -436,7 +436,7 @@ namespace GarveBex.Support
             int count = active.Count;
             if (count == 0) return;
 
-            int iconSize = Mathf.RoundToInt(0.3f * (float)shortSide);
+            int iconSize = Mathf.RoundToInt(0.3f * shortSide);
             if (iconSize < 1) return;
 
             int totalWidth = count * iconSize;
