@@ -147,7 +147,7 @@ namespace GarveBex.Support
                 audioSource.minDistance = 0.1f;
                 audioSource.maxDistance = maxAudioDistance;
                 audioSource.rolloffMode = AudioRolloffMode.Linear;
-                audioSource.spatialBlend = 0.75f;
+                audioSource.spatialBlend = spatialBlend;
                 audioSource.dopplerLevel = 0f;
                 audioSource.volume = 0f;
 
