@@ -20,32 +20,27 @@ namespace GarveBex.Support
         System.IntPtr messageCallback,
         System.IntPtr errorCallback
         ) {
-            var audioId = id;
             var audioUrl = GarveBex.Bind.NativeBindingHelpers.PtrToString(url);
-            var audioLoop = loop;
-            var stateCallbackPointer = stateCallback;
-            var messageCallbackPointer = messageCallback;
-            var errorCallbackPointer = errorCallback;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => CreateAudio(
-                audioId,
+                id,
                 audioUrl,
-                audioLoop,
-                stateCallbackPointer,
-                messageCallbackPointer,
-                errorCallbackPointer
+                loop,
+                stateCallback,
+                messageCallback,
+                errorCallback
                 ));
                 return;
             }
             
             CreateAudio(
-            audioId,
+            id,
             audioUrl,
-            audioLoop,
-            stateCallbackPointer,
-            messageCallbackPointer,
-            errorCallbackPointer
+            loop,
+            stateCallback,
+            messageCallback,
+            errorCallback
             );
         }
         private static void CreateAudio(
@@ -56,16 +51,12 @@ namespace GarveBex.Support
         System.IntPtr messageCallback,
         System.IntPtr errorCallback
         ) {
-            var audioId = id;
-            var audioUrl = url;
             var audioLoop = loop != 0;
             var stateHandle = new GarveBex.Bind.NativeHandle(stateCallback);
             var onState = new System.Action<bool, bool, double, double>((bool isPlaying, bool isBuffering, double position, double duration) => {
                 var playingValue = isPlaying ? 1: 0;
                 var bufferingValue = isBuffering ? 1: 0;
-                var positionValue = position;
-                var durationValue = duration;
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolBoolDoubleDoubleVoid(stateHandle.Pointer, playingValue, bufferingValue, positionValue, durationValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolBoolDoubleDoubleVoid(stateHandle.Pointer, playingValue, bufferingValue, position, duration));
             }
             );
             var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
@@ -76,12 +67,11 @@ namespace GarveBex.Support
             );
             var errorHandle = new GarveBex.Bind.NativeHandle(errorCallback);
             var onError = new System.Action<string, int>((string error, int code) => {
-                var codeValue = code;
                 var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringIntVoid(errorHandle.Pointer, errorPointer, codeValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_StringIntVoid(errorHandle.Pointer, errorPointer, code));
             }
             );
-            AudioFacade.LoadAudio(audioId, audioUrl, audioLoop, onState, onMessage, onError);
+            AudioFacade.LoadAudio(id, url, audioLoop, onState, onMessage, onError);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -92,24 +82,21 @@ namespace GarveBex.Support
         public static void HandlePlayAudio(
         int id
         ) {
-            var audioId = id;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PlayAudio(
-                audioId
+                id
                 ));
                 return;
             }
             
             PlayAudio(
-            audioId
+            id
             );
         }
         private static void PlayAudio(
         int id
         ) {
-            var audioId = id;
-            AudioFacade.PlayAudio(audioId);
+            AudioFacade.PlayAudio(id);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -120,24 +107,21 @@ namespace GarveBex.Support
         public static void HandlePauseAudio(
         int id
         ) {
-            var audioId = id;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PauseAudio(
-                audioId
+                id
                 ));
                 return;
             }
             
             PauseAudio(
-            audioId
+            id
             );
         }
         private static void PauseAudio(
         int id
         ) {
-            var audioId = id;
-            AudioFacade.PauseAudio(audioId);
+            AudioFacade.PauseAudio(id);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -152,23 +136,19 @@ namespace GarveBex.Support
         double volume,
         double duration
         ) {
-            var audioId = id;
-            var volumeValue = volume;
-            var durationValue = duration;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetAudioVolume(
-                audioId,
-                volumeValue,
-                durationValue
+                id,
+                volume,
+                duration
                 ));
                 return;
             }
             
             SetAudioVolume(
-            audioId,
-            volumeValue,
-            durationValue
+            id,
+            volume,
+            duration
             );
         }
         private static void SetAudioVolume(
@@ -176,10 +156,7 @@ namespace GarveBex.Support
         double volume,
         double duration
         ) {
-            var audioId = id;
-            var volumeValue = volume;
-            var durationValue = duration;
-            AudioFacade.SetVolume(audioId, volumeValue, durationValue);
+            AudioFacade.SetVolume(id, volume, duration);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -192,27 +169,23 @@ namespace GarveBex.Support
         int id,
         System.IntPtr completionCallback
         ) {
-            var audioId = id;
-            var completionPointer = completionCallback;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseAudio(
-                audioId,
-                completionPointer
+                id,
+                completionCallback
                 ));
                 return;
             }
             
             ReleaseAudio(
-            audioId,
-            completionPointer
+            id,
+            completionCallback
             );
         }
         private static void ReleaseAudio(
         int id,
         System.IntPtr completionCallback
         ) {
-            var audioId = id;
             var completionHandle = new GarveBex.Bind.NativeHandle(completionCallback);
             var onComplete = new System.Action<bool, string>((bool success, string error) => {
                 var successValue = success ? 1: 0;
@@ -220,7 +193,7 @@ namespace GarveBex.Support
                 GarveBex.Bind.NativeBindingHelpers.CallNative(() => CS_GarveBex_Support_UnityAudio_CallN_BoolStringVoid(completionHandle.Pointer, successValue, errorPointer));
             }
             );
-            AudioFacade.ReleaseAudio(audioId, onComplete);
+            AudioFacade.ReleaseAudio(id, onComplete);
         }
 
         [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityAudio_CallN_StringVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]

@@ -30,47 +30,37 @@ namespace GarveBex.Support
         System.IntPtr messageCallback,
         System.IntPtr errorCallback
         ) {
-            var videoId = id;
-            var videoWidth = width;
-            var videoHeight = height;
-            var videoTextureId = textureId;
             var videoUrl = GarveBex.Bind.NativeBindingHelpers.PtrToString(url);
-            var videoLoop = loop;
-            var videoMode = mode;
-            var stateCallbackPointer = stateCallback;
-            var sizeCallbackPointer = sizeCallback;
-            var messageCallbackPointer = messageCallback;
-            var errorCallbackPointer = errorCallback;
             
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => CreateVideo(
-                videoId,
-                videoWidth,
-                videoHeight,
-                videoTextureId,
+                id,
+                width,
+                height,
+                textureId,
                 videoUrl,
-                videoLoop,
-                videoMode,
-                stateCallbackPointer,
-                sizeCallbackPointer,
-                messageCallbackPointer,
-                errorCallbackPointer
+                loop,
+                mode,
+                stateCallback,
+                sizeCallback,
+                messageCallback,
+                errorCallback
                 ));
                 return;
             }
             
             CreateVideo(
-            videoId,
-            videoWidth,
-            videoHeight,
-            videoTextureId,
+            id,
+            width,
+            height,
+            textureId,
             videoUrl,
-            videoLoop,
-            videoMode,
-            stateCallbackPointer,
-            sizeCallbackPointer,
-            messageCallbackPointer,
-            errorCallbackPointer
+            loop,
+            mode,
+            stateCallback,
+            sizeCallback,
+            messageCallback,
+            errorCallback
             );
         }
         private static void CreateVideo(
@@ -86,28 +76,18 @@ namespace GarveBex.Support
         System.IntPtr messageCallback,
         System.IntPtr errorCallback
         ) {
-            var videoId = id;
-            var videoWidth = width;
-            var videoHeight = height;
-            var videoTextureId = textureId;
-            var videoUrl = url;
             var videoLoop = loop != 0;
-            var videoMode = mode;
             var stateHandle = new GarveBex.Bind.NativeHandle(stateCallback);
             var onState = new System.Action<bool, bool, double, double>((bool isPlaying, bool isBuffering, double position, double duration) => {
                 var playingValue = isPlaying ? 1: 0;
                 var bufferingValue = isBuffering ? 1: 0;
-                var positionValue = position;
-                var durationValue = duration;
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid(stateHandle.Pointer, playingValue, bufferingValue, positionValue, durationValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolBoolDoubleDoubleVoid(stateHandle.Pointer, playingValue, bufferingValue, position, duration));
             }
             );
             var sizeHandle = new GarveBex.Bind.NativeHandle(sizeCallback);
             var onSize = new System.Action<int, int, bool>((int sizeWidth, int sizeHeight, bool flag) => {
-                var widthValue = sizeWidth;
-                var heightValue = sizeHeight;
                 var flagValue = flag ? 1: 0;
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle.Pointer, widthValue, heightValue, flagValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle.Pointer, sizeWidth, sizeHeight, flagValue));
             }
             );
             var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
@@ -118,12 +98,11 @@ namespace GarveBex.Support
             );
             var errorHandle = new GarveBex.Bind.NativeHandle(errorCallback);
             var onError = new System.Action<string, int>((string error, int code) => {
-                var codeValue = code;
                 var errorPointer = GarveBex.Bind.NativeBindingHelpers.StringToPtr(error, true);
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid(errorHandle.Pointer, errorPointer, codeValue));
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_StringIntVoid(errorHandle.Pointer, errorPointer, code));
             }
             );
-            VideoBridge.StartVideo(videoId, videoWidth, videoHeight, videoTextureId, videoUrl, videoLoop, videoMode, onState, onSize, onMessage, onError);
+            VideoBridge.StartVideo(id, width, height, textureId, url, videoLoop, mode, onState, onSize, onMessage, onError);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -134,24 +113,21 @@ namespace GarveBex.Support
         public static void HandlePlayVideo(
         int id
         ) {
-            var videoId = id;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PlayVideo(
-                videoId
+                id
                 ));
                 return;
             }
             
             PlayVideo(
-            videoId
+            id
             );
         }
         private static void PlayVideo(
         int id
         ) {
-            var videoId = id;
-            VideoBridge.PlayVideo(videoId);
+            VideoBridge.PlayVideo(id);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -162,24 +138,21 @@ namespace GarveBex.Support
         public static void HandlePauseVideo(
         int id
         ) {
-            var videoId = id;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => PauseVideo(
-                videoId
+                id
                 ));
                 return;
             }
             
             PauseVideo(
-            videoId
+            id
             );
         }
         private static void PauseVideo(
         int id
         ) {
-            var videoId = id;
-            VideoBridge.PauseVideo(videoId);
+            VideoBridge.PauseVideo(id);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -194,23 +167,19 @@ namespace GarveBex.Support
         double volume,
         double duration
         ) {
-            var videoId = id;
-            var volumeValue = volume;
-            var durationValue = duration;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => SetVideoVolume(
-                videoId,
-                volumeValue,
-                durationValue
+                id,
+                volume,
+                duration
                 ));
                 return;
             }
             
             SetVideoVolume(
-            videoId,
-            volumeValue,
-            durationValue
+            id,
+            volume,
+            duration
             );
         }
         private static void SetVideoVolume(
@@ -218,10 +187,7 @@ namespace GarveBex.Support
         double volume,
         double duration
         ) {
-            var videoId = id;
-            var volumeValue = volume;
-            var durationValue = duration;
-            VideoBridge.SetVideoVolume(videoId, volumeValue, durationValue);
+            VideoBridge.SetVideoVolume(id, volume, duration);
         }
 
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -234,27 +200,23 @@ namespace GarveBex.Support
         int id,
         System.IntPtr completionCallback
         ) {
-            var videoId = id;
-            var completionPointer = completionCallback;
-            
             if (!GarveBex.Bind.NativeBindingHelpers.IsMainThread()) {
                 GarveBex.Bind.NativeBindingHelpers.RunOnMainThread(() => ReleaseVideo(
-                videoId,
-                completionPointer
+                id,
+                completionCallback
                 ));
                 return;
             }
             
             ReleaseVideo(
-            videoId,
-            completionPointer
+            id,
+            completionCallback
             );
         }
         private static void ReleaseVideo(
         int id,
         System.IntPtr completionCallback
         ) {
-            var videoId = id;
             var completionHandle = new GarveBex.Bind.NativeHandle(completionCallback);
             var onComplete = new System.Action<bool, string>((bool success, string error) => {
                 var successValue = success ? 1: 0;
@@ -262,7 +224,7 @@ namespace GarveBex.Support
                 GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_BoolStringVoid(completionHandle.Pointer, successValue, errorPointer));
             }
             );
-            VideoBridge.ReleaseVideo(videoId, onComplete);
+            VideoBridge.ReleaseVideo(id, onComplete);
         }
 
         [System.Runtime.InteropServices.DllImport("beldenix.dll", EntryPoint = "CS_GarveBex_Support_UnityVideo_CallN_StringVoid", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
