@@ -26,11 +26,11 @@ namespace GarveBex.Support
                 {
                     onPlayback(isPlaying, isBuffering, position, duration);
                 }
-            }, (int id, int a, int c, bool flag) =>
+            }, (int id, int sizeWidth, int sizeHeight, bool ready) =>
             {
                 if (id == requestId)
                 {
-                    onSize(a, c, flag);
+                    onSize(sizeWidth, sizeHeight, ready);
                 }
             }, (int id, string message) =>
             {
@@ -120,11 +120,11 @@ namespace GarveBex.Support
                 {
                     onPlayback(isPlaying, isBuffering, position, duration);
                 }
-            }, (int id, int a, int c, bool flag) =>
+            }, (int id, int sizeWidth, int sizeHeight, bool ready) =>
             {
                 if (id == requestId)
                 {
-                    onSize(a, c);
+                    onSize(sizeWidth, sizeHeight);
                 }
             }, (int id, string message) =>
             {

@@ -85,9 +85,9 @@ namespace GarveBex.Support
             }
             );
             var sizeHandle = new GarveBex.Bind.NativeHandle(sizeCallback);
-            var onSize = new System.Action<int, int, bool>((int sizeWidth, int sizeHeight, bool flag) => {
-                var flagValue = flag ? 1: 0;
-                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle.Pointer, sizeWidth, sizeHeight, flagValue));
+            var onSize = new System.Action<int, int, bool>((int sizeWidth, int sizeHeight, bool ready) => {
+                var readyValue = ready ? 1: 0;
+                GarveBex.Bind.NativeBindingHelpers.CallNative(() => GarveBex.Support.UnityVideoBridge.CS_GarveBex_Support_UnityVideo_CallN_IntIntBoolVoid(sizeHandle.Pointer, sizeWidth, sizeHeight, readyValue));
             }
             );
             var messageHandle = new GarveBex.Bind.NativeHandle(messageCallback);
