@@ -1,4 +1,4 @@
-// The Player's scene table, part 4: the gym (SampleScene), its training stations along the walls, the Power
+// The Player's scene table: the gym (SampleScene), its training stations along the walls, the Power
 // Punch cabinet, the leaderboard board and the door back to the lobby.
 using Eltedor.Gym;
 using Eltedor.Training;

@@ -1,4 +1,4 @@
-// The Player's scene table, part 3: the lobby (LobbyScene), the hub whose doorways lead to every level:
+// The Player's scene table: the lobby (LobbyScene), the hub whose doorways lead to every level:
 // a doorway on each wall (the gym ahead of where the player starts, the storefront east, the theater west,
 // the polling hall behind), the suggestion box in the north-west corner, the poster wall right of the gym
 // door, the wayfinding service with its floor trail, the ambience and a ball. The tour's director, tracker,

@@ -1,4 +1,4 @@
-// The Player's scene table, part 2: the pieces every level scene holds, as the shared prefabs of the scene
+// The Player's scene table: the pieces every level scene holds, as the shared prefabs of the scene
 // files would: the player's boxer rig (the boxer with its controller, movement and gloves, the main camera
 // following it), the level's SceneUiContext, and the plain blocks the levels are built of.
 using Eltedor.UI;

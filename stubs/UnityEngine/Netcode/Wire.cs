@@ -1,5 +1,5 @@
-// Not a Unity API: the stand-in transport's connection between a client and its server, one TCP stream
-// (DESIGN.md, "Online rooms"). A message is a frame: its length and its bytes. A reader thread queues the
+// Not a Unity API: the stand-in transport's connection between a client and its server, one TCP stream.
+// A message is a frame: its length and its bytes. A reader thread queues the
 // frames that arrive, and a null when the stream ends; the NetworkManager takes them on the main thread at
 // the start of a frame and sends what it wrote at the end of the frame. Values cross as their raw bytes:
 // every value the game sends is an unmanaged struct (INetworkSerializeByMemcpy, fixed strings, vectors).
