@@ -127,7 +127,7 @@ namespace Eltedor.Server
             try
             {
                 using var doc = JsonDocument.Parse(text);
-                return doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.Clone() : (JsonElement?)null;
+                return doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.Clone() : null;
             }
             catch (JsonException) { return null; }
         }

@@ -97,7 +97,7 @@ namespace Eltedor.Server.SyraNo
             {
                 if (player.Handle == null || player.HandleChangedAt == null) return null;
                 var at = player.HandleChangedAt.Value + HandleCooldown;
-                return at > Now ? at : (DateTimeOffset?)null;
+                return at > Now ? at : null;
             }
         }
     }

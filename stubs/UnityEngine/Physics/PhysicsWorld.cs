@@ -158,7 +158,7 @@ namespace UnityEngine.StandIn
 
             bool constrained = false;
             foreach (var j in joints) constrained |= LinearAxes(j, out _) > 0;
-            Bounds? before = constrained ? (Bounds?)null : SolidBounds(solids);
+            Bounds? before = constrained ? null : SolidBounds(solids);
 
             // Gravity, forces and impulses, then damping.
             Vector3 v = body.velocityRaw;
