@@ -109,7 +109,7 @@ namespace Eltedor.Tests
 
             Assert.Equal(0.45f, PunchMachineScoring.Multiplier(15.0f / 24f, zone, out t), 2);
             Assert.Equal(PunchMachineTiming.Poor, t);
-            Assert.Equal(0.25f, PunchMachineScoring.Multiplier(0f, zone, out t), 4);
+            Assert.Equal(0.25f, PunchMachineScoring.Multiplier(0f, zone, out _), 4);
         }
 
         [Fact]

@@ -387,7 +387,7 @@ namespace UnityEngine.StandIn
                 case GameObject go:
                     DestroyGameObject(go);
                     break;
-                case Transform t:
+                case Transform:
                     Debug.LogError("Destroying the transform component is not allowed.");
                     break;
                 case Component c:

@@ -79,8 +79,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = (T)Engine.Instantiate(original, null, position, rotation);
-            return copy;
+            return (T)Engine.Instantiate(original, null, position, rotation);
         }
 
         public static T[] FindObjectsByType<T>() where T : Object
