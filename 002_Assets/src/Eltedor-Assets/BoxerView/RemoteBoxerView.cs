@@ -227,9 +227,9 @@ namespace Eltedor.Multiplayer
             animator.SetFloat(SpeedBagRateParam, p.SpeedBagRate);
             animator.SetFloat(JumpRopeRateParam, p.JumpRopeRate);
 
-            animator.SetBool(JumpRopingParam, (p.Flags & 1) != 0);
-            animator.SetBool(SpeedBaggingParam, (p.Flags & 2) != 0);
-            animator.SetBool(PushingUpParam, (p.Flags & 4) != 0);
+            animator.SetBool(JumpRopingParam, (p.Flags & AnimParams.JumpRoping) != 0);
+            animator.SetBool(SpeedBaggingParam, (p.Flags & AnimParams.SpeedBagging) != 0);
+            animator.SetBool(PushingUpParam, (p.Flags & AnimParams.PushingUp) != 0);
 
             Scrub();
             UpdateSeated();
