@@ -238,7 +238,7 @@ public sealed class AdSpaceDisplay : MonoBehaviour
                 firstRenderer = renderer;
             }
 
-            if (HasNamedDisplayMaterial(renderer.sharedMaterials))
+            if (NamedMaterialSlot(renderer.sharedMaterials) >= 0)
             {
                 return renderer;
             }
@@ -259,43 +259,36 @@ public sealed class AdSpaceDisplay : MonoBehaviour
             return materialSlot;
         }
 
-        if (!string.IsNullOrWhiteSpace(displayMaterialName))
+        int named = NamedMaterialSlot(materials);
+        if (named >= 0)
         {
-            string target = NormalizeName(displayMaterialName);
-
-            for (int i = 0; i < materials.Length; i++)
-            {
-                string materialName = materials[i] != null ? NormalizeName(materials[i].name) : string.Empty;
-
-                if (materialName == target || materialName.Contains(target))
-                {
-                    return i;
-                }
-            }
+            return named;
         }
 
         // Fallback for common ad platforms: one frame/body material, one display material.
         return materials.Length > 1 ? 1 : 0;
     }
 
-    private bool HasNamedDisplayMaterial(Material[] materials)
+    private int NamedMaterialSlot(Material[] materials)
     {
         if (materials == null || string.IsNullOrWhiteSpace(displayMaterialName))
         {
-            return false;
+            return -1;
         }
 
         string target = NormalizeName(displayMaterialName);
 
-        foreach (Material material in materials)
+        for (int i = 0; i < materials.Length; i++)
         {
-            if (material != null && NormalizeName(material.name).Contains(target))
+            string materialName = materials[i] != null ? NormalizeName(materials[i].name) : string.Empty;
+
+            if (materialName == target || materialName.Contains(target))
             {
-                return true;
+                return i;
             }
         }
 
-        return false;
+        return -1;
     }
 
     private static string NormalizeName(string value)
