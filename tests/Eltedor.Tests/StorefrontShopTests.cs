@@ -127,6 +127,16 @@ namespace Eltedor.Tests
             game.Type("search-field", "");
             game.Type("sort-dropdown", "Name A–Z");
             Assert.Equal(("ts-002", "Page 1 of 2"), (Cards()[0], Text("page-summary")));
+
+            // The store is put away while the NFT listings load; back at the counter they load again.
+            game.Click("nfts-button");
+            var store = UnityEngine.Object.FindAnyObjectByType<StorefrontShopController>().gameObject;
+            store.SetActive(false);
+            store.SetActive(true);
+            game.Tap(Key.Escape);
+            game.Tap(Key.E);
+            game.Click("nfts-button");
+            game.Until(() => (Visible<VisualElement>("nfts-error-state") ?? Visible<VisualElement>("nfts-scroll")) != null, 25f, "the NFT listings loaded again");
         }
 
         static string[] Options(string row) => Visible<VisualElement>(row).Children().Select(b => ((Button)b).text).ToArray();

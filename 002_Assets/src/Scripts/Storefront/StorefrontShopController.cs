@@ -1626,6 +1626,7 @@ public sealed class StorefrontShopController : MonoBehaviour
     {
         cart.Changed -= HandleCartChanged;
         UnsubscribeBoxerOwnership();
+        nftsLoading = false;
         if (loadCancellation != null)
         {
             loadCancellation.Cancel();
