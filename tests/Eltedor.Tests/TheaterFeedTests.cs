@@ -127,7 +127,8 @@ namespace Eltedor.Tests
             game.Online(() => TheaterVisit.Config.Urls().All(TheaterFilmCache.IsCached), 15f, "the films");
 
             // the player page never starts in the stand-in browser: the showing's copy plays from the cache, by the clock
-            game.Until(() => Screen.IsPlayingFallback, 60f, "the copy");
+            // (once the page's wait is out; a showing that ends on the wall clock meanwhile waits for the page again)
+            game.Until(() => Screen.IsPlayingFallback, 80f, "the copy");
             string id = youTube.VideoId;
             Assert.True(Screen.PlayingFromCache);
             Assert.Equal(TheaterFilmCache.PathFor(Showing(out _).fallbackUrl), video.url);
